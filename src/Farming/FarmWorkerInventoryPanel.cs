@@ -1,0 +1,29 @@
+using HarmonyLib;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using Jotunn.Configs;
+using Jotunn.Entities;
+using Jotunn.Managers;
+using Jotunn.Utils;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Fenvelor.Growth;
+using Fenvelor.Planting;
+using Fenvelor.Settlements;
+using Fenvelor.UI;
+
+namespace Fenvelor.Farming;
+
+static internal class FarmWorkerInventoryPanel
+{
+    /// <summary>
+    /// Forwards to the shared inventory panel; no state of its own.
+    /// </summary>
+    internal static void Open(FarmSpirit worker)
+    {
+        FarmInventoryPanel.Open(worker);
+    }
+}

@@ -1,0 +1,24 @@
+namespace Fenvelor.Farming;
+
+// Stable prefab hashes used to recognise posts, spirits and animals.
+internal static class PrefabHashes {
+    /// <summary>
+    /// Computed once when the type loads. The names must match those in PostSpacing.Of and
+    /// PostWork.IsPost, or the same post would be recognised differently.
+    /// </summary>
+    internal static readonly int FarmPost = StringExtensionMethods.GetStableHashCode("Fenvelor_FarmPost");
+    internal static readonly int CropPost = StringExtensionMethods.GetStableHashCode("Fenvelor_PlantingPost");
+    internal static readonly int TreePost = StringExtensionMethods.GetStableHashCode("Fenvelor_TreePost");
+    internal static readonly int FarmSpirit = StringExtensionMethods.GetStableHashCode("Fenvelor_Spirit");
+    internal static readonly int CropSpirit = StringExtensionMethods.GetStableHashCode("Fenvelor_PlantSpirit");
+    internal static readonly int TreeSpirit = StringExtensionMethods.GetStableHashCode("Fenvelor_TreeSpirit");
+    internal static readonly int RecoveryRecord = StringExtensionMethods.GetStableHashCode("Fenvelor_RecoveryRecord");
+    internal static readonly int Boar = StringExtensionMethods.GetStableHashCode("Boar");
+    internal static readonly int Piglet = StringExtensionMethods.GetStableHashCode("Boar_piggy");
+    internal static readonly int Wolf = StringExtensionMethods.GetStableHashCode("Wolf");
+    internal static readonly int Cub = StringExtensionMethods.GetStableHashCode("Wolf_cub");
+    internal static readonly int Lox = StringExtensionMethods.GetStableHashCode("Lox");
+    internal static readonly int Calf = StringExtensionMethods.GetStableHashCode("Lox_Calf");
+    internal static readonly int Deer = StringExtensionMethods.GetStableHashCode("Deer");
+    internal static readonly int Fawn = StringExtensionMethods.GetStableHashCode("Fenvelor_Fawn");
+}
