@@ -30,7 +30,7 @@ namespace Fenvelor
     [BepInPlugin(PluginGUID, PluginName, PluginVersion)]
     [BepInDependency(Jotunn.Main.ModGuid)]
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.Patch)]
-    internal class Fenvelor : BaseUnityPlugin
+    internal class FenvelorPlugin : BaseUnityPlugin
     {
         public const string PluginGUID = "com.calnotro.fenvelor";
         public const string PluginName = "Fenvelor";

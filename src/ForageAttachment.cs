@@ -33,7 +33,7 @@ void Bind(){
 // when the shrine has chosen another copy and that copy is seen in a complete query.
 if(!view||!view.IsValid()||!view.IsOwner()||view.m_ghost)return;ZDO attached=view.GetZDO();
 // The live chosen pointer on the shrine is authoritative.
-if(attached.GetString(BindingKey,null)!=null){ZDO post=FarmStorage.Find(attached.GetVec3(AnchorKey,transform.position),2f,"fenvelor.forage.post.v1",System.Guid.TryParse(attached.GetString(BindingKey,""),out System.Guid b)?b:System.Guid.Empty,"Fenvelor_ForagePost".GetStableHashCode());string chosen=post?.GetString(ChosenKey(Kind));if(post!=null&&!string.IsNullOrEmpty(chosen)&&chosen!=attached.GetString(IdentityKey)){var slot=new List<ZDO>();if(FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[Kind].GetStableHashCode(),slot)==FarmQueryOutcome.Complete&&slot.Any(z=>z!=null&&z.IsValid()&&z.GetString(IdentityKey)==chosen))Reject();}return;}
+if(attached.GetString(BindingKey,null)!=null){ZDO post=FarmStorage.Find(attached.GetVec3(AnchorKey,transform.position),2f,"fenvelor.forage.post.v1",System.Guid.TryParse(attached.GetString(BindingKey,""),out System.Guid b)?b:System.Guid.Empty,"Fenvelor_ForagePost".GetStableHashCode());string chosen=post?.GetString(ChosenKey(Kind));if(post!=null&&!string.IsNullOrEmpty(chosen)&&chosen!=attached.GetString(IdentityKey)){var slot=new List<ZDO>();if(FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[Kind].GetStableHashCode(),slot)==FarmCensus.State.Ready&&slot.Any(z=>z!=null&&z.IsValid()&&z.GetString(IdentityKey)==chosen))Reject();}return;}
 // A piece with no creator is left unbound and is checked again on the next two-second pass.
 Piece piece=GetComponent<Piece>();if(!piece||piece.GetCreator()==0L)return;
 ForagePost shrine=Nearest(transform.position);if(!shrine||Duplicate(shrine,Kind,attached.m_uid)){Reject();return;}
@@ -57,14 +57,14 @@ return targets.Distinct().Take(5).ToArray();}
 /// </summary>
 internal static ForagePost Nearest(Vector3 position){ForagePost best=null;float bestDistance=Reach*Reach;Guid bestIdentity=Guid.Empty;foreach(var post in ForagePost.Loaded){if(!post||!post.View||!post.View.IsValid()||post.View.m_ghost||!FarmStorage.Identity(post.View.GetZDO(),"fenvelor.forage.post.v1",out Guid postIdentity))continue;float distance=(post.transform.position-position).sqrMagnitude;if(distance>bestDistance||(distance==bestDistance&&best&&postIdentity.CompareTo(bestIdentity)>=0))continue;best=post;bestDistance=distance;bestIdentity=postIdentity;}return best;}
 // Fail closed on a truncated census.
-internal static bool Duplicate(ForagePost post,int kind,ZDOID except){string identity=post.View.GetZDO().GetString("fenvelor.forage.post.v1");var older=new List<ZDO>();if(FarmCensus.CollectPrefab(post.transform.position,Reach,Prefabs[kind].GetStableHashCode(),older)!=FarmQueryOutcome.Complete)return true;return older.Any(z=>z!=null&&z.IsValid()&&z.m_uid!=except&&z.GetString(BindingKey)==identity);}
+internal static bool Duplicate(ForagePost post,int kind,ZDOID except){string identity=post.View.GetZDO().GetString("fenvelor.forage.post.v1");var older=new List<ZDO>();if(FarmCensus.CollectPrefab(post.transform.position,Reach,Prefabs[kind].GetStableHashCode(),older)!=FarmCensus.State.Ready)return true;return older.Any(z=>z!=null&&z.IsValid()&&z.m_uid!=except&&z.GetString(BindingKey)==identity);}
 internal static void RefreshPost(ZDO post){
 // A torn census leaves the snapshot untrustworthy, so retire nothing.
 if(post==null||post.GetOwner()!=ZNet.GetUID()||post.GetPrefab()!="Fenvelor_ForagePost".GetStableHashCode())return;
 // A shrine without an identity has nothing bound to it.
 string identity=post.GetString("fenvelor.forage.post.v1");if(identity.Length==0)return;var attachments=new List<ZDO>();
 // An incomplete query skips this kind and leaves its flag and chosen copy as they were.
-for(int kind=0;kind<Kinds;kind++){if(FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[kind].GetStableHashCode(),attachments)!=FarmQueryOutcome.Complete)continue;ZDO[] copies=attachments.Where(z=>z!=null&&z.IsValid()&&z.GetString(BindingKey)==identity).OrderBy(z=>z.GetString(IdentityKey),StringComparer.Ordinal).ToArray();
+for(int kind=0;kind<Kinds;kind++){if(FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[kind].GetStableHashCode(),attachments)!=FarmCensus.State.Ready)continue;ZDO[] copies=attachments.Where(z=>z!=null&&z.IsValid()&&z.GetString(BindingKey)==identity).OrderBy(z=>z.GetString(IdentityKey),StringComparer.Ordinal).ToArray();
 string saved=post.GetString(ChosenKey(kind));bool targetInTrustedCensus=post.GetBool(EffectKey(kind));
 // The saved choice is kept while its copy is still bound, and otherwise the lowest identity in
 // ordinal order wins, so every owner settles on the same copy. Extras are destroyed only by the
@@ -87,7 +87,7 @@ Destroyed.Add(identity);if(ZNet.instance&&ZNet.instance.IsServer()){ZDO tombston
 /// A tombstone counts only if it carries both this identity and this shrine's binding. An
 /// incomplete query counts as no tombstone.
 /// </summary>
-static bool HasTombstone(ZDO post,string identity){var tombstones=new List<ZDO>();return FarmCensus.CollectPrefab(post.GetPosition(),2f,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),tombstones)==FarmQueryOutcome.Complete&&tombstones.Any(r=>r!=null&&r.IsValid()&&r.GetString(DestroyedKey)==identity&&r.GetString(BindingKey)==post.GetString("fenvelor.forage.post.v1"));}
+static bool HasTombstone(ZDO post,string identity){var tombstones=new List<ZDO>();return FarmCensus.CollectPrefab(post.GetPosition(),2f,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),tombstones)==FarmCensus.State.Ready&&tombstones.Any(r=>r!=null&&r.IsValid()&&r.GetString(DestroyedKey)==identity&&r.GetString(BindingKey)==post.GetString("fenvelor.forage.post.v1"));}
 internal static string Describe(ZDO post)=>string.Join("\n\n",Enumerable.Range(0,Kinds).Select(i=>Names[i]+" — "+(Active(post,i)?"Connected":"Not connected")));
 public string GetHoverName()=>Names[Kind];
 public float GetHoverOffset()=>0f;

@@ -307,7 +307,7 @@ namespace Fenvelor.Away
             List<GeneralState> states = new List<GeneralState>();
             // An incomplete census gives an empty list, so for that check the home counts as
             // having no living General. found is shared and refilled on every call.
-            if (FarmCensus.CollectPrefab(home, 2f, "Fenvelor_GeneralRecord".GetStableHashCode(), found) != FarmCensus.Status.Complete) return states;
+            if (FarmCensus.CollectPrefab(home, 2f, "Fenvelor_GeneralRecord".GetStableHashCode(), found) != FarmCensus.State.Ready) return states;
             foreach (ZDO z in found) { GeneralState state = GeneralRecord.Read(z); if (state != null) states.Add(state); }
             return states;
         }
@@ -462,6 +462,8 @@ namespace Fenvelor.Away
         /// </summary>
         internal void Keep(List<ZDO> near)
         {
+            // A dungeon held for a post's workers is kept on the same request.
+            DungeonHold.Instance?.Keep(near);
             Dictionary<Vector2s, ZoneSystem.ZoneData> zones = ZoneSystem.instance != null ? ZoneSystem.instance.m_zones : null;
             if (zones == null) return;
             foreach (Post post in active)

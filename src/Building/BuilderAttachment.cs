@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
-using Fenvelor.Common;
 using Fenvelor.Farming;
 using UnityEngine;
 using Jotunn.Entities;
@@ -83,7 +82,7 @@ internal sealed class BuilderAttachment : MonoBehaviour, Hoverable
                 if (winner.Length > 0 && winner != zdo.GetString(IdentityKey, ""))
                 {
                     var rivals = new List<ZDO>();
-                    if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[Kind].GetStableHashCode(), rivals) == FarmCensus.Result.Ok
+                    if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[Kind].GetStableHashCode(), rivals) == FarmCensus.State.Ready
                         && rivals.Any(z => z != null && z.IsValid() && z.GetString(IdentityKey, "") == winner)) Reject();
                 }
             }
@@ -139,10 +138,10 @@ internal sealed class BuilderAttachment : MonoBehaviour, Hoverable
     {
         string identity = post.View.GetZDO().GetString("fenvelor.builder.post.v1", "");
         var rivals = new List<ZDO>();
-        FarmCensus.Result result = FarmCensus.CollectPrefab(post.transform.position, Reach, Prefabs[kind].GetStableHashCode(), rivals);
+        FarmCensus.State result = FarmCensus.CollectPrefab(post.transform.position, Reach, Prefabs[kind].GetStableHashCode(), rivals);
         // A census that does not return Ok counts as a duplicate, so placement is refused when the
         // count is uncertain. The except id keeps a chime from matching itself.
-        return result != FarmCensus.Result.Ok || rivals.Any(z => z != null && z.IsValid() && z.m_uid != except && z.GetString(BindingKey, "") == identity);
+        return result != FarmCensus.State.Ready || rivals.Any(z => z != null && z.IsValid() && z.m_uid != except && z.GetString(BindingKey, "") == identity);
     }
 
     internal static void RefreshPost(ZDO post)
@@ -154,7 +153,7 @@ internal sealed class BuilderAttachment : MonoBehaviour, Hoverable
         var attachments = new List<ZDO>();
         for (int kind = 0; kind < Kinds; kind++)
         {
-            if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[kind].GetStableHashCode(), attachments) != FarmCensus.Result.Ok) continue;
+            if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[kind].GetStableHashCode(), attachments) != FarmCensus.State.Ready) continue;
             ZDO[] owned = attachments.Where(z => z != null && z.IsValid() && z.GetString(BindingKey, "") == identity).OrderBy(z => z.GetString(IdentityKey, ""), StringComparer.Ordinal).ToArray();
             string saved = post.GetString(ChosenKey(kind), "");
             bool prior = post.GetBool(EffectKey(kind));
@@ -204,7 +203,7 @@ internal sealed class BuilderAttachment : MonoBehaviour, Hoverable
     private static bool HasTombstone(ZDO post, string identity)
     {
         var records = new List<ZDO>();
-        return FarmCensus.CollectPrefab(post.GetPosition(), 2f, "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), records) == FarmCensus.Result.Ok
+        return FarmCensus.CollectPrefab(post.GetPosition(), 2f, "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), records) == FarmCensus.State.Ready
             && records.Any(r => r != null && r.IsValid() && r.GetString(DestroyedKey, "") == identity && r.GetString(BindingKey, "") == post.GetString("fenvelor.builder.post.v1", ""));
     }
 

@@ -1,4 +1,3 @@
-using Fenvelor.Common;
 using UnityEngine;
 
 namespace Fenvelor.Building;

@@ -223,14 +223,14 @@ namespace Fenvelor.Building
             { BuilderRecord.EnsureSlots(zdo); return; }
             var s = BuilderRecord.Peek(zdo);
             // At most one command is in flight per record.
-            if (s == null || s.Phase == BuilderState.Step.Off || s.Phase == BuilderState.Step.Dead || Busy(zdo.m_uid)) return;
+            if (s == null || s.Phase == BuilderState.Step.Vacant || s.Phase == BuilderState.Step.Dead || Busy(zdo.m_uid)) return;
             var worker = BuilderRecord.Worker(zdo, s);
             var post = BuilderRecord.Post(s);
             bool gone = (worker != null && worker.GetFloat(ZDOVars.s_health, 60) <= 0)
-                || BuilderRecord.ProvenDestroyed(zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target));
+                || BuilderRecord.ProvenDestroyed(zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
             // Only the stamped tether may recover; a bounded lookup finds a worker without a local link.
             if (!gone && s.Living && worker == null
-                && zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target) == ZDOID.None)
+                && zdo.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == ZDOID.None)
             {
                 // Orphan lookups run at most once per second across all records, and this record's
                 // next pulse is pushed back 5 s.
@@ -243,7 +243,7 @@ namespace Fenvelor.Building
             }
             // The worker is marked gone only when a census around the anchor succeeds and finds no
             // shrine with this post's id. A failed census changes nothing.
-            if (post == null && Farming.FarmCensus.Collect(s.Anchor, 2, out var shrines) == Farming.FarmCensus.Result.Success
+            if (post == null && Farming.FarmCensus.Collect(s.Anchor, 2, out var shrines) == Farming.FarmCensus.State.Ready
                 && !shrines.Any(z => z != null && z.GetPrefab() == "Fenvelor_BuilderPost".GetStableHashCode()
                     && z.GetString("fenvelor.builder.post.v1", "") == s.Post.ToString("N"))) gone = true;
             // Resting is a zero-target unit job. Its terminal evaluation below may still recall;

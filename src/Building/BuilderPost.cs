@@ -83,7 +83,7 @@ namespace Fenvelor.Building
 
         internal static bool Inside(Vector3 anchor, Vector3 point, float radius)
         {
-            FarmPoint a = FarmCensus.Point(anchor), p = FarmCensus.Point(point);
+            FarmMembership.Point a = FarmCensus.Point(anchor), p = FarmCensus.Point(point);
             // Invalid points, a NaN radius, or a radius outside 10–120 are never inside.
             if (!a.IsValid || !p.IsValid || float.IsNaN(radius)
                 || radius < MinRadius || radius > 120f) return false;

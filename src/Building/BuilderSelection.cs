@@ -234,7 +234,7 @@ internal sealed class BuilderSelection : MonoBehaviour
         // Forces the chest highlights to be rebuilt on the next frame.
         active.next = 0f;
         var linked = c.Action == BuilderNetwork.Action.Link &&
-            c.Data.Length == 1 && c.Data[0] == (byte)BuilderNetwork.Feed.Ok;
+            c.Data.Length == 1 && c.Data[0] == 1;
         // Slot mode ends after one successful link. Free mode ends once 6 chests are linked.
         if (linked && active.index >= 0)
         {
@@ -294,7 +294,7 @@ internal sealed class BuilderSelection : MonoBehaviour
             if (outputs != null && (this.index >= 0 ||
                 outputs.Chests.Count < 6) &&
                 FarmCensus.Collect(player.transform.position,
-                    40f, out var found) == FarmCensus.Outcome.Ok)
+                    40f, out var found) == FarmCensus.State.Ready)
             {
                 foreach (var candidate in found)
                 {

@@ -57,11 +57,11 @@ internal static class BuilderWork
     /// </summary>
     internal static string Short(string name) => name?.Length > 64 ? name.Substring(0, 64) : name ?? "";
 
-    // WHY: Only an idle working Stonelayer or a corpse accepts a fresh contract, and never with something to return.
+    // WHY: Only a vacant slot or a corpse accepts a fresh contract, and never with something to return.
     internal static bool CanSummon(BuilderState? s)
     {
         // A null state never accepts a summon.
-        return s is { Phase: BuilderState.Step.Dead or BuilderState.Step.Idle } &&
+        return s is { Phase: BuilderState.Step.Dead or BuilderState.Step.Vacant } &&
                FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held) && !s.Pending;
     }
 
@@ -98,7 +98,7 @@ internal static class BuilderWork
             living.GetPrefab() == "Fenvelor_BuilderSpirit".GetStableHashCode() && living.GetString("fenvelor.builder.worker.v1", "") == s.Worker.ToString("N"))
             record.SetConnection(ZDOExtraData.ConnectionType.Spawned, living.m_uid);
         // WHY: Disabled work stops a flight and holds an idle Stonelayer at the shrine.
-        if (c.Action == BuilderNetwork.Action.Sync && !c.Gone && !s.Pending &&
+        if (c.Action == BuilderNetwork.Action.Work && !c.Gone && !s.Pending &&
             Rests(s, PostWork.Disabled(BuilderRecord.Post(s))))
         {
             if (FlightToLetGo(s))
@@ -109,8 +109,8 @@ internal static class BuilderWork
         if (c.Action == BuilderNetwork.Action.Open || c.Action == BuilderNetwork.Action.Close ||
             c.Action == BuilderNetwork.Action.Take || c.Action == BuilderNetwork.Action.Put)
         { BuilderInventory.Execute(record, s, c); return; }
-        // Only Sync and Retire reach the work steps; every other action ends here.
-        if (c.Action != BuilderNetwork.Action.Sync && c.Action != BuilderNetwork.Action.Retire) return;
+        // Only Work and Retire reach the work steps; every other action ends here.
+        if (c.Action != BuilderNetwork.Action.Work && c.Action != BuilderNetwork.Action.Retire) return;
         // Unfinished transactions resume before anything else, including a gone worker, so a
         // recorded spend, delivery or fetch is settled rather than lost.
         if (s.Phase == BuilderState.Step.Placing) { Place(record, s); return; }

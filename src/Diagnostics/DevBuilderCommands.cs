@@ -85,7 +85,7 @@ internal static class DevBuilderCommands
 				// ignore set.
 				HashSet<Collider> ignored = new(instance.GetComponentsInChildren<Collider>(true));
 				float game = instance.GetSupport();
-				float ours = PlanSupport.Measure(instance.transform, ignored, instance);
+				float ours = PlanSupport.Measure(instance.transform, ignored, instance, false);
 				float difference = Mathf.Abs(game - ours);
 				++compared;
 				worst = Mathf.Max(worst, difference);

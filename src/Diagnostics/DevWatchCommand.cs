@@ -90,7 +90,7 @@ namespace Fenvelor.Diagnostics
                 {
                     if (!WorkerWatch.TryKind(command, out WorkerWatch.Kind kind))
                     {
-                        Report(terminal, "rbsee: expected nothing, a kind (farm, crop, tree, mining, hauler, general, serpent), 'list' or 'off'.");
+                        Report(terminal, "rbsee: expected nothing, a kind (farm, crop, tree, mining, hauler, general, serpent, fishing, upkeep, builder, forage, guard), 'list' or 'off'.");
                         return;
                     }
                     wanted = kind;

@@ -30,7 +30,8 @@ internal sealed class RuntimePerformance : UnityEngine.MonoBehaviour
         MiningSearch,
         MiningStrike,
         MiningCut,
-        MiningSites
+        MiningSites,
+        Reports
     }
     private static readonly double[] longest = new double[loops];
     private static readonly int[] calls = new int[loops];

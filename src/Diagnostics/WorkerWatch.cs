@@ -33,13 +33,19 @@ namespace Fenvelor.Diagnostics
             Hauler,
             General,
             Serpent,
+            Fishing,
+            Upkeep,
+            Builder,
+            Forage,
+            Guard,
         }
 
-        private static readonly string[] Words = { "farm", "crop", "tree", "mining", "hauler", "general", "serpent" };
+        private static readonly string[] Words = { "farm", "crop", "tree", "mining", "hauler", "general", "serpent", "fishing", "upkeep", "builder", "forage", "guard" };
         private static readonly string[] Names =
         {
             "Herdwarden shrine", "Seedsower shrine", "Grovetender shrine", "Orebringer shrine",
-            "Haulwright shrine", "Runekeeper's home", "serpent depot",
+            "Haulwright shrine", "Runekeeper's home", "serpent depot", "Netcaster shrine",
+            "Hallmender shrine", "Stonelayer shrine", "Wildbringer shrine", "Hearthguard shrine",
         };
 
         internal static string Name(Kind kind)

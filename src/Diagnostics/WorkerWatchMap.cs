@@ -76,6 +76,11 @@ internal sealed class WorkerWatchMap : MonoBehaviour
         WorkerWatch.Kind.Mining => global::Fenvelor.Mining.MiningSpiritVisual.Tint,
         WorkerWatch.Kind.Hauler => global::Fenvelor.Hauling.HaulerMap.Tint,
         WorkerWatch.Kind.General => global::Fenvelor.General.GeneralSelection.Color,
+        WorkerWatch.Kind.Fishing => global::Fenvelor.Fishing.FishingRegistration.Tint,
+        WorkerWatch.Kind.Upkeep => global::Fenvelor.Upkeep.UpkeepRegistration.Tint,
+        WorkerWatch.Kind.Builder => global::Fenvelor.Building.BuilderRegistration.Tint,
+        WorkerWatch.Kind.Forage => global::Fenvelor.Foraging.ForageRegistration.Tint,
+        WorkerWatch.Kind.Guard => global::Fenvelor.Guarding.GuardRegistration.Tint,
         _ => new Color(.35f, .55f, 1f),
     };
 
@@ -108,7 +113,7 @@ internal sealed class WorkerWatchMap : MonoBehaviour
         foreach (WorkerWatchReport.Entry entry in entries)
         {
             // Entries are keyed by kind and position, so two entries at the same spot show once.
-            string key = WorkerWatch.Format(WorkerWatch.At(entry.Kind, entry.At));
+            string key = WorkerWatch.Format(new[] { WorkerWatch.At(entry.Kind, entry.At) });
             if (!liveAreas.Add(key)) continue;
             if (!areas.TryGetValue(key, out Area area)) areas[key] = area = new Area();
             if (entry.Found && entry.Radius > 0f)

@@ -100,7 +100,7 @@ internal sealed class WorkerWatchReport : MonoBehaviour
             // until it goes stale.
             if (spots.Count == 0) continue;
             var entries = new List<Entry>();
-            foreach (WorkerWatch.Spot spot in spots) { string key = WorkerWatch.Format(spot); used.Add(key); entries.Add(Resolve(key, spot)); }
+            foreach (WorkerWatch.Spot spot in spots) { string key = WorkerWatch.Format(new[] { spot }); used.Add(key); entries.Add(Resolve(key, spot)); }
             Send(who.uid, Pack(entries));
         }
         // Cache entries for spots no player still watches are dropped after each pass, so the

@@ -51,7 +51,7 @@ internal static class WorkerWatchRoles
         var found = new List<ZDO>();
         // Any status other than Ok gives an empty list rather than a partial one. The 1-metre test
         // below then decides what counts as standing here.
-        if (FarmCensus.CollectPrefab(at, 2, AnchorPrefab(kind), found) != FarmCensus.Status.Ok) return new List<ZDO>();
+        if (FarmCensus.CollectPrefab(at, 2, AnchorPrefab(kind), found) != FarmCensus.State.Ready) return new List<ZDO>();
         return found.Where(z => Near(z, at)).OrderBy(z => Flat(z.GetPosition() - at).sqrMagnitude).ToList();
     }
 
@@ -180,7 +180,7 @@ internal static class WorkerWatchRoles
             case WorkerWatch.Kind.Farm:
                 FarmCensus.Snapshot snap = FarmCensus.Scan(anchor);
                 // A failed scan shows its explained status in place of any counts.
-                return snap.Status is not FarmCensus.Status.Ok
+                return snap.Status is not FarmCensus.State.Ready
                     ? $"Counts unavailable: {FarmCensus.Explain(snap.Status)}"
                     : FarmLabel(snap.Counts);
             case WorkerWatch.Kind.Crop:

@@ -62,7 +62,7 @@ internal static class FarmCommandWand {
                 ],
             });
             ConfigureEquipment(wand.ItemPrefab.GetComponent<ItemDrop>().m_itemData);
-            RunicItemVisual.Apply(wand.ItemPrefab);
+            RunicItemVisual.Apply(wand.ItemPrefab, true);
             if (!ItemManager.Instance.AddItem(wand))
                 throw new InvalidOperationException("Wand registration failed.");
             Jotunn.Logger.LogInfo("Fenvelor command wand registered: worker and post commands, chest links and Fenvelor construction.");
@@ -451,16 +451,16 @@ internal static class FarmCompanions {
         // also waits unless the census within 40 m is complete, because an incomplete count could
         // miss an existing companion.
         if (spouse == null || spouse.GetFloat(ZDOVars.s_health, 60f) <= 0f ||
-            FarmCensus.Collect(post.GetPosition(), 40f, out var instances) != FarmCensus.Outcome.Complete) return;
+            FarmCensus.Collect(post.GetPosition(), 40f, out var instances) != FarmCensus.State.Ready) return;
         var state = roster.Slots[1];
         var partner = FarmRoster.Worker(post, roster, 1);
         // A living partner already exists, so the grant is recorded without spawning.
         if (partner != null && partner.GetFloat(ZDOVars.s_health, 60f) > 0f) { post.Set(GrantedKey, true); return; }
         bool resume = state.Status == FarmSpiritState.Stage.Reserved;
         // Picks the token that identifies the companion. A Reserved slot reuses its saved request
-        // so a retried spawn matches the earlier one. An Absent slot derives the token from slot
+        // so a retried spawn matches the earlier one. An Empty slot derives the token from slot
         // 0's request, so every run computes the same value. Any other status gets a fresh Guid.
-        var token = resume ? state.Request : state.Status == FarmSpiritState.Stage.Absent ? Token(roster.Slots[0].Request) : Guid.NewGuid();
+        var token = resume ? state.Request : state.Status == FarmSpiritState.Stage.Empty ? Token(roster.Slots[0].Request) : Guid.NewGuid();
         string prefab = "Fenvelor_Spirit";
         // Finds companions already in the world that carry this token and this farm's identity.
         // This covers a spawn whose roster write was lost.

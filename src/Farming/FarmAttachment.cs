@@ -49,7 +49,7 @@ internal sealed class FarmAttachment : MonoBehaviour, Hoverable
                 if (chosen.Length > 0 && chosen != view.GetZDO().GetString(IdentityKey))
                 {
                     List<ZDO> located = new();
-                    if (FarmCensus.CollectPrefab(owner.GetPosition(), 5f, StringExtensionMethods.GetStableHashCode(Prefabs[Kind]), located) == FarmCensus.Result.Complete && located.Any(z => z != null && z.IsValid() && z.GetString(IdentityKey) == chosen))
+                    if (FarmCensus.CollectPrefab(owner.GetPosition(), 5f, StringExtensionMethods.GetStableHashCode(Prefabs[Kind]), located) == FarmCensus.State.Ready && located.Any(z => z != null && z.IsValid() && z.GetString(IdentityKey) == chosen))
                         Reject();
                 }
             }
@@ -62,9 +62,9 @@ internal sealed class FarmAttachment : MonoBehaviour, Hoverable
         // A piece with no shrine within 5 m, or one that would duplicate a kind already bound
         // there, is destroyed.
         if (!post || Duplicate(post, Kind, view.GetZDO().m_uid)) { Reject(); return; }
-        ZDO target = view.GetZDO(), owner = post.GetComponent<ZNetView>().GetZDO();
+        ZDO target = view.GetZDO(), farm = post.GetComponent<ZNetView>().GetZDO();
         target.Set(IdentityKey, Guid.NewGuid().ToString("N"));
-        target.Set(BindingKey, owner.GetString("fenvelor.identity.v1"));
+        target.Set(BindingKey, farm.GetString("fenvelor.identity.v1"));
         target.Set(AnchorKey, post.transform.position);
     }
 
@@ -115,7 +115,7 @@ internal sealed class FarmAttachment : MonoBehaviour, Hoverable
         ZDO id = post.GetComponent<ZNetView>().GetZDO();
         string identity = id.GetString("fenvelor.identity.v1");
         List<ZDO> located = new();
-        if (FarmCensus.CollectPrefab(post.transform.position, 5f, StringExtensionMethods.GetStableHashCode(Prefabs[kind]), located) != FarmCensus.Result.Complete)
+        if (FarmCensus.CollectPrefab(post.transform.position, 5f, StringExtensionMethods.GetStableHashCode(Prefabs[kind]), located) != FarmCensus.State.Ready)
             return true;  // Unknown persisted inventory is treated as occupied.
         return located.Any(z => z != null && z.IsValid() && z.m_uid != except && z.GetString(BindingKey) == identity);
     }
@@ -130,7 +130,7 @@ internal sealed class FarmAttachment : MonoBehaviour, Hoverable
         for (int kind = 0; kind <= 2; kind++)
         {
             List<ZDO> owned = new();
-            if (FarmCensus.CollectPrefab(post.GetPosition(), 5f, StringExtensionMethods.GetStableHashCode(Prefabs[kind]), owned) != FarmCensus.Result.Complete) continue;
+            if (FarmCensus.CollectPrefab(post.GetPosition(), 5f, StringExtensionMethods.GetStableHashCode(Prefabs[kind]), owned) != FarmCensus.State.Ready) continue;
             // Never choose an attachment object by scan order: stable identity decides.
             ZDO[] bound = owned.Where(z => z != null && z.IsValid() && z.GetString(BindingKey) == identity).OrderBy(z => z.GetString(IdentityKey), StringComparer.Ordinal).ToArray();
             string saved = post.GetString("fenvelor.farm.attachment.id." + kind);
@@ -183,7 +183,7 @@ internal sealed class FarmAttachment : MonoBehaviour, Hoverable
     private static bool HasTombstone(ZDO post, string identity)
     {
         List<ZDO> tombstones = new();
-        return FarmCensus.CollectPrefab(post.GetPosition(), 2f, StringExtensionMethods.GetStableHashCode("Fenvelor_FarmHarvestAllowance"), tombstones) == FarmCensus.Result.Complete
+        return FarmCensus.CollectPrefab(post.GetPosition(), 2f, StringExtensionMethods.GetStableHashCode("Fenvelor_FarmHarvestAllowance"), tombstones) == FarmCensus.State.Ready
             && tombstones.Any(r => r != null && r.IsValid() && r.GetString("fenvelor.farm.attachment.destroyed") == identity && r.GetString(BindingKey) == post.GetString("fenvelor.identity.v1"));
     }
 

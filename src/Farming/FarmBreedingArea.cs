@@ -31,7 +31,7 @@ namespace Fenvelor.Farming
         {
             area = null;
             List<ZDO> records;
-            if (!ZNetScene.instance || !FarmCensus.VerifyPrefabs() || FarmCensus.CollectAnimals(position, 40f, out records) != FarmCensus.ScanStatus.Complete) return false;
+            if (!ZNetScene.instance || !FarmCensus.VerifyPrefabs() || FarmCensus.CollectAnimals(position, 40f, out records) != FarmCensus.State.Ready) return false;
             var configured = new List<FarmMembership.Farm>();
             var posts = new Dictionary<Guid, ZDO>();
             foreach (var zdo in records)
@@ -52,9 +52,9 @@ namespace Fenvelor.Farming
             List<ZDO> core;
             // The farm is rescanned with a 40 margin beyond its radius so animals near the edge
             // are included.
-            if (!FarmSettings.TryDeserialize(post.GetByteArray("fenvelor.settings", null), out selectedSettings) || FarmCensus.CollectAnimals(post.GetPosition(), selectedSettings.Radius + 40f, out core) != FarmCensus.ScanStatus.Complete) return false;
+            if (!FarmSettings.TryDeserialize(post.GetByteArray("fenvelor.settings", null), out selectedSettings) || FarmCensus.CollectAnimals(post.GetPosition(), selectedSettings.Radius + 40f, out core) != FarmCensus.State.Ready) return false;
             var count = liveCounts ? FarmCensus.CountLiveRecords(post, selectedSettings, core) : FarmCensus.CountRecords(post, selectedSettings, core);
-            if (count.Status != FarmCensus.ScanStatus.Complete) return false;
+            if (count.Status != FarmCensus.State.Ready) return false;
             area = new Area { Post = post, Identity = selected, Settings = selectedSettings, Counts = count.Counts, Records = core };
             return true;
         }

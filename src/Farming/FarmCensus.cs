@@ -197,13 +197,13 @@ internal static class FarmCensus
             if (zdo == null || !zdo.IsValid() || !identityRecords.Add(zdo.m_uid)) continue;
             if (FarmEggs.IsEgg(zdo.GetPrefab()))
             {
-                Point position = Point(zdo.GetPosition());
+                Point eggPosition = Point(zdo.GetPosition());
                 // A point exactly on the radius counts. An egg is only counted when it is warm and
                 // when Select gives it to the target farm rather than to an overlapping post.
-                if (position.IsValid && FarmEggs.Warm(zdo) &&
-                    !(FarmMembership.DistanceSquared(Point(center), position) >
+                if (eggPosition.IsValid && FarmEggs.Warm(zdo) &&
+                    !(FarmMembership.DistanceSquared(Point(center), eggPosition) >
                         (double)settings.Radius * settings.Radius) &&
-                    FarmMembership.Select(position, farms) == targetFarm)
+                    FarmMembership.Select(eggPosition, farms) == targetFarm)
                 {
                     // Any egg prefab other than the hen egg is counted as an Asksvin egg.
                     if (zdo.GetPrefab() == PrefabHashes.HenEgg) result.Counts.HenEggs++;

@@ -6,8 +6,6 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using Fenvelor.Session;
-using Fenvelor.World;
 using UnityEngine;
 
 namespace Fenvelor.Farming;
@@ -38,7 +36,7 @@ internal static class FarmHarvestAllowance {
         if (!ZNet.instance || !ZNet.instance.IsServer()) return null;
         List<ZDO> owned = new();
         if (FarmCensus.CollectPrefab(post.GetPosition(), 2f,
-                Prefab.GetStableHashCode(), owned) != FarmCensus.Status.Complete) return null;
+                Prefab.GetStableHashCode(), owned) != FarmCensus.State.Ready) return null;
         ZDO[] match = owned.Where(z => z != null && z.IsValid() &&
             z.GetString(FarmKey) == farm.ToString("N")).ToArray();
         if (match.Length > 0) return match.Length == 1 ? match[0] : null;
@@ -88,7 +86,7 @@ internal static class FarmHarvestAllowance {
         // revision, or at the same revision the until time has passed. Without a readable state it
         // is never taken.
         if (owner != Guid.Empty) {
-            FarmHarvestState replacement = FarmRecoveryRecord.Peek(
+            FarmHarvestState replacement = FarmRecoveryRecord.Read(
                 FarmRecoveryRecord.Find(post.GetPosition(), owner));
             if (replacement == null || replacement.Revision < revision ||
                 (replacement.Revision == revision &&
@@ -107,14 +105,14 @@ internal static class FarmHarvestAllowance {
                     named.Request == Guid.Empty || named.Request == state.Worker) continue;
                 ZDO owned = FarmRecoveryRecord.Find(post.GetPosition(), named.Request);
                 if (!FarmWorkerInventory.IsOpen(owned, ZNet.instance.GetTime().Ticks) &&
-                    CanTakeTurn(FarmRecoveryRecord.Peek(owned))) return false;
+                    CanTakeTurn(FarmRecoveryRecord.Read(owned))) return false;
             }
         }
         if (command.Action == FarmHarvestNetwork.Action.Select) {
             if (!FarmSettings.TryDeserialize(post.GetByteArray("fenvelor.settings"),
                     out FarmSettings settings)) return false;
             FarmCensus.Snapshot snapshot = FarmCensus.Scan(post);
-            if (snapshot.Status != FarmCensus.Status.Complete) return false;
+            if (snapshot.Status != FarmCensus.State.Ready) return false;
             // Latched flags carry over only while the settings revision is unchanged. Changing the
             // settings resets every latch.
             bool sameLedger = allowance.GetLong("settings", -1) == settings.Revision;
@@ -210,7 +208,7 @@ internal static class FarmHarvestAllowance {
             Guid request = roster.Slots[slot].Request;
             if (actor == null || actor.GetFloat(ZDOVars.s_health, 60f) <= 0 ||
                 request == Guid.Empty) continue;
-            FarmHarvestState owned = FarmRecoveryRecord.Peek(
+            FarmHarvestState owned = FarmRecoveryRecord.Read(
                 FarmRecoveryRecord.Find(post.GetPosition(), request));
             if (owned == null) return false;
             if (Active(owned.Phase)) active.Add(owned);

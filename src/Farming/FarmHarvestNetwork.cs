@@ -154,7 +154,7 @@ namespace Fenvelor.Farming
                 {
                     recordCursor %= FarmRecoveryRecord.Loaded.Count;
                     var r = FarmRecoveryRecord.Loaded[recordCursor++];
-                    if (r && r.View && r.View.IsValid() && r.View.IsOwner() && FarmRecoveryRecord.Peek(r.View.GetZDO())?.Phase != FarmHarvestState.Step.Dead) Pulse(r.View.GetZDO().m_uid);
+                    if (r && r.View && r.View.IsValid() && r.View.IsOwner() && FarmRecoveryRecord.Read(r.View.GetZDO())?.Phase != FarmHarvestState.Step.Dead) Pulse(r.View.GetZDO().m_uid);
                 }
                 attempted++;
             }
@@ -255,13 +255,13 @@ namespace Fenvelor.Farming
             if (record == null || pending.Values.Any(p => p.Command.Record == record.m_uid))
                 return;
             if (nextPulse.TryGetValue(record.m_uid, out float due) && Time.unscaledTime < due) return;
-            var state = FarmRecoveryRecord.Peek(record);
+            var state = FarmRecoveryRecord.Read(record);
             if (state == null || state.Phase == FarmHarvestState.Step.Dead) return;
             // The next due time is set before the early returns below, so a pulse that gives up
             // still waits its interval.
             nextPulse[record.m_uid] = Time.unscaledTime + PulseInterval(state);
             // Settling phases must continue even while the cargo is open or the post is disabled.
-            bool excluded = state.Phase is FarmHarvestState.Step.Captured or FarmHarvestState.Step.Depositing or FarmHarvestState.Step.Dropping or FarmHarvestState.Step.Recovering or FarmHarvestState.Step.Releasing or FarmHarvestState.Step.ReleasePending or FarmHarvestState.Step.Exchanging or PlantWork.NeedsSettlement(state);
+            bool excluded = state.Phase is FarmHarvestState.Step.Captured or FarmHarvestState.Step.Depositing or FarmHarvestState.Step.Dropping or FarmHarvestState.Step.Recovering or FarmHarvestState.Step.Releasing or FarmHarvestState.Step.ReleasePending or FarmHarvestState.Step.Exchanging || PlantWork.NeedsSettlement(state);
             // An open cargo pauses ordinary work, except a carried cargo that still needs fitting.
             if (!excluded && (state.Phase != FarmHarvestState.Step.Carrying || !FarmWorkerInventory.NeedsFitState(state)) && FarmWorkerInventory.IsOpen(record, Now)) return;
             // Reuse the area scan while a farm has several due records in one frame.
@@ -270,7 +270,7 @@ namespace Fenvelor.Farming
                 records = spareSnapshots.Count > 0 ? spareSnapshots.Pop() : new List<ZDO>();
                 // A rejected scan returns its list to the pool and caches nothing, so the next due
                 // record of this farm scans again.
-                if (FarmCensus.Collect(state.Anchor, 80f, records) != FarmCensus.Result.Accepted) { records.Clear(); spareSnapshots.Push(records); return; }
+                if (FarmCensus.Collect(state.Anchor, 80f, records) != FarmCensus.State.Ready) { records.Clear(); spareSnapshots.Push(records); return; }
                 farmSnapshots[state.Anchor] = records;
             }
             var post = WorkerContext.FindInRecords(records, "fenvelor.identity.v1", state.Farm, true);
@@ -393,12 +393,12 @@ namespace Fenvelor.Farming
         {
             if (!FarmStorage.Identity(worker, "fenvelor.spirit.token", out var token) || !FarmStorage.Identity(worker, "fenvelor.spirit.farm", out var farm)) return null;
             var anchor = worker.GetVec3("fenvelor.spirit.anchor", new Vector3(float.NaN, 0, 0));
-            if (FarmCensus.CollectPrefab(anchor, 2, PrefabHashes.RecoveryRecord, journals) != FarmCensus.Result.Accepted) return null;
+            if (FarmCensus.CollectPrefab(anchor, 2, PrefabHashes.RecoveryRecord, journals) != FarmCensus.State.Ready) return null;
             // Distinct keeps one journal listed twice from looking ambiguous.
             var candidates = journals.Where(z => z != null && z.IsValid() && z.GetString("fenvelor.harvest.worker.v1", "") == token.ToString("N")).Distinct().ToArray();
             // An existing journal for the token wins; more than one is ambiguous.
             if (candidates.Length != 0) return candidates.Length == 1 ? candidates[0] : null;
-            if (FarmCensus.Collect(anchor, 2, out var records) != FarmCensus.Result.Accepted) return null;
+            if (FarmCensus.Collect(anchor, 2, out var records) != FarmCensus.State.Ready) return null;
             var post = WorkerContext.FindInRecords(records, "fenvelor.identity.v1", farm, true);
             if (!WorkerContext.Linked(post, worker)) return null;
             var zdo = ZDOMan.instance.CreateNewZDO(anchor, "Fenvelor_RecoveryRecord".GetStableHashCode());

@@ -24,6 +24,7 @@ internal sealed class FarmHarvestState
     internal bool Boars, Wolves, WolfNext, Loxen;
     internal bool HarvestMore;
     internal bool Deer, DeerNext;
+    internal bool Hens, Asksvin, Moose;
     internal Step Phase;
     internal byte[] Cargo = Array.Empty<byte>(), Before = Array.Empty<byte>(), After = Array.Empty<byte>(),
         Remaining = Array.Empty<byte>(), Moved = Array.Empty<byte>(), Release = Array.Empty<byte>();
@@ -36,7 +37,7 @@ internal sealed class FarmHarvestState
         ZPackage p = new ZPackage();
         // The version written here must match the highest version Parse accepts, and fields are
         // appended in the same order Parse reads them.
-        p.Write(8);
+        p.Write(9);
         p.Write(Revision);
         p.Write((int)Phase);
         p.Write(Farm.ToByteArray());
@@ -56,6 +57,7 @@ internal sealed class FarmHarvestState
         p.Write(HarvestMore);
         p.Write(Deer);
         p.Write(DeerNext);
+        p.Write(Hens); p.Write(Asksvin); p.Write(Moose);
         return p.GetArray();
     }
 
@@ -78,9 +80,9 @@ internal sealed class FarmHarvestState
         {
             ZPackage p = new ZPackage(bytes);
             int version = p.ReadInt();
-            // Versions 1 to 8 are accepted; each later version only appends fields, so older
+            // Versions 1 to 9 are accepted; each later version only appends fields, so older
             // packages read with the newer fields left at their defaults.
-            if (version < 1 || version > 8) return false;
+            if (version < 1 || version > 9) return false;
             FarmHarvestState s = new FarmHarvestState { Revision = p.ReadLong(), Phase = (Step)p.ReadInt() };
             s.Farm = ReadGuid(p); s.Worker = ReadGuid(p); s.Operation = ReadGuid(p);
             s.Animal = ReadGuid(p); s.Chest = ReadGuid(p);
@@ -108,6 +110,10 @@ internal sealed class FarmHarvestState
                 s.Deer = p.ReadBool();
                 s.DeerNext = p.ReadBool();
             }
+            if (version >= 9)
+            {
+                s.Hens = p.ReadBool(); s.Asksvin = p.ReadBool(); s.Moose = p.ReadBool();
+            }
             // Only record recovery promotes an idle package with leftover cargo to carrying, and
             // only when no operation, planting or tree work is pending, so the cargo is still
             // delivered.
@@ -128,13 +134,17 @@ internal sealed class FarmHarvestState
                 or Step.Dropping or Step.Selecting or Step.Approaching or Step.ReleasePending)
                 && s.Operation == Guid.Empty)
                 return false;
-            // Targeting phases need a target and one of the four harvestable prefab hashes. The
-            // "is" pattern binds tighter than "&&", so the whole phase list is tested first.
+            // Targeting phases need a target and one of the seven harvestable prefab hashes or an
+            // egg. The "is" pattern binds tighter than "&&", so the whole phase list is tested first.
             if (s.Phase is Step.Selecting or Step.Casting or Step.Rolling or Step.Captured or Step.Approaching
                 && (s.Target == ZDOID.None || (s.TargetPrefab != "Boar".GetStableHashCode() &&
                                              s.TargetPrefab != "Wolf".GetStableHashCode() &&
                                              s.TargetPrefab != "Lox".GetStableHashCode() &&
-                                             s.TargetPrefab != DeerRegistration.DeerHash)))
+                                             s.TargetPrefab != DeerRegistration.DeerHash &&
+                                             s.TargetPrefab != PrefabHashes.Hen &&
+                                             s.TargetPrefab != PrefabHashes.Asksvin &&
+                                             s.TargetPrefab != PrefabHashes.Moose &&
+                                             !FarmEggs.IsEgg(s.TargetPrefab))))
                 return false;
             if (s.Phase is Step.Casting or Step.Rolling or Step.Captured or Step.Approaching && s.Animal == Guid.Empty) return false;
             if (s.Phase == Step.Depositing && (s.Chest == Guid.Empty || s.Before.Length == 0 || s.After.Length == 0)) return false;

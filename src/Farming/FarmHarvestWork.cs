@@ -98,7 +98,7 @@ namespace Fenvelor.Farming
                     continue;
                 // The live transform is used only when this peer owns the animal. Otherwise the
                 // synced ZDO position is used.
-                Vector3 point = FarmCensus.Point(animal.GetOwner() == ZNet.GetUID() ? animal.transform.position : zdo.GetPosition());
+                FarmMembership.Point point = FarmCensus.Point(animal.GetOwner() == ZNet.GetUID() ? animal.transform.position : zdo.GetPosition());
                 // Where farms overlap, an animal belongs only to the farm that membership selects.
                 if (FarmMembership.Select(point, farms) != area.Identity) continue;
                 var gate = global::Fenvelor.Progression.WorkGates.Animal(zdo.GetPrefab());
@@ -875,7 +875,7 @@ namespace Fenvelor.Farming
                 // After an interruption, the drop counts as done only if a full census within 10 m
                 // of LastPosition finds an item carrying this operation's marker. An incomplete
                 // census waits for the next call.
-                if (FarmCensus.Collect(state.LastPosition, 10f, out var spawned) != FarmCensus.Status.Complete) return;
+                if (FarmCensus.Collect(state.LastPosition, 10f, out var spawned) != FarmCensus.State.Ready) return;
                 if (!spawned.Any(z => z != null && z.IsValid() && z.GetString(DropKey, "") == state.Operation.ToString("N")))
                 { Pause(record, state, "Cargo drop outcome unresolved — recovery record retained"); return; }
                 CompleteDrop(record, state); return;
@@ -909,7 +909,7 @@ namespace Fenvelor.Farming
         {
             if (state.Phase == FarmHarvestState.Step.ReleasePending)
             {
-                if (FarmCensus.Collect(state.LastPosition, 10f, out var spawned) != FarmCensus.Status.Complete) return;
+                if (FarmCensus.Collect(state.LastPosition, 10f, out var spawned) != FarmCensus.State.Ready) return;
                 if (!spawned.Any(z => z != null && z.IsValid() && z.GetString(DropKey, "") == state.Operation.ToString("N")))
                 { Pause(record, state, "Released item outcome unresolved — recovery data retained"); return; }
             }

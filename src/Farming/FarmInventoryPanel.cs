@@ -310,7 +310,7 @@ namespace Fenvelor.Farming
             status.text = "Finishing a move...";
             // If sending fails, the pending mark is cleared, so the panel does not wait forever.
             if (!FarmHarvestNetwork.Instance.Inventory(worker, session,
-                    putting ? FarmHarvestNetwork.Action.Deposit : FarmHarvestNetwork.Action.Withdraw, slot, revision, deposit, quantity, request))
+                    putting ? FarmHarvestNetwork.Action.InventoryPut : FarmHarvestNetwork.Action.InventoryTake, slot, revision, deposit, quantity, request))
             { pending = Guid.Empty; Say("No connection. Nothing was moved."); }
         }
 
@@ -333,7 +333,7 @@ namespace Fenvelor.Farming
             if (Time.unscaledTime < nextRefresh) return;
             nextRefresh = Time.unscaledTime + 0.2f;
             ZDO zdo = FarmRecoveryRecord.Find(worker);
-            FarmHarvestState state = FarmRecoveryRecord.Peek(zdo);
+            FarmHarvestState state = FarmRecoveryRecord.Read(zdo);
             FarmWorkerInventory.Lease lease = FarmWorkerInventory.ReadLease(zdo);
             // Access requires an unexpired lease that matches this session, this peer, this player
             // and its object.

@@ -136,4 +136,43 @@ namespace Fenvelor.Farming
             }
         }
     }
+
+    internal sealed class FarmCounts
+    {
+        /// <summary>
+        /// Protected counts adults and young; NamedAdults counts only named adults.
+        /// </summary>
+        internal int BoarAdults, BoarBabies, BoarProtected, WolfAdults, WolfBabies, WolfProtected, LoxAdults, LoxBabies, LoxProtected, LoxNamedAdults, LoxPregnant, DeerAdults, DeerBabies, DeerProtected, DeerNamedAdults, BoarNamedAdults, WolfNamedAdults, HenAdults, HenBabies, HenProtected, HenNamedAdults, HenEggs, AsksvinAdults, AsksvinBabies, AsksvinProtected, AsksvinNamedAdults, AsksvinEggs, MooseAdults, MooseBabies, MooseProtected, MooseNamedAdults;
+        /// <summary>
+        /// Protected and named counts are subsets and are left out of the total.
+        /// </summary>
+        internal int Total => BoarAdults + BoarBabies + WolfAdults + WolfBabies + LoxAdults + LoxBabies + DeerAdults + DeerBabies + HenAdults + HenBabies + AsksvinAdults + AsksvinBabies + MooseAdults + MooseBabies;
+        internal void Add(FarmMembership.AnimalKind kind, string rawName, string localizedName = null)
+        {
+            bool protectedName = FarmMembership.HasProtectiveName(kind, rawName, localizedName);
+            switch (kind)
+            {
+                case FarmMembership.AnimalKind.BoarAdult: BoarAdults++; if (protectedName) { BoarProtected++; BoarNamedAdults++; } break;
+                case FarmMembership.AnimalKind.BoarBaby: BoarBabies++; if (protectedName) BoarProtected++; break;
+                case FarmMembership.AnimalKind.WolfAdult: WolfAdults++; if (protectedName) { WolfProtected++; WolfNamedAdults++; } break;
+                case FarmMembership.AnimalKind.WolfBaby: WolfBabies++; if (protectedName) WolfProtected++; break;
+                case FarmMembership.AnimalKind.LoxAdult: LoxAdults++; if (protectedName) { LoxProtected++; LoxNamedAdults++; } break;
+                case FarmMembership.AnimalKind.LoxBaby: LoxBabies++; if (protectedName) LoxProtected++; break;
+                case FarmMembership.AnimalKind.DeerAdult: DeerAdults++; if (protectedName) { DeerProtected++; DeerNamedAdults++; } break;
+                case FarmMembership.AnimalKind.DeerBaby: DeerBabies++; if (protectedName) DeerProtected++; break;
+                case FarmMembership.AnimalKind.HenAdult: HenAdults++; if (protectedName) { HenProtected++; HenNamedAdults++; } break;
+                case FarmMembership.AnimalKind.HenBaby: HenBabies++; if (protectedName) HenProtected++; break;
+                case FarmMembership.AnimalKind.AsksvinAdult: AsksvinAdults++; if (protectedName) { AsksvinProtected++; AsksvinNamedAdults++; } break;
+                case FarmMembership.AnimalKind.AsksvinBaby: AsksvinBabies++; if (protectedName) AsksvinProtected++; break;
+                case FarmMembership.AnimalKind.MooseAdult: MooseAdults++; if (protectedName) { MooseProtected++; MooseNamedAdults++; } break;
+                case FarmMembership.AnimalKind.MooseBaby: MooseBabies++; if (protectedName) MooseProtected++; break;
+            }
+        }
+        /// <summary>
+        /// Each protected count must not exceed its kind's adults plus young, and the total must
+        /// stay within maximum; named-adult and pregnant counts are not checked.
+        /// </summary>
+        internal bool IsValid(int maximum) { return BoarAdults >= 0 && BoarBabies >= 0 && WolfAdults >= 0 && WolfBabies >= 0 && BoarAdults <= maximum && BoarBabies <= maximum && WolfAdults <= maximum && WolfBabies <= maximum && Total <= maximum && BoarProtected >= 0 && BoarProtected <= BoarAdults + BoarBabies && WolfProtected >= 0 && WolfProtected <= WolfAdults + WolfBabies && LoxAdults >= 0 && LoxAdults <= maximum && LoxBabies >= 0 && LoxBabies <= maximum && LoxProtected >= 0 && LoxProtected <= LoxAdults + LoxBabies && DeerAdults >= 0 && DeerAdults <= maximum && DeerBabies >= 0 && DeerBabies <= maximum && DeerProtected >= 0 && DeerProtected <= DeerAdults + DeerBabies && HenAdults >= 0 && HenAdults <= maximum && HenBabies >= 0 && HenBabies <= maximum && HenProtected >= 0 && HenProtected <= HenAdults + HenBabies && HenEggs >= 0 && HenEggs <= maximum && AsksvinAdults >= 0 && AsksvinAdults <= maximum && AsksvinBabies >= 0 && AsksvinBabies <= maximum && AsksvinProtected >= 0 && AsksvinProtected <= AsksvinAdults + AsksvinBabies && AsksvinEggs >= 0 && AsksvinEggs <= maximum && MooseAdults >= 0 && MooseAdults <= maximum && MooseBabies >= 0 && MooseBabies <= maximum && MooseProtected >= 0 && MooseProtected <= MooseAdults + MooseBabies; }
+        internal string Describe() { return "Boars: " + BoarAdults + " adults / " + BoarBabies + " babies\nDeer: " + DeerAdults + " adults / " + DeerBabies + " fawns\nWolves: " + WolfAdults + " adults / " + WolfBabies + " babies\nLox: " + LoxAdults + " adults / " + LoxBabies + " calves\nHens: " + HenAdults + " adults / " + HenBabies + " chicks / " + HenEggs + " eggs\nAsksvin: " + AsksvinAdults + " adults / " + AsksvinBabies + " hatchlings / " + AsksvinEggs + " eggs\nMoose: " + MooseAdults + " adults / " + MooseBabies + " calves\nTotal: " + Total; }
+    }
 }

@@ -437,7 +437,7 @@ namespace Fenvelor.Farming
         {
             if (id != request || target != postId) return;
             waiting = false;
-            if (outcome == FarmSettingsNetwork.Outcome.Success)
+            if (outcome == FarmSettingsNetwork.Outcome.Saved)
             {
                 Load(settings);
                 SetStatus("Changes saved.", 3f);

@@ -437,7 +437,7 @@ namespace Fenvelor.Farming {
             // The NaN default anchor makes a spirit without a saved anchor fail the census instead
             // of matching near the origin.
             if (FarmCensus.Collect(spiritZdo.GetVec3("fenvelor.spirit.anchor", new Vector3(float.NaN, 0f, 0f)),
-                    2f, out List<ZDO> collected) != IdentityResult.Found) {
+                    2f, out List<ZDO> collected) != FarmCensus.State.Ready) {
                 return;
             }
             bool found = false;

@@ -43,7 +43,7 @@ namespace Fenvelor.Farming
             // One list per thread is reused between searches to avoid a new allocation on each
             // call.
             List<ZDO> records = matches ??= new List<ZDO>();
-            return FarmCensus.CollectPrefab(center, reach, prefab, records) != FarmCensus.Read.Success ?
+            return FarmCensus.CollectPrefab(center, reach, prefab, records) != FarmCensus.State.Ready ?
                 null : FindInRecords(records, key, identity, prefab);
         }
 

@@ -169,7 +169,7 @@ internal sealed class FarmStorageNetwork : MonoBehaviour {
         var changed = false;
         foreach (var link in current.Chests.ToArray()) {
             // An incomplete census cannot prove absence, so the link is kept.
-            if (FarmCensus.Collect(link.Position, 2.0f, out var found) != CensusOutcome.Complete) continue;
+            if (FarmCensus.Collect(link.Position, 2.0f, out var found) != FarmCensus.State.Ready) continue;
             ZDO[] exact = found.Where(z =>
                 z != null && z.IsValid() && z.GetPrefab() == link.Prefab &&
                     z.GetString(StorageIdentityKey, "") == link.Chest.ToString("N")).ToArray();
@@ -187,7 +187,7 @@ internal sealed class FarmStorageNetwork : MonoBehaviour {
             if (!ConfirmedDestroyed(false, destroyedChests.Contains(link.Chest), unloaded.ContainsKey(link.Hint)))
                 continue;
             if (WorkerContext.IsPlanting(post) && !PlantStorage.CanUnlink(post, link.Chest, tree)) continue;
-            if (FarmCensus.Collect(post.GetPosition(), 2.0f, out var records) != CensusOutcome.Complete) continue;
+            if (FarmCensus.Collect(post.GetPosition(), 2.0f, out var records) != FarmCensus.State.Ready) continue;
             var journals = records
                 .Where(z => z != null && z.IsValid()
                     && z.GetPrefab() == RecoveryRecordPrefab.GetStableHashCode())
@@ -567,7 +567,7 @@ internal sealed class FarmStorageNetwork : MonoBehaviour {
     /// in the depositing, exchanging, rolling or captured phase.
     /// </summary>
     private static bool CanEditFarm(ZDO post) {
-        if (FarmCensus.Collect(post.GetPosition(), 2.0f, out var records) != CensusOutcome.Complete)
+        if (FarmCensus.Collect(post.GetPosition(), 2.0f, out var records) != FarmCensus.State.Ready)
             return false;
         var farm = post.GetString(FarmIdentityKey, "");
         foreach (var record in records) {

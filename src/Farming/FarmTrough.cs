@@ -5,7 +5,6 @@ using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
-using Fenvelor.Tools;
 using UnityEngine;
 
 namespace Fenvelor.Farming;

@@ -8,9 +8,7 @@ using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using Fenvelor.Growth;
 using Fenvelor.Planting;
-using Fenvelor.Settlements;
 
 namespace Fenvelor.Farming;
 
@@ -89,7 +87,7 @@ static internal class FarmWorkerInventory
     internal static bool IsOpen(ZDO record, long now) => ReadLease(record)?.Active(now) ?? false;
 
     internal static bool BlocksWork(FarmHarvestNetwork.Action action) =>
-        action is FarmHarvestNetwork.Action.Plan or FarmHarvestNetwork.Action.Reserve ||
+        action is FarmHarvestNetwork.Action.Select or FarmHarvestNetwork.Action.Reserve ||
             action is FarmHarvestNetwork.Action.Capture or FarmHarvestNetwork.Action.Deposit ||
             action is FarmHarvestNetwork.Action.Track or FarmHarvestNetwork.Action.Return;
 

@@ -10,10 +10,7 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using Fenvelor.Growth;
 using Fenvelor.Planting;
-using Fenvelor.Settlements;
-using Fenvelor.UI;
 
 namespace Fenvelor.Farming;
 

@@ -14,6 +14,7 @@ using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Fenvelor.Diagnostics;
 using Fenvelor.Progression;
+using Fenvelor.Planting;
 
 namespace Fenvelor.Farming;
 

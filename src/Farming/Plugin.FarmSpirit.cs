@@ -301,7 +301,7 @@ internal sealed class FarmSpiritTravel:MonoBehaviour
     }
     // Independent playful wander: idle/return only, never while bound to an approach/capture/carrying route.
     internal static bool PlayfulIdle(FarmHarvestState? state)=>PlayfulIdleSnapshot(state,state==null?null:Planting.PlantWork.Peek(state));
-    private static bool PlayfulIdleSnapshot(FarmHarvestState? state,Planting.PlantState? p)=>state!=null&&(StorageIdle(state)||Planting.TreeFlow.RestingSnapshot(state,p)||CropIdleSnapshot(state,p)||state.Phase==FarmHarvestState.Step.Idle&&!state.Boars&&!state.Wolves&&!state.Loxen&&p!=null&&p.Kind==Planting.PlantKind.None&&p.TreeJob.Length==0);
+    private static bool PlayfulIdleSnapshot(FarmHarvestState? state,Planting.PlantState? p)=>state!=null&&(StorageIdle(state)||Planting.TreeFlow.RestingSnapshot(state,p)||CropIdleSnapshot(state,p)||state.Phase==FarmHarvestState.Step.Idle&&!state.Boars&&!state.Wolves&&!state.Loxen&&p!=null&&p.Kind==Planting.PlantState.Job.None&&p.TreeJob.Length==0);
     // A crop worker with no current job or released load performs the ordinary
     // idle wander/sway.
     internal static bool CropIdle(FarmHarvestState state)=>CropIdleSnapshot(state,Planting.PlantWork.Peek(state));

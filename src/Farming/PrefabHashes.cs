@@ -21,4 +21,12 @@ internal static class PrefabHashes {
     internal static readonly int Calf = StringExtensionMethods.GetStableHashCode("Lox_Calf");
     internal static readonly int Deer = StringExtensionMethods.GetStableHashCode("Deer");
     internal static readonly int Fawn = StringExtensionMethods.GetStableHashCode("Fenvelor_Fawn");
+    internal static readonly int Hen = StringExtensionMethods.GetStableHashCode("Hen");
+    internal static readonly int Chick = StringExtensionMethods.GetStableHashCode("Chicken");
+    internal static readonly int Asksvin = StringExtensionMethods.GetStableHashCode("Asksvin");
+    internal static readonly int Hatchling = StringExtensionMethods.GetStableHashCode("Asksvin_hatchling");
+    internal static readonly int Moose = StringExtensionMethods.GetStableHashCode("Moose");
+    internal static readonly int MooseCalf = StringExtensionMethods.GetStableHashCode("Moose_calf");
+    internal static readonly int HenEgg = StringExtensionMethods.GetStableHashCode("ChickenEgg");
+    internal static readonly int AsksvinEgg = StringExtensionMethods.GetStableHashCode("AsksvinEgg");
 }

@@ -114,7 +114,7 @@ internal sealed class WandAreaPreview : MonoBehaviour
                 {
                     // Nodes more than 50 m beyond their own reach from the player are skipped.
                     if (Vector3.Distance(edge.Position, position) > edge.Reach + 50f) continue;
-                    if (FarmCensus.Collect(edge.Position, edge.Reach, out var nearby) != FarmStatus.Active) continue;
+                    if (FarmCensus.Collect(edge.Position, edge.Reach, out var nearby) != FarmCensus.State.Ready) continue;
                     foreach (ZDO zdo in nearby)
                         if (zdo != null && containers.Add(zdo.m_uid) && ZNetScene.instance)
                         {

@@ -29,7 +29,7 @@ internal static class WorkerAssignmentReset
     internal static bool Clear(ZDO post)
     {
         if (post == null || post.GetOwner() != ZNet.GetUID() || !FarmStorage.Identity(post, "fenvelor.identity.v1", out Guid farm)
-            || FarmCensus.Collect(post.GetPosition(), 2f, out var records) != FarmCensus.Result.Complete) return false;
+            || FarmCensus.Collect(post.GetPosition(), 2f, out var records) != FarmCensus.State.Ready) return false;
         foreach (var record in records)
         {
             if (record == null || !record.IsValid() || record.GetPrefab() != "Fenvelor_RecoveryRecord".GetStableHashCode()

@@ -26,7 +26,7 @@ internal static class WorkerContext
 
     internal static ZDO Find(Vector3 center, float radius, string key, Guid identity, bool post)
     {
-        var list = found ??= []; return FarmCensus.CollectWhere(center, radius, post ? PostPrefabs : SpiritPrefabs, list) == FarmCensus.Result.Complete ? FindInRecords(list, key, identity, post) : null;
+        var list = found ??= []; return FarmCensus.CollectWhere(center, radius, post ? PostPrefabs : SpiritPrefabs, list) == FarmCensus.State.Ready ? FindInRecords(list, key, identity, post) : null;
     }
 
     internal static ZDO FindInRecords(IList<ZDO> records, string key, Guid identity, bool post)

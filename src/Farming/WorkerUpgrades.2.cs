@@ -73,23 +73,6 @@ internal sealed class WorkerUpgrades : MonoBehaviour, Hoverable
     internal static bool GeneralActive(global::Fenvelor.General.GeneralState s, int kind) { return GeneralRecordFor(s)?.GetBool(EffectPrefix + kind, false) == true; }
     internal static float GeneralRate(global::Fenvelor.General.GeneralState s) { return GeneralActive(s, 0) ? 2 : 1; }
     internal static int GeneralStationLimit(global::Fenvelor.General.GeneralState s) { return GeneralActive(s, 1) ? 6 : 3; }
-    /// <summary>
-    /// True only when this smelter's claimed slot is within the current station limit and that
-    /// slot's task still points at this station. A stale claim left after the chime is removed, or
-    /// after a reassignment, does not speed it.
-    /// </summary>
-    internal static bool SigilMachine(Smelter machine)
-    {
-        ZDO z = machine ? machine.GetComponent<ZNetView>()?.GetZDO() : null;
-        if (z == null || !FarmStorage.Identity(z, "fenvelor.general.station.v1", out Guid id)) return false;
-        ZDO record = global::Fenvelor.General.GeneralRecord.Assigned(z);
-        if (record == null || !record.GetBool(EffectPrefix + "0", false)) return false;
-        global::Fenvelor.General.GeneralState s = FarmRecoveryRecord.Instance<global::Fenvelor.General.GeneralRecord>(record)?.State();
-        int slot = z.GetInt("fenvelor.general.claim.slot.v1", -1);
-        // Kind 1 raises the limit from 3 to 6, matching GeneralStationLimit.
-        int limit = record.GetBool(EffectPrefix + "1", false) ? 6 : 3;
-        return s != null && s.Alive && s.Enabled && slot >= 0 && slot < limit && s.Tasks[slot].Station?.Id == id;
-    }
     void Awake() { view = GetComponent<ZNetView>(); Loaded.Add(this); }
     /// <summary>
     /// Retries every 2 s, because the post or census may not be ready when the piece spawns.

@@ -71,6 +71,23 @@ sealed class WorkerUpgrades:MonoBehaviour,Hoverable {
   // Matching the task's station id rejects a slot whose claim points at a different station.
   if(s==null||!s.Alive||!s.Enabled||slot<0||slot>=limit||s.Tasks[slot].Station?.Id!=id)return null;
   return s.Tasks[slot];}
+    /// <summary>
+    /// True only when this smelter's claimed slot is within the current station limit and that
+    /// slot's task still points at this station. A stale claim left after the chime is removed, or
+    /// after a reassignment, does not speed it.
+    /// </summary>
+    internal static bool SigilMachine(Smelter machine)
+    {
+        ZDO z = machine ? machine.GetComponent<ZNetView>()?.GetZDO() : null;
+        if (z == null || !FarmStorage.Identity(z, "fenvelor.general.station.v1", out Guid id)) return false;
+        ZDO record = global::Fenvelor.General.GeneralRecord.Assigned(z);
+        if (record == null || !record.GetBool(EffectPrefix + "0", false)) return false;
+        global::Fenvelor.General.GeneralState s = FarmRecoveryRecord.Instance<global::Fenvelor.General.GeneralRecord>(record)?.State();
+        int slot = z.GetInt("fenvelor.general.claim.slot.v1", -1);
+        // Kind 1 raises the limit from 3 to 6, matching GeneralStationLimit.
+        int limit = record.GetBool(EffectPrefix + "1", false) ? 6 : 3;
+        return s != null && s.Alive && s.Enabled && slot >= 0 && slot < limit && s.Tasks[slot].Station?.Id == id;
+    }
  /// <summary>
  /// A plain machine runs at 2x. A kiln runs at 2x per coal-fuelled smelter it feeds, at least once:
  /// feeding 3 gives 6x. With no qualifying task the rate is 1.
@@ -138,7 +155,7 @@ sealed class WorkerUpgrades:MonoBehaviour,Hoverable {
   var post=Nearest();if(!post){GetComponent<WearNTear>()?.Destroy(null,false);return;}
   var posts=post.GetComponent<ZNetView>().GetZDO();
   // An incomplete census returns and retries on the next tick, so a duplicate is never missed.
-  if(FarmCensus.Collect(transform.position,10f,out var records)!=global::Fenvelor.General.Commission.Search.Complete)return;
+  if(FarmCensus.Collect(transform.position,10f,out var records)!=FarmCensus.State.Ready)return;
   string id=posts.GetString("fenvelor.identity.v1");if(id.Length==0)return;
   // Another piece of the same prefab already bound to this shrine makes this one a duplicate. It
   // is removed, keeping one of each kind per shrine.
@@ -148,7 +165,7 @@ sealed class WorkerUpgrades:MonoBehaviour,Hoverable {
  internal static void RefreshPlant(ZDO post){
   // Only the owner of the shrine record writes the flags.
   if(post==null||post.GetOwner()!=ZNet.GetUID()||!WorkerContext.IsPlanting(post))return;
-  if(FarmCensus.Collect(post.GetPosition(),5f,out var records)!=global::Fenvelor.General.Commission.Search.Complete)return;
+  if(FarmCensus.Collect(post.GetPosition(),5f,out var records)!=FarmCensus.State.Ready)return;
   int role=WorkerContext.IsTreePost(post)?2:1;
   string id=post.GetString("fenvelor.identity.v1");
   // A flag needs a piece of that kind bound to this shrine and still within 5 m. Moving the shrine
@@ -157,7 +174,7 @@ sealed class WorkerUpgrades:MonoBehaviour,Hoverable {
    post.Set(EffectPrefix+kind,records.Any(r=>r!=null&&r.IsValid()&&r.GetPrefab()==Prefab(role,kind).GetStableHashCode()&&r.GetString(BindingKey)==id&&(r.GetPosition()-post.GetPosition()).sqrMagnitude<=25f));}
  internal static void RefreshGeneral(ZDO record,global::Fenvelor.General.GeneralState s){
   if(s==null||s.Leader!=Guid.Empty||record.GetOwner()!=ZNet.GetUID())return;
-  if(FarmCensus.Collect(s.Home.Position,30f,out var records)!=global::Fenvelor.General.Commission.Search.Complete)return;
+  if(FarmCensus.Collect(s.Home.Position,30f,out var records)!=FarmCensus.State.Ready)return;
   // General add-ons connect by lying inside the home area, with no binding.
   for(int kind=0;kind<3;kind++)
    record.Set(EffectPrefix+kind,records.Any(r=>r!=null&&r.IsValid()&&r.GetPrefab()==Prefab(0,kind).GetStableHashCode()&&s.Inside(r.GetPosition())));

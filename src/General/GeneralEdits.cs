@@ -12,7 +12,7 @@ internal static class GeneralEdits
     internal static void Initialize(GeneralNetwork.Command c)
     {
         ZDO record = ZDOMan.instance.GetZDO(c.Subject);
-        ZNetView home = record.Instance<ZNetView>();
+        ZNetView home = FarmRecoveryRecord.Instance<ZNetView>(record);
         ZDO player = ZDOMan.instance.GetZDO(c.Character);
         // Every check must pass before anything changes: the home view is owned here, the
         // character object belongs to the sending peer and carries the sending player's id, the
@@ -71,7 +71,7 @@ internal static class GeneralEdits
         {
             // The choice must be a recipe this station offers, made by the
             // local player.
-            Player crafter = player.Instance<Player>();
+            Player crafter = FarmRecoveryRecord.Instance<Player>(player);
             GameObject prefab = task.Station?.Resolve();
             GeneralRecipe chosen = GeneralRecipes.For(prefab).FirstOrDefault(r => r.Id == c.Recipe);
             // The recipe is judged by the local player's progress, so the crafter must be the
@@ -132,7 +132,7 @@ internal static class GeneralEdits
             next.Idle("Idle"); GeneralTransaction.Begin(record, s, task.Station, next, patch, c);
             return;
         }
-        ZDO target = ZDOMan.instance.GetZDO(c.Target); ZNetView view = target.Instance<ZNetView>();
+        ZDO target = ZDOMan.instance.GetZDO(c.Target); ZNetView view = FarmRecoveryRecord.Instance<ZNetView>(target);
         // The target must be owned here, inside the worker's area, not frozen, and accessible to
         // the player.
         if (!view || !view.IsOwner() || !s.Inside(target.GetPosition()) || GeneralTransaction.Frozen(target) || !FarmSettingsNetwork.HasAccess(target.GetPosition(), c.Player)) return;
@@ -228,7 +228,7 @@ internal static class GeneralEdits
     }
     private static void Summon(ZDO record, GeneralState s, GeneralNetwork.Command c)
     {
-        Player player = ZDOMan.instance.GetZDO(c.Character).Instance<Player>(); ZDO home = s.Home.ResolveZdo();
+        Player player = FarmRecoveryRecord.Instance<Player>(ZDOMan.instance.GetZDO(c.Character)); ZDO home = s.Home.ResolveZdo();
         // A summon is refused if a worker is alive, a transaction is pending, a lost worker is
         // still being recovered, or the home claim or player range fails.
         if (s.Alive || s.Pending || s.HomeLost || s.Step == GeneralStep.Recover || GeneralLifecycle.NeedsReset(s) || !player || player != Player.m_localPlayer || player.GetOwner() != ZNet.GetUID() || home == null || !GeneralRecord.ClaimedBy(home, s, 0) || !GeneralWork.Access(s, s.Home) || (player.transform.position - home.GetPosition()).sqrMagnitude > 36f) { c.Feedback = "This station already has a Runekeeper (or a lost one's items are still being recovered). Your summoning stone was not used."; return; }

@@ -82,7 +82,7 @@ internal sealed class GeneralLink
         // A link with an empty Id, zero prefab, zero player, bad position or out-of-range port
         // makes the whole read fail rather than load half a state.
         if (value.Id == Guid.Empty || value.Prefab == 0 || value.Player == 0 || !FarmCensus.Point(value.Position).IsValid
-            || value.Port < GeneralPort.Recipe || value.Port > GeneralPort.General) throw new InvalidDataException("Invalid general link");
+            || value.Port < GeneralPort.Station || value.Port > GeneralPort.Drop) throw new InvalidDataException("Invalid general link");
         return value;
     }
 }

@@ -173,7 +173,7 @@ namespace Fenvelor.General {
       bool repairing = record.Step == GeneralStep.Configure || record.Tasks.Any(t =>
         (t.Changing || t.Removing) && FarmCargo.Empty(t.Inputs) && (!t.Removing || FarmCargo.Empty(t.Outputs)));
       if (!gone && !record.Pending && record.Alive && (!record.Enabled && !repairing && !GeneralJob.Active(record) || FarmWorkerInventory.IsOpen(colleague, Now))) return;
-      if (!gone && !record.Pending && record.Step == GeneralStep.Search && Now < record.RetryAt) return;
+      if (!gone && !record.Pending && record.Step == GeneralStep.Idle && Now < record.RetryAt) return;
       // Until is in DateTime ticks, so 80000000 ticks gives the request an 8-second deadline.
       var c = new Command { Request = Guid.NewGuid(), Subject = colleague.m_uid, Record = colleague.m_uid, Revision = record.Revision, Worker = record.Worker, Action = Action.Work, Gone = gone, Until = Now + 80000000L };
       ZDO target = null;
@@ -189,7 +189,7 @@ namespace Fenvelor.General {
       if (record.Pending && record.Step != GeneralStep.Dropping && target == null) return;
       // The executor is whoever owns the target. With no target, the server runs Search steps and
       // the record's current owner runs everything else.
-      c.Target = target?.m_uid ?? ZDOID.None; c.Executor = target?.GetOwner() ?? (record.Step == GeneralStep.Search ? ZNet.GetUID() : colleague.GetOwner()); Begin(c);
+      c.Target = target?.m_uid ?? ZDOID.None; c.Executor = target?.GetOwner() ?? (record.Step == GeneralStep.Idle ? ZNet.GetUID() : colleague.GetOwner()); Begin(c);
     }
     void AcceptRequest(ZRpc sender, Command c) {
       // Work, Initialize and Retire come only from the server's own pulse logic. Players cannot
@@ -259,7 +259,7 @@ namespace Fenvelor.General {
     void Execute(Command c) { if (c.Executor == ZNet.GetUID() && Valid(c, out var record) && (c.Target == ZDOID.None || ZDOMan.instance.GetZDO(c.Target)?.GetOwner() == c.Executor)) { try { GeneralWork.Execute(record, GeneralRecord.Read(record), c); } catch (Exception e) { if (GeneralRecord.Read(record) is GeneralState interrupted && record.GetOwner() == ZNet.GetUID()) GeneralWork.Status(record, interrupted, "Operation interrupted - recovery evidence retained"); c.Feedback = "Something went wrong, but your items are kept. Details are in the game log."; Jotunn.Logger.LogError("Fenvelor general " + c.Action + ": " + e); }
         // The 16-byte Data field carries the current task station ID, or an empty ID when the
         // worker is not on an active task. The server keeps it in `assignments`.
-        var after = GeneralRecord.Read(record); if (after != null) c.Data = (after.Alive && after.Step != GeneralStep.Search && after.Step != GeneralStep.Recover && after.Step != GeneralStep.Dead ? after.Task?.Station?.Id ?? Guid.Empty : Guid.Empty).ToByteArray(); } Reply(Kind.Result, c); }
+        var after = GeneralRecord.Read(record); if (after != null) c.Data = (after.Alive && after.Step != GeneralStep.Idle && after.Step != GeneralStep.Recover && after.Step != GeneralStep.Dead ? after.Task?.Station?.Id ?? Guid.Empty : Guid.Empty).ToByteArray(); } Reply(Kind.Result, c); }
     void Reply(Kind kind, Command c) { if (network.IsServer()) AcceptResult(null, kind, c); else Send(network.GetServerPeer()?.m_rpc, kind, c); }
     /// <summary>
     /// A result is accepted only from the peer it was dispatched to, and only when it echoes the

@@ -215,7 +215,7 @@ namespace Fenvelor.General
                 if (version == 2) { e.Velocity = p.ReadVector3(); e.Rotation = p.ReadQuaternion(); e.Family = (GeneralFamily)p.ReadInt(); }
                 // Trailing bytes, a negative delay, an index beyond the item count or a family
                 // outside the enum reject the whole record.
-                return p.GetPos() == p.Size() && e.Operation != Guid.Empty && e.Index >= 0 && e.Index <= GeneralState.Count(e.Items) && e.ReadyAt >= 0 && FarmCensus.Point(e.Position).IsValid && FarmCensus.Point(e.Velocity).IsValid && e.Family >= GeneralFamily.Generic && e.Family <= GeneralFamily.Kettle ? e : null;
+                return p.GetPos() == p.Size() && e.Operation != Guid.Empty && e.Index >= 0 && e.Index <= GeneralState.Count(e.Items) && e.ReadyAt >= 0 && FarmCensus.Point(e.Position).IsValid && FarmCensus.Point(e.Velocity).IsValid && e.Family >= GeneralFamily.None && e.Family <= GeneralFamily.Incinerator ? e : null;
             }
             catch (Exception exception) when (exception is System.IO.IOException || exception is ArgumentException || exception is System.IO.InvalidDataException) { return null; }
         }
@@ -270,7 +270,7 @@ namespace Fenvelor.General
                 // counts as spawned only once that drop, or a nearby one, carries this item's
                 // token, so a lost update never spawns the same item twice.
                 var spawned = drop != null && drop.GetString(GeneralOutput.EmissionKey, "") == token.ToString("N") || GeneralRecord.Destroyed(e.Drop);
-                if (!spawned && FarmCensus.Collect(e.Position, 16f, out var nearby) == FarmCensus.Status.Complete)
+                if (!spawned && FarmCensus.Collect(e.Position, 16f, out var nearby) == FarmCensus.State.Ready)
                     spawned = nearby.Any(d => d != null && d.GetString(GeneralOutput.EmissionKey, "") == token.ToString("N"));
                 if (!spawned) return;
                 e.Index++; e.Spawning = false; e.Drop = ZDOID.None; z.Set(Key, e.Serialize());

@@ -158,7 +158,7 @@ namespace Fenvelor.General
                 // A record is spawned only when the census around the anchor is complete; an
                 // incomplete census could hide an existing record and lead to a duplicate.
                 if (FarmCensus.Collect(origin.Position, 2f,
-                    out nearby) != FarmCensus.Result.Complete) return null;
+                    out nearby) != FarmCensus.State.Ready) return null;
                 ZNetView spawned = UnityEngine.Object.Instantiate(
                     ZNetScene.instance.GetPrefab("Fenvelor_GeneralRecord"), origin.Position,
                     Quaternion.identity).GetComponent<ZNetView>();

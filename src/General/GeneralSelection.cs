@@ -144,7 +144,7 @@ internal sealed class GeneralSelection : UnityEngine.MonoBehaviour
             // has landed.
             active.pendingSlot = free; active.pendingTarget = view.GetZDO().m_uid; active.pendingStation = s.Tasks[free].Station?.Id ?? Guid.Empty;
             active.pendingRemoval = existing >= 0; active.pendingUntil = Time.unscaledTime + 10f;
-            GeneralNetwork.Instance?.Request(new GeneralNetwork.Command { Action = existing >= 0 ? GeneralNetwork.Action.CancelStation : GeneralNetwork.Action.AssignStation, Subject = anchor.m_uid,
+            GeneralNetwork.Instance?.Request(new GeneralNetwork.Command { Action = existing >= 0 ? GeneralNetwork.Action.RemoveStation : GeneralNetwork.Action.LinkStation, Subject = anchor.m_uid,
                 Target = view.GetZDO().m_uid, Worker = s.Worker, SettingsRevision = s.SettingsRevision, Slot = free, Station = active.pendingStation, AtStation = existing >= 0, Port = GeneralPort.Station });
             return true;
         }
@@ -187,7 +187,7 @@ internal sealed class GeneralSelection : UnityEngine.MonoBehaviour
             // Eligible objects are rescanned once a second, and only when the area census is
             // complete. At most 256 mesh renderers are outlined.
             next = Time.unscaledTime + 1f; renderers.Clear();
-            if (FarmCensus.Collect(state.Home.Position, 30f, out var entries) == FarmCensus.Health.Complete) foreach (var record in entries)
+            if (FarmCensus.Collect(state.Home.Position, 30f, out var entries) == FarmCensus.State.Ready) foreach (var record in entries)
             {
                 if (renderers.Count >= 256) break;
                 if (record is null || !state.Inside(record.GetPosition())) continue;

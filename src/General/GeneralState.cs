@@ -74,7 +74,7 @@ internal sealed class GeneralTask
         if (count is < 0 or >= MaxDestinations) throw new InvalidDataException("Too many general destinations");
         for (int i = 0; i < count; i++) Extra.Add(GeneralLink.Read(p));
         // Extras must sit behind a Destination and may only point at recipe stations or chests.
-        if ((count > 0 && Destination == null) || Extra.Any(d => d == null || (d.Port != GeneralPort.Recipe && d.Port != GeneralPort.Chest)))
+        if ((count > 0 && Destination == null) || Extra.Any(d => d == null || (d.Port != GeneralPort.Station && d.Port != GeneralPort.Chest)))
             throw new InvalidDataException("Invalid general destination");
     }
     internal void Write(ZPackage p)
@@ -116,7 +116,7 @@ internal sealed class GeneralTask
         // String length caps limit what a damaged save can load; a station link must be a recipe
         // port and a source link a chest port.
         if (value.Recipe.Length > 512 || value.Ingredient.Length > 256 || value.Status.Length > 256 || value.CrafterName.Length > 128 || value.NextRecipe.Length > 512 || value.NextIngredient.Length > 256
-            || (value.Source != null && value.Source.Port != GeneralPort.Chest) || (value.Station != null && value.Station.Port != GeneralPort.Recipe)) throw new InvalidDataException("Invalid general task");
+            || (value.Source != null && value.Source.Port != GeneralPort.Chest) || (value.Station != null && value.Station.Port != GeneralPort.Station)) throw new InvalidDataException("Invalid general task");
         return value;
     }
 }
@@ -343,11 +343,11 @@ internal sealed class GeneralState
             // Any bytes left over, or any field out of range, rejects the whole state instead of
             // loading part of it.
             if (p.GetPos() != p.Size()
-                || value.Identity == Guid.Empty || value.Home == null || value.Home.Port != GeneralPort.Recipe
+                || value.Identity == Guid.Empty || value.Home == null || value.Home.Port != GeneralPort.Station
                 || value.Revision < 0 || value.SettingsRevision < 0
                 || value.Until < 0 || value.RetryAt < 0 || value.TaskRetryAt.Any(t => t < 0)
                 || value.TaskIndex < 0 || value.TaskIndex >= MaxStations || value.Cursor < 0 || value.Cursor >= MaxStations
-                || value.Step < GeneralStep.Idle || value.Step > GeneralStep.Tidying || value.Status.Length > 256
+                || value.Step < GeneralStep.Idle || value.Step > GeneralStep.Configure || value.Status.Length > 256
                 || !FarmCensus.Point(value.LastPosition).IsValid || value.Alive && value.Worker == Guid.Empty
                 || Count(value.Held) > KeptSlots || value.UsedSlots > CargoSlots)
                 return null;

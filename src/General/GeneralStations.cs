@@ -186,7 +186,7 @@ static class GeneralStations {
   }
 
   internal static bool PlanInput(GameObject g, GeneralPort port, ItemDrop.ItemData item, out GeneralInput result, out string reason) {
-    if (port == GeneralPort.Unknown) {
+    if (port == GeneralPort.Station) {
       if (PlanInput(g, GeneralPort.Ingredient, item, out result, out reason)) return true;
       string recipeReason = reason;
       if (PlanInput(g, GeneralPort.Fuel, item, out result, out reason)) return true;

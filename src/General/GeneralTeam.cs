@@ -97,7 +97,7 @@ namespace Fenvelor.General
       List<ZDO> found;
       // An incomplete census could miss an existing child record, so nothing is created until the
       // count is complete.
-      if (FarmCensus.Collect(parent.Home.Position, 2f, out found) != FarmCensus.Result.Complete) return;
+      if (FarmCensus.Collect(parent.Home.Position, 2f, out found) != FarmCensus.State.Ready) return;
       var child = found.FirstOrDefault(z => z != null && z.IsValid() && z.GetPrefab() == "Fenvelor_GeneralRecord".GetStableHashCode() && z.GetString("fenvelor.general.record.v1", "") == identity.ToString("N"));
       if (child == null)
       {

@@ -88,7 +88,7 @@ namespace Fenvelor.General
                 GeneralInventory.Execute(record, s, c);
                 return;
             }
-            if (c.Action != GeneralNetwork.Action.Tick && c.Action != GeneralNetwork.Action.Retire)
+            if (c.Action != GeneralNetwork.Action.Work && c.Action != GeneralNetwork.Action.Retire)
             {
                 GeneralEdits.Execute(record, s, c);
                 return;
@@ -225,7 +225,7 @@ namespace Fenvelor.General
                 // Hives and sap collectors behind a progression gate are skipped, so locked output
                 // is never chased.
                 if ((obj.GetComponent<Beehive>() || obj.GetComponent<SapCollector>()) &&
-                    GeneralGate.Check(GeneralGate.Station(obj), GeneralRecipes.Get(obj, task.Recipe), out _) != Fenvelor.Progression.Gate.None) continue;
+                    GeneralGate.Check(GeneralGate.Station(obj), GeneralRecipes.Get(obj, task.Recipe), out _) != Fenvelor.Progression.GateState.Open) continue;
                 // Ten used slots means the cargo is full; only a task already carrying outputs can
                 // still merge stacks.
                 if (s.UsedSlots >= 10 && FarmCargo.Empty(task.Outputs)) continue;
@@ -422,7 +422,7 @@ namespace Fenvelor.General
             Smelter queue = machine.GetComponent<Smelter>();
             // The load is what fits in the smelter queue, at least 1. Non-smelters load one unit.
             int load = queue ? Math.Max(1, queue.m_maxOre - queue.GetQueueSize()) : 1;
-            int maxBatches = WorkerUpgrades.GeneralActive(s, GeneralUpgrade.DoubleCraft) && (recipe.Native || recipe.Family == GeneralFamily.Cooking) ? 2 : 1;
+            int maxBatches = WorkerUpgrades.GeneralActive(s, 0) && (recipe.Native || recipe.Family == GeneralFamily.Cooking) ? 2 : 1;
             // Each batch needs a free cooking slot; empty "slotN" strings mark free slots. At
             // least one batch is always tried.
             if (machine.GetComponent<CookingStation>() is CookingStation cooker)
@@ -636,7 +636,7 @@ namespace Fenvelor.General
 
         private static Fenvelor.Hauling.HaulerFilter Rules(ZDO z, Container chest,
             IEnumerable<ItemDrop.ItemData> items, bool made) =>
-            made ? Vault.Filter(z, chest.GetInventory(), items) : WorkerChestFilter.Read(z);
+            made ? Vault.VaultFill.Filter(z, chest.GetInventory(), items) : WorkerChestFilter.Read(z);
 
         private static void ContinueAt(GeneralState state, GeneralStep step, GeneralLink target, string status)
         {

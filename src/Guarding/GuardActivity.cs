@@ -243,7 +243,7 @@ internal sealed class GuardActivity : MonoBehaviour
         {
             ZDO z = ZDOMan.instance.GetZDO(rid);
             GuardState s = GuardRecord.Peek(z);
-            if (z != null && s != null && s.Phase != GuardState.Step.None && s.Phase != GuardState.Step.Dead)
+            if (z != null && s != null && s.Phase != GuardState.Step.Vacant && s.Phase != GuardState.Step.Dead)
                 entries.Add(new() { Record = z, State = s, Worker = GuardRecord.Worker(z, s) });
         }
         // Decided once per tick so all of the shrine's Hearthguards are forwarded together, and

@@ -374,6 +374,17 @@ namespace Fenvelor.Guarding
                 // A type without a GetHoverText method is skipped.
                 if (target != null) patches.Patch(target, postfix: postfix);
             }
+            // Every wand use passes ShrineThen first: a shrine, then a Hearthguard, sends it there.
+            patches.Patch(AccessTools.Method(typeof(Humanoid), nameof(Humanoid.UseItem),
+                new[] { typeof(Inventory), typeof(ItemDrop.ItemData), typeof(bool) }),
+                prefix: new HarmonyMethod(typeof(GuardAssign), nameof(WandUse)));
+        }
+
+        // Prefix: returning false skips the use once ShrineThen has sent the Hearthguard.
+        static bool WandUse(Humanoid __instance, ItemDrop.ItemData item, bool fromInventoryGui)
+        {
+            if (fromInventoryGui || !ReferenceEquals(__instance, Player.m_localPlayer) || !Farming.FarmCommandWand.IsWand(item)) return true;
+            return !GuardSelection.ShrineThen(Player.m_localPlayer.GetHoverObject());
         }
 
         internal static void Stop()

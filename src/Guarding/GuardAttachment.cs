@@ -97,7 +97,7 @@ internal sealed class GuardAttachment : MonoBehaviour, Hoverable
                 {
                     var found = new List<ZDO>();
                     if (FarmCensus.CollectPrefab(post.GetPosition(), 5f,
-                            Prefabs[Kind].GetStableHashCode(), found) == FarmCensus.Result.Ok
+                            Prefabs[Kind].GetStableHashCode(), found) == FarmCensus.State.Ready
                         && found.Any(z => z != null && z.IsValid()
                             && z.GetString(IdentityKey) == chosen)) Reject();
                 }
@@ -160,7 +160,7 @@ internal sealed class GuardAttachment : MonoBehaviour, Hoverable
         var identity = post.View.GetZDO().GetString("fenvelor.guard.post.v1");
         var found = new List<ZDO>();
         if (FarmCensus.CollectPrefab(post.transform.position, Reach,
-                Prefabs[kind].GetStableHashCode(), found) != FarmCensus.Result.Ok) return true;
+                Prefabs[kind].GetStableHashCode(), found) != FarmCensus.State.Ready) return true;
         return found.Any(z => z != null && z.IsValid() && z.m_uid != except
             && z.GetString(BindingKey) == identity);
     }
@@ -174,7 +174,7 @@ internal sealed class GuardAttachment : MonoBehaviour, Hoverable
         for (int kind = 0; kind < Kinds; kind++)
         {
             if (FarmCensus.CollectPrefab(post.GetPosition(), Reach,
-                    Prefabs[kind].GetStableHashCode(), found) != FarmCensus.Result.Ok) continue;
+                    Prefabs[kind].GetStableHashCode(), found) != FarmCensus.State.Ready) continue;
             // Ordinal order on identity gives every peer the same first candidate.
             var ordered = found.Where(z => z != null && z.IsValid()
                 && z.GetString(BindingKey) == identity).OrderBy(z => z.GetString(IdentityKey),
@@ -237,7 +237,7 @@ internal sealed class GuardAttachment : MonoBehaviour, Hoverable
     {
         var found = new List<ZDO>();
         return FarmCensus.CollectPrefab(post.GetPosition(), 2f,
-                "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), found) == FarmCensus.Result.Ok
+                "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), found) == FarmCensus.State.Ready
             && found.Any(r => r != null && r.IsValid() && r.GetString(DestroyedKey) == identity
                 && r.GetString(BindingKey) == post.GetString("fenvelor.guard.post.v1"));
     }

@@ -171,7 +171,7 @@ namespace Fenvelor.Guarding
             int index = projection.GetAllItems().IndexOf(item);
             if (!put && index < 0) { CancelDrag(); return; }
             // A deposit's item is not in the projection, so index is -1 and the sent index is 4.
-            Submit(put ? GuardNetwork.Action.Deposit : GuardNetwork.Action.Withdraw, index + 5, amount,
+            Submit(put ? GuardNetwork.Action.Put : GuardNetwork.Action.Take, index + 5, amount,
                 put ? item : null);
         }
 

@@ -143,11 +143,11 @@ internal sealed class GuardNetwork : MonoBehaviour
         }
     }
 
-    private void AcceptPulse(ZRpc sender, Command request)
+    private void AcceptPulse(ZRpc sender, Command pulse)
     {
         // Pulses share the per-tick limit of 48 with requests.
         if (++requests > 48 || pending.Count >= 128) return; long peer = sender == null ? ZNet.GetUID() : network.GetPeer(sender)?.m_uid ?? 0;
-        ZDO target = ZDOMan.instance.GetZDO(request.Subject); if (peer == 0 || target == null) return;
+        ZDO target = ZDOMan.instance.GetZDO(pulse.Subject); if (peer == 0 || target == null) return;
         if (target.GetOwner() != peer)
         {
             ZNetPeer source = sender == null ? null : network.GetPeer(sender);
@@ -158,13 +158,13 @@ internal sealed class GuardNetwork : MonoBehaviour
                 (sourceCharacter.GetPosition() - target.GetPosition()).sqrMagnitude > 40f * 40f) return;
         }
         if (target.GetPrefab() == "Fenvelor_GuardPost".GetStableHashCode()) { GuardRecord.EnsureSlots(target); return; }
-        GuardState state = GuardRecord.Peek(target); if (state == null || state.Phase == GuardState.Step.Idle || state.Phase == GuardState.Step.Dead || Busy(target.m_uid)) return;
+        GuardState state = GuardRecord.Peek(target); if (state == null || state.Phase == GuardState.Step.Vacant || state.Phase == GuardState.Step.Dead || Busy(target.m_uid)) return;
         ZDO worker = GuardRecord.Worker(target, state), post = GuardRecord.Post(state);
         // Missing health reads as 200, so an unset value does not count as dead.
         bool damaged = worker != null && worker.GetFloat(ZDOVars.s_health, 200f) <= 0f ||
-            GuardRecord.ProvenDestroyed(target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
+            GuardRecord.ProvenDestroyed(target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target));
         bool following = Online(state.FollowPlayer); bool followStateStale = state.FollowPlayer != 0 && state.FollowActive != following;
-        if (!damaged && state.Living && worker == null && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == ZDOID.None)
+        if (!damaged && state.Living && worker == null && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target) == ZDOID.None)
         {
             // The lost-worker search runs at most once a second across all records. It also pushes
             // this record's next pulse 5 s out.
@@ -174,7 +174,7 @@ internal sealed class GuardNetwork : MonoBehaviour
         }
         // A record counts as unassigned only when the 2 m census around its anchor completed and
         // found no post with the record's post id. An incomplete census never marks it unassigned.
-        bool unassigned = post == null && FarmCensus.Collect(state.Anchor, 2f, out List<ZDO> shrines) == FarmCensus.Status.Complete &&
+        bool unassigned = post == null && FarmCensus.Collect(state.Anchor, 2f, out List<ZDO> shrines) == FarmCensus.State.Ready &&
             !shrines.Any(z => z != null && z.GetPrefab() == "Fenvelor_GuardPost".GetStableHashCode() && z.GetString("fenvelor.guard.post.v1", "") == state.Post.ToString("N"));
         if (unassigned) damaged = true;
         // A retiring post treats the worker as both gone and unassigned.

@@ -470,8 +470,8 @@ internal sealed class GuardPanel : MonoBehaviour
         if (record == null || state == null || !state.Living) return;
         GuardNetwork.Command command = new()
         {
-            Request = Guid.NewGuid(), Action = state.Assigned ? GuardNetwork.Action.Recall
-                : state.FollowPlayer != 0L ? GuardNetwork.Action.Unfollow : GuardNetwork.Action.Follow,
+            Request = Guid.NewGuid(), Action = state.Assigned ? GuardNetwork.Action.CallHome
+                : state.FollowPlayer != 0L ? GuardNetwork.Action.SendHome : GuardNetwork.Action.Follow,
             Subject = record.m_uid, WorkerToken = state.Worker
         };
         lastSent = command.Request;

@@ -107,7 +107,7 @@ internal sealed class GuardSelection : MonoBehaviour
             // A shrine click is only remembered and still returns false, so the click goes on to
             // its normal handling.
             var shrine = hover ? hover.GetComponentInParent<ZNetView>() : null;
-            if (shrine && shrine.IsValid() && !shrine.GetComponent<Container>() && !Hauling.HaulerInput.Picking
+            if (shrine && shrine.IsValid() && !shrine.GetComponent<Container>() && !Hauling.HaulerSelection.Active
                 && GuardAssign.Classify(shrine.GetZDO(), out _, out _, out _))
             {
                 shrineFirst = shrine.GetZDO().m_uid;
@@ -122,7 +122,7 @@ internal sealed class GuardSelection : MonoBehaviour
         if (!GuardAssign.Classify(target, out var kind, out _, out _)) return false;
         // The remembered shrine is used only while hauler picking is on or a General is assigned
         // to it.
-        if (!Hauling.HaulerInput.Picking && GeneralRecord.Assigned(target) == null) return false;
+        if (!Hauling.HaulerSelection.Active && GeneralRecord.Assigned(target) == null) return false;
 
         // Every other selection is dropped first, so none of them takes the clicks that follow.
         CancelAll();

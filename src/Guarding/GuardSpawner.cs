@@ -136,7 +136,7 @@ namespace Fenvelor.Guarding
             if (identity.Length == 0) return result;
             List<ZDO> near = new List<ZDO>();
             // Any scan outcome other than Done returns an empty list.
-            if (FarmCensus.CollectPrefab(post.GetPosition(), GuardPost.Radius(post) + 2, Prefab, near) != FarmCensus.Outcome.Done) return result;
+            if (FarmCensus.CollectPrefab(post.GetPosition(), GuardPost.Radius(post) + 2, Prefab, near) != FarmCensus.State.Ready) return result;
             result.AddRange(near.Where(z => z != null && z.IsValid() && z.GetString(BindingKey, "") == identity));
             return result;
         }

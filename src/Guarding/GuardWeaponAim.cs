@@ -59,7 +59,7 @@ internal static class GuardWeaponAim
             case GuardArms.Kind.Bow:
                 return hold == GuardWeaponPose.Hold.Bow ? Motion.Bow : Motion.Plain;
             case GuardArms.Kind.Crossbow:
-                return hold == GuardWeaponPose.Hold.Crossbow ? Motion.Crossbow : Motion.Plain;
+                return hold == GuardWeaponPose.Hold.Level ? Motion.Crossbow : Motion.Plain;
             case GuardArms.Kind.Staff:
                 return hold == GuardWeaponPose.Hold.Up ? Motion.Cast : Motion.Plain;
             default:

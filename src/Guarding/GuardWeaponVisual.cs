@@ -666,7 +666,7 @@ namespace Fenvelor.Guarding
             reloadStart = loads != null && loads.Length > 0
                 ? aimStart + GuardWeaponAim.ReloadAt(shot.Value, aimRelease, aimHold, arms.Interval)
                 : -1f;
-            if (shot.Value == GuardWeaponAim.Motion.Draw)
+            if (shot.Value == GuardWeaponAim.Motion.Bow)
             {
                 Nock(arms.Projectile);
             }

@@ -96,7 +96,7 @@ internal static class GuardWork
     /// may be summoned into.</summary>
     internal static bool CanSummon(GuardState? s) =>
         s != null
-        && (s.Phase == GuardState.Step.Idle || s.Phase == GuardState.Step.Dead)
+        && (s.Phase == GuardState.Step.Vacant || s.Phase == GuardState.Step.Dead)
         && FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held)
         && !s.Pending;
 
@@ -165,7 +165,7 @@ internal static class GuardWork
             GuardInventory.Execute(record, s, c);
             return;
         }
-        if (c.Action is not (GuardNetwork.Action.Enable or GuardNetwork.Action.Retire))
+        if (c.Action is not (GuardNetwork.Action.Work or GuardNetwork.Action.Retire))
         {
             return;
         }

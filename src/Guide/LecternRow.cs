@@ -15,7 +15,7 @@ namespace Fenvelor.Guide
     bool chosen;
     Action clicked;
 
-    internal static LecternRow Add(Transform parent, float y, float width, float height,
+    internal static RectTransform Add(Transform parent, float y, float width, float height,
       bool chosen, Action clicked)
     {
       // The Image is the raycast target, so the pointer events cover the row's full rectangle.
@@ -33,7 +33,7 @@ namespace Fenvelor.Guide
       row.clicked = clicked;
       // Paint runs only after image and chosen are set, since it reads both.
       row.Paint(false);
-      return row;
+      return rect;
     }
 
     void Paint(bool lit)

@@ -265,7 +265,7 @@ namespace Fenvelor.Guide
                 !board.View.IsValid() ||
                 (player.transform.position - board.transform.position).sqrMagnitude >
                 64f ||
-                Input.GetKeyDown(KeyCode.Escape))
+                UnityEngine.Input.GetKeyDown(KeyCode.Escape))
             {
                 Object.Destroy(gameObject);
                 return;

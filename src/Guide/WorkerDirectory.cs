@@ -231,13 +231,13 @@ namespace Fenvelor.Guide
             List<string> activities;
             if (prefab == FarmHash || prefab == CropHash || prefab == TreeHash)
             {
-                var kind = prefab == FarmHash ? LecternCatalog.Kind.Cattleherd
-                    : prefab == CropHash ? LecternCatalog.Kind.Cropwright : LecternCatalog.Kind.Forgekeeper;
+                var kind = prefab == FarmHash ? LecternCatalog.Kind.Herdwarden
+                    : prefab == CropHash ? LecternCatalog.Kind.Seedsower : LecternCatalog.Kind.Grovetender;
                 row.Kind = (int)kind;
                 row.Living = Farming.FarmRoster.Living(z);
                 row.Capacity = Farming.FarmRoster.Capacity(z);
                 var farmers = FarmStates(z);
-                bool planting = kind != LecternCatalog.Kind.Cattleherd;
+                bool planting = kind != LecternCatalog.Kind.Herdwarden;
                 activities = farmers.Select(s => planting ? Planting.PlantWork.Activity(s) : HerdActivity(s)).ToList();
                 // Needs are checked in order: no living worker, then no storage chest (herds
                 // only), then the first reason from the workers while work is on. With work off
@@ -372,7 +372,7 @@ namespace Fenvelor.Guide
                 // A missing health value reads as 60, so a worker is skipped only when health is
                 // stored as zero or below.
                 if (worker == null || worker.GetFloat(ZDOVars.s_health, 60f) <= 0f) continue;
-                var state = Farming.FarmRecoveryRecord.Peek(Farming.FarmRecoveryRecord.Find(post.GetPosition(), roster.Slots[i].Request));
+                var state = Farming.FarmRecoveryRecord.Read(Farming.FarmRecoveryRecord.Find(post.GetPosition(), roster.Slots[i].Request));
                 if (state != null) states.Add(state);
             }
             return states;
@@ -405,7 +405,7 @@ namespace Fenvelor.Guide
         {
             var row = new Row
             {
-                Kind = (int)LecternCatalog.Kind.Serpentkin, Position = z.GetPosition(), Living = s.Dead ? 0 : 1,
+                Kind = (int)LecternCatalog.Kind.Serpent, Position = z.GetPosition(), Living = s.Dead ? 0 : 1,
                 Capacity = 1, WorkOn = true,
                 Name = Serpents.SerpentFleet.Label(Serpents.SerpentRecord.CustomName(z), s.Identity),
             };
@@ -496,7 +496,7 @@ namespace Fenvelor.Guide
                         Status = reply.ReadString(), Name = reply.ReadString(), Do = reply.ReadString() };
                     // These checks mirror the limits that Finish and Reply apply, so any row this
                     // build writes passes them. One bad row rejects the entire reply.
-                    if (row.Kind < 0 || row.Kind >= (int)LecternCatalog.Kind.Count || !Finite(row.Position)
+                    if (row.Kind < 0 || row.Kind >= LecternCatalog.Kinds || !Finite(row.Position)
                         || row.Living < 0 || row.Living > MaxSpirits || row.Capacity < 0 || row.Capacity > MaxSpirits
                         || row.State < 0 || row.State > 2 || row.Status == null || row.Status.Length > MaxStatus
                         || row.Name == null || row.Name.Length > MaxName || row.Do == null || row.Do.Length > MaxDo)

@@ -42,15 +42,15 @@ void Bind(){if(!view||!view.IsValid()||!view.IsOwner()||view.m_ghost)return;
 		// present near the shrine, this piece is the extra one and removes itself.
 		if(post!=null&&post.GetString("fenvelor.hauler.attachment.id."+Kind,"") is {Length:>0} chosen&&chosen!=view.GetZDO().GetString(IdentityKey,"")){
 			var neighbours=new List<ZDO>();
-			if(FarmCensus.CollectPrefab(post.GetPosition(),5,Prefabs[Kind].GetStableHashCode(),neighbours)==FarmCensus.Outcome.Completed&&neighbours.Any(z=>z!=null&&z.IsValid()&&z.GetString(IdentityKey,"")==chosen))Reject();
+			if(FarmCensus.CollectPrefab(post.GetPosition(),5,Prefabs[Kind].GetStableHashCode(),neighbours)==FarmCensus.State.Ready&&neighbours.Any(z=>z!=null&&z.IsValid()&&z.GetString(IdentityKey,"")==chosen))Reject();
 		}return;}
 	// Only pieces that have a creator bind, so pieces without one stay unbound.
 	Piece piece=GetComponent<Piece>();if(!piece||piece.GetCreator()==0)return;HaulerPost nearest=Nearest(transform.position);
 	if(nearest==null||Duplicate(nearest,Kind,view.GetZDO().m_uid)){Reject();return;}
 	// The anchor stores the shrine position, which is later used to find the shrine again and to
 	// place the tombstone.
-	ZDO zdo=view.GetZDO(),post=nearest.GetComponent<ZNetView>().GetZDO();zdo.Set(IdentityKey,Guid.NewGuid().ToString("N"));
-	zdo.Set(BindingKey,post.GetString("fenvelor.hauler.post.v1",""));zdo.Set(AnchorKey,nearest.transform.position);
+	ZDO zdo=view.GetZDO(),shrine=nearest.GetComponent<ZNetView>().GetZDO();zdo.Set(IdentityKey,Guid.NewGuid().ToString("N"));
+	zdo.Set(BindingKey,shrine.GetString("fenvelor.hauler.post.v1",""));zdo.Set(AnchorKey,nearest.transform.position);
 }
 void OnDestroy()=>Loaded.Remove(this);
 internal HaulerPost BoundPost(){
@@ -75,7 +75,7 @@ internal static bool Duplicate(HaulerPost post,int kind,ZDOID except){
 	ZDO zdo=post.GetComponent<ZNetView>().GetZDO();string identity=zdo.GetString("fenvelor.hauler.post.v1","");var nearby=new List<ZDO>();
 	// An incomplete census counts as a duplicate, which blocks binding rather than risking two
 	// add-ons of one kind.
-	if(FarmCensus.CollectPrefab(post.transform.position,5,Prefabs[kind].GetStableHashCode(),nearby)!=FarmCensus.Outcome.Completed)return true;
+	if(FarmCensus.CollectPrefab(post.transform.position,5,Prefabs[kind].GetStableHashCode(),nearby)!=FarmCensus.State.Ready)return true;
 	return nearby.Any(z=>z!=null&&z.IsValid()&&z.m_uid!=except&&z.GetString(BindingKey,"")==identity);
 }
 internal static void RefreshPost(ZDO post){
@@ -83,7 +83,7 @@ internal static void RefreshPost(ZDO post){
 	if(post==null||post.GetOwner()!=ZNet.GetUID()||post.GetPrefab()!="Fenvelor_HaulerPost".GetStableHashCode())return;string identity=post.GetString("fenvelor.hauler.post.v1","");if(identity.Length==0)return;
 	for(int kind=0;kind<Prefabs.Length;kind++){
 		var nearby=new List<ZDO>();
-		if(FarmCensus.CollectPrefab(post.GetPosition(),5,Prefabs[kind].GetStableHashCode(),nearby)!=FarmCensus.Outcome.Completed)continue;
+		if(FarmCensus.CollectPrefab(post.GetPosition(),5,Prefabs[kind].GetStableHashCode(),nearby)!=FarmCensus.State.Ready)continue;
 		ZDO[] matches=nearby.Where(z=>z!=null&&z.IsValid()&&z.GetString(BindingKey,"")==identity).OrderBy(z=>z.GetString(IdentityKey,""),StringComparer.Ordinal).ToArray();string saved=post.GetString("fenvelor.hauler.attachment.id."+kind,"");
 		if(matches.Length>0){
 			// The previously chosen add-on is kept while it is still present. Otherwise the
@@ -108,7 +108,7 @@ static void DestroyedObject(ZDO zdo){
 	ZDO tomb=ZDOMan.instance.CreateNewZDO(zdo.GetVec3(AnchorKey,zdo.GetPosition()),"Fenvelor_FarmHarvestAllowance".GetStableHashCode());tomb.SetPrefab("Fenvelor_FarmHarvestAllowance".GetStableHashCode());tomb.Persistent=true;
 	tomb.Set("fenvelor.hauler.attachment.destroyed",identity);tomb.Set(BindingKey,zdo.GetString(BindingKey,""));
 }
-static bool HasTombstone(ZDO post,string identity){var candidates=new List<ZDO>();return FarmCensus.CollectPrefab(post.GetPosition(),2,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),candidates)==FarmCensus.Outcome.Completed&&candidates.Any(r=>r!=null&&r.IsValid()&&r.GetString("fenvelor.hauler.attachment.destroyed","")==identity&&r.GetString(BindingKey,"")==post.GetString("fenvelor.hauler.post.v1",""));}
+static bool HasTombstone(ZDO post,string identity){var candidates=new List<ZDO>();return FarmCensus.CollectPrefab(post.GetPosition(),2,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),candidates)==FarmCensus.State.Ready&&candidates.Any(r=>r!=null&&r.IsValid()&&r.GetString("fenvelor.hauler.attachment.destroyed","")==identity&&r.GetString(BindingKey,"")==post.GetString("fenvelor.hauler.post.v1",""));}
 public string GetHoverName()=>Names[Kind];public float GetHoverOffset()=>0;
 public string GetHoverText()=>$"{Names[Kind]}\n{Benefits[Kind]}"+(view&&view.IsValid()&&view.GetZDO().GetString(BindingKey,"").Length>0?"":"\nNot connected — build it within 5 m of a Haulwright shrine");
 internal static void StartPatches(){patches=new("com.calnotro.fenvelor.hauler.attachments");patches.Patch(AccessTools.Method(typeof(Player),"TryPlacePiece"),prefix:new HarmonyMethod(typeof(HaulerAttachment),nameof(Place)));}

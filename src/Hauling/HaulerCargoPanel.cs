@@ -79,7 +79,7 @@ internal sealed class HaulerCargoPanel : MonoBehaviour
         // Show(null) opens the player inventory with no container, so ContainerPrefix sees no
         // current container while this panel is up.
         gui.Show(null);
-        GameObject root = FarmUI.Instance.CreateWoodpanel(FarmInventoryPanel.CargoParent(), new(0.5f, 0.5f), new(0.5f, 0.5f), new(270, 90), 470, 410);
+        GameObject root = FarmUI.Instance.CreateWoodpanel(FarmInventoryPanel.CargoParent(), new(0.5f, 0.5f), new(0.5f, 0.5f), new(270, 90), 470, 410, false);
         root.name = "Hauler cargo";
         active = root.AddComponent<HaulerCargoPanel>();
         active.worker = spirit;

@@ -234,7 +234,7 @@ namespace Fenvelor.Hauling
             }
             if(subject.GetPrefab()==StringExtensionMethods.GetStableHashCode("Fenvelor_HaulerPost")){HaulerRecord.EnsureSlots(subject);return;}
             HaulerState s=HaulerRecord.Read(subject);
-            if(s==null||s.Phase==HaulerState.Step.None||s.Phase==HaulerState.Step.Dead||Busy(subject.m_uid))return;
+            if(s==null||s.Phase==HaulerState.Step.Vacant||s.Phase==HaulerState.Step.Dead||Busy(subject.m_uid))return;
             ZDO worker=HaulerRecord.Worker(subject,s);
             ZDO post=HaulerRecord.Post(s);
             // The worker counts as gone at health 0 or below (60 is the default when unset), or
@@ -251,7 +251,7 @@ namespace Fenvelor.Hauling
             if(worker!=null&&post!=null&&HaulerAttachment.Retiring(post,s))gone=true;
             // With no post ZDO, the worker counts as gone only if a complete scan near the anchor
             // finds no post carrying this record's post id. An incomplete scan decides nothing.
-            if(post==null&&FarmCensus.Collect(s.Anchor,2,out List<ZDO> below)==HaulerPost.ScanState.Complete
+            if(post==null&&FarmCensus.Collect(s.Anchor,2,out List<ZDO> below)==FarmCensus.State.Ready
                 && !below.Any(z=>z!=null&&z.GetPrefab()==StringExtensionMethods.GetStableHashCode("Fenvelor_HaulerPost")&&z.GetString("fenvelor.hauler.post.v1","")==s.Post.ToString("N")))gone=true;
             // The following early returns skip work that has nothing to do: work disabled at the
             // post, inventory held open, retry backoff, or waiting at a drop-off. None of them

@@ -79,7 +79,7 @@ internal sealed class HaulerPanel : MonoBehaviour {
     internal static string Activity(HaulerState s, bool enabled) {
         // A dead, empty or never-started slot reads as Empty regardless of whether work is
         // enabled.
-        if (!s.Living || s.Phase == HaulerState.Step.None || s.Phase == HaulerState.Step.Dead) return "Empty";
+        if (!s.Living || s.Phase == HaulerState.Step.Vacant || s.Phase == HaulerState.Step.Dead) return "Empty";
         if (!enabled) return "Idle (work off)";
         switch (s.Phase) {
             case HaulerState.Step.Probe: case HaulerState.Step.Approach: case HaulerState.Step.Transfer: return "Working";

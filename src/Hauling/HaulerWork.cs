@@ -25,7 +25,7 @@ namespace Fenvelor.Hauling
         {
             // Summoning needs an open or dead slot with no carried or held items and no pending
             // transfer.
-            return s != null && (s.Phase == HaulerState.Step.Open || s.Phase == HaulerState.Step.Dead) && FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held) && !s.Pending;
+            return s != null && (s.Phase == HaulerState.Step.Vacant || s.Phase == HaulerState.Step.Dead) && FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held) && !s.Pending;
         }
 
         // Rejects a missing or unloaded chest, one outside the hauling area, one without access,
@@ -80,7 +80,7 @@ namespace Fenvelor.Hauling
             }
 
             // While the post's work is switched off, ticks leave a living, idle worker alone.
-            if ((c.Action == HaulerNetwork.Action.Tick || c.Action == HaulerNetwork.Action.WaitTurn)
+            if ((c.Action == HaulerNetwork.Action.Work || c.Action == HaulerNetwork.Action.WaitTurn)
                 && !c.Gone && !s.Pending && s.Living && !s.CurrentAction && !s.Mustering
                 && PostWork.Disabled(HaulerRecord.Post(s)))
                 return;
@@ -126,7 +126,7 @@ namespace Fenvelor.Hauling
                 Call(record, s, c);
                 return;
             }
-            if (c.Action != HaulerNetwork.Action.Tick && c.Action != HaulerNetwork.Action.Retire)
+            if (c.Action != HaulerNetwork.Action.Work && c.Action != HaulerNetwork.Action.Retire)
             {
                 Edit(record, s, c);
                 return;

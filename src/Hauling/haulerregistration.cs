@@ -637,7 +637,7 @@ namespace Fenvelor.Hauling
                 ring.Draw(state.Anchor, 30f, true);
                 renderers.Clear();
                 bool from = batch.From;
-                if (FarmCensus.Collect(player.transform.position, 40f, out System.Collections.Generic.List<ZDO> zdos) == FarmCensus.Result.Ready)
+                if (FarmCensus.Collect(player.transform.position, 40f, out System.Collections.Generic.List<ZDO> zdos) == FarmCensus.State.Ready)
                 {
                     foreach (ZDO zdo in zdos)
                     {

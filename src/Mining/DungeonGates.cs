@@ -164,7 +164,7 @@ namespace Fenvelor.Mining
         /// owns both the shrine and that player; otherwise it returns "" and changes nothing.
         /// </summary>
         internal static string Exchange(ZDO post, bool fit, ZDO character, long playerId,
-            byte[] signature, System.Action bump, System.Action workOff)
+            byte[] signature, System.Action bump)
         {
             var player = global::Fenvelor.Farming.FarmRecoveryRecord.Instance<Player>(character);
             if (post == null || post.GetOwner() != ZNet.GetUID() || !player ||

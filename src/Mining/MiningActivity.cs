@@ -431,7 +431,7 @@ namespace Fenvelor.Mining
                 if (FarmCensus.Point(navigated).IsValid) { MiningDungeon.Blocked(worker, false); worker.SetPosition(navigated); }
                 return;
             }
-            Vector3 next = MiningSpirit.Step(position, navigated, state.Anchor, pace, fly, seconds);
+            Vector3 next = MiningSpirit.Step(position, navigated, state.Anchor, pace, fly, MiningAttachment.Speed(post), seconds);
             // Keeps the worker 0.38 m above the ground so it does not sink into the terrain.
             if (ZoneSystem.instance.GetGroundHeight(next, out float ground)) next.y = Mathf.Max(next.y, ground + .38f);
             if (MiningDungeon.Interior(position) && !MiningCryptMotion.Clear(position, next)) { MiningDungeon.Blocked(worker, true); MiningDungeon.Repath(worker.m_uid); return; }

@@ -98,7 +98,7 @@ namespace Fenvelor.Mining
                     if (intended.Length > 0 && intended != zdo.GetString(IdentityKey, ""))
                     {
                         var ids = new List<ZDO>();
-                        if (FarmCensus.CollectPrefab(owner.GetPosition(), Reach, Prefabs[Kind].GetStableHashCode(), ids) == FarmCensus.Result.Complete
+                        if (FarmCensus.CollectPrefab(owner.GetPosition(), Reach, Prefabs[Kind].GetStableHashCode(), ids) == FarmCensus.State.Ready
                             && ids.Any(z => z != null && z.IsValid() && z.GetString(IdentityKey, "") == intended)) Reject();
                     }
                 }
@@ -166,7 +166,7 @@ namespace Fenvelor.Mining
             var ids = new List<ZDO>();
             // An incomplete census counts as occupied, so placement and binding are refused until
             // the census completes.
-            if (FarmCensus.CollectPrefab(post.transform.position, Reach, Prefabs[kind].GetStableHashCode(), ids) != FarmCensus.Result.Complete) return true;
+            if (FarmCensus.CollectPrefab(post.transform.position, Reach, Prefabs[kind].GetStableHashCode(), ids) != FarmCensus.State.Ready) return true;
             return ids.Any(z => z != null && z.IsValid() && z.m_uid != except && z.GetString(BindingKey, "") == id);
         }
 
@@ -179,7 +179,7 @@ namespace Fenvelor.Mining
             var ids = new List<ZDO>();
             for (int kind = 0; kind < Kinds; kind++)
             {
-                if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[kind].GetStableHashCode(), ids) != FarmCensus.Result.Complete) continue;
+                if (FarmCensus.CollectPrefab(post.GetPosition(), Reach, Prefabs[kind].GetStableHashCode(), ids) != FarmCensus.State.Ready) continue;
                 // The ordinal sort by identity makes the fallback choice the same on every peer.
                 var attached = ids.Where(z => z != null && z.IsValid() && z.GetString(BindingKey, "") == identity)
                     .OrderBy(z => z.GetString(IdentityKey, ""), StringComparer.Ordinal).ToArray();
@@ -243,7 +243,7 @@ namespace Fenvelor.Mining
         {
             var ids = new List<ZDO>();
             // A tombstone counts only if both the attachment identity and the post identity match.
-            return FarmCensus.CollectPrefab(post.GetPosition(), 2f, "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), ids) == FarmCensus.Result.Complete
+            return FarmCensus.CollectPrefab(post.GetPosition(), 2f, "Fenvelor_FarmHarvestAllowance".GetStableHashCode(), ids) == FarmCensus.State.Ready
                 && ids.Any(r => r != null && r.IsValid() && r.GetString(DestroyedKey, "") == identity
                     && r.GetString(BindingKey, "") == post.GetString("fenvelor.mining.post.v1", ""));
         }

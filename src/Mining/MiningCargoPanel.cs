@@ -102,7 +102,7 @@ namespace Fenvelor.Mining
             else gui.SetupDragItem(item, from.GetInventory(), item.m_stack);
         }
         private void Transfer(bool put, ItemDrop.ItemData item, int amount)
-        { int index = projection.GetAllItems().IndexOf(item); if (!put && index < 0) { CancelDrag(); return; } Submit(put ? MiningNetwork.Action.Add : MiningNetwork.Action.Remove, index + 5, amount, put ? item : null); }
+        { int index = projection.GetAllItems().IndexOf(item); if (!put && index < 0) { CancelDrag(); return; } Submit(put ? MiningNetwork.Action.Put : MiningNetwork.Action.Take, index + 5, amount, put ? item : null); }
         /// <summary>
         /// Take with int.MaxValue asks for all kept items at once.
         /// </summary>

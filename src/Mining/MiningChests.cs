@@ -281,7 +281,7 @@ namespace Fenvelor.Mining
             s.RetryAt = 0L;
             // With no free cargo slot left the worker goes to haul instead of searching for
             // another chest.
-            s.Phase = MiningGather.FreeSlots(s.Cargo) >= 1 ? MiningState.Step.Search : MiningState.Step.Haul;
+            s.Phase = MiningGather.FreeSlots(s.Cargo) >= 1 ? MiningState.Step.Search : MiningState.Step.Deliver;
             s.Status = status;
             if (PostWork.Disabled(MiningRecord.Post(s))) s.ReplanAfterAction = true;
             MiningRecord.Save(record, s);

@@ -71,22 +71,6 @@ namespace Fenvelor.Mining
       internal bool Cleared => Located && Latent == 0 && Piles == 0 && Eggs == 0 && Triggers == 0 &&
         Creatures == 0 && ClosedGates == 0;
 
-      // Open for mining. When warded, entry itself is guarded, so only gates count.
-      internal bool Open(bool warded) => warded ? Located && ClosedGates == 0 : Cleared;
-
-      internal string Blocker(bool warded)
-      {
-        if (warded)
-        {
-          if (!Located)
-          {
-            return "entrance not found";
-          }
-          return ClosedGates > 0 ? "gate closed" : "open";
-        }
-        return Reason;
-      }
-
       // The reason label.
       internal string Reason
       {

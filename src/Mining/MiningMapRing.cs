@@ -315,7 +315,7 @@ internal sealed class MiningMapRing : MonoBehaviour
                 // reaches it.
                 if (!live.Add(crypt.Zone)) continue;
                 var report = MiningDungeon.Inspect(crypt.Zone);
-                var label = MiningDungeon.CryptLabel(report, survey.Warded, working.Contains(crypt.Zone),
+                var label = MiningDungeon.CryptLabel(report, working.Contains(crypt.Zone),
                     MiningRenewal.EndedNow(post, crypt.Zone, report.Ore, now),
                     renewal != null && renewal.Due.Contains(crypt.Zone));
                 // The label is given only at AddPin, so a changed label means a new pin; an

@@ -30,7 +30,9 @@ internal sealed class MiningNetwork : MonoBehaviour
         Retire,
         Ores,
         Renew,
-        UseRune
+        UseRune,
+        FitKey,
+        ReturnKey
     }
 
     private enum Kind { Pulse, Request, Handoff, HandoffResult, Execute, Result, Feedback, Map, Spacing }
@@ -39,12 +41,12 @@ internal sealed class MiningNetwork : MonoBehaviour
     internal static bool IsPostAction(Action action)
     {
         return action is Action.Link or Action.Remove or Action.Radius
-            or Action.FitTool or Action.ReturnTool or Action.Ores or Action.UseRune;
+            or Action.FitTool or Action.ReturnTool or Action.Ores or Action.UseRune or Action.FitKey or Action.ReturnKey;
     }
 
     private static bool IsToolAction(Action action)
     {
-        return action is Action.FitTool or Action.ReturnTool or Action.UseRune;
+        return action is Action.FitTool or Action.ReturnTool or Action.UseRune or Action.FitKey or Action.ReturnKey;
     }
     private static bool OnPost(Action action) { return IsPostAction(action) || action == Action.Renew; }
 
@@ -258,7 +260,7 @@ internal sealed class MiningNetwork : MonoBehaviour
         // With no post in memory, the worker is marked gone only when the census reports the area
         // as loaded and no post there carries this state's post identity. An unloaded area proves
         // nothing and leaves gone unchanged.
-        if (anchor == null && FarmCensus.Collect(state.Anchor, 2F, out List<ZDO> shrines) == FarmCensus.Result.Loaded
+        if (anchor == null && FarmCensus.Collect(state.Anchor, 2F, out List<ZDO> shrines) == FarmCensus.State.Ready
             && !shrines.Any(z => z != null
                 && z.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_MiningPost")
                 && z.GetString("fenvelor.mining.post.v1", "") == state.Post.ToString("N"))) gone = true;
@@ -729,7 +731,7 @@ internal sealed class MiningNetwork : MonoBehaviour
     {
         foreach (ZRpc rpc in connections) rpc.Unregister(RpcName);
         connections.Clear(); pending.Clear(); waiting.Clear(); nextPulse.Clear(); nextUser.Clear();
-        MiningTargets.Forget(); MiningRecord.Forget();
+        MiningTargets.Forget(); MiningRecord.Forget(); MiningPit.Forget();
     }
     /// <summary>
     /// CancelInvoke stops Tick before Clear runs, so the maps are not refilled. Instance is cleared

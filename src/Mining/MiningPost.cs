@@ -213,6 +213,7 @@ namespace Fenvelor.Mining
             if (FarmCommandWand.IsWand(item)) return MiningSelection.Use(View && View.IsValid() ? View.GetZDO() : null, null, user, item);
             if (IsPickaxe(item)) return Fit(item);
             if (MiningRenewal.IsRune(item)) return UseRune();
+            if (DungeonKey.IsKey(item)) return MiningNetwork.Instance && MiningNetwork.Instance.Request(new MiningNetwork.Command { Action = MiningNetwork.Action.FitKey, Subject = View.GetZDO().m_uid, Revision = SettingsRevision(View.GetZDO()), Data = FarmWorkerInventory.Signature(item) });
             if (item.m_dropPrefab.name != "Fenvelor_MiningOffering") return false;
             return MiningNetwork.Instance && MiningNetwork.Instance.Request(new MiningNetwork.Command { Action = MiningNetwork.Action.Summon, Subject = View.GetZDO().m_uid });
         }

@@ -131,7 +131,7 @@ namespace Fenvelor.Mining
             // Records are cleared first. After an incomplete census every slot stays null and At
             // is -infinity, so the next call scans again.
             Array.Clear(c.Records, 0, c.Records.Length);
-            c.At = FarmCensus.CollectPrefab(post.GetPosition(), 2, Prefab, buffer) == FarmCensus.Health.Complete ? Time.unscaledTime : float.NegativeInfinity;
+            c.At = FarmCensus.CollectPrefab(post.GetPosition(), 2, Prefab, buffer) == FarmCensus.State.Ready ? Time.unscaledTime : float.NegativeInfinity;
             if (c.At > float.NegativeInfinity)
             {
                 for (int i = 0; i < 20; i++) c.Records[i] = FarmStorage.FindInRecords(buffer, IdentityKey, c.Tokens[i], Prefab);

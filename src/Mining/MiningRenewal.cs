@@ -291,7 +291,7 @@ namespace Fenvelor.Mining
             if (stop != null) { r.Waiting = stop; r.Stopped = true; return r; }
             MiningTargets.Survey survey = MiningTargets.Count(post);
             if (survey.Problem != null) { r.Waiting = survey.Problem; r.Stopped = true; return r; }
-            bool warded = MiningAttachment.Warded(post);
+            bool warded = false;
             Vector3 anchor = post.GetPosition();
             List<MiningTargets.Crypt> done = new List<MiningTargets.Crypt>();
             foreach (MiningTargets.Crypt crypt in survey.Crypts)

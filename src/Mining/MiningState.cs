@@ -31,7 +31,8 @@ internal sealed class MiningState
     internal bool CurrentAction => Phase is Step.Dig or Step.Extract or Step.Gather or Step.Deliver;
     internal bool ReplanAfterAction;
     internal Job? Current;
-    internal readonly List<SkipEntry> Skipped = new(), Loose = new();
+    internal readonly List<SkipEntry> Skipped = new();
+    internal readonly List<ZDOID> Loose = new();
     internal enum Step { Vacant, Idle, Search, Travel, Dig, Extract, Gather, Deliver, Exchange, Recover, Dropping, Dead }
     internal enum Kind { None, MineRock5, MineRock, Destructible }
     internal enum Stage { Candidate, Claimed, Digging, Ready, Struck, Collecting, Done }

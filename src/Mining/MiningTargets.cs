@@ -652,7 +652,7 @@ namespace Fenvelor.Mining
         {
             // Only travel toward a mining job on a section or an excavation, above ground and not
             // a chest, can be taken over.
-            return other.Phase == MiningState.Step.Travel && other.Current?.Stage == MiningState.Job.Mine
+            return other.Phase == MiningState.Step.Travel && other.Current?.Stage == MiningState.Stage.Candidate
                 && (MiningExcavation.IsSection(other.Current.Section) || MiningExcavation.IsExcavation(other.Current.Section))
                 && !MiningChests.Is(other.Current.Section) && !MiningDungeon.Interior(other.Current.Center);
         }
@@ -732,7 +732,7 @@ namespace Fenvelor.Mining
 
             ItemDrop.ItemData tool = MiningPost.ReadTool(post);
             counted.ToolKnown = tool != null;
-            counted.Warded = MiningAttachment.Warded(post);
+            counted.Warded = false;
             HashSet<string> skipped = MiningOreFilter.Skipped(post);
             bool finalized = ZoneSystem.instance
                 && ZoneSystem.instance.GetGlobalKey((GlobalKeys)29);
@@ -845,7 +845,7 @@ namespace Fenvelor.Mining
             var known = Eligible();
             if (problem != null || known == null) return found;
             bool finalized = ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey((GlobalKeys)29);
-            bool warded = MiningAttachment.Warded(post);
+            bool warded = false;
             HashSet<string> skipped = MiningOreFilter.Skipped(post);
             // Nearest first by dungeon-aware distance, so the count limit keeps the closest.
             foreach (var zdo in all.Where(z => z != null && z.IsValid()).OrderBy(z => MiningDungeon.Distance(z.GetPosition(), anchor)))
@@ -907,7 +907,7 @@ namespace Fenvelor.Mining
             Dictionary<ZDOID, int> load = Loads(post, s);
             HashSet<(ZDOID, int)> taken = Taken(post, s, workerPos, movable);
             ZNetScene scene = ZNetScene.instance;
-            bool wardWarm = MiningAttachment.Warded(post);
+            bool wardWarm = false;
             // A single target inside a crypt widens to every deposit of that crypt's zone.
             ZDO old = only == ZDOID.None ? null : ZDOMan.instance?.GetZDO(only);
             bool onlyCrypt = old != null && MiningDungeon.Interior(old.GetPosition());

@@ -144,6 +144,12 @@ namespace Fenvelor.Mining
                     MiningRenewal.Use(record, c);
                     return;
                 }
+                if (c.Action == MiningNetwork.Action.FitKey || c.Action == MiningNetwork.Action.ReturnKey)
+                {
+                    c.Feedback = DungeonKey.Exchange(record, c.Action == MiningNetwork.Action.FitKey,
+                        ZDOMan.instance.GetZDO(c.Character), c.Player, c.Data, () => MiningPost.Bump(record));
+                    return;
+                }
                 MiningOutputs.Edit(record, c);
                 return;
             }
@@ -154,16 +160,16 @@ namespace Fenvelor.Mining
             if (record.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned) == ZDOID.None
                 && c.Worker != ZDOID.None)
             {
-                ZDO worker = ZDOMan.instance.GetZDO(c.Worker);
-                if (worker is not null && worker.GetPrefab()
+                ZDO body = ZDOMan.instance.GetZDO(c.Worker);
+                if (body is not null && body.GetPrefab()
                         == "Fenvelor_MiningSpirit".GetStableHashCode()
-                    && worker.GetString("fenvelor.mining.worker.v1") == s.Worker.ToString("N"))
+                    && body.GetString("fenvelor.mining.worker.v1") == s.Worker.ToString("N"))
                     record.SetConnection(
-                        ZDOExtraData.ConnectionType.Spawned, worker.m_uid);
+                        ZDOExtraData.ConnectionType.Spawned, body.m_uid);
             }
             // With work disabled and no cargo, the only step taken is to let go of a flight's
             // reservation; all other phases are left frozen.
-            if (c.Action == MiningNetwork.Action.None
+            if (c.Action == MiningNetwork.Action.Work
                 && !c.Gone && !s.Pending
                 && Rests(s, PostWork.Disabled(Post(s))))
             {
@@ -187,7 +193,7 @@ namespace Fenvelor.Mining
             }
             // Any other action reaching this point is ignored; only plain ticks and Retire drive
             // the work phases.
-            if (c.Action != MiningNetwork.Action.None && c.Action != MiningNetwork.Action.Retire)
+            if (c.Action != MiningNetwork.Action.Work && c.Action != MiningNetwork.Action.Retire)
                 return;
             // Pending transactions are settled before any phase logic, in this order: delivery,
             // chest take, inventory exchange, recovery.
@@ -199,6 +205,11 @@ namespace Fenvelor.Mining
             if (MiningChests.Pending(s))
             {
                 MiningChests.Take(record, s, c);
+                return;
+            }
+            if (MiningPit.ChargePending(s))
+            {
+                MiningPit.TakeCharge(record, s, c);
                 return;
             }
             if (s.Phase == MiningState.Step.Exchange)
@@ -253,6 +264,12 @@ namespace Fenvelor.Mining
                 MiningChests.Take(record, s, c);
                 return;
             }
+            if (s.Current is not null && MiningPit.IsCharge(s.Current.Section)
+                && (s.Phase == MiningState.Step.Dig || s.Phase == MiningState.Step.Gather))
+            {
+                MiningPit.TakeCharge(record, s, c);
+                return;
+            }
             // With work disabled, an idle worker carrying cargo still respects RetryAt, so a
             // failed delivery attempt is not hammered every tick.
             if (!s.CurrentAction && PostWork.Disabled(post) && !TavernCargo.Empty(s.Cargo))
@@ -291,6 +308,9 @@ namespace Fenvelor.Mining
             }
         }
 
+        // The idol's speed shortens a timed step: two minutes become 80 s at 1.5x.
+        internal static long Paced(long ticks, ZDO post) => (long)(ticks / MiningAttachment.Speed(post));
+
         internal static bool Rests(MiningState s, bool workOff)
         {
             return workOff && s.Living && !s.CurrentAction && TavernCargo.Empty(s.Cargo);
@@ -317,7 +337,7 @@ namespace Fenvelor.Mining
         /// Every wait drops the current job and link. With hold set, TravelUntil equals RetryAt,
         /// which keeps the worker where it is for the same delay instead of sending it back.
         /// </summary>
-        static void Wait(ZDO record, MiningState s, string status, long delay, bool hold = false)
+        internal static void Wait(ZDO record, MiningState s, string status, long delay, bool hold = false)
         {
             s.Current = null;
             s.DeliverLink = null;
@@ -379,6 +399,8 @@ namespace Fenvelor.Mining
                     tool, radius, Now, out reason, out transient);
                 MiningRenewal.Note(record);
             }
+            // With nothing left to mine, a worker goes inside the shrine's mine, if it has one.
+            if (job is null) { job = MiningPit.Job(post, s, tool, out string pit); reason = pit ?? reason; }
             if (job is null)
             {
                 // A transient failure holds the worker in place only while it is within Radius +
@@ -394,7 +416,7 @@ namespace Fenvelor.Mining
             Begin(record, s, post, workerZdo, job, tool, radius);
         }
 
-        static void Begin(ZDO record, MiningState s, ZDO post, ZDO workerZdo,
+        internal static void Begin(ZDO record, MiningState s, ZDO post, ZDO workerZdo,
             MiningState.Job job, ItemDrop.ItemData tool, float radius)
         {
             job.Operation = Guid.NewGuid();
@@ -410,7 +432,7 @@ namespace Fenvelor.Mining
             // Loose fetches, visits and waits never touch the claim table.
             ZDO resource = MiningExcavation.IsLoose(job.Section)
                 || MiningExcavation.IsVisit(job.Section)
-                || MiningExcavation.IsWait(job.Section)
+                || MiningExcavation.IsWait(job.Section) || MiningPit.Shared(job.Section)
                 ? null : ZDOMan.instance.GetZDO(job.Deposit);
             // A job retargeted from another worker first frees that worker's claim, and only on
             // the deposit's owner client.
@@ -506,7 +528,7 @@ namespace Fenvelor.Mining
                 || !MiningDungeon.Entrance(ZoneSystem.GetZone(job.Center), out MiningDungeon.Gateway entrance))
                 return false;
             MiningTargets.Section section = sections.Find(x => x.Index == job.Section);
-            MiningCrypt.Look look = MiningCrypt.Look(deposit, sections, entrance.LandInside);
+            MiningCrypt.Pile look = MiningCrypt.Look(deposit, sections, entrance.LandInside);
             if (!look.Open.TryGetValue(job.Section, out MiningCrypt.Stand route))
             {
                 Release(deposit, s, job);
@@ -605,7 +627,7 @@ namespace Fenvelor.Mining
             {
                 MiningDungeon.Report report = MiningDungeon.Inspect(
                     ZoneSystem.GetZone(job.Center));
-                bool warded = MiningAttachment.Warded(Post(s));
+                bool warded = false;
                 if (!report.Open(warded))
                 {
                     Release(deposit, s, job);
@@ -634,6 +656,8 @@ namespace Fenvelor.Mining
             }
             if (MiningExcavation.IsExcavation(job.Section))
             { Excavate(record, s, post, workerZdo); return; }
+            if (MiningPit.Is(job.Section))
+            { MiningPit.Work(record, s, post, workerZdo); return; }
             if (!Hold(record, s, out ZDO deposit, out GameObject target, out MiningTargets.Section section))
                 return;
             if (!ReadyToMine(record, s, workerZdo))
@@ -658,7 +682,7 @@ namespace Fenvelor.Mining
             if (job.Kind == MiningState.Kind.Destructible && !MiningDungeon.Interior(job.Center))
                 AtOpening(job, section);
             job.Stage = MiningState.Stage.Ready;
-            job.ExtractUntil = Now + ExtractTicks;
+            job.ExtractUntil = Now + Paced(ExtractTicks, post);
             s.Phase = MiningState.Step.Extract;
             s.Status = "Extracting " + job.DepositName;
             Save(record, s);
@@ -886,16 +910,16 @@ namespace Fenvelor.Mining
             }
             MiningExcavation.Op op = plan.NextOp(cut);
             // A cut whose far edge is outside the woken reach is blocked; otherwise the gate
-            // decides. A cut that is allowed but fails to place is retried on the next tick.
+            // decides. A cut that is allowed but cannot be queued is retried on the next tick.
             string blocked = MiningActivity.Unseen(MiningExcavation.Farthest(op,
                 deposit.GetPosition()), MiningActivity.WokenReach(deposit))
                 ? "Too much is built further out to dig here while away"
                 : MiningExcavation.Gate(op, plan.Level, job.Player);
-            // A cut counts as done once placed or blocked, so a blocked cut never stalls the
+            // A cut counts as done once queued or blocked, so a blocked cut never stalls the
             // layer.
-            if (blocked == null && !MiningExcavation.Place(op, plan.Level)) return;
-            op.State = blocked == null ? MiningExcavation.CutState.Done
-                : MiningExcavation.CutState.Blocked;
+            if (blocked == null && !MiningExcavation.Queue(deposit, op, plan.Level, out string wait))
+            { if (wait != null) Status(record, s, wait); return; }
+            if (blocked != null) op.State = MiningExcavation.CutState.Blocked;
             bool done = !plan.TaskPending(cut);
             bool layer = !plan.Pending;
             if (layer) MiningExcavation.CompleteLayer(plan);
@@ -1094,7 +1118,7 @@ namespace Fenvelor.Mining
             Save(record, s);
         }
 
-        static void BeginDeliver(ZDO record, MiningState s, ZDO post)
+        internal static void BeginDeliver(ZDO record, MiningState s, ZDO post)
         {
             MiningOutputs outputs = MiningOutputs.Of(post);
             if (outputs is null || outputs.Chests.Count == 0)

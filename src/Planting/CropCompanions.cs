@@ -35,7 +35,7 @@ namespace Fenvelor.Planting
             if (owner == null || owner.GetFloat(ZDOVars.s_health, 60f) <= 0f) return;
             System.Collections.Generic.List<ZDO> existing;
             // Without a complete census an existing spirit could be missed and summoned twice.
-            if (FarmCensus.Collect(zdo.GetPosition(), 40f, out existing) != FarmCensus.Outcome.Complete) return;
+            if (FarmCensus.Collect(zdo.GetPosition(), 40f, out existing) != FarmCensus.State.Ready) return;
             string prefabName = component.IsTree ? "Fenvelor_TreeSpirit" : "Fenvelor_PlantSpirit";
             for (int slot = 1; slot < capacity; slot++)
             {

@@ -251,7 +251,7 @@ namespace Fenvelor.Planting
 
             internal IEnumerable<PlantState.Site> Known(PlantWorld.Area area)
             {
-                return Members.SelectMany(m => m.Plant.Sites).Where(s => PlantCatalog.Find(s.Entry)?.IsTree == false && area.Owns(s.Position))
+                return Members.SelectMany(m => m.Plant.Sites).Where(s => PlantCatalog.Find(s.Entry)?.IsTree == false && area.Owns(s.Position, false))
                     .GroupBy(s => s.Position).Select(g => g.First());
             }
 

@@ -643,7 +643,7 @@ namespace Fenvelor.Planting
             {
                 // Complete only on the server with a complete area view that no longer holds the section.
                 if (!ZNet.instance || !ZNet.instance.IsServer() ||
-                    FarmCensus.Collect(current.Position, 80f, out List<ZDO> objects) != FarmCensus.Status.Inclusive ||
+                    FarmCensus.Collect(current.Position, 80f, out List<ZDO> objects) != FarmCensus.State.Ready ||
                     objects.Any(r => r != null && r.IsValid() &&
                         (r.m_uid == current.Target || r.GetString(SectionKey, "") == current.Identity.ToString("N"))))
                     return Pause(job, persist, "Tree removal needs a complete area view; journal retained");

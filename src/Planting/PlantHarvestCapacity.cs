@@ -112,7 +112,7 @@ namespace Fenvelor.Planting {
                 // check refuses.
                 if (section.Phase == PlantTreeWork.Stage.Rolling)
                     throw new InvalidDataException("Unknown already-started roll");
-                if (section.Phase != PlantTreeWork.Stage.Ready) continue;
+                if (section.Phase != PlantTreeWork.Stage.Waiting) continue;
                 Tree(resolve(section), result, new HashSet<int>(), ref visited);
             }
             if (!job.Releasing)

@@ -17,7 +17,7 @@ internal static Guid Operation(PlantState state)
 {
     if (state == null) return Guid.Empty;
     if (state.TreeJob.Length != 0) return PlantTreeWork.Job.Read(state.TreeJob).Operation;
-    return state.Kind != default(PlantKind) ? state.Operation : Guid.Empty;
+    return state.Kind != PlantState.Job.None ? state.Operation : Guid.Empty;
 }
 internal static bool Current(PlantState state) => Operation(state) != Guid.Empty;
 internal static void Capture(ZDO record, PlantState state, PlantingSettings settings)

@@ -78,7 +78,7 @@ internal static bool Check(PlantCatalog.Entry entry, Vector3 position, out strin
         // The search is capped at 80. An incomplete census defers placement instead of risking
         // overlap.
         if (FarmCensus.Collect(position, Mathf.Min(80f, PlantCatalog.SearchReach(entry)),
-            out var gathered) != FarmCensus.Read.Complete)
+            out var gathered) != FarmCensus.State.Ready)
         {
             reason = "Waiting for nearby planting records.";
             return false;

@@ -378,10 +378,10 @@ internal static class PlantStorage
     {
         if (post == null || post.GetOwner() != ZNet.GetUID()
             || !FarmStorage.Identity(post, "fenvelor.identity.v1", out Guid farm)
-            || FarmCensus.Collect(post.GetPosition(), 2, out List<ZDO> zdos) != FarmCensusStatus.Ok) return false;
+            || FarmCensus.Collect(post.GetPosition(), 2, out List<ZDO> zdos) != FarmCensus.State.Ready) return false;
         FarmSpiritState spirit = PlantTwins.ReadState(post, tree);
         if (spirit == null) return false;
-        (ZDO Record, FarmHarvestState State)[] jobs=zdos.Where(z=>z!=null&&z.IsValid()&&z.GetPrefab()=="Fenvelor_RecoveryRecord".GetStableHashCode()&&PlantWorld.HasRecoveryEvidence(z)).Select(z=>(z,FarmRecoveryRecord.Peek(z))).ToArray();
+        (ZDO Record, FarmHarvestState State)[] jobs=zdos.Where(z=>z!=null&&z.IsValid()&&z.GetPrefab()=="Fenvelor_RecoveryRecord".GetStableHashCode()&&PlantWorld.HasRecoveryEvidence(z)).Select(z=>(z,FarmRecoveryRecord.Read(z))).ToArray();
         // An unreadable recovery record blocks unlinking for every farm, not just this one.
         if (jobs.Any(j => j.State == null || j.State.Farm == farm && PlantTwins.IsTree(j.State) == tree && (j.Record.GetOwner()!=ZNet.GetUID() || FarmStorageNetwork.BlocksAutomaticUnlink(j.State, farm.ToString("N"), chest) || HasPending(j.State, chest))))return false;
         // A summoned spirit allows unlinking only while its own job record is present.

@@ -38,7 +38,7 @@ namespace Fenvelor.Planting
             // True with a null record means the read succeeded but there is nothing to pair, which
             // differs from a false read failure.
             if (state.Status != FarmSpiritState.Stage.Summoned) return true;   // no summoned pair, so no record
-            return FarmCensus.Collect(post.GetPosition(), 2f, out var records) == FarmCensus.Result.Complete
+            return FarmCensus.Collect(post.GetPosition(), 2f, out var records) == FarmCensus.State.Ready
                 && TryRecordInRecords(post, records, out record);
         }
 

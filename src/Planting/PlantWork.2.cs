@@ -81,8 +81,8 @@ namespace Fenvelor.Planting
             if (p.TreeJob.Length == 0) return false;
             var job = PlantTreeWork.Job.Read(p.TreeJob);
             // Settlement is pending while tree cargo awaits acknowledgement or the current section
-            // has left Pending.
-            return job.CargoReceipt != Guid.Empty || (job.Index < job.Sections.Count && job.Sections[job.Index].Phase != PlantTreeWork.Phase.Pending);
+            // has left Waiting.
+            return job.CargoReceipt != Guid.Empty || (job.Index < job.Sections.Count && job.Sections[job.Index].Phase != PlantTreeWork.Stage.Waiting);
         }
         internal static bool InventoryAvailable(FarmHarvestState state) { return !NeedsSettlement(state); }
         internal static bool HasActiveJob(FarmHarvestState state)
@@ -135,7 +135,7 @@ namespace Fenvelor.Planting
                 return PlantWorld.ReadJobContext(post, capture, out area);
             }
         }
-        private static void Phase(FarmHarvestState state) { state.Phase = FarmCargo.Empty(state.Cargo) ? FarmHarvestState.Step.ToTrips : FarmHarvestState.Step.ToDelivery; }
+        private static void Phase(FarmHarvestState state) { state.Phase = FarmCargo.Empty(state.Cargo) ? FarmHarvestState.Step.Idle : FarmHarvestState.Step.Carrying; }
         /// <summary>
         /// A pause writes only when the reason or the serialized state differs, which avoids
         /// repeated identical saves.
@@ -752,7 +752,7 @@ namespace Fenvelor.Planting
         private static void SettlePlacement(ZDO record, FarmHarvestState state, PlantState p, FarmHarvestNetwork.Command command, bool live, FarmPost post, PlantWorld.Area area)
         {
             List<ZDO> records;
-            if (FarmCensus.Collect(p.PlantPosition, 4f, out records) != FarmBreedingArea.Reading.Complete) { Pause(record, state, p, "Plant creation needs its original area loaded"); return; }
+            if (FarmCensus.Collect(p.PlantPosition, 4f, out records) != FarmCensus.State.Ready) { Pause(record, state, p, "Plant creation needs its original area loaded"); return; }
             // Exactly one record may carry the operation marker. Zero or several matches leave the
             // outcome unresolved and keep the input journal.
             ZDO[] matches = records.Where(r => r != null && r.IsValid() && r.GetString(PlantedKey, "") == p.Operation.ToString("N")).ToArray();
@@ -884,7 +884,7 @@ namespace Fenvelor.Planting
                 // A missing target is completed only in the Applied stage, on the server, after a
                 // full census within 4 units shows neither the old id nor the stamped identity.
                 // Every other case keeps the captured items in the journal.
-                if (p.Stage != PlantState.Step.Applied || !ZNet.instance.IsServer() || FarmCensus.Collect(p.Position, 4f, out records) != FarmBreedingArea.Reading.Complete
+                if (p.Stage != PlantState.Step.Applied || !ZNet.instance.IsServer() || FarmCensus.Collect(p.Position, 4f, out records) != FarmCensus.State.Ready
                     || records.Any(r => r != null && r.IsValid() && (r.m_uid == p.Target || r.GetString(TargetKey, "") == p.TargetIdentity.ToString("N"))))
                 { Pause(record,state,p,"Harvest target is unavailable; captured items retained in journal"); return; }
                 CompletePick(record,state,p,null); return;
@@ -916,7 +916,7 @@ namespace Fenvelor.Planting
         /// Cargo beyond worker capacity moves to Release, and the phase follows from which parts
         /// remain non-empty.
         /// </summary>
-        private static void Fit(FarmHarvestState state) { state.Cargo = FarmWorkerInventory.FitForState(state, out state.Release); state.Phase = FarmCargo.Empty(state.Release) ? (FarmCargo.Empty(state.Cargo) ? FarmHarvestState.Step.ToTrips : FarmHarvestState.Step.ToDelivery) : FarmHarvestState.Step.ToRelease; state.ResetRoute(); }
+        private static void Fit(FarmHarvestState state) { state.Cargo = FarmWorkerInventory.FitForState(state, out state.Release); state.Phase = FarmCargo.Empty(state.Release) ? (FarmCargo.Empty(state.Cargo) ? FarmHarvestState.Step.Idle : FarmHarvestState.Step.Carrying) : FarmHarvestState.Step.Releasing; state.ResetRoute(); }
 
         private static void Tree(ZDO record, FarmHarvestState state, PlantState p, FarmHarvestNetwork.Command command, FarmSpirit spirit, bool release, PlantWorld.Area area)
         {
@@ -981,7 +981,7 @@ namespace Fenvelor.Planting
             ZDO currentSection = PlantTreeWork.CurrentTarget(job); if (currentSection != null && !FarmSettingsNetwork.HasAccess(currentSection.GetPosition(), p.Player)) { Pause(record, state, p, "Tree section is protected by a ward; check access"); return; }
             if (currentSection != null && (!PlantWorld.Active(currentSection.GetPosition()) || !Reach(spirit, job.WorkPosition, true))) { p.Position = job.WorkPosition; Pause(record, state, p, "Approaching the working position beside the tree base"); return; }
             string capacityReason;
-            if (job.Index < job.Sections.Count && job.Sections[job.Index].Phase == PlantTreeWork.Phase.Pending && !PlantHarvestCapacity.CanRemainingTree(state.Cargo, job, out capacityReason)) { p.Kind=PlantState.Job.None; Phase(state); Save(record,state,p,capacityReason); return; }
+            if (job.Index < job.Sections.Count && job.Sections[job.Index].Phase == PlantTreeWork.Stage.Waiting && !PlantHarvestCapacity.CanRemainingTree(state.Cargo, job, out capacityReason)) { p.Kind=PlantState.Job.None; Phase(state); Save(record,state,p,capacityReason); return; }
             // Sections advance at most once per tree harvest interval.
             if (Now < p.Until) return;
             p.Until=ZNet.instance.GetTime().AddSeconds(TreeHarvestSeconds(state, area.Post)).Ticks;

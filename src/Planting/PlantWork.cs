@@ -28,7 +28,7 @@ namespace Fenvelor.Planting
                 !Farming.FarmSpiritNetwork.ReadSlot(post, out var slot) ||
                 !Farming.FarmStorage.Identity(post, "fenvelor.identity.v1", out var farm) ||
                 !PlantingSettings.TryDeserialize(post.GetByteArray("fenvelor.planting.settings.v1"), out var settings) ||
-                Farming.FarmCensus.Collect(post.GetPosition(), 80f, out var present) != Farming.FarmCensusError.None) return;
+                Farming.FarmCensus.Collect(post.GetPosition(), 80f, out var present) != Farming.FarmCensus.State.Ready) return;
             // Posts must be unique.
             if (present.Where(r => r != null && r.IsValid() && Farming.WorkerContext.IsPost(r) &&
                     r.GetString("fenvelor.identity.v1") == farm.ToString("N")).Distinct().Count() != 1) return;
@@ -37,7 +37,7 @@ namespace Fenvelor.Planting
             if (slot.Status != Farming.FarmSpiritState.Stage.Summoned)
             {
                 // Before summon, a legacy branch has no worker.
-                if (slot.Status == Farming.FarmSpiritState.Stage.Idle) post.Set(Key, true);
+                if (slot.Status == Farming.FarmSpiritState.Stage.Empty) post.Set(Key, true);
                 return;
             }
 

@@ -116,7 +116,7 @@ namespace Fenvelor.Planting
             // The census reaches 40 beyond the radius and must come back Complete; a partial
             // census fails the read.
             if (!settings.IsValid() || FarmCensus.Collect(post.GetPosition(),
-                    settings.Radius + 40f, out var census) != FarmCensus.Outcome.Complete) return false;
+                    settings.Radius + 40f, out var census) != FarmCensus.State.Ready) return false;
             var result = new Area
             {
                 Post = post,
@@ -481,7 +481,7 @@ namespace Fenvelor.Planting
                     claim.Revision != record.DataRevision || claim.Payload != payload ||
                     claim.Identity != identity)
                 {
-                    var saved = FarmRecoveryRecord.Peek(record);
+                    var saved = FarmRecoveryRecord.Read(record);
                     claim = new RecoveryClaim
                     {
                         Revision = record.DataRevision,

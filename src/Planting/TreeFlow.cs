@@ -61,8 +61,8 @@ internal static class TreeFlow
             return PlantTrip.Fits(cargo,
                 PlantTreeWork.ReplacementSeed(tree, name => ZNetScene.instance.GetPrefab(name)));
         }
-        // Only the planting step needs a cargo capacity check. Other steps resume straight away.
-        if (tree.Sections[tree.Index].Phase != PlantTreeWork.Step.Planting) return true;
+        // Only a section still waiting to be cut needs a cargo capacity check. Other steps resume straight away.
+        if (tree.Sections[tree.Index].Phase != PlantTreeWork.Stage.Waiting) return true;
         return PlantHarvestCapacity.CanRemainingTree(cargo, tree, out reason);
     }
 

@@ -263,7 +263,7 @@ namespace Fenvelor.Planting
             // an attempt that was replaced after Load reset the request.
             if (id != request || target != postId) return;
             waiting = false;
-            if (outcome == PlantingSettingsNetwork.Outcome.Success)
+            if (outcome == PlantingSettingsNetwork.Outcome.Saved)
             {
                 // Success reloads from the server's settings, which sets a new baseline and clears
                 // the request.

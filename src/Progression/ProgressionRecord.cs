@@ -78,7 +78,7 @@ namespace Fenvelor.Progression
             // CollectPrefab must report Complete. Creating a new record after a partial scan could
             // add a second record beside one that was missed.
             if (global::Fenvelor.Farming.FarmCensus.CollectPrefab(Anchor, 2f, hash, found)
-                != global::Fenvelor.Farming.FarmCensus.CollectStatus.Complete)
+                != global::Fenvelor.Farming.FarmCensus.State.Ready)
             {
                 return null; // incomplete scan: fail closed
             }

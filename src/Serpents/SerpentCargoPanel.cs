@@ -188,7 +188,7 @@ namespace Fenvelor.Serpents
             // Taking needs the item's index in the projection; put sends the player's item and its
             // index is unused.
             if (!put && index < 0) { CancelDrag(); return; }
-            Submit(put ? SerpentNetwork.Action.PutItem : SerpentNetwork.Action.TakeItem, index, amount, put ? item : null);
+            Submit(put ? SerpentNetwork.Action.Put : SerpentNetwork.Action.Take, index, amount, put ? item : null);
         }
 
         private void Submit(SerpentNetwork.Action action, int index, int amount, ItemDrop.ItemData item)

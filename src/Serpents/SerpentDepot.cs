@@ -139,7 +139,7 @@ namespace Fenvelor.Serpents
             List<ZDO> records = new List<ZDO>();
             // An incomplete census returns null rather than a partial answer, so the nearest depot
             // is never picked from only part of the area.
-            if (FarmCensus.CollectPrefab(position, radius, Prefab, records) != FarmCensus.Status.Complete) return null;
+            if (FarmCensus.CollectPrefab(position, radius, Prefab, records) != FarmCensus.State.Ready) return null;
             // Candidates must match radius, access and water depth, and the depot whose identity
             // equals except is skipped. Ties in distance keep census order.
             return records.Where(z => Eligible(z) && Identity(z, out Guid id) && id != except && SerpentRoute.Distance(position, z.GetPosition()) <= radius && FarmSettingsNetwork.HasAccess(z.GetPosition(), player) && WaterPosition(z.GetPosition())).OrderBy(z => SerpentRoute.Distance(position, z.GetPosition())).FirstOrDefault();

@@ -259,7 +259,7 @@ internal static class SerpentFreight
         var body = FarmRecoveryRecord.Instance<SerpentBody>(record);
         if (body && body.HasRiders) return;
 
-        if (s.Phase == SerpentState.FreightStep.Inactive)
+        if (s.Phase == SerpentState.FreightStep.Idle)
         {
             if (!Start(s, record.GetPosition(), SerpentNetwork.Now, out var reason)) { Pause(record, s, reason); return; }
             Save(record, s);

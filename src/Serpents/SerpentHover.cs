@@ -37,10 +37,10 @@ namespace Fenvelor.Serpents
                 // A serpent takes precedence, so a depot is looked up only when the target has no
                 // SerpentBody above it.
                 SerpentDepot depot = !body && target ? target.GetComponentInParent<SerpentDepot>() : null;
-                Transform next = body ? body.transform : depot ? depot.transform : null;
+                Transform hovered = body ? body.transform : depot ? depot.transform : null;
                 // A new subject drops the old materials and renderers before rebuilding. If Build
                 // fails, Hide clears the subject so it is not drawn half-built.
-                if (next != subject) { Hide(); subject = next; if (subject && !Build()) { Hide(); return; } }
+                if (hovered != subject) { Hide(); subject = hovered; if (subject && !Build()) { Hide(); return; } }
             }
             // With no subject, any leftover command buffer is detached so no stale outline stays
             // on the camera.

@@ -229,7 +229,7 @@ namespace Fenvelor.Serpents
             Vector2 up = LocalPoint(Vector2.up, mapImage.uvRect, rect) - origin;
             // During pre-anchor construction show only endpoint guidance; the
             // full 3 km range does not exist until its center is fixed.
-            bool anchored = !draft || route.Step != SerpentPanel.DraftStep.A ||
+            bool anchored = !draft || route.Step != SerpentRoute.SetupStep.DepotA ||
                 route.A.Structure != null;
             for (int i = 1; anchored && i < circle.Length; i++)
                 Add(origin + right * circle[i - 1].x + up * circle[i - 1].y,
@@ -240,10 +240,10 @@ namespace Fenvelor.Serpents
                     origin + right * points[i].x + up * points[i].y, rect, new Color(.4f, 1f, 1f, .95f), 2.5f);
             Place(depotA, origin + right * a.x + up * a.y, rect, anchored);
             Place(depotB, origin + right * b.x + up * b.y, rect,
-                route.Step != SerpentPanel.DraftStep.A);
+                route.Step != SerpentRoute.SetupStep.DepotA);
             // Without an A anchor there is no meaningful range boundary yet.
             if (anchored) Marker(origin + right * a.x + up * a.y, rect, new Color(.75f, 1f, 1f));
-            if (route.Step != SerpentPanel.DraftStep.A)
+            if (route.Step != SerpentRoute.SetupStep.DepotA)
                 Marker(origin + right * b.x + up * b.y, rect, new Color(1f, .82f, .3f));
             foreach (SerpentMapLines chunk in chunks) { chunk.gameObject.SetActive(chunk.Segments.Count != 0); chunk.SetVerticesDirty(); }
             depotA.transform.SetAsLastSibling(); depotB.transform.SetAsLastSibling(); status.transform.SetAsLastSibling();

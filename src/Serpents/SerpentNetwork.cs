@@ -559,7 +559,7 @@ namespace Fenvelor.Serpents
         {
             List<ZDO> candidates = new List<ZDO>();
             if (FarmCensus.CollectPrefab(position, 50f,
-                    "Serpent".GetStableHashCode(), candidates) != FarmBounds.Read.Complete)
+                    "Serpent".GetStableHashCode(), candidates) != FarmCensus.State.Ready)
             {
                 return null;
             }
@@ -899,7 +899,7 @@ namespace Fenvelor.Serpents
                             anchor,
                             Math.Min(p.Value, 80f),
                             p.Key,
-                            found) != FarmBounds.Read.Complete)
+                            found) != FarmCensus.State.Ready)
                     {
                         return unreadable;
                     }
@@ -1266,7 +1266,7 @@ namespace Fenvelor.Serpents
                         SerpentFreight.Current(state).Hold)
                         SerpentFreight.Current(state).Hold = false;
                     c.Feedback = state.TravelMode ==
-                                       SerpentState.Mode.Idle
+                                       SerpentState.Mode.Passenger
                         ? "Ride mode. Ready to ride."
                         : "Carrying cargo. It starts at " +
                           SerpentDepot.Label(

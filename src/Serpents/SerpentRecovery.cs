@@ -217,7 +217,7 @@ internal static class SerpentRecovery
         z.Set(IntentKey, true);
         SerpentFreight.MarkDead(source);
         if (firstIntent) source.Position = __instance.transform.position;
-        _ = SerpentRecord.Save(z, source);
+        SerpentRecord.Save(z, source);
         var body = SerpentBody.Ensure(__instance);
         body?.DetachLocal();
         SerpentTravel.Watch(z);
@@ -276,7 +276,7 @@ internal static class SerpentRecovery
             // Unless the census reports Complete, an unloaded zone could hide an existing cache,
             // so no cache is created.
             if (FarmCensus.CollectPrefab(point, 3F, prefab, nearby)
-                != FarmCensus.State.Complete) return;
+                != FarmCensus.State.Ready) return;
             // Two caches with the same identity make the receipt ambiguous. Nothing is committed
             // until only one remains.
             var cache = UniqueReceipt(nearby, s.Identity, out var ambiguous);
@@ -296,7 +296,7 @@ internal static class SerpentRecovery
                 if (!source.GetBool(IntentKey))
                 {
                     source.Set(IntentKey, true);
-                    _ = SerpentRecord.Save(source, s);
+                    SerpentRecord.Save(source, s);
                 }
                 var inventory = CacheInventory(s.Cargo);
                 cache = ZDOMan.instance.CreateNewZDO(point, prefab);
@@ -331,7 +331,7 @@ internal static class SerpentRecovery
                     // instead of a second cache.
                     s.Cargo = Array.Empty<byte>();
                     s.Phase = SerpentState.FreightStep.Dead;
-                    _ = SerpentRecord.Save(source, s);
+                    SerpentRecord.Save(source, s);
                     break;
             }
             // Opening needs the server to own the cache; a non-owner returns here and a later pass

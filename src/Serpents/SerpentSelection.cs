@@ -169,7 +169,7 @@ internal sealed class SerpentSelection : MonoBehaviour
             SerpentDepotPanel.Open(depot!);
             return;
         }
-        SerpentPanel.Open(body);
+        SerpentBody.OpenPanel?.Invoke(body);
     }
 
     /// <summary>
@@ -236,8 +236,8 @@ internal sealed class SerpentSelection : MonoBehaviour
             SettingsRevision = model!.SettingsRevision, Depot = active.depot, Source = active.source,
             Index = active.replace >= 0 ? active.replace : found,
             Action = found >= 0
-                ? SerpentNetwork.Action.RemoveChest
-                : SerpentNetwork.Action.AddChest
+                ? SerpentNetwork.Action.Remove
+                : SerpentNetwork.Action.Link
         };
         active.pending = command.Request;
         // The revision at send time lets LateUpdate tell when the change has landed in the record.
@@ -343,7 +343,7 @@ internal sealed class SerpentSelection : MonoBehaviour
             next = Time.unscaledTime + 1f;
             ring!.Draw(selected.Anchor, 30f, true);
             renderers.Clear();
-            if (FarmCensus.Collect(selected.Anchor, 30f, out List<ZDO> containers) == BuildRecord.Misses.None)
+            if (FarmCensus.Collect(selected.Anchor, 30f, out List<ZDO> containers) == FarmCensus.State.Ready)
             {
                 // Chests come from the census and the recovery table, so no view is created per chest.
                 foreach (ZDO zdo in containers)

@@ -133,7 +133,7 @@ internal sealed class SerpentState
         if (!Valid()) throw new System.IO.InvalidDataException("Invalid serpent state; original retained");
         // Field order here must match Read exactly; the leading int is the format version.
         ZPackage package = new();
-        package.Write(4);
+        package.Write(5);
         Hauling.HaulerState.WriteGuid(package, Identity);
         package.Write(Body);
         package.Write(OwnerPlayer);
@@ -181,9 +181,9 @@ internal sealed class SerpentState
         {
             ZPackage package = new(bytes);
             int stored = package.ReadInt();
-            // Versions 1 to 4 are accepted; the route reader is given the version to parse older
+            // Versions 1 to 5 are accepted; the route reader is given the version to parse older
             // layouts.
-            if (stored is < 1 or > 4) return null;
+            if (stored is < 1 or > 5) return null;
             SerpentState state = new()
             {
                 Identity = Hauling.HaulerState.ReadGuid(package), Body = package.ReadZDOID(),

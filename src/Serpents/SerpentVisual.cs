@@ -41,7 +41,7 @@ namespace Fenvelor.Serpents
                     // were found.
                     if (!timber || !bronze || !rune)
                     {
-                        var originalSaddle = FarmUpgradeRegistration.Asset<GameObject>(FarmUpgradeCatalog.Saddle,
+                        var originalSaddle = FarmUpgradeRegistration.Asset<GameObject>(0,
                             "visual.prefab");
                         var source = originalSaddle.GetComponentsInChildren<Renderer>(true)
                             .SelectMany(r => r.sharedMaterials).Where(m => m).Distinct().ToArray();

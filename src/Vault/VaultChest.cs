@@ -343,7 +343,7 @@ namespace Fenvelor.Vault
             for (int i = 0; i < VaultRegistration.UpgradeNames.Length; i++)
             {
                 // One search per upgrade type; any incomplete search drops the whole refresh.
-                if (Farming.FarmCensus.CollectPrefab(transform.position, 5f, VaultRegistration.UpgradeNames[i].GetStableHashCode(), loaded) != Farming.FarmCensus.Outcome.Collected) { return; }
+                if (Farming.FarmCensus.CollectPrefab(transform.position, 5f, VaultRegistration.UpgradeNames[i].GetStableHashCode(), loaded) != Farming.FarmCensus.State.Ready) { return; }
                 // Only an upgrade linked to this chest's own identity counts.
                 if (loaded.Any(record => record != null && record.IsValid() && record.GetString("fenvelor.vault.upgrade.vault.v1", "") == identity)) { lent.Add(i + 1); }
             }

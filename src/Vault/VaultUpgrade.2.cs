@@ -40,6 +40,22 @@ internal sealed class VaultUpgrade : MonoBehaviour, Hoverable
 
     private void Reject() { if (GetComponent<WearNTear>() is { } w) w.Destroy(); }   // refund
 
+    bool Placed => view && view.IsValid() && !view.m_ghost;
+
+    /// <summary>Every loaded Deephold within reach of the position.</summary>
+    internal static List<VaultChest> InReach(Vector3 position)
+        => VaultChest.Loaded.Where(v => v && v.Zdo != null && (v.transform.position - position).sqrMagnitude <= VaultRules.Reach * VaultRules.Reach).ToList();
+
+    /// <summary>Placed upgrades within reach of the Deephold, at most 12.</summary>
+    internal static Transform[] VisualTargets(VaultChest vault)
+        => Loaded.Where(u => u && u.isActiveAndEnabled && u.Placed
+            && (u.transform.position - vault.transform.position).sqrMagnitude <= VaultRules.Reach * VaultRules.Reach)
+           .Select(u => u.transform).Take(12).ToArray();
+
+    /// <summary>Loaded Deepholds within reach of the position, at most 12.</summary>
+    internal static Transform[] Served(Vector3 position)
+        => InReach(position).Select(v => v.transform).Take(12).ToArray();
+
     /// <summary>The Deephold this one is bound to.</summary>
     internal VaultChest BoundVault()
     {
@@ -78,7 +94,7 @@ internal sealed class VaultUpgrade : MonoBehaviour, Hoverable
     {
         List<ZDO> found = new();
         // If the census does not return Ok, the piece counts as a duplicate and is rejected.
-        if (Farming.FarmCensus.CollectPrefab(near, 5f, VaultRegistration.UpgradeNames[level - 1].GetStableHashCode(), found) != Farming.CensusResult.Ok) return true;
+        if (Farming.FarmCensus.CollectPrefab(near, 5f, VaultRegistration.UpgradeNames[level - 1].GetStableHashCode(), found) != Farming.FarmCensus.State.Ready) return true;
         // Its own record is skipped, so a piece never counts itself as a copy.
         return found.Any(z => z != null && z.IsValid() && z.m_uid != except && z.GetString(BindingKey) == identity);
     }

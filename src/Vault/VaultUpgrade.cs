@@ -20,21 +20,6 @@ namespace Fenvelor.Vault
 
         void Awake() { view = GetComponent<ZNetView>(); Loaded.Add(this); }
         void OnDestroy() { Loaded.Remove(this); }
-        bool Placed => view && view.IsValid() && !view.m_ghost;
-
-        /// <summary>Every loaded Deephold within reach of the position.</summary>
-        internal static List<VaultChest> InReach(Vector3 position)
-            => VaultChest.Loaded.Where(v => v && v.Zdo != null && (v.transform.position - position).sqrMagnitude <= VaultRules.Reach * VaultRules.Reach).ToList();
-
-        /// <summary>Placed upgrades within reach of the Deephold, at most 12.</summary>
-        internal static Transform[] VisualTargets(VaultChest vault)
-            => Loaded.Where(u => u && u.isActiveAndEnabled && u.Placed
-                && (u.transform.position - vault.transform.position).sqrMagnitude <= VaultRules.Reach * VaultRules.Reach)
-               .Select(u => u.transform).Take(12).ToArray();
-
-        /// <summary>Loaded Deepholds within reach of the position, at most 12.</summary>
-        internal static Transform[] Served(Vector3 position)
-            => InReach(position).Select(v => v.transform).Take(12).ToArray();
 
         /// <summary>True when an existing same-level Upgrade already covers every Deephold this one could reach.</summary>
         internal static bool Redundant(int level, List<VaultChest> vaults)

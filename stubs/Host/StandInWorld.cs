@@ -1,0 +1,178 @@
+// Stand-in for the host's world set-up (the example and tests call it; src/ never does): one machine that is server and local client,
+// blank vanilla prefabs (no art) with the components the plug-in requires of them, a local player and the console.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using Jotunn.Managers;
+using UnityEngine;
+
+public static partial class StandInWorld
+{
+    // Plain materials and foods the plug-in names in its recipes, costs and lookups.
+    public static readonly string[] Items =
+    {
+        "AncientSeed", "Barley", "BarleyFlour", "BeechSeeds", "BlackCore", "BlackMarble", "BlackMetal", "Blueberries", "BoneFragments", "Bread", "Bronze",
+        "Carrot", "CarrotSeeds", "Chain", "Cloudberry", "Coal", "Copper", "CopperOre", "Crystal", "Dandelion", "DeerHide", "DeerMeat", "Eitr", "ElderBark",
+        "Entrails", "Fiddleheadfern", "FineWood", "FishingBait", "Flint", "FreezeGland", "GoblinTotem", "GreydwarfEye", "Guck", "Honey", "Iron", "IronNails",
+        "IronOre", "Kale", "LeatherScraps", "LinenThread", "Lingonberry", "LoxPelt", "Mushroom", "MushroomJotunPuffs", "MushroomSmokePuff", "Oat",
+        "OatmealLingonberryJam", "Obsidian", "Onion", "Ooze", "Poteitr", "QueensJam", "Raspberry", "RawMeat", "Resin", "RoundLog", "Sausages",
+        "ScorchingMedley", "Silver", "SilverOre", "Stone", "SurtlingCore", "Tar", "Thistle", "Tin", "TinOre", "TrophyBoar", "TurnipSeeds", "Vineberry",
+        "WitheredBone", "WolfPelt", "Wood", "YggdrasilWood",
+        "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12",
+    };
+    public static readonly string[] Weapons = { "SwordBronze", "AxeBronze", "PickaxeBronze", "PickaxeIron", "Club" };
+    public static readonly string[] KeyItems = { "CryptKey" };
+    // Tools that build from a piece table, with the table's name.
+    public static readonly (string tool, string table)[] Tools = { ("Hammer", "_HammerPieceTable"), ("Cultivator", "_CultivatorPieceTable"), ("Hoe", "_HoePieceTable") };
+    public static readonly string[] Pieces = { "wood_pole", "stone_pillar", "piece_cartographytable", "piece_dvergr_lantern_pole", "piece_sharpstakes", "piece_brazierfloor01" };
+    public static readonly string[] Fires = { "fire_pit" };
+    public static readonly string[] Wards = { "guard_stone" };
+    public static readonly string[] Chests = { "piece_chest_wood", "piece_chest" };
+    public static readonly string[] Stations = { "piece_workbench", "forge", "piece_cauldron", "piece_stonecutter" };
+    public static readonly string[] Saplings = { "sapling_carrot", "sapling_turnip", "sapling_onion", "sapling_barley", "sapling_flax", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "FirTree_Sapling", "PineTree_Sapling" };
+    public static readonly string[] Bushes = { "RaspberryBush", "BlueberryBush", "CloudberryBush", "LingonberryBush", "Pickable_Mushroom", "Pickable_Dandelion" };
+    public static readonly string[] Monsters = { "Wraith", "Draugr", "Greydwarf", "Skeleton" };
+    public static readonly string[] Tameables = { "Boar", "Wolf", "Lox" };
+    public static readonly string[] Young = { "Boar_piggy", "Wolf_cub", "Lox_Calf" };
+    public static readonly string[] Animals = { "Deer" };
+
+    public static GameObject Root { get; private set; }
+    public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
+
+    public static void Start()
+    {
+        new ZDOMan();
+        new ZRoutedRpc(true);
+        new WorldGenerator(0);
+        Root = new GameObject("_GameMain");
+        UnityEngine.Object.DontDestroyOnLoad(Root);
+        foreach (Type type in new[] { typeof(ZNet), typeof(ZNetScene), typeof(ObjectDB), typeof(ZoneSystem), typeof(EnvMan), typeof(Game), typeof(RandEventSystem), typeof(DungeonDB), typeof(DLCMan), typeof(Pathfinding) })
+            Root.AddComponent(type);
+
+        var prefabs = new GameObject("_VanillaPrefabs");
+        prefabs.SetActive(false);
+        prefabs.transform.SetParent(Root.transform, false);
+        var tables = new Dictionary<string, PieceTable>();
+        foreach (var (tool, tableName) in Tools)
+        {
+            var table = new GameObject(tableName);
+            table.transform.SetParent(prefabs.transform, false);
+            tables[tool] = table.AddComponent<PieceTable>();
+            tables[tool].m_useCategories = tool == "Hammer";
+            Item(prefabs, tool, ItemDrop.ItemData.ItemType.Tool, 1).m_itemData.m_shared.m_buildPieces = tables[tool];
+        }
+        foreach (string name in Items) Item(prefabs, name, ItemDrop.ItemData.ItemType.Material, 50);
+        foreach (string name in Weapons) Item(prefabs, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+        foreach (string name in KeyItems) Item(prefabs, name, ItemDrop.ItemData.ItemType.Misc, 1);
+        foreach (string name in Pieces) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear)));
+        foreach (string name in Fires) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(Fireplace)));
+        foreach (string name in Wards) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(PrivateArea)));
+        foreach (string name in Chests) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(Container)));
+        foreach (string name in Stations)
+        {
+            GameObject station = Piece(prefabs, name, typeof(WearNTear), typeof(CraftingStation));
+            station.GetComponent<CraftingStation>().m_name = name;
+            station.GetComponent<Piece>().m_category = global::Piece.PieceCategory.Crafting;
+            tables["Hammer"].m_pieces.Add(station);
+        }
+        foreach (Piece.PieceCategory category in new[] { global::Piece.PieceCategory.Misc, global::Piece.PieceCategory.Crafting, global::Piece.PieceCategory.BuildingWorkbench, global::Piece.PieceCategory.BuildingStonecutter, global::Piece.PieceCategory.Furniture })
+        {
+            tables["Hammer"].m_categories.Add(category);
+            tables["Hammer"].m_categoryLabels.Add(category.ToString());
+        }
+        foreach (string name in Saplings) tables["Cultivator"].m_pieces.Add(Piece(prefabs, name, typeof(Plant)));
+        foreach (string name in Bushes) Prefab(prefabs, name, typeof(Pickable));
+        foreach (string name in Monsters) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
+        foreach (string name in Tameables) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
+        foreach (string name in Young) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Growup));
+        foreach (string name in Animals) Creature(prefabs, name, typeof(Character), typeof(AnimalAI), typeof(CharacterDrop));
+        ObjectDB.instance.UpdateRegisters();
+
+        var gui = new GameObject("_GameGUI");
+        UnityEngine.Object.DontDestroyOnLoad(gui);
+        foreach (Type type in new[] { typeof(Hud), typeof(MessageHud), typeof(InventoryGui), typeof(Minimap), typeof(KeyHints), typeof(EnemyHud), typeof(UnifiedPopup), typeof(TextInput) })
+            gui.AddComponent(type);
+        new GameObject("_GameCamera", typeof(Camera), typeof(GameCamera));
+        GUIManager.CustomGUIFront = new GameObject("CustomGUIFront", typeof(RectTransform));
+        GUIManager.CustomGUIBack = new GameObject("CustomGUIBack", typeof(RectTransform));
+        new GameObject("Console").AddComponent<Console>();
+
+        var player = new GameObject("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider));
+        player.AddComponent<Player>().SetPlayerID(Game.instance.GetPlayerProfile().GetPlayerID(), Game.instance.GetPlayerProfile().GetName());
+        player.GetComponent<Player>().SetLocalPlayer();
+    }
+
+    private static GameObject Prefab(GameObject parent, string name, params Type[] components)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        go.AddComponent<ZNetView>();
+        foreach (Type type in components) go.AddComponent(type);
+        ZNetScene.instance.m_prefabs.Add(go);
+        ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
+        return go;
+    }
+    private static ItemDrop Item(GameObject parent, string name, ItemDrop.ItemData.ItemType type, int stack)
+    {
+        GameObject go = Prefab(parent, name, typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
+        var drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData.m_shared.m_name = name;
+        drop.m_itemData.m_shared.m_itemType = type;
+        drop.m_itemData.m_shared.m_maxStackSize = stack;
+        drop.m_itemData.m_dropPrefab = go;
+        ObjectDB.instance.m_items.Add(go);
+        return drop;
+    }
+    private static GameObject Piece(GameObject parent, string name, params Type[] components)
+    {
+        GameObject go = Prefab(parent, name, components.Prepend(typeof(Piece)).ToArray());
+        go.GetComponent<Piece>().m_name = name;
+        return go;
+    }
+    private static GameObject Creature(GameObject parent, string name, params Type[] components)
+    {
+        GameObject go = Prefab(parent, name, new[] { typeof(Rigidbody), typeof(CapsuleCollider) }.Concat(components).ToArray());
+        go.GetComponent<Character>().m_name = name;
+        return go;
+    }
+
+    public static List<BaseUnityPlugin> LoadPlugin(Assembly assembly)
+    {
+        List<BaseUnityPlugin> loaded = Chainloader.LoadPlugins(assembly);
+        Plugins.AddRange(loaded);
+        return loaded;
+    }
+
+    // In the game's order: the vanilla prefabs are loaded, then the custom prefabs, items and pieces are registered.
+    public static void RaiseJotunnEvents()
+    {
+        PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
+        PrefabManager.Instance.RaisePrefabsRegistered();
+        ItemManager.Instance.RaiseItemsRegistered();
+        PieceManager.Instance.RaisePiecesRegistered();
+    }
+
+    public static void RunFrames(int n)
+    {
+        for (int i = 0; i < n; i++) StandInLoop.RunFrame();
+    }
+
+    public static void RunCommand(string line) => Console.instance.TryRunCommand(line);
+
+    public static void Stop()
+    {
+        foreach (BaseUnityPlugin plugin in Plugins) if (plugin) UnityEngine.Object.Destroy(plugin.gameObject);
+        Plugins.Clear();
+        StandInLoop.Reset();
+        Chainloader.PluginInfos.Clear();
+        PrefabManager.Instance.Reset();
+        ItemManager.Instance.Reset();
+        PieceManager.Instance.Reset();
+        CommandManager.Instance.CustomCommands.Clear();
+        GUIManager.CustomGUIFront = GUIManager.CustomGUIBack = null;
+        Root = null;
+    }
+}
