@@ -19,7 +19,9 @@ internal static class Program
         {
             if (line.Trim().Length == 0) continue;
             System.Console.WriteLine("> " + line);
-            StandInWorld.RunCommand(line);
+            // In the game a command that throws is logged and play goes on.
+            try { StandInWorld.RunCommand(line); }
+            catch (Exception e) { System.Console.WriteLine(e); }
             StandInWorld.RunFrames(10);
         }
         StandInWorld.Stop();

@@ -257,9 +257,11 @@ internal sealed class FarmSpiritTravel:MonoBehaviour
         {
             if(harvestTarget==null||!harvestTarget.IsValid())return;
             Character animal=FarmRecoveryRecord.Instance<Character>(harvestTarget);
-            if(!animal||animal.IsDead()||animal.GetHealth()<=0)return;
-            travelRadius=WorkRadius(currentJob,travelRadius,post.transform.position,transform.position,Position(animal)+Vector3.up*1.2f);
-            home=ApproachTarget(Position(animal),post.transform.position,travelRadius);
+            // An egg target has no Character; the spirit flies to the egg's own position.
+            if(animal?(animal.IsDead()||animal.GetHealth()<=0):!FarmEggs.IsEgg(harvestTarget))return;
+            Vector3 target=animal?Position(animal):harvestTarget.GetPosition();
+            travelRadius=WorkRadius(currentJob,travelRadius,post.transform.position,transform.position,target+Vector3.up*1.2f);
+            home=ApproachTarget(target,post.transform.position,travelRadius);
         }
         else if(harvest.Phase==FarmHarvestState.Step.Carrying)
         {

@@ -176,7 +176,7 @@ namespace Fenvelor.Fishing {
       // Each post ticks at most every 0.1 s, and only once it has a storage identity.
       if (now < track.NextTick || !FarmStorage.Identity(post, PostKey, out Guid identity)) return;
       track.NextTick = now + 0.1f;
-      // The record id list is refreshed every 10 s. Records in Load or Dead are skipped each tick.
+      // The record id list is refreshed every 10 s. Records in Vacant or Dead are skipped each tick.
       if (track.Records == null || now - track.RecordsAt > 10f) {
         track.Records = FishingRecord.Slots(post).Where(r => r != null).Select(r => r.m_uid).ToArray();
         track.RecordsAt = now;
@@ -185,7 +185,7 @@ namespace Fenvelor.Fishing {
       foreach (ZDOID id in track.Records) {
         ZDO record = ZDOMan.instance.GetZDO(id);
         FishingState state = FishingRecord.Peek(record);
-        if (record != null && state != null && state.Phase != FishingState.Step.Load
+        if (record != null && state != null && state.Phase != FishingState.Step.Vacant
             && state.Phase != FishingState.Step.Dead) entries.Add(new Entry {
           Record = record, State = state, Worker = FishingRecord.Worker(record, state)
         });

@@ -103,7 +103,7 @@ internal sealed class FishingAttachment:MonoBehaviour, Hoverable
         if(chosen.Length>0&&chosen!=zdo.GetString(IdentityKey))
         {
           List<ZDO>peers=[];
-          if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[Kind].GetStableHashCode(),peers)==global::Fenvelor.Farming.FarmCensus.OverflowError.None&&
+          if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[Kind].GetStableHashCode(),peers)==global::Fenvelor.Farming.FarmCensus.State.Ready&&
             peers.Any(z=>z!=null&&z.IsValid()&&z.GetString(IdentityKey)==chosen))Reject();
         }
       }
@@ -152,7 +152,7 @@ internal sealed class FishingAttachment:MonoBehaviour, Hoverable
     List<ZDO>peers=[];
     // An overflowing census counts as a duplicate, so placing or binding is refused rather than
     // risk a second copy.
-    if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.transform.position,Reach,Prefabs[kind].GetStableHashCode(),peers)!=global::Fenvelor.Farming.FarmCensus.OverflowError.None)return true;
+    if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.transform.position,Reach,Prefabs[kind].GetStableHashCode(),peers)!=global::Fenvelor.Farming.FarmCensus.State.Ready)return true;
     return peers.Any(z=>z!=null&&z.IsValid()&&z.m_uid!=except&&z.GetString(BindingKey)==identity);
   }
   internal static void RefreshPost(ZDO post)
@@ -163,7 +163,7 @@ internal sealed class FishingAttachment:MonoBehaviour, Hoverable
     for(var kind=0;kind<Kinds;kind++)
     {
       // On overflow this kind is skipped and keeps its previous state.
-      if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[kind].GetStableHashCode(),peers)!=global::Fenvelor.Farming.FarmCensus.OverflowError.None)continue;
+      if(global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),Reach,Prefabs[kind].GetStableHashCode(),peers)!=global::Fenvelor.Farming.FarmCensus.State.Ready)continue;
       var sorted=peers.Where(z=>z!=null&&z.IsValid()&&z.GetString(BindingKey)==identity).OrderBy(z=>z.GetString(IdentityKey),StringComparer.Ordinal).ToArray();
       var saved=post.GetString(ChosenKey(kind));
       var wasActive=post.GetBool(EffectKey(kind));
@@ -216,7 +216,7 @@ internal sealed class FishingAttachment:MonoBehaviour, Hoverable
   static bool HasTombstone(ZDO post,string identity)
   {
     List<ZDO>records=[];
-    return global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),2,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),records)==global::Fenvelor.Farming.FarmCensus.OverflowError.None&&
+    return global::Fenvelor.Farming.FarmCensus.CollectPrefab(post.GetPosition(),2,"Fenvelor_FarmHarvestAllowance".GetStableHashCode(),records)==global::Fenvelor.Farming.FarmCensus.State.Ready&&
       records.Any(r=>r!=null&&r.IsValid()&&r.GetString(DestroyedKey)==identity&&r.GetString(BindingKey)==post.GetString("fenvelor.fishing.post.v1"));
   }
   internal static string Describe(ZDO post){return string.Join("\n\n",Enumerable.Range(0,Kinds).Select(i=>Names[i]+" — "+(Active(post,i)?"Connected":"Not connected")));}

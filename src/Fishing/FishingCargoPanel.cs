@@ -7,7 +7,7 @@ using Fenvelor.Hauling;
 using Fenvelor.Mining;
 using Fenvelor.Serpents;
 using Fenvelor.Upkeep;
-using Fenvelor.Upkeep.Protection; using Fenvelor.Guarding;
+using Fenvelor.Guarding;
 using Fenvelor.Foraging;
 using Fenvelor.Building;
 using HarmonyLib;

@@ -65,10 +65,10 @@ internal sealed class FishingCastingVisual : MonoBehaviour
     internal static bool Target(FishingState state, out Vector3 point)
     {
         point = Vector3.zero; FishingState.Job job = state?.Current;
-        // A line is shown only during the Cast phase of a Net job, and only at a spot the census
+        // A line is shown only during the Cast phase of a Cast job, and only at a spot the census
         // accepts.
         if (job == null || state.Phase != FishingState.Step.Cast ||
-            job.Kind != FishingState.JobKind.Net) return false;
+            job.Kind != FishingState.Task.Cast) return false;
         point = job.Spot; return FarmCensus.Point(point).IsValid;
     }
 

@@ -196,7 +196,7 @@ namespace Fenvelor.Fishing
 
         private static Button Cross(Transform parent, float x, float y, Action clicked)
         {
-            Button button = HaulerUI.Button(parent, "✕", x, y, 36f, clicked, size: 32f);
+            Button button = HaulerUI.Button(parent, "✕", x, y, 36f, clicked, 32f);
             button.GetComponentInChildren<Text>().color = HaulerPanel.Cross;
             return button;
         }

@@ -48,11 +48,11 @@ sealed class FishingRecord : MonoBehaviour {
   internal static ZDO Find(Vector3 anchor, Guid slot) => FarmStorage.Find(anchor, 2f, IdentityKey, slot, Prefab);
   internal static ZDO Post(FishingState s) => FarmStorage.Find(s.Anchor, 2f, "fenvelor.fishing.post.v1", s.Post, "Fenvelor_FishingPost".GetStableHashCode());
   /// <summary>
-  /// The spawned connection alone is not trusted. The target must be a spirit whose worker marker
+  /// The target connection alone is not trusted. The target must be a spirit whose worker marker
   /// equals s.Worker, otherwise null is returned.
   /// </summary>
   internal static ZDO Worker(ZDO record, FishingState s) {
-    var w = record == null ? null : ZDOMan.instance?.GetZDO(record.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
+    var w = record == null ? null : ZDOMan.instance?.GetZDO(record.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target));
     return w != null && w.GetPrefab() == "Fenvelor_FishingSpirit".GetStableHashCode() && w.GetString("fenvelor.fishing.worker.v1", "") == s.Worker.ToString("N") ? w : null;
   }
   internal static ZDO For(FishingSpirit spirit) {

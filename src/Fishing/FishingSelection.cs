@@ -248,7 +248,7 @@ namespace Fenvelor.Fishing
                 // left.
                 if (outputs != null && (index >= 0 || outputs.Chests.Count < 6) &&
                     FarmCensus.Collect(player.transform.position, 40f,
-                        out List<ZDO> chests) == FarmCensus.Status.Complete)
+                        out List<ZDO> chests) == FarmCensus.State.Ready)
                 {
                     foreach (ZDO chest in chests)
                     {

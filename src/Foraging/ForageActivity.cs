@@ -145,7 +145,7 @@ namespace Fenvelor.Foraging
             foreach (ZDOID id in track.Records)
             {
                 ZDO record = ZDOMan.instance.GetZDO(id); ForageState state = ForageRecord.Peek(record);
-                if (record != null && state != null && state.Phase != ForageState.Step.Idle && state.Phase != ForageState.Step.Dead) entries.Add(new Entry { Record = record, State = state, Worker = ForageRecord.Worker(record, state) });
+                if (record != null && state != null && state.Phase != ForageState.Step.Vacant && state.Phase != ForageState.Step.Dead) entries.Add(new Entry { Record = record, State = state, Worker = ForageRecord.Worker(record, state) });
             }
             foreach (Entry entry in entries)
             {

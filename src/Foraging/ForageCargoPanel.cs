@@ -145,7 +145,7 @@ internal sealed class ForageCargoPanel : MonoBehaviour {
 
   private void Submit(ForageNetwork.Action action, int index, int amount, ItemDrop.ItemData item) {
     if (!leased || pending != Guid.Empty || amount <= 0) return;
-    var u = ForageRecord.For(worker), s=ForageRecord.Read(u);
+    var u = ForageRecord.For(worker); var s=ForageRecord.Read(u);
     // The move must be built against the revision on screen, because a newer revision means the
     // projection may be stale.
     if (s == null || s.Revision != revision || s.Pending) { CancelDrag(); Say("Inventory changed. Select the stack again."); return; }
@@ -167,7 +167,7 @@ internal sealed class ForageCargoPanel : MonoBehaviour {
     // Closes on death, a hidden inventory, a missing worker or network, or more than 8 m between
     // player and worker (compared squared, 64).
     if (!worker || !ZNet.instance || !player || player.IsDead() || worker.GetComponent<Character>().IsDead() || !gui || !InventoryGui.IsVisible() || (player.transform.position-worker.transform.position).sqrMagnitude > 8*8) { Destroy(gameObject); return; }
-    var record = ForageRecord.For(worker), s=ForageRecord.Read(record); if (s==null) return;
+    var record = ForageRecord.For(worker); var s=ForageRecord.Read(record); if (s==null) return;
     // The lease is renewed every 2 s and a granted lease lasts 7 s, so up to two missed renewals
     // still leave it active.
     if (Time.unscaledTime >= nextLease) { nextLease=Time.unscaledTime+2; ForageNetwork.Instance?.Request(Command(ForageNetwork.Action.Open,s,record)); }

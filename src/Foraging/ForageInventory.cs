@@ -61,7 +61,7 @@ internal static class ForageInventory {
     bool put=c.Action==ForageNetwork.Action.Put, player=!put && c.Index<5;
     // A put is refused once cargo holds more than 10 stacks. Cargo room is max(10, count) slots,
     // and kept items get 5.
-    var cargo=FarmCargo.Unpack(s.Cargo), held=FarmCargo.Unpack(s.Held); if (put && cargo.Count>10) return null;
+    var cargo=FarmCargo.Unpack(s.Cargo); var held=FarmCargo.Unpack(s.Held); if (put && cargo.Count>10) return null;
     var list=player?held:cargo;
     var bag=HaulerWork.Bag(list,player?5:Math.Max(10,cargo.Count));
     var remote=FarmCargo.CopyInventory(inventory); List<ItemDrop.ItemData> moved;

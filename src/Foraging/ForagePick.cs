@@ -23,7 +23,7 @@ namespace Fenvelor.Foraging
         private static Harmony patches;
 
         /// <summary>
-        /// Chest jobs have their own transaction flow. Any job already past Testing resumes in
+        /// Chest jobs have their own transaction flow. Any job already past Stage.None resumes in
         /// Settle instead of starting over, so a reservation or roll that was saved earlier is
         /// finished and not repeated.
         /// </summary>
@@ -37,7 +37,7 @@ namespace Fenvelor.Foraging
             }
 
             ZDO target = ZDOMan.instance.GetZDO(j.Target);
-            if (j.Stage != ForageState.Stage.Testing)
+            if (j.Stage != ForageState.Stage.None)
             {
                 Settle(record, s, c, target);
                 return;
@@ -46,7 +46,7 @@ namespace Fenvelor.Foraging
             {
                 return;
             }
-            // A target that vanishes while still at Testing has nothing reserved or rolled, so the
+            // A target that vanishes while still at Stage.None has nothing reserved or rolled, so the
             // job simply ends.
             if (target == null)
             {

@@ -556,7 +556,7 @@ internal sealed class ForageSelection : MonoBehaviour
             // In open mode nothing is outlined once six chests are linked. Slot mode can always
             // replace its slot.
             if (state != null && (index >= 0 || state.Chests.Count < 6) &&
-                FarmCensus.Collect(player.transform.position, 40f, out var nearby) == FarmCensus.Status.Complete)
+                FarmCensus.Collect(player.transform.position, 40f, out var nearby) == FarmCensus.State.Ready)
                 foreach (var other in nearby)
                 {
                     // At most 256 renderers are gathered, capping the outline work.

@@ -234,7 +234,7 @@ internal sealed class MiningNetwork : MonoBehaviour
         if (zdo.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_MiningPost"))
         { MiningRecord.EnsureSlots(zdo); return; }
         MiningState state = MiningRecord.Peek(zdo);
-        if (state == null || state.Phase == MiningState.Step.Idle
+        if (state == null || state.Phase == MiningState.Step.Vacant
             || state.Phase == MiningState.Step.Dead
             || Busy(zdo.m_uid)) return;
 

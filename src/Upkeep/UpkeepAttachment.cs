@@ -117,7 +117,7 @@ namespace Fenvelor.Upkeep
                                 host.GetPosition(),
                                 Reach,
                                 StringExtensionMethods.GetStableHashCode(Prefabs[Kind]),
-                                branches) == FarmCensus.Status.Complete &&
+                                branches) == FarmCensus.State.Ready &&
                             branches.Any(z => z != null && z.IsValid() &&
                                 z.GetString(IdentityKey) == chosen)) Reject();
                     }
@@ -196,7 +196,7 @@ namespace Fenvelor.Upkeep
             // chime rather than allowing a second one.
             if (FarmCensus.CollectPrefab(post.transform.position, Reach,
                     StringExtensionMethods.GetStableHashCode(Prefabs[kind]), found) !=
-                FarmCensus.Status.Complete) return true;
+                FarmCensus.State.Ready) return true;
             return found.Any(z => z != null && z.IsValid() &&
                 z.m_uid != except && z.GetString(BindingKey) == identity);
         }
@@ -214,7 +214,7 @@ namespace Fenvelor.Upkeep
                 // An incomplete census leaves both flags for this kind untouched.
                 if (FarmCensus.CollectPrefab(post.GetPosition(), Reach,
                         StringExtensionMethods.GetStableHashCode(Prefabs[kind]), found) !=
-                    FarmCensus.Status.Complete) continue;
+                    FarmCensus.State.Ready) continue;
                 // Ordinal order by identity makes the fallback choice the same on every peer.
                 ZDO[] branches = found.Where(z => z != null && z.IsValid() &&
                     z.GetString(BindingKey) == identity).OrderBy(
@@ -280,7 +280,7 @@ namespace Fenvelor.Upkeep
             List<ZDO> found = new List<ZDO>();
             return FarmCensus.CollectPrefab(post.GetPosition(), 2f,
                 StringExtensionMethods.GetStableHashCode("Fenvelor_FarmHarvestAllowance"), found) ==
-                    FarmCensus.Status.Complete &&
+                    FarmCensus.State.Ready &&
                 found.Any(r => r != null && r.IsValid() &&
                     r.GetString(DestroyedKey) == identity &&
                     r.GetString(BindingKey) ==

@@ -89,7 +89,7 @@ namespace Fenvelor.Upkeep
         {
             // Cargo slots are sent offset by 5, and Recover sends 0. A stored item is not in the
             // projection, so its index is -1 and 4 is sent.
-            int index=projection.GetAllItems().IndexOf(item); if(!put&&index<0){CancelDrag();return;} Submit(put?UpkeepNetwork.Action.Store:UpkeepNetwork.Action.Take,index+5,amount,put?item:null);
+            int index=projection.GetAllItems().IndexOf(item); if(!put&&index<0){CancelDrag();return;} Submit(put?UpkeepNetwork.Action.Put:UpkeepNetwork.Action.Take,index+5,amount,put?item:null);
         }
         private void Recover() => Submit(UpkeepNetwork.Action.Take,0,int.MaxValue,null);
         private void Submit(UpkeepNetwork.Action action,int index,int amount,ItemDrop.ItemData item)
@@ -101,7 +101,7 @@ namespace Fenvelor.Upkeep
             // Prepare is a local dry run, and null means no room. Pending is set before the
             // request so repeated clicks are ignored, and it is cleared again if the request
             // cannot be sent.
-            Inventory after=UpkeepInventory.Prepare(s,Player.m_localPlayer.GetInventory(),c); if(after==null){Say("No room. Split the stack or free a slot.");return;} pending=c.Request;status.text="Finishing a move...";if(!UpkeepNetwork.Instance||!UpkeepNetwork.Instance.Request(c)){pending=Guid.Empty;Say("No connection. Nothing was moved.");}
+            var after=UpkeepInventory.Prepare(s,Player.m_localPlayer.GetInventory(),c); if(after==null){Say("No room. Split the stack or free a slot.");return;} pending=c.Request;status.text="Finishing a move...";if(!UpkeepNetwork.Instance||!UpkeepNetwork.Instance.Request(c)){pending=Guid.Empty;Say("No connection. Nothing was moved.");}
         }
         private UpkeepNetwork.Command Command(UpkeepNetwork.Action action,UpkeepState s,ZDO record)=>new UpkeepNetwork.Command{Request=Guid.NewGuid(),Action=action,Subject=record.m_uid,WorkerToken=s.Worker,Session=session,Revision=s.Revision,Source=true};
         private void Update()

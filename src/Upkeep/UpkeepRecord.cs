@@ -101,8 +101,8 @@ namespace Fenvelor.Upkeep
             ZDO worker = record == null || ZDOMan.instance == null
                 ? null
                 : ZDOMan.instance.GetZDO(
-                    record.GetConnectionZDOID(ZDOExtraData.ConnectionType.Target));
-            // The target connection alone is not trusted. The linked object must also be a spirit
+                    record.GetConnectionZDOID(ZDOExtraData.ConnectionType.Spawned));
+            // The spawned connection alone is not trusted. The linked object must also be a spirit
             // whose worker token matches this state, otherwise null is returned.
             if (worker == null ||
                 worker.GetPrefab() != UpkeepRegistration.SpiritName.GetStableHashCode() ||

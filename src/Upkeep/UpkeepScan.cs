@@ -524,7 +524,7 @@ namespace Fenvelor.Upkeep
                 var state = UpkeepOutputs.Of(post);
                 // A full bank only needs telling which ones to unlink, so skip the scene then.
                 if (state != null && (index >= 0 || state.Chests.Count < 6) &&
-                    FarmCensus.Collect(player.transform.position, 40f, out var chests) == FarmCensus.Outcome.Complete)
+                    FarmCensus.Collect(player.transform.position, 40f, out var chests) == FarmCensus.State.Ready)
                     foreach (var prefab in chests)
                     {
                         // At most 256 renderers are highlighted.

@@ -67,7 +67,7 @@ namespace Fenvelor.Upkeep
         {
             // Dead slots can be resummoned too, but only once nothing they carried is left to
             // recover.
-            return s != null && (s.Phase == UpkeepState.Step.Summoning || s.Phase == UpkeepState.Step.Dead) &&
+            return s != null && (s.Phase == UpkeepState.Step.Vacant || s.Phase == UpkeepState.Step.Dead) &&
                 FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held) && !s.Pending;
         }
 
@@ -361,7 +361,7 @@ namespace Fenvelor.Upkeep
             var job = new UpkeepState.Job
             {
                 Operation = Guid.NewGuid(),
-                Kind = n.Fire ? UpkeepState.Task.FeedOwn : UpkeepState.Task.Repair,
+                Kind = n.Fire ? UpkeepState.Task.Refuel : UpkeepState.Task.Repair,
                 Center = n.At,
                 Target = n.Target,
                 Fuel = n.Fuel,

@@ -31,8 +31,8 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
-        public BepInPluginAttribute(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
+        public System.Version Version { get; }
+        public BepInPluginAttribute(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new System.Version(Version); }
     }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public partial class BepInDependencyAttribute : Attribute

@@ -232,6 +232,10 @@ public partial class Humanoid : Character
     {
         if (inventory == null) inventory = m_inventory;
         if (!inventory.ContainsItem(item)) return;
+        // Used on what the player looks at: the hovered object's Interactable takes it first.
+        GameObject hover = !fromInventoryGui && this is Player player ? player.GetHoverObject() : null;
+        Interactable target = hover ? hover.GetComponentInParent<Interactable>() : null;
+        if (target != null && target.UseItem(this, item)) return;
         if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -16,11 +16,10 @@ public partial class Terminal : MonoBehaviour
         System.Console.WriteLine(text);
     }
     // Runs the console command the line's first word names, with the other words as its arguments.
-    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    public void TryRunCommand(string text, bool silentFail = false)
     {
         string[] words = (text ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
-        if (!silentFail) AddString("> " + text.Trim());
         string[] args = words.Skip(1).ToArray();
         if (words[0].Equals("help", StringComparison.OrdinalIgnoreCase))
         {

@@ -331,3 +331,6 @@ public partial class ScrollRectEnsureVisible : MonoBehaviour { }
 public partial class Localize : MonoBehaviour { }
 public partial interface IEquipmentVisual { void Setup(int style); }
 public partial class ParticleIntensityScaler : MonoBehaviour { public int m_quality = 1; public void SetQuality(int quality) { m_quality = quality; } }
+
+// A guide marker on some vanilla prefabs; the plug-in only removes it from its clones.
+public partial class GuidePoint : MonoBehaviour { }

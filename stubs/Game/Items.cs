@@ -13,11 +13,11 @@ public partial class ItemDrop : MonoBehaviour
     public ItemData m_itemData = new ItemData();
     public ZNetView m_nview;
 
-    public partial class ItemData
+    [Serializable] public partial class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo = 9, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket }
         public enum AnimationState { Unarmed, OneHanded, TwoHandedClub, Bow, Shield, Torch, LeftTorch, Atgeir, TwoHandedAxe, FishingRod, Crossbow, Knives, Staves, Greatsword, MagicItem, DualAxes }
-        public partial class SharedData
+        [Serializable] public partial class SharedData
         {
             public string m_name = "", m_description = "", m_dlc = "", m_ammoType = "";
             public ItemType m_itemType = ItemType.Misc;
@@ -255,12 +255,12 @@ public partial class Inventory
         foreach (ItemDrop.ItemData item in fromInventory.GetAllItems().ToList())
         {
             if (item.m_equipped || !m_inventory.Any(i => i.m_shared.m_name == item.m_shared.m_name)) continue;
-            int before = item.m_stack, room = m_inventory.Where(i => Stacks(i, item)).Sum(i => i.m_shared.m_maxStackSize - i.m_stack);
-            if (room <= 0) continue;
-            ItemDrop.ItemData part = item.Clone(); part.m_stack = Math.Min(room, before);
+            int move = Math.Min(item.m_stack, m_inventory.Where(i => Stacks(i, item)).Sum(i => i.m_shared.m_maxStackSize - i.m_stack));
+            if (move <= 0) continue;
+            ItemDrop.ItemData part = item.Clone(); part.m_stack = move;
             AddItem(part);
-            fromInventory.RemoveItem(item, before - part.m_stack > 0 ? Math.Min(room, before) : before);
-            moved += Math.Min(room, before);
+            fromInventory.RemoveItem(item, move);
+            moved += move;
         }
         return moved;
     }
@@ -487,7 +487,7 @@ public partial class PickableItem : MonoBehaviour
     {
         if (!m_nview || !m_nview.IsOwner()) return;
         m_pickEffector.Create(transform.position, Quaternion.identity);
-        m_nview.Destroy();
+        if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
     }
 }
 

@@ -136,6 +136,7 @@ public partial class ZDO
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Take(ZDOExtraData.Type.ByteArray, hash, defaultValue);
     public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public ZDOID GetZDOID(int hash) => m_zdoids.TryGetValue(hash, out ZDOID id) ? id : ZDOID.None;
+    public bool GetFloat(int hash, out float value) { value = GetFloat(hash); return Has(ZDOExtraData.Type.Float, hash); }
 
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[type] = target; DataRevision++; }
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue(type, out ZDOID id) ? id : ZDOID.None;
@@ -238,7 +239,6 @@ public partial class ZPackage
     private BinaryWriter m_writer; private BinaryReader m_reader;
     public ZPackage() { m_writer = new BinaryWriter(m_stream); m_reader = new BinaryReader(m_stream); }
     public ZPackage(byte[] data) : this() { m_writer.Write(data); m_stream.Position = 0; }
-    public ZPackage(byte[] data, int dataSize) : this() { m_writer.Write(data, 0, dataSize); m_stream.Position = 0; }
     public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) { m_writer.Write(Convert.FromBase64String(base64)); m_stream.Position = 0; } }
 
     public void Write(int data) => m_writer.Write(data);
@@ -406,8 +406,7 @@ public partial class ZNetView : MonoBehaviour
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
     public void SetLocalScale(Vector3 scale) { transform.localScale = scale; if (IsValid() && m_syncInitialScale) m_zdo.Set("scale", scale); }
-    public void ResetZDO() { m_zdo = null; }
-    public void Destroy() { if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject); }
+    internal void ResetZDO() { m_zdo = null; }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;

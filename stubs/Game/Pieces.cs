@@ -469,15 +469,15 @@ public partial class CookingStation : MonoBehaviour, Hoverable, Interactable
         for (int i = 0; i < m_slots.Length; i++) { GetSlot(i, out string item, out _, out _, out _); if (item.Length == 0) return i; }
         return -1;
     }
-    public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status, out string crafterName)
+    public void GetSlot(int slot, out string itemName, out float cookedTime, out Status status, out bool cheated)
     {
-        itemName = ""; cookedTime = 0f; status = Status.NotDone; crafterName = "";
+        itemName = ""; cookedTime = 0f; status = Status.NotDone; cheated = false;
         if (!m_nview || !m_nview.IsValid()) return;
         ZDO zdo = m_nview.GetZDO();
         itemName = zdo.GetString(("slot" + slot).GetStableHashCode(), "");
         cookedTime = zdo.GetFloat(("slot" + slot).GetStableHashCode(), 0f);
         status = (Status)zdo.GetInt(("slotstatus" + slot).GetStableHashCode(), 0);
-        crafterName = zdo.GetString(("slotCrafterName" + slot).GetStableHashCode(), "");
+        cheated = zdo.GetBool(("slotCheated" + slot).GetStableHashCode(), false);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnItem(string name, int slot, Vector3 userPoint) { }

@@ -135,7 +135,7 @@ public partial class WorldGenerator
     private readonly int m_seed;
     public WorldGenerator(int seed = 0) { m_seed = seed; instance = this; }
     public int GetSeed() => m_seed;
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.None;
     public float GetHeight(float wx, float wy) => 0f;
     public float GetHeight(float wx, float wy, out Color mask) { mask = new Color(0f, 0f, 0f, 0f); return GetHeight(wx, wy); }
 }

@@ -14,16 +14,23 @@ public static partial class StandInWorld
     // Plain materials and foods the plug-in names in its recipes, costs and lookups.
     public static readonly string[] Items =
     {
-        "AncientSeed", "Barley", "BarleyFlour", "BeechSeeds", "BlackCore", "BlackMarble", "BlackMetal", "Blueberries", "BoneFragments", "Bread", "Bronze",
+        "AncientSeed", "Barley", "BarleyFlour", "BeechSeeds", "BlackCore", "BlackMarble", "BlackMetal", "Blackwood", "Blueberries", "BoneFragments", "Bread", "Bronze",
         "Carrot", "CarrotSeeds", "Chain", "Cloudberry", "Coal", "Copper", "CopperOre", "Crystal", "Dandelion", "DeerHide", "DeerMeat", "Eitr", "ElderBark",
         "Entrails", "Fiddleheadfern", "FineWood", "FishingBait", "Flint", "FreezeGland", "GoblinTotem", "GreydwarfEye", "Guck", "Honey", "Iron", "IronNails",
         "IronOre", "Kale", "LeatherScraps", "LinenThread", "Lingonberry", "LoxPelt", "Mushroom", "MushroomJotunPuffs", "MushroomSmokePuff", "Oat",
         "OatmealLingonberryJam", "Obsidian", "Onion", "Ooze", "Poteitr", "QueensJam", "Raspberry", "RawMeat", "Resin", "RoundLog", "Sausages",
         "ScorchingMedley", "Silver", "SilverOre", "Stone", "SurtlingCore", "Tar", "Thistle", "Tin", "TinOre", "TrophyBoar", "TurnipSeeds", "Vineberry",
-        "WitheredBone", "WolfPelt", "Wood", "YggdrasilWood",
+        "WitheredBone", "WolfPelt", "Wood", "YggdrasilWood", "IronScrap", "BlackMetalScrap", "CopperScrap", "FlametalOreNew", "GoldOre", "Blackwood", "Frostwood",
+        "FirConeFrost", "OnionSeeds", "Flax", "MushroomMagecap", "OatSeeds", "KaleSeeds", "PoteitrSeeds", "BirchSeeds", "Acorn", "FirCone", "PineCone",
+        "TrophyDeer", "TrophyWolf", "TrophyLox",
         "Fish1", "Fish2", "Fish3", "Fish4_cave", "Fish5", "Fish6", "Fish7", "Fish8", "Fish9", "Fish10", "Fish11", "Fish12",
     };
-    public static readonly string[] Weapons = { "SwordBronze", "AxeBronze", "PickaxeBronze", "PickaxeIron", "Club" };
+    public static readonly (string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill)[] Weapons =
+    {
+        ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), ("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes),
+        ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs), ("PickaxeBronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
+        ("PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
+    };
     public static readonly string[] KeyItems = { "CryptKey" };
     // Tools that build from a piece table, with the table's name.
     public static readonly (string tool, string table)[] Tools = { ("Hammer", "_HammerPieceTable"), ("Cultivator", "_CultivatorPieceTable"), ("Hoe", "_HoePieceTable") };
@@ -31,13 +38,35 @@ public static partial class StandInWorld
     public static readonly string[] Fires = { "fire_pit" };
     public static readonly string[] Wards = { "guard_stone" };
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest" };
-    public static readonly string[] Stations = { "piece_workbench", "forge", "piece_cauldron", "piece_stonecutter" };
-    public static readonly string[] Saplings = { "sapling_carrot", "sapling_turnip", "sapling_onion", "sapling_barley", "sapling_flax", "Beech_Sapling", "Birch_Sapling", "Oak_Sapling", "FirTree_Sapling", "PineTree_Sapling" };
-    public static readonly string[] Bushes = { "RaspberryBush", "BlueberryBush", "CloudberryBush", "LingonberryBush", "Pickable_Mushroom", "Pickable_Dandelion" };
+    public static readonly string[] Stations = { "piece_workbench", "forge", "piece_cauldron", "piece_stonecutter", "piece_MeadCauldron", "piece_preptable", "piece_artisanstation", "blackforge", "piece_magetable" };
+    // Production pieces by the component that does their work.
+    public static readonly (string name, Type kind)[] Producers =
+    {
+        ("smelter", typeof(Smelter)), ("charcoal_kiln", typeof(Smelter)), ("blastfurnace", typeof(Smelter)), ("windmill", typeof(Smelter)), ("piece_spinningwheel", typeof(Smelter)),
+        ("eitrrefinery", typeof(Smelter)), ("piece_FrostKiln", typeof(Smelter)), ("piece_FrostFoundry", typeof(Smelter)), ("piece_cookingstation", typeof(CookingStation)),
+        ("piece_cookingstation_iron", typeof(CookingStation)), ("piece_oven", typeof(CookingStation)), ("fermenter", typeof(Fermenter)), ("piece_beehive", typeof(Beehive)),
+        ("piece_birdnest", typeof(Beehive)), ("incinerator", typeof(Incinerator)), ("piece_sapcollector", typeof(SapCollector)),
+    };
+    // The game's plants: each sapling costs one seed item and grows into its own prefab (a pickable yielding an item, or a tree).
+    public static readonly (string sapling, string seed, string grown, string yield)[] Saplings =
+    {
+        ("sapling_carrot", "CarrotSeeds", "Pickable_Carrot", "Carrot"), ("sapling_seedcarrot", "Carrot", "Pickable_SeedCarrot", "CarrotSeeds"),
+        ("sapling_turnip", "TurnipSeeds", "Pickable_Turnip", "Turnip"), ("sapling_seedturnip", "Turnip", "Pickable_SeedTurnip", "TurnipSeeds"),
+        ("sapling_onion", "OnionSeeds", "Pickable_Onion", "Onion"), ("sapling_seedonion", "Onion", "Pickable_SeedOnion", "OnionSeeds"),
+        ("sapling_barley", "Barley", "Pickable_Barley", "Barley"), ("sapling_flax", "Flax", "Pickable_Flax", "Flax"), ("sapling_oat", "OatSeeds", "Pickable_Oats", "Oat"),
+        ("sapling_Kale", "KaleSeeds", "Pickable_Kale", "Kale"), ("sapling_seedkale", "Kale", "Pickable_SeedKale", "KaleSeeds"), ("sapling_poteitr", "PoteitrSeeds", "Pickable_Poteitr", "Poteitr"),
+        ("sapling_jotunpuffs", "MushroomJotunPuffs", "Pickable_JotunPuffs", "MushroomJotunPuffs"), ("sapling_magecap", "MushroomMagecap", "Pickable_Magecap", "MushroomMagecap"),
+        ("Beech_Sapling", "BeechSeeds", "Beech1", null), ("Birch_Sapling", "BirchSeeds", "Birch1", null), ("Oak_Sapling", "Acorn", "Oak1", null),
+        ("FirTree_Sapling", "FirCone", "FirTree", null), ("PineTree_Sapling", "PineCone", "PineTree", null), ("FirTree_big_Sapling", "FirCone", "FirTree_big", null),
+    };
+    // Bushes and pickables with the item each yields.
+    public static readonly (string name, string item)[] Bushes = { ("RaspberryBush", "Raspberry"), ("BlueberryBush", "Blueberries"), ("CloudberryBush", "Cloudberry"), ("LingonberryBush", "Lingonberry"), ("Pickable_Mushroom", "Mushroom"), ("Pickable_Dandelion", "Dandelion"), ("VineAsh", "Vineberry") };
     public static readonly string[] Monsters = { "Wraith", "Draugr", "Greydwarf", "Skeleton" };
+    public static readonly string[] Flying = { "Wraith" };
     public static readonly string[] Tameables = { "Boar", "Wolf", "Lox" };
     public static readonly string[] Young = { "Boar_piggy", "Wolf_cub", "Lox_Calf" };
     public static readonly string[] Animals = { "Deer" };
+    public static readonly string[] Trees = { "AshlandsTree1", "AshlandsTree3", "AshlandsTree4", "AshlandsTree5", "AshlandsTree6", "AshlandsTree6_big", "YggaShoot1", "YggaShoot2", "YggaShoot3" };
 
     public static GameObject Root { get; private set; }
     public static readonly List<BaseUnityPlugin> Plugins = new List<BaseUnityPlugin>();
@@ -64,8 +93,8 @@ public static partial class StandInWorld
             tables[tool].m_useCategories = tool == "Hammer";
             Item(prefabs, tool, ItemDrop.ItemData.ItemType.Tool, 1).m_itemData.m_shared.m_buildPieces = tables[tool];
         }
-        foreach (string name in Items) Item(prefabs, name, ItemDrop.ItemData.ItemType.Material, 50);
-        foreach (string name in Weapons) Item(prefabs, name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+        foreach (string name in Items) Item(prefabs, name, name.StartsWith("Trophy") ? ItemDrop.ItemData.ItemType.Trophy : ItemDrop.ItemData.ItemType.Material, 50);
+        foreach (var (name, type, skill) in Weapons) Item(prefabs, name, type, 1).m_itemData.m_shared.m_skillType = skill;
         foreach (string name in KeyItems) Item(prefabs, name, ItemDrop.ItemData.ItemType.Misc, 1);
         foreach (string name in Pieces) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear)));
         foreach (string name in Fires) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(Fireplace)));
@@ -83,12 +112,35 @@ public static partial class StandInWorld
             tables["Hammer"].m_categories.Add(category);
             tables["Hammer"].m_categoryLabels.Add(category.ToString());
         }
-        foreach (string name in Saplings) tables["Cultivator"].m_pieces.Add(Piece(prefabs, name, typeof(Plant)));
-        foreach (string name in Bushes) Prefab(prefabs, name, typeof(Pickable));
+        foreach (var (name, seed, grown, yield) in Saplings)
+        {
+            GameObject sapling = Piece(prefabs, name, typeof(Plant));
+            Plant plant = sapling.GetComponent<Plant>();
+            if (!ObjectDB.instance.GetItemPrefab(seed)) Item(prefabs, seed, ItemDrop.ItemData.ItemType.Material, 50);
+            sapling.GetComponent<Piece>().m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab(seed).GetComponent<ItemDrop>(), m_amount = 1 } };
+            plant.m_grownPrefabs = new[] { ZNetScene.instance.GetPrefab(grown) ?? Prefab(prefabs, grown, yield != null ? typeof(Pickable) : typeof(TreeBase)) };
+            GameObject Phase(string phase) { var go = new GameObject(phase); go.transform.SetParent(sapling.transform, false); return go; }
+            plant.m_healthy = Phase("healthy"); plant.m_unhealthy = Phase("unhealthy");
+            plant.m_healthyGrown = Phase("healthyGrown"); plant.m_unhealthyGrown = Phase("unhealthyGrown");
+            tables["Cultivator"].m_pieces.Add(sapling);
+            if (yield == null) continue;
+            if (!ObjectDB.instance.GetItemPrefab(yield)) Item(prefabs, yield, ItemDrop.ItemData.ItemType.Material, 50);
+            Pickable pickable = plant.m_grownPrefabs[0].GetComponent<Pickable>();
+            pickable.m_itemPrefab = ObjectDB.instance.GetItemPrefab(yield);
+            pickable.m_amount = 1;
+        }
+        foreach (var (name, kind) in Producers) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), kind));
+        foreach (var (name, item) in Bushes)
+        {
+            Pickable bush = Prefab(prefabs, name, typeof(Pickable), typeof(Destructible)).GetComponent<Pickable>();
+            bush.m_itemPrefab = ObjectDB.instance.GetItemPrefab(item);
+            bush.m_amount = 1;
+        }
         foreach (string name in Monsters) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
         foreach (string name in Tameables) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
         foreach (string name in Young) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Growup));
         foreach (string name in Animals) Creature(prefabs, name, typeof(Character), typeof(AnimalAI), typeof(CharacterDrop));
+        foreach (string name in Trees) Prefab(prefabs, name, typeof(TreeBase));
         ObjectDB.instance.UpdateRegisters();
 
         var gui = new GameObject("_GameGUI");
@@ -136,6 +188,7 @@ public static partial class StandInWorld
     {
         GameObject go = Prefab(parent, name, new[] { typeof(Rigidbody), typeof(CapsuleCollider) }.Concat(components).ToArray());
         go.GetComponent<Character>().m_name = name;
+        go.GetComponent<Character>().m_flying = Flying.Contains(name);
         return go;
     }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using Jotunn.Configs;
 using Jotunn.Entities;
+using Jotunn.Extensions;
 using UnityEngine;
 
 namespace Jotunn
@@ -72,12 +73,12 @@ namespace Jotunn.Managers
             clone.name = name;
             return clone;
         }
-        public void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable?.Invoke();
+        public void RaiseVanillaPrefabsAvailable() => OnVanillaPrefabsAvailable.SafeInvoke();
         internal void Reset() { Prefabs.Clear(); container = null; OnVanillaPrefabsAvailable = null; OnPrefabsRegistered = null; }
         public void RaisePrefabsRegistered()
         {
             foreach (var custom in Prefabs.Values) Register(custom.Prefab);
-            OnPrefabsRegistered?.Invoke();
+            OnPrefabsRegistered.SafeInvoke();
         }
         public static partial class Cache
         {
@@ -126,7 +127,7 @@ namespace Jotunn.Managers
         {
             foreach (var item in Items) Register(item);
             foreach (var recipe in Recipes) Register(recipe);
-            OnItemsRegistered?.Invoke();
+            OnItemsRegistered.SafeInvoke();
         }
         internal void Reset() { Items.Clear(); Recipes.Clear(); OnItemsRegistered = null; }
     }
@@ -189,7 +190,7 @@ namespace Jotunn.Managers
         public void RaisePiecesRegistered()
         {
             foreach (var piece in Pieces) Register(piece);
-            OnPiecesRegistered?.Invoke();
+            OnPiecesRegistered.SafeInvoke();
         }
         internal void Reset() { Pieces.Clear(); PieceTables.Clear(); categories.Clear(); OnPiecesRegistered = null; }
     }
@@ -475,5 +476,17 @@ namespace Jotunn.Utils
 }
 namespace Jotunn.Extensions
 {
-    public static partial class ExtensionMethods { }
+    public static partial class ExtensionMethods
+    {
+        // As Jotunn raises its events: each handler on its own, a throwing one logged and the others still run.
+        internal static void SafeInvoke(this Action action)
+        {
+            if (action == null) return;
+            foreach (Action handler in action.GetInvocationList())
+            {
+                try { handler(); }
+                catch (Exception e) { Jotunn.Logger.LogWarning("Exception thrown at event " + handler.Method.DeclaringType + "." + handler.Method.Name + ":\n" + e); }
+            }
+        }
+    }
 }

@@ -112,20 +112,17 @@ namespace UnityEngine
     }
     public partial class Texture : Object
     {
-        public virtual int width { get; set; }
-        public virtual int height { get; set; }
+        public int width { get; protected set; }
+        public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
     public partial class Texture2D : Texture
     {
         private Color[] m_pixels;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; format = textureFormat; m_pixels = new Color[Math.Max(0, width * height)]; }
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear) : this(width, height, textureFormat, mipChain) { }
-        public TextureFormat format { get; }
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { this.width = width; this.height = height; m_pixels = new Color[Math.Max(0, width * height)]; }
         private static Texture2D s_white;
-        public static Texture2D whiteTexture { get { if (s_white == null) { s_white = new Texture2D(4, 4) { m_name = "UnityWhite" }; for (int i = 0; i < 16; i++) s_white.m_pixels[i] = Color.white; } return s_white; } }
+        public static Texture2D whiteTexture { get { if (s_white == null) { s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { m_name = "UnityWhite" }; for (int i = 0; i < 16; i++) s_white.m_pixels[i] = Color.white; } return s_white; } }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_pixels[y * width + x] = color; }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < colors.Length && i < m_pixels.Length; i++) m_pixels[i] = colors[i]; }
         public void Apply() { }
@@ -224,14 +221,19 @@ namespace UnityEngine
             string name = Path.GetFileNameWithoutExtension(path);
             if (type == typeof(GameObject) || typeof(Component).IsAssignableFrom(type))
             {
-                var go = new GameObject(name); StandInLoop.s_objects.Remove(go); go.m_asset = true;
+                var go = new GameObject(name); StandInLoop.s_objects.Remove(go); go.m_asset = true; go.m_blank = true;
+                // The blank model: one placeholder box mesh with a renderer and a box collider.
+                var mesh = new Mesh { name = name, vertices = new[] { new Vector3(-.5f, 0, -.5f), new Vector3(.5f, 0, -.5f), new Vector3(.5f, 0, .5f), new Vector3(-.5f, 0, .5f), new Vector3(-.5f, 1, -.5f), new Vector3(.5f, 1, -.5f), new Vector3(.5f, 1, .5f), new Vector3(-.5f, 1, .5f) }, triangles = new[] { 0, 2, 1, 0, 3, 2, 4, 5, 6, 4, 6, 7 } };
+                go.AddComponent<MeshFilter>().sharedMesh = mesh;
+                go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = name };
+                go.AddComponent<BoxCollider>();
                 return type == typeof(GameObject) ? go : (Object)go.GetComponent(type) ?? go.AddComponent(type);
             }
             Object o;
             if (type == typeof(Material)) o = new Material(Shader.Find(name));
             else if (type == typeof(Shader)) o = new Shader();
-            else if (type == typeof(Texture2D) || type == typeof(Texture)) o = new Texture2D(1, 1);
-            else if (type == typeof(Sprite)) o = Sprite.Create(new Texture2D(1, 1) { m_name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
+            else if (type == typeof(Texture2D) || type == typeof(Texture)) o = new Texture2D(1, 1, TextureFormat.RGBA32, false);
+            else if (type == typeof(Sprite)) o = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false) { m_name = name }, new Rect(0, 0, 1, 1), new Vector2(0.5f, 0.5f));
             else o = (Object)Activator.CreateInstance(type, true);
             o.m_name = name;
             return o;

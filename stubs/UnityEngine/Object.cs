@@ -61,6 +61,8 @@ namespace UnityEngine
     {
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true, m_asset;
+        // A blank model from an AssetBundle (no art is shipped): any named part the code asks for is there, as a blank child.
+        internal bool m_blank;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name) { m_name = name; m_components.Add(new Transform { m_gameObject = this }); StandInLoop.s_objects.Add(this); }
         public GameObject(string name, params Type[] components) : this(name) { foreach (var t in components) AddComponent(t); }
@@ -71,11 +73,12 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public bool CompareTag(string t) => tag == t;
         public bool activeSelf => m_activeSelf;
-        public bool activeInHierarchy { get { for (var t = transform; t != null; t = t.m_parent) if (!t.m_gameObject.m_activeSelf || t.m_gameObject.m_asset) return false; return !m_destroyed; } }
+        public bool activeInHierarchy { get { for (var t = transform; t != null; t = t.m_parent) if (!t.m_gameObject.m_activeSelf) return false; return !m_destroyed; } }
+        internal bool Running => activeInHierarchy && !transform.root.m_gameObject.m_asset;
         public void SetActive(bool value)
         {
             if (m_activeSelf == value) return;
-            bool was = activeInHierarchy; m_activeSelf = value; bool now = activeInHierarchy;
+            bool was = Running; m_activeSelf = value; bool now = Running;
             if (was != now) StandInLoop.ActiveChanged(this, now);
         }
         public static GameObject Find(string name)
@@ -254,6 +257,7 @@ namespace UnityEngine
             {
                 Transform next = null;
                 foreach (var c in t.m_children) if (c.m_gameObject.m_name == part) { next = c; break; }
+                if (next == null && t.m_gameObject.m_blank) { var child = new GameObject(part) { m_blank = true }; if (m_gameObject.m_asset) { StandInLoop.s_objects.Remove(child); child.m_asset = true; } child.transform.SetParent(t, false); next = child.transform; }
                 if (next == null) return null; t = next;
             }
             return t;
@@ -266,7 +270,7 @@ namespace UnityEngine
         public void SetParent(Transform p, bool worldPositionStays)
         {
             if (p == this || (p != null && p.IsChildOf(this))) return;
-            var go = m_gameObject; bool was = go.activeInHierarchy;
+            var go = m_gameObject; bool was = go.Running;
             var pos = position; var rot = rotation; var scale = lossyScale;
             m_parent?.m_children.Remove(this);
             m_parent = p; p?.m_children.Add(this);
@@ -276,7 +280,7 @@ namespace UnityEngine
                 var ps = p == null ? Vector3.one : p.lossyScale;
                 m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
-            bool now = go.activeInHierarchy;
+            bool now = go.Running;
             if (was != now) StandInLoop.ActiveChanged(go, now);
         }
     }

@@ -79,7 +79,7 @@ namespace UnityEngine
         private static List<MonoBehaviour> Live()
         {
             var l = new List<MonoBehaviour>();
-            foreach (var go in s_objects.ToArray()) if (go.activeInHierarchy) foreach (var c in go.m_components) if (c is MonoBehaviour b && b.m_Enabled && !b.m_destroyed) l.Add(b);
+            foreach (var go in s_objects.ToArray()) if (go.Running) foreach (var c in go.m_components) if (c is MonoBehaviour b && b.m_Enabled && !b.m_destroyed) l.Add(b);
             return l.Select((b, i) => (b, i)).OrderBy(x => Order(x.b.GetType())).ThenBy(x => x.i).Select(x => x.b).ToList();
         }
 
@@ -124,7 +124,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = go; go.m_components.Add(c);
             if (typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(type)) MakeRect(go);
-            if (go.activeInHierarchy) Wake(c);
+            if (go.Running) Wake(c);
             return c;
         }
         internal static RectTransform MakeRect(GameObject go)
@@ -140,7 +140,7 @@ namespace UnityEngine
         {
             if (c.m_destroyed) return;
             if (!c.m_awoken) { c.m_awoken = true; Send(c, Msg.Awake); }
-            if (c is Behaviour b && b.m_Enabled && !b.m_enableCalled && !b.m_destroyed && b.m_gameObject.activeInHierarchy) { b.m_enableCalled = true; Send(b, Msg.OnEnable); }
+            if (c is Behaviour b && b.m_Enabled && !b.m_enableCalled && !b.m_destroyed && b.m_gameObject.Running) { b.m_enableCalled = true; Send(b, Msg.OnEnable); }
         }
         internal static void ActiveChanged(GameObject go, bool now)
         {
@@ -153,7 +153,7 @@ namespace UnityEngine
         }
         internal static void EnabledChanged(Behaviour b)
         {
-            if (b.m_destroyed || b.m_gameObject == null || !b.m_gameObject.activeInHierarchy) return;
+            if (b.m_destroyed || b.m_gameObject == null || !b.m_gameObject.Running) return;
             if (b.m_Enabled) Wake(b);
             else if (b.m_enableCalled) { b.m_enableCalled = false; Send(b, Msg.OnDisable); }
         }
@@ -177,7 +177,7 @@ namespace UnityEngine
             obj.m_dying = true;
             if (obj is GameObject go)
             {
-                if (go.activeInHierarchy) ActiveChanged(go, false);
+                if (go.Running) ActiveChanged(go, false);
                 Kill(go);
                 var t = go.transform; t.m_parent?.m_children.Remove(t); t.m_parent = null;
             }
@@ -237,7 +237,7 @@ namespace UnityEngine
         internal static Coroutine StartRoutine(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null) return null;
-            if (!owner.m_gameObject.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!"); return null; }
+            if (!owner.m_gameObject.Running) { Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!"); return null; }
             var c = new Coroutine(owner, routine);
             s_routines.Add(c); Step(c);
             return c;
@@ -268,7 +268,7 @@ namespace UnityEngine
             foreach (var c in s_routines.ToArray())
             {
                 if (c.m_done) continue;
-                if (c.m_owner.m_destroyed || !c.m_owner.m_gameObject.activeInHierarchy) { c.m_done = true; s_routines.Remove(c); continue; }
+                if (c.m_owner.m_destroyed || !c.m_owner.m_gameObject.Running) { c.m_done = true; s_routines.Remove(c); continue; }
                 var w = c.m_wait; bool ready;
                 if (w is WaitForEndOfFrame) ready = endOfFrame;
                 else if (endOfFrame) ready = false;
@@ -306,13 +306,13 @@ namespace UnityEngine
                 if (worldStays && position == null) { rt.position = st.position; rt.rotation = st.rotation; }
             }
             if (position != null) { rt.position = position.Value; rt.rotation = rotation.Value; }
-            if (root.activeInHierarchy) ActiveChanged(root, true);
+            if (root.Running) ActiveChanged(root, true);
             return map[original];
         }
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map, List<(Component, Component)> pairs)
         {
             var st = src.transform;
-            var go = new GameObject(src.m_name, st is RectTransform) { m_activeSelf = src.m_activeSelf, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            var go = new GameObject(src.m_name, st is RectTransform) { m_activeSelf = src.m_activeSelf, layer = src.layer, tag = src.tag, hideFlags = src.hideFlags, m_blank = src.m_blank };
             var t = go.transform;
             t.m_localPosition = st.m_localPosition; t.m_localRotation = st.m_localRotation; t.m_localScale = st.m_localScale;
             map[src] = go; map[st] = t;
