@@ -411,7 +411,7 @@ namespace Fenvelor.Building
                 bool configured = i < count;
                 string prefix = "Chest " + (i + 1) + ": ";
                 assign[i].interactable = (valid && BuilderNetwork.Instance);
-                assign[i].GetComponentInChildren<Text>().text = configured ? "Replace" : "Assign";
+                assign[i].GetComponentInChildren<Text>(true).text = configured ? "Replace" : "Assign";
                 unassign[i].interactable = (configured && BuilderNetwork.Instance);
                 // Slots past the linked chests show as empty. Filter stays off unless the chest
                 // resolves to a container.

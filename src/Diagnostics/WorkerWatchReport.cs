@@ -210,8 +210,8 @@ internal sealed class WorkerWatchReport : MonoBehaviour
             {
                 int kind = p.ReadInt();
                 var entry = new Entry { At = p.ReadVector3(), Anchor = p.ReadZDOID(), Found = p.ReadBool(), Radius = p.ReadSingle(), Label = p.ReadString() };
-                // Kinds above 6 are rejected; a new kind needs this bound raised as well.
-                if (kind < 0 || kind > 6 || !Farming.FarmCensus.Point(entry.At).IsValid
+                // Kinds past the last one (Guard) are rejected; a new kind needs this bound raised as well.
+                if (kind < 0 || kind > (int)WorkerWatch.Kind.Guard || !Farming.FarmCensus.Point(entry.At).IsValid
                     || float.IsNaN(entry.Radius) || entry.Radius < 0f || entry.Radius > MaxRadius || entry.Label == null || entry.Label.Length > MaxLabel) return null;
                 entry.Kind = (WorkerWatch.Kind)kind;
                 int dots = p.ReadInt();

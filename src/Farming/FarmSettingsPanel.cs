@@ -531,7 +531,7 @@ namespace Fenvelor.Farming
             {
                 unlink[i].onClick.RemoveAllListeners();
                 assign[i].interactable = readable && FarmStorageNetwork.Instance;
-                assign[i].GetComponentInChildren<Text>().text = readable && i < state.Chests.Count ? "Replace" : "Assign";
+                assign[i].GetComponentInChildren<Text>(true).text = readable && i < state.Chests.Count ? "Replace" : "Assign";
                 unlink[i].interactable = readable && i < state.Chests.Count && FarmStorageNetwork.Instance;
                 string prefix = "Destination " + (i + 1) + ": ";
                 storageLabels[i].text = prefix + "Empty slot";

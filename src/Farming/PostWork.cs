@@ -14,11 +14,16 @@ internal static class PostWork {
     internal static Func<ZDO, string> EnableGate;
     private const float AncestralStep = 1.6f;
 
-    // A managed post: any worker post, or a hauler or mining post.
+    // A managed post: any worker post, or a hauler, mining, fishing, forage, upkeep, guard or builder post.
     internal static bool IsPost(ZDO post) {
         return WorkerContext.IsPost(post) || (post != null &&
             (post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_HaulerPost")
-             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_MiningPost")));
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_MiningPost")
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_FishingPost")
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_ForagePost")
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_UpkeepPost")
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_GuardPost")
+             || post.GetPrefab() == StringExtensionMethods.GetStableHashCode("Fenvelor_BuilderPost")));
     }
     /// <summary>
     /// A post without the key reads 0, which is on. A null post reads -1.

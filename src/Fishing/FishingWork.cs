@@ -47,8 +47,8 @@ internal static class FishingWork
     // A fetch's site is its chest.
     internal static Vector3 Site(FishingState.Job job) => job.Kind == FishingState.Task.Fetch && job.Chest != null ? job.Chest.Position : job.Spot;
 
-    /// <summary>Whether an idle or vacant slot with nothing aboard and no pending command can be summoned.</summary>
-    internal static bool CanSummon(FishingState s) => s != null && (s.Phase == FishingState.Step.Idle || s.Phase == FishingState.Step.Dead) &&
+    /// <summary>Whether a vacant or dead slot with nothing aboard and no pending command can be summoned.</summary>
+    internal static bool CanSummon(FishingState s) => s != null && (s.Phase == FishingState.Step.Vacant || s.Phase == FishingState.Step.Dead) &&
         FarmCargo.Empty(s.Cargo) && FarmCargo.Empty(s.Held) && !s.Pending;
 
     // Aloft there is no walking fallback, so the time box is what arrival rests on.

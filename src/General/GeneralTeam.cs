@@ -260,7 +260,7 @@ namespace Fenvelor.General
     /// Applying exception, the journal's own writes would be blocked by the marker it set.
     /// </summary>
     internal static bool Frozen(ZDO z) { return z != null && !Applying.Contains(z.m_uid) && z.GetString(MarkerKey, "").Length > 0 && WorkerResources.Prepared(z); }
-    internal static bool Begin(ZDO record, GeneralState state, GeneralLink target, GeneralState next, GeneralPatch patch, GeneralNetwork.Command command, bool work = true, Type kind = Type.Fields, byte[] before = null, byte[] after = null)
+    internal static bool Begin(ZDO record, GeneralState state, GeneralLink target, GeneralState next, GeneralPatch patch, GeneralNetwork.Command command, bool work = false, Type kind = Type.Fields, byte[] before = null, byte[] after = null)
     {
       var z = target?.ResolveZdo();
       if (state.Pending || z == null || z.GetOwner() != ZNet.GetUID() || record.GetOwner() != ZNet.GetUID()) return false;

@@ -429,7 +429,7 @@ internal sealed class GuardPanel : MonoBehaviour
             follow[i].interactable = living && GuardNetwork.Instance;
             // Assignment takes precedence over following, the same order FollowClicked uses to
             // choose its action.
-            follow[i].GetComponentInChildren<Text>().text = living && state.Assigned ? "Call home"
+            follow[i].GetComponentInChildren<Text>(true).text = living && state.Assigned ? "Call home"
                 : living && state.FollowPlayer != 0L ? "Send home" : "Follow me";
             // Send to appears only when the shrine has a last target and this guard is not already
             // assigned.
@@ -438,7 +438,7 @@ internal sealed class GuardPanel : MonoBehaviour
             if (canAssign)
             {
                 sendTo[i].interactable = GuardNetwork.Instance;
-                sendTo[i].GetComponentInChildren<Text>().text = "Send to " + GuardAssign.Short(firstPost.AssignedName);
+                sendTo[i].GetComponentInChildren<Text>(true).text = "Send to " + GuardAssign.Short(firstPost.AssignedName);
             }
             if (!living)
             {
@@ -542,7 +542,7 @@ internal sealed class GuardPanel : MonoBehaviour
             bool used = i < present;
             string prefix = "Chest " + (i + 1) + ": ";
             assign[i].interactable = formed && GuardNetwork.Instance;
-            assign[i].GetComponentInChildren<Text>().text = used ? "Replace" : "Assign";
+            assign[i].GetComponentInChildren<Text>(true).text = used ? "Replace" : "Assign";
             unassign[i].interactable = used && GuardNetwork.Instance;
             // Filter starts disabled and is enabled only when the chest validates.
             filter[i].interactable = false;

@@ -369,7 +369,7 @@ namespace Fenvelor.Mining
             foreach (ZDOID id in track.Records)
             {
                 ZDO z = ZDOMan.instance.GetZDO(id); MiningState state = MiningRecord.Peek(z);
-                if (z != null && state != null && state.Phase != MiningState.Step.Idle && state.Phase != MiningState.Step.Dead)
+                if (z != null && state != null && state.Phase != MiningState.Step.Vacant && state.Phase != MiningState.Step.Dead)
                     entries.Add(new Entry { Record = z, State = state, Worker = MiningRecord.Worker(z, state) });
             }
             foreach (Entry entry in entries)

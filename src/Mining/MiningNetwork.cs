@@ -709,10 +709,10 @@ internal sealed class MiningNetwork : MonoBehaviour
             // different layout, so the whole package is refused rather than partly trusted.
             if (p.GetPos() != p.Size()) return false;
             int action = (int)value.Action;
-            // These ranges mirror the enums and grid: Kind has 9 members (0..8) and Action has 15
-            // (0..14). X and Y address a 128x128 grid, and Index allows -1 as "none" up to 14. Any
+            // These ranges mirror the enums and grid: Kind has 9 members (0..8) and Action has 17
+            // (0..16). X and Y address a 128x128 grid, and Index allows -1 as "none" up to 14. Any
             // new enum member must widen these bounds or it will be dropped here.
-            if ((int)kind < 0 || (int)kind > 8 || action < 0 || action > 14
+            if ((int)kind < 0 || (int)kind > 8 || action < 0 || action > 16
                 || value.Revision < 0 || value.SettingsRevision < 0
                 || value.Index < -1 || value.Index > 14 || value.Amount <= 0
                 || value.X < 0 || value.X > 127 || value.Y < 0 || value.Y > 127

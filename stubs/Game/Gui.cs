@@ -24,7 +24,14 @@ public partial class InventoryGui : MonoBehaviour
     public Inventory m_dragInventory, m_splitInventory;
     public int m_dragAmount = 1;
     public bool m_animatorVisible;
-    public void Awake() { instance = this; }
+    public void Awake()
+    {
+        instance = this;
+        // The screen's own parts, blank: the crafting and info panels and the player's and container's grids.
+        RectTransform Part(string name) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(transform, false); return (RectTransform)go.transform; }
+        m_crafting = Part("Crafting"); m_info = Part("Info");
+        m_playerGrid = Part("PlayerGrid").gameObject.AddComponent<InventoryGrid>(); m_containerGrid = Part("ContainerGrid").gameObject.AddComponent<InventoryGrid>();
+    }
     public void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance && instance.m_animatorVisible;
     public void Show(Container container, int activeGroup = 1)
@@ -155,7 +162,7 @@ public partial class Hud : MonoBehaviour
     public static Hud instance;
     public BuildUi m_buildUi;
     public bool m_pieceSelectionVisible;
-    public void Awake() { instance = this; }
+    public void Awake() { instance = this; var build = new GameObject("BuildHud"); build.transform.SetParent(transform, false); m_buildUi = build.AddComponent<BuildUi>(); }
     public void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsPieceSelectionVisible() => instance && instance.m_pieceSelectionVisible;
     public static void HidePieceSelection() { if (instance) instance.m_pieceSelectionVisible = false; }

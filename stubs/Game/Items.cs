@@ -269,12 +269,12 @@ public partial class Inventory
     public void Save(ZPackage pkg)
     {
         pkg.Write(ItemDrop.ItemData.ItemVersion);
-        pkg.Write(m_inventory.Count);
+        pkg.Write((ushort)m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory) item.Save(pkg);
     }
     public void Load(ZPackage pkg)
     {
-        int version = pkg.ReadInt(), count = pkg.ReadInt();
+        int version = pkg.ReadInt(), count = pkg.ReadUShort();
         m_inventory.Clear();
         for (int i = 0; i < count; i++)
         {
@@ -326,7 +326,7 @@ public partial class Recipe : ScriptableObject
 
 public partial class StatusEffect : ScriptableObject { }
 
-public partial class Container : MonoBehaviour
+public partial class Container : MonoBehaviour, Interactable
 {
     public enum PrivacySetting { Private, Group, Public }
     public string m_name = "Container";

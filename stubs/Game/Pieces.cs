@@ -361,8 +361,10 @@ public partial class Fireplace : MonoBehaviour, Hoverable, Interactable
     public bool m_infiniteFuel, m_canRefill = true;
     public ZNetView m_nview;
     public static readonly List<Fireplace> s_fires = new List<Fireplace>();
-    public void Awake() { m_nview = GetComponent<ZNetView>(); s_fires.Add(this); }
+    public void Awake() { m_nview = GetComponent<ZNetView>(); s_fires.Add(this); if (m_nview && m_nview.IsValid()) m_nview.Register<float>("RPC_AddFuelAmount", RPC_AddFuelAmount); }
     public void OnDestroy() { s_fires.Remove(this); }
+    // The owner adds the fuel, up to the fire's limit.
+    private void RPC_AddFuelAmount(long sender, float amount) { if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Clamp(GetFuel() + amount, 0f, m_maxFuel)); }
     public float GetFuel() => m_nview && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) : 0f;
     public bool IsBurning() => m_infiniteFuel || GetFuel() > 0f;
     public string GetHoverText() => m_name;

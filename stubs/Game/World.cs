@@ -41,6 +41,8 @@ public partial class ZoneSystem : MonoBehaviour
                 m_generatedZones.Add(zone);
             }
         foreach (Vector2s zone in m_zones.Where(z => z.Value.m_ttl > m_zoneTTL).Select(z => z.Key).ToList()) m_zones.Remove(zone);
+        foreach (Vector2s zone in m_poked) if (!m_zones.ContainsKey(zone)) m_zones[zone] = new ZoneData();
+        m_poked.Clear();
     }
     public static Vector2s GetZone(Vector3 point) => new Vector2s((int)Math.Floor((point.x + c_ZoneSize / 2f) / c_ZoneSize), (int)Math.Floor((point.z + c_ZoneSize / 2f) / c_ZoneSize));
     public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * c_ZoneSize, 0f, zone.y * c_ZoneSize);
@@ -53,7 +55,9 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector3 point) => IsZoneLoaded(GetZone(point));
     public bool IsZoneLoaded(Vector2s zone) => m_zones.ContainsKey(zone);
     public bool IsZoneGenerated(Vector2s zone) => m_generatedZones.Contains(zone);
-    public void PokeLocalZone(Vector2s zone) { if (m_zones.TryGetValue(zone, out ZoneData data)) data.m_ttl = 0f; }
+    // A poked zone that is not loaded is made on the next update (the server's zone creation is deferred).
+    private readonly HashSet<Vector2s> m_poked = new HashSet<Vector2s>();
+    public void PokeLocalZone(Vector2s zone) { if (m_zones.TryGetValue(zone, out ZoneData data)) data.m_ttl = 0f; else m_poked.Add(zone); }
     public bool SpawnZone(Vector2s zone, SpawnMode mode, out GameObject root) { root = null; return false; }
     public float GetGroundHeight(Vector3 p) { GetGroundHeight(p, out float height); return height; }
     public bool GetGroundHeight(Vector3 p, out float height) => Heightmap.GetHeight(p, out height);
@@ -90,7 +94,8 @@ public partial class Heightmap : MonoBehaviour
     {
         foreach (Heightmap map in s_heightmaps) if (map && map.IsPointInside(point, radius)) heightmaps.Add(map);
     }
-    public static Biome FindBiome(Vector3 point) { Heightmap map = FindHeightmap(point); return map ? map.GetBiome(point) : Biome.None; }
+    // Where no tile was made, the loaded world's ground is the generator's.
+    public static Biome FindBiome(Vector3 point) { Heightmap map = FindHeightmap(point); return map ? map.GetBiome(point) : WorldGenerator.instance?.GetBiome(point.x, point.z) ?? Biome.None; }
     public static bool GetHeight(Vector3 point, out float height)
     {
         Heightmap map = FindHeightmap(point);
@@ -115,7 +120,16 @@ public partial class Heightmap : MonoBehaviour
     }
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
     public bool IsCultivated(Vector3 point) => false;
-    public void Poke(float delay, bool delayed) { }
+    private List<float> m_groundHeights;
+    // Rebuilds the tile: its own ground (the heights it held at its first poke) with its terrain compiler's edits applied.
+    public void Poke(float delay, bool delayed)
+    {
+        if (m_groundHeights == null) m_groundHeights = new List<float>(m_heights);
+        var heights = new List<float>(m_groundHeights);
+        TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
+        if (comp) comp.ApplyToHeightmap(new Color[heights.Count], heights, comp.m_levelDelta, this);
+        m_heights.Clear(); m_heights.AddRange(heights);
+    }
     public TerrainComp GetAndCreateTerrainCompiler()
     {
         TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
@@ -135,8 +149,12 @@ public partial class WorldGenerator
     private readonly int m_seed;
     public WorldGenerator(int seed = 0) { m_seed = seed; instance = this; }
     public int GetSeed() => m_seed;
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.Biome.None;
-    public float GetHeight(float wx, float wy) => 0f;
+    // A plain world: Meadows land standing above the water within LandRadius of the origin (as the game keeps its start there), no biome on the flat floor elsewhere.
+    public const float LandRadius = 500f, LandHeight = 40f;
+    private static bool OnLand(float wx, float wy) => wx * wx + wy * wy <= LandRadius * LandRadius;
+    // A tile made there (e.g. by a test) holds its own biome.
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => Heightmap.FindHeightmap(new Vector3(wx, 0f, wy)) is Heightmap map ? map.m_biome : OnLand(wx, wy) ? Heightmap.Biome.Meadows : Heightmap.Biome.None;
+    public float GetHeight(float wx, float wy) => OnLand(wx, wy) ? LandHeight : 0f;
     public float GetHeight(float wx, float wy, out Color mask) { mask = new Color(0f, 0f, 0f, 0f); return GetHeight(wx, wy); }
 }
 

@@ -32,9 +32,14 @@ public static partial class StandInWorld
         ("PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
     };
     public static readonly string[] KeyItems = { "CryptKey" };
+    // Natural ore deposits with the items they drop; only the pickaxe harms them.
+    public static readonly (string name, Type kind, string[] drops)[] Deposits = { ("rock4_copper", typeof(MineRock5), new[] { "CopperOre", "Stone" }) };
+    // Locked dungeon gates with the key item each takes.
+    public static readonly (string gate, string key)[] Gates = { ("sunken_crypt_gate", "CryptKey") };
     // Tools that build from a piece table, with the table's name.
     public static readonly (string tool, string table)[] Tools = { ("Hammer", "_HammerPieceTable"), ("Cultivator", "_CultivatorPieceTable"), ("Hoe", "_HoePieceTable") };
-    public static readonly string[] Pieces = { "wood_pole", "stone_pillar", "piece_cartographytable", "piece_dvergr_lantern_pole", "piece_sharpstakes", "piece_brazierfloor01" };
+    public static readonly string[] Pieces = { "wood_pole", "stone_pillar", "piece_dvergr_lantern_pole", "piece_sharpstakes", "piece_brazierfloor01" };
+    public static readonly string[] MapTables = { "piece_cartographytable" };
     public static readonly string[] Fires = { "fire_pit" };
     public static readonly string[] Wards = { "guard_stone" };
     public static readonly string[] Chests = { "piece_chest_wood", "piece_chest" };
@@ -61,10 +66,16 @@ public static partial class StandInWorld
     };
     // Bushes and pickables with the item each yields.
     public static readonly (string name, string item)[] Bushes = { ("RaspberryBush", "Raspberry"), ("BlueberryBush", "Blueberries"), ("CloudberryBush", "Cloudberry"), ("LingonberryBush", "Lingonberry"), ("Pickable_Mushroom", "Mushroom"), ("Pickable_Dandelion", "Dandelion"), ("VineAsh", "Vineberry") };
-    public static readonly string[] Monsters = { "Wraith", "Draugr", "Greydwarf", "Skeleton" };
+    // Items lying on the ground, with the item each is picked up as.
+    public static readonly (string name, string item)[] GroundItems = { ("Pickable_Flint", "Flint") };
+    // Sacks that drop Guck when broken.
+    public static readonly string[] GuckSacks = { "GuckSack" };
+    public static readonly string[] Monsters = { "Wraith", "Draugr", "Greydwarf", "Skeleton", "Serpent" };
     public static readonly string[] Flying = { "Wraith" };
-    public static readonly string[] Tameables = { "Boar", "Wolf", "Lox" };
-    public static readonly string[] Young = { "Boar_piggy", "Wolf_cub", "Lox_Calf" };
+    // Tameables breed their young (the same index in Young), which grow into them; egg layers lay an egg that hatches tamed into the young.
+    public static readonly string[] Tameables = { "Boar", "Wolf", "Lox", "Hen", "Asksvin", "Moose" };
+    public static readonly string[] Young = { "Boar_piggy", "Wolf_cub", "Lox_Calf", "Chicken", "Asksvin_hatchling", "Moose_calf" };
+    public static readonly (string adult, string egg)[] Eggs = { ("Hen", "ChickenEgg"), ("Asksvin", "AsksvinEgg") };
     public static readonly string[] Animals = { "Deer" };
     public static readonly string[] Trees = { "AshlandsTree1", "AshlandsTree3", "AshlandsTree4", "AshlandsTree5", "AshlandsTree6", "AshlandsTree6_big", "YggaShoot1", "YggaShoot2", "YggaShoot3" };
 
@@ -96,8 +107,24 @@ public static partial class StandInWorld
         foreach (string name in Items) Item(prefabs, name, name.StartsWith("Trophy") ? ItemDrop.ItemData.ItemType.Trophy : ItemDrop.ItemData.ItemType.Material, 50);
         foreach (var (name, type, skill) in Weapons) Item(prefabs, name, type, 1).m_itemData.m_shared.m_skillType = skill;
         foreach (string name in KeyItems) Item(prefabs, name, ItemDrop.ItemData.ItemType.Misc, 1);
+        foreach (var (name, kind, drops) in Deposits)
+        {
+            var table = new DropTable { m_drops = drops.Select(d => new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab(d) }).ToList() };
+            var I = HitData.DamageModifier.Immune;
+            var pickaxeOnly = new HitData.DamageModifiers { m_blunt = I, m_slash = I, m_pierce = I, m_chop = I, m_fire = I, m_frost = I, m_lightning = I, m_poison = I, m_spirit = I };
+            Component rock = Prefab(prefabs, name, kind).GetComponent(kind);
+            if (rock is MineRock5 rock5) { rock5.m_dropItems = table; rock5.m_damageModifiers = pickaxeOnly; }
+            if (rock is MineRock mineRock) { mineRock.m_dropItems = table; mineRock.m_damageModifiers = pickaxeOnly; }
+        }
+        foreach (var (gate, key) in Gates) Prefab(prefabs, gate, typeof(Door)).GetComponent<Door>().m_keyItem = ObjectDB.instance.GetItemPrefab(key).GetComponent<ItemDrop>();
         foreach (string name in Pieces) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear)));
-        foreach (string name in Fires) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(Fireplace)));
+        foreach (string name in MapTables) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(MapTable)));
+        foreach (string name in Fires)
+        {
+            GameObject fire = Piece(prefabs, name, typeof(WearNTear), typeof(Fireplace));
+            fire.GetComponent<Fireplace>().m_fuelItem = ZNetScene.instance.GetPrefab("Wood").GetComponent<ItemDrop>();
+            tables["Hammer"].m_pieces.Add(fire);
+        }
         foreach (string name in Wards) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(PrivateArea)));
         foreach (string name in Chests) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), typeof(Container)));
         foreach (string name in Stations)
@@ -121,24 +148,50 @@ public static partial class StandInWorld
             plant.m_grownPrefabs = new[] { ZNetScene.instance.GetPrefab(grown) ?? Prefab(prefabs, grown, yield != null ? typeof(Pickable) : typeof(TreeBase)) };
             GameObject Phase(string phase) { var go = new GameObject(phase); go.transform.SetParent(sapling.transform, false); return go; }
             plant.m_healthy = Phase("healthy"); plant.m_unhealthy = Phase("unhealthy");
+            plant.m_biome = Heightmap.Biome.Meadows;
             plant.m_healthyGrown = Phase("healthyGrown"); plant.m_unhealthyGrown = Phase("unhealthyGrown");
             tables["Cultivator"].m_pieces.Add(sapling);
-            if (yield == null) continue;
+            if (yield == null) { Tree(prefabs, plant.m_grownPrefabs[0]); continue; }
             if (!ObjectDB.instance.GetItemPrefab(yield)) Item(prefabs, yield, ItemDrop.ItemData.ItemType.Material, 50);
             Pickable pickable = plant.m_grownPrefabs[0].GetComponent<Pickable>();
             pickable.m_itemPrefab = ObjectDB.instance.GetItemPrefab(yield);
             pickable.m_amount = 1;
         }
         foreach (var (name, kind) in Producers) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear), kind));
+        // The smelter burns coal and turns ores into their metals.
+        Smelter smelter = ZNetScene.instance.GetPrefab("smelter").GetComponent<Smelter>();
+        smelter.m_fuelItem = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
+        foreach (var (ore, metal) in new[] { ("CopperOre", "Copper"), ("TinOre", "Tin"), ("IronOre", "Iron"), ("SilverOre", "Silver") })
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ObjectDB.instance.GetItemPrefab(ore).GetComponent<ItemDrop>(), m_to = ObjectDB.instance.GetItemPrefab(metal).GetComponent<ItemDrop>() });
         foreach (var (name, item) in Bushes)
         {
             Pickable bush = Prefab(prefabs, name, typeof(Pickable), typeof(Destructible)).GetComponent<Pickable>();
             bush.m_itemPrefab = ObjectDB.instance.GetItemPrefab(item);
             bush.m_amount = 1;
         }
+        foreach (var (name, item) in GroundItems)
+            Prefab(prefabs, name, typeof(PickableItem)).GetComponent<PickableItem>().m_itemPrefab = ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>();
+        foreach (string name in GuckSacks)
+            Prefab(prefabs, name, typeof(Destructible), typeof(DropOnDestroyed)).GetComponent<DropOnDestroyed>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Guck") });
         foreach (string name in Monsters) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
         foreach (string name in Tameables) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
         foreach (string name in Young) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Growup));
+        for (int i = 0; i < Tameables.Length; i++)
+        {
+            GameObject adult = ZNetScene.instance.GetPrefab(Tameables[i]), young = ZNetScene.instance.GetPrefab(Young[i]);
+            young.GetComponent<Growup>().m_grownPrefab = adult;
+            adult.GetComponent<CharacterDrop>().m_drops.Add(new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab("RawMeat") });
+            adult.GetComponent<Procreation>().m_offspring = young;
+        }
+        foreach (var (adult, name) in Eggs)
+        {
+            ItemDrop egg = Item(prefabs, name, ItemDrop.ItemData.ItemType.Material, 20);
+            EggGrow grow = egg.gameObject.AddComponent<EggGrow>();
+            grow.m_item = egg; grow.m_tamed = true;
+            Procreation procreation = ZNetScene.instance.GetPrefab(adult).GetComponent<Procreation>();
+            grow.m_grownPrefab = procreation.m_offspring;
+            procreation.m_offspring = egg.gameObject;
+        }
         foreach (string name in Animals) Creature(prefabs, name, typeof(Character), typeof(AnimalAI), typeof(CharacterDrop));
         foreach (string name in Trees) Prefab(prefabs, name, typeof(TreeBase));
         ObjectDB.instance.UpdateRegisters();
@@ -152,7 +205,7 @@ public static partial class StandInWorld
         GUIManager.CustomGUIBack = new GameObject("CustomGUIBack", typeof(RectTransform));
         new GameObject("Console").AddComponent<Console>();
 
-        var player = new GameObject("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider));
+        var player = new GameObject("Player", typeof(ZNetView), typeof(ZSyncTransform), typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncAnimation));
         player.AddComponent<Player>().SetPlayerID(Game.instance.GetPlayerProfile().GetPlayerID(), Game.instance.GetPlayerProfile().GetName());
         player.GetComponent<Player>().SetLocalPlayer();
     }
@@ -166,6 +219,21 @@ public static partial class StandInWorld
         ZNetScene.instance.m_prefabs.Add(go);
         ZNetScene.instance.m_namedPrefabs[name.GetStableHashCode()] = go;
         return go;
+    }
+    // A grown tree falls into one 4 m log at its spawn point; both drop wood.
+    private static void Tree(GameObject parent, GameObject tree)
+    {
+        TreeBase trunk = tree.GetComponent<TreeBase>();
+        if (!trunk || trunk.m_logPrefab) return;
+        DropTable Wood() => new DropTable { m_drops = { new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Wood") } } };
+        GameObject log = Prefab(parent, tree.name + "_log", typeof(Rigidbody), typeof(TreeLog), typeof(MeshFilter), typeof(MeshRenderer));
+        log.GetComponent<TreeLog>().m_dropWhenDestroyed = Wood();
+        log.GetComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, new Vector3(0.5f, 4f, 0.5f)) };
+        trunk.m_logPrefab = log;
+        trunk.m_logSpawnPoint = new GameObject("logspawn").transform;
+        trunk.m_logSpawnPoint.SetParent(tree.transform, false);
+        trunk.m_logSpawnPoint.localPosition = new Vector3(0, 2, 0);
+        trunk.m_dropWhenDestroyed = Wood();
     }
     private static ItemDrop Item(GameObject parent, string name, ItemDrop.ItemData.ItemType type, int stack)
     {
