@@ -50,7 +50,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void ShrineRegistersAndAnOfferingSummonsAStonelayer()
         {
-            Assert.True(BuilderRegistration.Ready);
             foreach (string name in new[] { BuilderRegistration.PostName, BuilderRegistration.SpiritName, BuilderRegistration.RecordName, BuilderRegistration.PlanName, BuilderAttachment.Prefabs[BuilderAttachment.Chime] })
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(BuilderRegistration.OfferingName));

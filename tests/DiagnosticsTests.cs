@@ -120,8 +120,9 @@ namespace Fenvelor.Tests
         [Fact]
         public void BuilderVeinAndCryptCommands()
         {
-            Assert.StartsWith("rbsupport: ", One("rbsupport 30"));
-            Assert.Contains(" pieces within 30 m, ", One("rbsupport 30"));
+            string support = One("rbsupport 30");
+            Assert.StartsWith("rbsupport: ", support);
+            Assert.Contains(" pieces within 30 m, ", support);
             Assert.Equal("rbsupport: radius must be between 2 and 100.", One("rbsupport 1"));
             Assert.Equal("rbplans: 0 plans within 30 m (0 rebuild plans).", One("rbplans 30"));
             Assert.Equal("rbplans: 'wide' is not a radius.", One("rbplans wide"));

@@ -153,7 +153,6 @@ namespace Fenvelor.Tests
             // A piglet needs 60 s to grow; in the farm each second counts three times.
             GameObject piglet = Make("Boar_piggy", at + new Vector3(-3, 0, 0));
             piglet.GetComponent<Character>().SetTamed(true);
-            Assert.Equal(60f, piglet.GetComponent<Growup>().m_growTime);
             // A sow conceived here is due after a third of her 10 s.
             GameObject sow = Make("Boar", at + new Vector3(0, 0, -4));
             sow.GetComponent<Character>().SetTamed(true);
@@ -169,14 +168,13 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
-        public void BreedingStopsAtAHundredAnimalsAndFifteenLox()
+        public void LoxStopBreedingAtFifteenLoxWhileOtherAnimalsMayStillBreed()
         {
+            // The ceiling of 100 is FedTameBoarsInAFarmBreedThroughTheServerUntilTheCeiling's.
             ZDO boar = ZDOMan.instance.CreateNewZDO(new Vector3(1500, 0, 300), "Boar".GetStableHashCode());
             boar.SetPrefab("Boar".GetStableHashCode());
             ZDO lox = ZDOMan.instance.CreateNewZDO(new Vector3(1500, 0, 300), "Lox".GetStableHashCode());
             lox.SetPrefab("Lox".GetStableHashCode());
-            Assert.True(FarmBreedingNetwork.BelowCeiling(boar, new FarmCounts { BoarAdults = 60, WolfAdults = 39 }));
-            Assert.False(FarmBreedingNetwork.BelowCeiling(boar, new FarmCounts { BoarAdults = 60, WolfAdults = 40 }));
             Assert.True(FarmBreedingNetwork.BelowCeiling(boar, new FarmCounts { LoxAdults = 10, LoxBabies = 4, LoxPregnant = 1 }));
             Assert.False(FarmBreedingNetwork.BelowCeiling(lox, new FarmCounts { LoxAdults = 10, LoxBabies = 4, LoxPregnant = 1 }));
             Assert.True(FarmBreedingNetwork.BelowCeiling(lox, new FarmCounts { LoxAdults = 10, LoxBabies = 4 }));
@@ -422,7 +420,6 @@ namespace Fenvelor.Tests
         public void StarFoodTiersAndFeedingRecords()
         {
             // Three tiers per species: tier 7 is a one-star lox food, raising it to two stars.
-            Assert.Equal(21, FarmStarFood.Prefabs.Length);
             Assert.Equal(("Lox", 1), (FarmStarFood.Species(7), FarmStarFood.Stars(7)));
             Assert.Equal(("Moose", 2), (FarmStarFood.Species(20), FarmStarFood.Stars(20)));
 

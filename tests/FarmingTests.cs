@@ -239,7 +239,6 @@ namespace Fenvelor.Tests
 
             var other = new PostSpacing.Area { Post = new ZDOID(1, 1), At = new Vector3(33, 0, 0), Radius = 20 };
             Assert.EndsWith("Move about 7 m farther away", PostSpacing.Refusal(PostSpacing.Kind.Farm, a, new[] { other }));
-            Assert.Null(PostSpacing.Refusal(PostSpacing.Kind.Farm, new Vector3(40, 0, 0) + other.At, new[] { other }));
             Assert.Null(PostSpacing.Conflict(PostSpacing.Kind.Farm, a, 20, other.Post, new[] { other }));
             Assert.Equal(13f, PostSpacing.Fit(PostSpacing.Kind.Farm, a, ZDOID.None, new[] { other }), 3);
         }

@@ -62,10 +62,24 @@ namespace Fenvelor.Tests
             return PostWork.Enabled(post);
         }
 
+        // A working Netcaster on a dock over deep meadow water (the ground lies 30 m below the water line), bait in its chest.
+        private static (ZDO zdo, ZDO record, Container chest) Working(Vector3 dock)
+        {
+            Heightmap water = new GameObject("fishing water").AddComponent<Heightmap>();
+            water.transform.position = new Vector3(dock.x, 0, dock.z);
+            water.m_width = 256; water.m_biome = Heightmap.Biome.Meadows;
+            FishingPost post = Shrine(dock);
+            ZDO zdo = post.View.GetZDO();
+            ZDO record = Summon(post);
+            Container chest = Chest(post, dock + new Vector3(3, 0, 3));
+            chest.GetInventory().AddItem("FishingBait", 5, 1, 0, 0L, "");
+            Assert.True(SwitchWork(zdo, true));
+            return (zdo, record, chest);
+        }
+
         [Fact]
         public void NetcasterRegistersSummonsSetsRadiusAndLinksAChest()
         {
-            Assert.True(FishingRegistration.Ready);
             foreach (string name in FishingAttachment.Prefabs.Append("Fenvelor_FishingPost").Append("Fenvelor_FishingRecord").Append("Fenvelor_FishingSpirit"))
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("Fenvelor_FishingOffering"));
@@ -94,17 +108,7 @@ namespace Fenvelor.Tests
         [Fact]
         public void NetcasterFetchesBaitCatchesFishAndDeliversIt()
         {
-            // A dock over deep meadow water: the ground lies 30 m below the water line.
-            Vector3 dock = Spot + new Vector3(0, 31, 300);
-            Heightmap water = new GameObject("fishing water").AddComponent<Heightmap>();
-            water.transform.position = new Vector3(dock.x, 0, dock.z);
-            water.m_width = 256; water.m_biome = Heightmap.Biome.Meadows;
-            FishingPost post = Shrine(dock);
-            ZDO zdo = post.View.GetZDO();
-            ZDO record = Summon(post);
-            Container chest = Chest(post, dock + new Vector3(3, 0, 3));
-            chest.GetInventory().AddItem("FishingBait", 5, 1, 0, 0L, "");
-            Assert.True(SwitchWork(zdo, true));
+            var (zdo, record, chest) = Working(Spot + new Vector3(0, 31, 300));
 
             // The network pulses the record; the spirit flies itself. A cast lasts 40 s.
             for (int i = 0; i < 3000 && FishingRecord.Read(record).Caught == 0; i++) StandInLoop.RunFrame(0.1f);
@@ -134,14 +138,7 @@ namespace Fenvelor.Tests
         public void AwayDriverFliesAnUnloadedNetcasterToItsSpot()
         {
             Vector3 dock = Spot + new Vector3(0, 31, 900);
-            Heightmap water = new GameObject("away water").AddComponent<Heightmap>();
-            water.transform.position = new Vector3(dock.x, 0, dock.z);
-            water.m_width = 256; water.m_biome = Heightmap.Biome.Meadows;
-            FishingPost post = Shrine(dock);
-            ZDO zdo = post.View.GetZDO();
-            ZDO record = Summon(post);
-            Chest(post, dock + new Vector3(3, 0, 3)).GetInventory().AddItem("FishingBait", 5, 1, 0, 0L, "");
-            Assert.True(SwitchWork(zdo, true));
+            ZDO record = Working(dock).record;
             for (int i = 0; i < 600 && FishingRecord.Read(record).Current?.Kind != FishingState.Task.Cast; i++) StandInLoop.RunFrame(0.1f);
             FishingState state = FishingRecord.Read(record);
             Assert.Equal(FishingState.Step.Travel, state.Phase);

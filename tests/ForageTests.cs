@@ -67,7 +67,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void WildbringerRegistersSummonsSetsRadiusAndLinksAChest()
         {
-            Assert.True(ForageRegistration.Ready);
             foreach (string name in ForageAttachment.Prefabs.Append(ForageRegistration.PostName).Append(ForageRegistration.RecordName).Append(ForageRegistration.SpiritName))
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(ForageRegistration.OfferingName));

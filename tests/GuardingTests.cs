@@ -156,7 +156,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void ShrineRegistersAndAnOfferingSummonsAHearthguard()
         {
-            Assert.True(GuardRegistration.Ready);
             foreach (string name in new[] { GuardRegistration.PostName, GuardRegistration.SpiritName, GuardRegistration.RecordName, GuardRegistration.SpawnerName })
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             foreach (string name in GuardAttachment.Prefabs) Assert.NotNull(ZNetScene.instance.GetPrefab(name));

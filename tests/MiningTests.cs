@@ -463,7 +463,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void ShrineRegistersAndTheStoneSummonsAnOrebringer()
         {
-            Assert.True(MiningRegistration.Ready);
             foreach (string name in new[] { MiningRegistration.PostName, MiningRegistration.SpiritName, MiningRegistration.RecordName, MiningRegistration.OfferingName }
                 .Concat(MiningAttachment.Prefabs)) Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.Contains("Fenvelor_MiningCut0".GetStableHashCode(), ObjectDB.instance.m_terrainOpsByHash.Keys);

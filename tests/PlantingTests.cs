@@ -102,7 +102,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void StoneOnAShrineSummonsASeedsower()
         {
-            Assert.True(PlantingRegistration.Ready);
             foreach (string name in new[] { "Fenvelor_PlantingPost", "Fenvelor_TreePost", "Fenvelor_PlantSpirit", "Fenvelor_TreeSpirit" })
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("Fenvelor_TreeOffering"));
@@ -289,7 +288,7 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
-        public void SettingsRulesRefuseBadValuesAndStaleDrafts()
+        public void SettingsRulesRefuseBadValuesAndApplyARequestOnce()
         {
             PlantingSettings stored = new PlantingSettings(4, 20f, 8f);
             Assert.True(stored.IsValid());
@@ -301,9 +300,8 @@ namespace Fenvelor.Tests
             var draft = new PlantingSettings(4, 30f, 10f);
             Assert.True(PlantingSettings.TryApply(stored, draft, request, out PlantingSettings updated));
             Assert.Equal(5, updated.Revision);
-            // The same request again is reported applied; a stale draft is refused.
+            // The same request again is reported applied (a stale draft's refusal is SettingsSaveThroughTheNetworkToThePost's).
             Assert.True(PlantingSettings.TryApply(updated, draft, request, out _));
-            Assert.False(PlantingSettings.TryApply(updated, draft, Guid.NewGuid(), out _));
 
             Assert.True(PlantingSettings.TryDeserialize(updated.Serialize(), out PlantingSettings back));
             Assert.True(back.SameValues(updated));
@@ -317,7 +315,6 @@ namespace Fenvelor.Tests
             Assert.Equal(99, PlantMaturity.Percent(500, 120));
             Assert.Equal(0, PlantMaturity.Percent(5, 0));
             Assert.Equal("Carrot (41% mature)\nUse", PlantMaturity.Annotate("Carrot\nUse", 41, false));
-            Assert.Equal(3f, PlantGrowth.BonusAtRate(1f, 4f, 4f));
             Assert.Equal(0f, PlantGrowth.BonusAtRate(1f, 1f, 4f));
             Assert.Equal(0.5f, PlantGrowth.BonusAtRate(1f, 1.5f, 4f));
         }

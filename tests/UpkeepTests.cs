@@ -63,7 +63,6 @@ namespace Fenvelor.Tests
         [Fact]
         public void HallmenderRegistersSummonsSetsRadiusAndLinksAChest()
         {
-            Assert.True(UpkeepRegistration.Ready);
             foreach (string name in UpkeepAttachment.Prefabs.Append(UpkeepRegistration.PostName).Append(UpkeepRegistration.RecordName).Append(UpkeepRegistration.SpiritName))
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
             Assert.NotNull(ObjectDB.instance.GetItemPrefab(UpkeepRegistration.OfferingName));

@@ -33,7 +33,9 @@ public static partial class StandInWorld
     };
     public static readonly string[] KeyItems = { "CryptKey" };
     // Natural ore deposits with the items they drop; only the pickaxe harms them.
-    public static readonly (string name, Type kind, string[] drops)[] Deposits = { ("rock4_copper", typeof(MineRock5), new[] { "CopperOre", "Stone" }) };
+    public static readonly (string name, Type kind, string[] drops)[] Deposits = { ("rock4_copper", typeof(MineRock5), new[] { "CopperOre", "Stone" }), ("mudpile", typeof(MineRock5), new[] { "IronScrap" }) };
+    // Sunken crypts: the location, its dungeon generator and a room (an asset, as the dungeon database loads it) with one rubble pile 2 m off its centre.
+    public static readonly (string location, string generator, string room, string pile)[] Crypts = { ("SunkenCrypt4", "DG_SunkenCrypt", "sunkencrypt_room", "mudpile") };
     // Locked dungeon gates with the key item each takes.
     public static readonly (string gate, string key)[] Gates = { ("sunken_crypt_gate", "CryptKey") };
     // Tools that build from a piece table, with the table's name.
@@ -77,6 +79,12 @@ public static partial class StandInWorld
     public static readonly string[] Young = { "Boar_piggy", "Wolf_cub", "Lox_Calf", "Chicken", "Asksvin_hatchling", "Moose_calf" };
     public static readonly (string adult, string egg)[] Eggs = { ("Hen", "ChickenEgg"), ("Asksvin", "AsksvinEgg") };
     public static readonly string[] Animals = { "Deer" };
+    // Dungeon locations: a LocationProxy on the ground marks the entrance; the interior (its monsters and chests) lies above
+    // the interior height (3000) in the same zone. Dungeon chests are plain containers with a body.
+    public static readonly string[] DungeonLocations = { "Crypt2" };
+    public static readonly string[] DungeonChests = { "TreasureChest_forestcrypt" };
+    // Body piles: spawn areas that break like any destructible.
+    public static readonly string[] BodyPiles = { "BonePileSpawner" };
     public static readonly string[] Trees = { "AshlandsTree1", "AshlandsTree3", "AshlandsTree4", "AshlandsTree5", "AshlandsTree6", "AshlandsTree6_big", "YggaShoot1", "YggaShoot2", "YggaShoot3" };
 
     public static GameObject Root { get; private set; }
@@ -115,6 +123,18 @@ public static partial class StandInWorld
             Component rock = Prefab(prefabs, name, kind).GetComponent(kind);
             if (rock is MineRock5 rock5) { rock5.m_dropItems = table; rock5.m_damageModifiers = pickaxeOnly; }
             if (rock is MineRock mineRock) { mineRock.m_dropItems = table; mineRock.m_damageModifiers = pickaxeOnly; }
+        }
+        foreach (var (location, generator, roomName, pile) in Crypts)
+        {
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = location });
+            Prefab(prefabs, generator, typeof(DungeonGenerator));
+            var room = new GameObject(roomName); StandInLoop.s_objects.Remove(room); room.m_asset = true;
+            room.AddComponent<Room>();
+            var spot = new GameObject(pile); StandInLoop.s_objects.Remove(spot); spot.m_asset = true;
+            spot.transform.SetParent(room.transform, false);
+            spot.transform.localPosition = new Vector3(2f, 0f, 0f);
+            spot.AddComponent<ZNetView>();
+            DungeonDB.instance.m_rooms.Add(new DungeonDB.RoomData { m_prefab = new SoftReference<GameObject>(room), m_prefabName = roomName });
         }
         foreach (var (gate, key) in Gates) Prefab(prefabs, gate, typeof(Door)).GetComponent<Door>().m_keyItem = ObjectDB.instance.GetItemPrefab(key).GetComponent<ItemDrop>();
         foreach (string name in Pieces) tables["Hammer"].m_pieces.Add(Piece(prefabs, name, typeof(WearNTear)));
@@ -194,6 +214,10 @@ public static partial class StandInWorld
         }
         foreach (string name in Animals) Creature(prefabs, name, typeof(Character), typeof(AnimalAI), typeof(CharacterDrop));
         foreach (string name in Trees) Prefab(prefabs, name, typeof(TreeBase));
+        ZoneSystem.instance.m_locationProxyPrefab = Prefab(prefabs, "LocationProxy", typeof(LocationProxy));
+        foreach (string name in DungeonLocations) ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name });
+        foreach (string name in DungeonChests) Prefab(prefabs, name, typeof(BoxCollider), typeof(Container));
+        foreach (string name in BodyPiles) Prefab(prefabs, name, typeof(SpawnArea), typeof(Destructible));
         ObjectDB.instance.UpdateRegisters();
 
         var gui = new GameObject("_GameGUI");
