@@ -198,7 +198,7 @@ namespace Fenvelor.Tests
             Assert.Equal(1, scan.Counts.BoarProtected);  // a named animal is never harvested
 
             FarmPost shrine = post.GetComponent<FarmPost>();
-            Assert.Contains("Boars: 2 adults / 1 babies", shrine.CensusText());
+            Assert.Contains("Boars: 2 adults / 1 babies", shrine.GetHoverText());
             Assert.Equal(4, shrine.Counts(out _).Total);
             StandInWorld.RunCommand("rbstat");
             Assert.Contains(Console.instance.m_chatBuffer, line => line.Contains("Herdwarden shrine") && line.Contains("Boars: 2 adults / 1 babies"));

@@ -70,7 +70,7 @@ internal sealed class FarmPost : MonoBehaviour, Hoverable, Interactable
 
   public string GetHoverText()
   { if(settings==null) return GetHoverName()+"\nSettings unavailable";
-    return Localization.instance.Localize(GetHoverName()+"\n[<color=yellow><b>$KEY_Use</b></color>] Configure\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Show area")+(IsPlanting?"\n"+GetComponent<PlantingPost>().TreeStatus():"")+"\n"+CountStatus();
+    return Localization.instance.Localize(GetHoverName()+"\n[<color=yellow><b>$KEY_Use</b></color>] Configure\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Show area")+(IsPlanting?"\n"+GetComponent<PlantingPost>().TreeStatus():"\n"+CensusText())+"\n"+CountStatus();
   }
 
   /// <summary>
