@@ -402,7 +402,7 @@ public partial class DropTable
     public List<GameObject> GetDropList(int amount)
     {
         var result = new List<GameObject>();
-        foreach (ItemDrop.ItemData item in GetDropListItems()) result.Add(item.m_dropPrefab);
+        foreach (ItemDrop.ItemData item in GetDropListItems()) for (int i = 0; i < item.m_stack; i++) result.Add(item.m_dropPrefab);
         return result;
     }
     public List<ItemDrop.ItemData> GetDropListItems()
