@@ -124,6 +124,29 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
+        public void ArrowsFitOnlyAfterABowAndComeBack()
+        {
+            GameObject post = Post(Spot + new Vector3(0, 0, 700));
+            ZDO zdo = post.GetComponent<ZNetView>().GetZDO();
+            Inventory inventory = Player.m_localPlayer.GetInventory();
+            UseOn(post, Give("ArrowWood", 20));
+            Assert.Null(GuardPost.ReadAmmo(zdo));
+            Assert.Equal("Fit a bow or a crossbow first. Arrows and bolts go in after it.", Player.m_localPlayer.m_messages.Last().Value);
+            UseOn(post, Give("Bow", 1));
+            int arrows = inventory.CountItems("ArrowWood");
+            UseOn(post, inventory.GetAllItems().Last(i => i.m_dropPrefab && i.m_dropPrefab.name == "ArrowWood"));
+            Assert.Equal("ArrowWood", GuardPost.ReadAmmo(zdo).m_dropPrefab.name);
+            Assert.True(inventory.CountItems("ArrowWood") < arrows);
+            Assert.Null(GuardPost.AmmoGap(zdo));
+            Ask(GuardNetwork.Action.ReturnAmmo, zdo);
+            Assert.Null(GuardPost.ReadAmmo(zdo));
+            Assert.Equal(arrows, inventory.CountItems("ArrowWood"));
+            Ask(GuardNetwork.Action.ReturnWeapon, zdo);
+            inventory.RemoveItem("ArrowWood", inventory.CountItems("ArrowWood"));
+            inventory.RemoveItem("Bow", inventory.CountItems("Bow"));
+        }
+
+        [Fact]
         public void GuardDeliversItsCargoToTheLinkedChestAndHealsWhenDown()
         {
             ZDO record = Summoned(1000, out GameObject post);

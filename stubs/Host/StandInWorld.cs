@@ -30,6 +30,7 @@ public static partial class StandInWorld
         ("SwordBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords), ("AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes),
         ("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Clubs), ("PickaxeBronze", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
         ("PickaxeIron", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Pickaxes),
+        ("Bow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows), ("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, Skills.SkillType.None),
     };
     public static readonly string[] KeyItems = { "CryptKey" };
     // Natural ore deposits with the items they drop; only the pickaxe harms them.
@@ -113,7 +114,14 @@ public static partial class StandInWorld
             Item(prefabs, tool, ItemDrop.ItemData.ItemType.Tool, 1).m_itemData.m_shared.m_buildPieces = tables[tool];
         }
         foreach (string name in Items) Item(prefabs, name, name.StartsWith("Trophy") ? ItemDrop.ItemData.ItemType.Trophy : ItemDrop.ItemData.ItemType.Material, 50);
-        foreach (var (name, type, skill) in Weapons) Item(prefabs, name, type, 1).m_itemData.m_shared.m_skillType = skill;
+        foreach (var (name, type, skill) in Weapons)
+        {
+            ItemDrop.ItemData.SharedData shared = Item(prefabs, name, type, type == ItemDrop.ItemData.ItemType.Ammo ? 100 : 1).m_itemData.m_shared;
+            shared.m_skillType = skill;
+            // A bow and its arrows share an ammo type.
+            if (type == ItemDrop.ItemData.ItemType.Bow || type == ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = "$ammo_arrows";
+            if (type == ItemDrop.ItemData.ItemType.Ammo) shared.m_damages.m_pierce = 20f;
+        }
         foreach (string name in KeyItems) Item(prefabs, name, ItemDrop.ItemData.ItemType.Misc, 1);
         foreach (var (name, kind, drops) in Deposits)
         {
