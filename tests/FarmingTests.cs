@@ -129,8 +129,13 @@ namespace Fenvelor.Tests
             ItemDrop.ItemData wand = player.GetInventory().AddItem(FarmCommandWand.PrefabName, 1, 1, 0, 0L, "");
             int Linked() => FarmStorageState.TryRead(post.GetComponent<ZNetView>().GetZDO().GetByteArray("fenvelor.storage.v1"), out FarmStorageState s) ? s.Chests.Count : -1;
 
+            // A chest pick left open at another kind of shrine ends when a Herdwarden is selected.
+            GameObject hall = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Fenvelor_UpkeepPost"), post.transform.position + new Vector3(0, 0, 12), Quaternion.identity);
+            Fenvelor.Upkeep.UpkeepSelection.Begin(hall.GetComponent<ZNetView>().GetZDO(), -1);
+            Assert.True(Fenvelor.Upkeep.UpkeepSelection.Active);
             Assert.True(post.UseItem(player, wand));
             Assert.Same(spirit, FarmCommandWand.SelectedSpirit);
+            Assert.False(Fenvelor.Upkeep.UpkeepSelection.Active);
             StandInWorld.RunFrames(1);
             Transform overlays = StandInWorld.Plugins[0].GetComponent<WandAreaPreview>().transform;
             Assert.Contains(overlays.GetComponentsInChildren<LineRenderer>(true), l => l.transform.parent.name == "Wand area post" + post.GetInstanceID());

@@ -52,7 +52,7 @@ namespace Fenvelor.Tests
             Container chest = Place<Container>("piece_chest_wood", at);
             if (!Player.m_localPlayer.GetInventory().GetAllItems().Any(FarmCommandWand.IsWand)) Give(FarmCommandWand.PrefabName);
             UpkeepSelection.Begin(post.View.GetZDO(), -1);
-            Assert.True(UpkeepSelection.Chest(chest));
+            Assert.True(chest.UseItem(Player.m_localPlayer, Player.m_localPlayer.GetRightItem()));
             Wait();
             UpkeepSelection.Cancel();
             // The selection equipped the wand; put it away again.

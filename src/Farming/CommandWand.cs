@@ -141,6 +141,7 @@ internal static class FarmCommandWand {
         General.GeneralSelection.Cancel();
         Hauling.HaulerSelection.Cancel();
         Mining.MiningSelection.Cancel();
+        Guarding.GuardSelection.Cancel(); Foraging.ForageSelection.Cancel(); Fishing.FishingSelection.Cancel(); Building.BuilderSelection.Cancel(); Upkeep.UpkeepSelection.Cancel();
         routeSlot = -1;
         replaceChest = Guid.Empty;
         var player = Player.m_localPlayer;
@@ -285,7 +286,8 @@ internal static class FarmCommandWand {
         if (Serpents.SerpentSelection.Target(__instance.gameObject) ||
             General.GeneralSelection.Target(__instance.gameObject) ||
             Hauling.HaulerSelection.Chest(__instance) ||
-            Mining.MiningSelection.Chest(__instance)) {
+            Mining.MiningSelection.Chest(__instance) ||
+            Guarding.GuardSelection.Chest(__instance) || Foraging.ForageSelection.Chest(__instance) || Fishing.FishingSelection.Chest(__instance) || Building.BuilderSelection.Chest(__instance) || Upkeep.UpkeepSelection.Chest(__instance)) {
             if (!other) Vault.VaultHint.Wand(__instance);
             return false;
         }
