@@ -16,6 +16,8 @@ namespace Fenvelor.Tests
         public Loaded()
         {
             File.WriteAllText(FenvelorPlugin.PluginGUID + ".cfg", "[Development]\nEnableDevCommands = true\n");
+            // One seed, so every run rolls the same taming, spawns and drops.
+            UnityEngine.Random.InitState(1);
             StandInWorld.Start();
             StandInWorld.LoadPlugin(typeof(FenvelorPlugin).Assembly);
             StandInWorld.RaiseJotunnEvents();
