@@ -158,6 +158,21 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
+        public void CommandClickHandsTheWandToAHearthguardShrineAsToAHerdwardens()
+        {
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData wand = player.GetInventory().AddItem(FarmCommandWand.PrefabName, 1, 1, 0, 0L, "");
+            player.EquipItem(wand);
+            player.m_hovering = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Fenvelor_GuardPost"), Spot + new Vector3(0, 0, 1000), Quaternion.identity);
+            typeof(WandBuildMode).GetMethod("Command", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { player });
+            Assert.True(Fenvelor.Guarding.GuardSelection.Active);
+            Fenvelor.Guarding.GuardSelection.Cancel();
+            player.m_hovering = null;
+            player.UnequipItem(wand);
+            player.GetInventory().RemoveItem(wand);
+        }
+
+        [Fact]
         public void OverlappingShrineIsRefusedAndTheWorkSwitchTurnsWorkOffAndOn()
         {
             FarmPost post = Post(Spot + new Vector3(0, 0, 800));

@@ -171,6 +171,9 @@ internal static class WandBuildMode
         if (spirit) { spirit.UseItem(player, wand); return; }
         FarmPost post = target ? target.GetComponentInParent<FarmPost>() : null;
         if (post) { post.UseItem(player, wand); return; }
+        // The newer workers and shrines take the wand the same way.
+        foreach (Type kind in new[] { typeof(Guarding.GuardSpirit), typeof(Guarding.GuardPost), typeof(Foraging.ForageSpirit), typeof(Foraging.ForagePost), typeof(Fishing.FishingSpirit), typeof(Fishing.FishingPost), typeof(Building.BuilderSpirit), typeof(Building.BuilderPost), typeof(Upkeep.UpkeepSpirit), typeof(Upkeep.UpkeepPost) })
+            if (target && target.GetComponentInParent(kind) is Interactable worker) { worker.UseItem(player, wand); return; }
         if (GeneralPanel.OpenStation(target)) return;
         Container container = target ? target.GetComponentInParent<Container>() : null;
         if (container) { container.UseItem(player, wand); return; }
