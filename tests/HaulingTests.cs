@@ -163,11 +163,16 @@ namespace Fenvelor.Tests
             Vector3 at = new Vector3(5000, 0, 180);
             var (post, record) = Summon(at);
             Container chest = Chest(at + new Vector3(3, 0, 0));
-            ChestNames.Ask(chest);
-            TextInput.instance.OnEnter("  Ore\nstore  ");
-            Assert.StartsWith("Ore store\n", chest.GetHoverText());
+            // Used, the chest opens in the inventory screen, whose container pane gets the name button and the funnel.
+            Assert.True(chest.Interact(Player.m_localPlayer, false, false));
+            RunSeconds(1);
+            InventoryGui gui = InventoryGui.instance;
+            Click(gui.m_container.gameObject, "Name chest");
+            // The name is trimmed, kept on one line and cut to 24 characters.
+            TextInput.instance.OnEnter("  Ore\nstore for the smelter line  ");
+            Assert.StartsWith("Ore store for the smelte\n", chest.GetHoverText());
 
-            HaulerFilterPanel.Open(chest);
+            gui.m_container.GetComponentsInChildren<Button>().Single(b => b.name == "Hauler filter indicator").OnPointerClick(null);
             Assert.True(HaulerInput.Visible);
             Assert.True(TextInput.IsVisible());
             Click(Object.FindObjectsOfType<HaulerFilterPanel>().Single().gameObject, "Close");
@@ -178,7 +183,6 @@ namespace Fenvelor.Tests
             HaulerCargoPanel.Open(Fenvelor.Farming.FarmRecoveryRecord.Instance<HaulerSpirit>(HaulerRecord.Worker(record, state)));
             RunSeconds(1);
             ItemDrop.ItemData wood = Give("Wood", 7);
-            InventoryGui gui = InventoryGui.instance;
             gui.OnSelectedItem(gui.m_playerGrid, wood, wood.m_gridPos, InventoryGrid.Modifier.Move);
             RunSeconds(1);
             HaulerCargoPanel.Close();
@@ -281,13 +285,6 @@ namespace Fenvelor.Tests
             Assert.Equal(0, HaulerWork.FuelSpace(smelter, 3.5f, coal));
             coal.m_dropPrefab = ObjectDB.instance.GetItemPrefab("Wood");
             Assert.Equal(0, HaulerWork.FuelSpace(smelter, 0f, coal));
-        }
-
-        [Fact]
-        public void ChestNamesAreCutTo24()
-        {
-            Assert.Equal(new string('a', 24), ChestNames.Clean(new string('a', 30)));
-            Assert.Equal("", ChestNames.Clean(null));
         }
 
         [Fact]

@@ -27,10 +27,12 @@ public partial class InventoryGui : MonoBehaviour
     public void Awake()
     {
         instance = this;
-        // The screen's own parts, blank: the crafting and info panels and the player's and container's grids.
+        // The screen's own parts, blank: the crafting and info panels, the player's grid, and the container pane
+        // (hidden until a chest is shown) holding the container's grid.
         RectTransform Part(string name) { var go = new GameObject(name, typeof(RectTransform)); go.transform.SetParent(transform, false); return (RectTransform)go.transform; }
-        m_crafting = Part("Crafting"); m_info = Part("Info");
+        m_crafting = Part("Crafting"); m_info = Part("Info"); m_container = Part("Container"); m_container.gameObject.SetActive(false);
         m_playerGrid = Part("PlayerGrid").gameObject.AddComponent<InventoryGrid>(); m_containerGrid = Part("ContainerGrid").gameObject.AddComponent<InventoryGrid>();
+        m_containerGrid.transform.SetParent(m_container, false);
     }
     public void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsVisible() => instance && instance.m_animatorVisible;
@@ -41,11 +43,13 @@ public partial class InventoryGui : MonoBehaviour
         if (Player.m_localPlayer) UpdateContainer(Player.m_localPlayer);
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Hide() { m_animatorVisible = false; m_currentContainer = null; SetupDragItem(null, null, 0); }
+    public void Hide() { m_animatorVisible = false; m_currentContainer = null; m_container.gameObject.SetActive(false); SetupDragItem(null, null, 0); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateContainer(Player player)
     {
-        if (!m_animatorVisible || !m_currentContainer) return;
+        if (!m_animatorVisible) return;
+        m_container.gameObject.SetActive(m_currentContainer);
+        if (!m_currentContainer) return;
         m_holdTime += Time.deltaTime;
         if (m_containerGrid) m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
     }

@@ -345,7 +345,10 @@ public partial class Container : MonoBehaviour, Interactable
         m_nview = m_rootObjectOverride ? m_rootObjectOverride : GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
-        if (m_nview && m_nview.IsValid()) Load();
+        if (!m_nview || !m_nview.IsValid()) return;
+        Load();
+        m_nview.Register<long>("RequestOpen", RPC_RequestOpen);
+        m_nview.Register<bool>("OpenRespons", RPC_OpenRespons);
     }
     private void OnContainerChanged() { if (m_nview && m_nview.IsValid() && m_nview.IsOwner()) Save(); }
     public Inventory GetInventory() => m_inventory;
@@ -360,7 +363,13 @@ public partial class Container : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_name + (m_inventory.NrOfItems() == 0 ? " ( $piece_container_empty )" : "");
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold && CheckAccess(0L);
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        long playerID = Game.instance.GetPlayerProfile().GetPlayerID();
+        if (CheckAccess(playerID)) m_nview.InvokeRPC("RequestOpen", playerID);
+        return true;
+    }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -368,7 +377,9 @@ public partial class Container : MonoBehaviour, Interactable
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CanBeRemoved() => m_inventory.NrOfItems() == 0;
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RPC_RequestOpen(long uid, long playerID) { }
+    public void RPC_RequestOpen(long uid, long playerID) => m_nview.InvokeRPC(uid, "OpenRespons", true);
+    // The opener's own machine shows the chest in its inventory screen.
+    private void RPC_OpenRespons(long uid, bool granted) { if (granted && Player.m_localPlayer && InventoryGui.instance) InventoryGui.instance.Show(this); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestTakeAll(long uid, long playerID) { }
     [MethodImpl(MethodImplOptions.NoInlining)]
