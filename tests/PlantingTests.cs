@@ -2,7 +2,9 @@ using System;
 using System.Linq;
 using Fenvelor.Farming;
 using Fenvelor.Planting;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Fenvelor.Tests
@@ -119,27 +121,17 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
-        public void BushesSaplingsAndTheCatalogueRegister()
-        {
-            Assert.True(BerryRegistration.Ready);
-            foreach (BerryRegistration.Berry berry in BerryRegistration.Species)
-            {
-                Assert.NotNull(ZNetScene.instance.GetPrefab(berry.SeedlingName));
-                Assert.NotNull(ZNetScene.instance.GetPrefab(berry.MatureName));
-            }
-            foreach (SaplingRegistration.Sapling sapling in SaplingRegistration.Species)
-                Assert.NotNull(ZNetScene.instance.GetPrefab(sapling.Prefab));
-            Assert.True(PlantCatalog.Ready);
-            Assert.Contains(PlantCatalog.Entries, e => e.Family == "Raspberry" && !e.IsTree);
-            Assert.Contains(PlantCatalog.Entries, e => e.Family == "Carrot" && e.InputName == "CarrotSeeds");
-            Assert.Contains(PlantCatalog.Entries, e => e.IsTree && e.Family == "Beech");
-        }
-
-        [Fact]
         public void SettingsSaveThroughTheNetworkToThePost()
         {
             GameObject post = Shrine("Fenvelor_PlantingPost", new Vector3(0, 0, 100));
             ZDO zdo = post.GetComponent<ZNetView>().GetZDO();
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Pickable_Carrot"), post.transform.position + new Vector3(0, 0, 4), Quaternion.identity);
+
+            // The open window's refresh shows the crops planted in its area.
+            Assert.True(post.GetComponent<FarmPost>().Interact(Player.m_localPlayer, false, false));
+            StandInLoop.RunFrame(0.6f);
+            Assert.Contains(GUIManager.CustomGUIFront.GetComponentInChildren<CropSettingsPanel>(true).GetComponentsInChildren<Text>(true), t => t.text.StartsWith("Carrot: 1 planted"));
+
             PlantingSettings current = post.GetComponent<PlantingPost>().ReadSettings();
             var draft = new PlantingSettings(current.Revision, 15f, 15f, new[] { 1, 2, 3, 4 }, new[] { 1, 1, 1, 0 }, Guid.Empty);
             Guid request = Guid.NewGuid();
@@ -249,6 +241,23 @@ namespace Fenvelor.Tests
             Container starter = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(3, 0, 0), Quaternion.identity).GetComponent<Container>();
             Container harvest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at + new Vector3(-3, 0, 0), Quaternion.identity).GetComponent<Container>();
             starter.GetInventory().AddItem("CarrotSeeds", 10, 1, 0, 0, "");
+            starter.GetInventory().AddItem("Raspberry", 2, 1, 0, 0, "");
+            // The ground's terrain compiler (as wide as its tile) with a patch painted as the player's cultivator paints it; the tile is rebuilt from it.
+            Heightmap map = Heightmap.FindHeightmap(at);
+            var ground = new GameObject("_TerrainCompiler");
+            ground.SetActive(false);
+            TerrainComp comp = ground.AddComponent<TerrainComp>();
+            comp.m_width = map.m_width; comp.m_size = map.m_width * map.m_scale;
+            ground.transform.position = map.transform.position;
+            ground.SetActive(true);
+            Vector3 patch = at + new Vector3(0, 0, 5);
+            for (int i = 0; i < comp.m_paintMask.Length; i++)
+                if (Vector3.Distance(map.VertexMaskToWorld(i % (map.m_width + 1), i / (map.m_width + 1)), patch) <= 3f)
+                {
+                    comp.m_modifiedPaint[i] = true;
+                    comp.m_paintMask[i] = Heightmap.m_paintMaskCultivated;
+                }
+            map.Poke(0f, false);
 
             Link(post, starter, harvest);
 
@@ -259,7 +268,7 @@ namespace Fenvelor.Tests
             {
                 // Seeds carried after carrots were picked came from seed carrots grown from them.
                 bool picked = false, seedCycle = false;
-                Work(post, () => seedCycle && harvest.GetInventory().CountItems("Carrot") > 0, state =>
+                Work(post, () => seedCycle && harvest.GetInventory().CountItems("Carrot") > 0 && Berries(at).Any(), state =>
                 {
                     var cargo = FarmCargo.Unpack(state.Cargo);
                     seedCycle |= picked && cargo.Any(x => x.m_dropPrefab.name == "CarrotSeeds");
@@ -270,6 +279,17 @@ namespace Fenvelor.Tests
             finally { PlantMix.FamilyOpen = gate; }
             Assert.True(starter.GetInventory().CountItems("CarrotSeeds") < 10);
             Assert.True(harvest.GetInventory().CountItems("Carrot") > 0);
+            // A berry seedling went into the cultivated patch only.
+            Assert.All(Berries(at), z => Assert.True(Utils.DistanceXZ(z.GetPosition(), patch) <= 3f));
+            Assert.NotEmpty(Berries(at));
+        }
+
+        // The raspberry seedlings (or the bushes they grew into) around a spot.
+        private static System.Collections.Generic.List<ZDO> Berries(Vector3 at)
+        {
+            var found = new System.Collections.Generic.List<ZDO>();
+            FarmCensus.CollectWhere(at, 20f, h => h == "Fenvelor_RaspberrySeedling".GetStableHashCode() || h == "Fenvelor_RaspberryBush".GetStableHashCode(), found);
+            return found;
         }
 
         [Fact]

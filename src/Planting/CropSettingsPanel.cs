@@ -246,7 +246,7 @@ namespace Fenvelor.Planting
                 unlink[row].gameObject.SetActive(visible);
                 unlink[row].onClick.RemoveAllListeners();
                 assign[row].interactable = ready && FarmStorageNetwork.Instance;
-                assign[row].GetComponentInChildren<Text>().text = configured ? "Replace" : "Assign";
+                assign[row].GetComponentInChildren<Text>(true).text = configured ? "Replace" : "Assign";
                 unlink[row].interactable = configured && FarmStorageNetwork.Instance;
                 var prefix = source ? "" : "Destination " + row + ": ";
                 storageLabels[row].text = source ? "Starter" : prefix + "Empty slot";

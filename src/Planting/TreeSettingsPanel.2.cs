@@ -174,7 +174,7 @@ namespace Fenvelor.Planting
                 unlink[i].gameObject.SetActive(present);
                 unlink[i].onClick.RemoveAllListeners();
                 assign[i].interactable = linked && FarmStorageNetwork.Instance;
-                assign[i].GetComponentInChildren<Text>().text = linked && i < links.Chests.Count ? "Replace" : "Assign";
+                assign[i].GetComponentInChildren<Text>(true).text = linked && i < links.Chests.Count ? "Replace" : "Assign";
                 unlink[i].interactable = linked && i < links.Chests.Count && FarmStorageNetwork.Instance;
                 storageLabels[i].text = $"{i + 1}. Empty slot";
                 if (!linked || i >= links.Chests.Count) continue;

@@ -119,15 +119,25 @@ public partial class Heightmap : MonoBehaviour
         return true;
     }
     public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
-    public bool IsCultivated(Vector3 point) => false;
+    // Cultivated where the paint at the vertex nearest the point is the cultivator's (as its terrain compiler held it at the last poke).
+    public bool IsCultivated(Vector3 point)
+    {
+        if (m_paintMask == null) return false;
+        float half = m_width * m_scale * 0.5f;
+        int x = Mathf.Clamp(Mathf.RoundToInt((point.x - transform.position.x + half) / m_scale), 0, m_width);
+        int y = Mathf.Clamp(Mathf.RoundToInt((point.z - transform.position.z + half) / m_scale), 0, m_width);
+        return m_paintMask[y * (m_width + 1) + x] == m_paintMaskCultivated;
+    }
+    private Color[] m_paintMask;
     private List<float> m_groundHeights;
-    // Rebuilds the tile: its own ground (the heights it held at its first poke) with its terrain compiler's edits applied.
+    // Rebuilds the tile: its own ground (the heights it held at its first poke) with its terrain compiler's edits (heights and paint) applied.
     public void Poke(float delay, bool delayed)
     {
         if (m_groundHeights == null) m_groundHeights = new List<float>(m_heights);
         var heights = new List<float>(m_groundHeights);
+        m_paintMask = new Color[(m_width + 1) * (m_width + 1)];
         TerrainComp comp = TerrainComp.FindTerrainCompiler(transform.position);
-        if (comp) comp.ApplyToHeightmap(new Color[heights.Count], heights, comp.m_levelDelta, this);
+        if (comp) comp.ApplyToHeightmap(m_paintMask, heights, comp.m_levelDelta, this);
         m_heights.Clear(); m_heights.AddRange(heights);
     }
     public TerrainComp GetAndCreateTerrainCompiler()
