@@ -2,7 +2,9 @@ using System.Linq;
 using Fenvelor.Farming;
 using Fenvelor.Fishing;
 using Fenvelor.Hauling;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Fenvelor.Tests
@@ -89,20 +91,41 @@ namespace Fenvelor.Tests
             ZDO zdo = post.View.GetZDO();
             Assert.Equal(2, FishingRecord.Slots(zdo).Count(r => r != null));
 
+            string stone = ObjectDB.instance.GetItemPrefab("Fenvelor_FishingOffering").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int stones = Player.m_localPlayer.GetInventory().CountItems(stone);
             ZDO record = Summon(post);
             FishingState state = FishingRecord.Read(record);
             Assert.Equal(FishingState.Step.Idle, state.Phase);
             Assert.NotNull(FishingRecord.Worker(record, state));
-            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("Fenvelor_FishingOffering"));
+            Assert.Equal(stones, Player.m_localPlayer.GetInventory().CountItems(stone));
 
-            FishingNetwork.Instance.Request(new FishingNetwork.Command { Action = FishingNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 80, Revision = FishingPost.SettingsRevision(zdo) });
+            // The player opens the shrine, types a radius and saves it.
+            Assert.True(post.Interact(Player.m_localPlayer, false, false));
+            FishingPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<FishingPanel>();
+            panel.GetComponentInChildren<InputField>().text = "80";
+            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").onClick.Invoke();
             Wait();
             Assert.Equal(80f, zdo.GetFloat(FishingPost.RadiusKey, 0f));
+            Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(FishingPanel.Saved));
+            FishingPanel.Close();
 
             Chest(post, Spot + new Vector3(3, 0, 3));
             Assert.Single(FishingOutputs.Of(zdo).Chests);
             Assert.Null(FishingPost.WorkGate(zdo));
             Assert.True(SwitchWork(zdo, true));
+
+            // A radius sent from a stale copy of the shrine is refused, and so is one from out of reach.
+            string Refused(long revision)
+            {
+                FishingNetwork.Instance.Request(new FishingNetwork.Command { Action = FishingNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 70, Revision = revision });
+                Wait(2);
+                return Player.m_localPlayer.m_messages.Last().Value;
+            }
+            Assert.StartsWith("Someone else just changed", Refused(FishingPost.SettingsRevision(zdo) - 1));
+            Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
+            Wait(1);
+            Assert.StartsWith("Stand closer", Refused(FishingPost.SettingsRevision(zdo)));
+            Assert.Equal(80f, zdo.GetFloat(FishingPost.RadiusKey, 0f));
         }
 
         [Fact]
@@ -185,35 +208,6 @@ namespace Fenvelor.Tests
             Wait(2);
             Assert.Equal(0, inventory.CountItems("Fish1"));
             Assert.True(FishingWork.HasFish(FishingRecord.Read(record).Cargo));
-        }
-
-        [Fact]
-        public void RelayAnswersEachRequestThroughCompleted()
-        {
-            FishingPost post = Shrine(Spot + new Vector3(0, 0, -600));
-            ZDO zdo = post.View.GetZDO();
-            var answers = new System.Collections.Generic.Dictionary<System.Guid, string>();
-            void Heard(System.Guid id, string text) => answers[id] = text;
-            FishingNetwork.Instance.Completed += Heard;
-            try
-            {
-                System.Guid Radius(int amount, long revision)
-                {
-                    var c = new FishingNetwork.Command { Request = System.Guid.NewGuid(), Action = FishingNetwork.Action.Radius, Subject = zdo.m_uid, Amount = amount, Revision = revision };
-                    FishingNetwork.Instance.Request(c);
-                    Wait(2);
-                    return c.Request;
-                }
-                Assert.Equal("Changes saved.", answers[Radius(30, FishingPost.SettingsRevision(zdo))]);
-                // A stale revision is refused and changes nothing.
-                Assert.StartsWith("Someone else just changed", answers[Radius(70, FishingPost.SettingsRevision(zdo) - 1)]);
-                // So is a player out of reach of the shrine.
-                Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
-                Wait(1);
-                Assert.StartsWith("Stand closer", answers[Radius(70, FishingPost.SettingsRevision(zdo))]);
-                Assert.Equal(30f, FishingPost.Radius(zdo));
-            }
-            finally { FishingNetwork.Instance.Completed -= Heard; }
         }
 
         private static System.Func<float> Script(params float[] draws) { int i = 0; return () => draws[i++]; }

@@ -2,7 +2,9 @@ using System.Linq;
 using Fenvelor.Farming;
 using Fenvelor.Foraging;
 using Fenvelor.Hauling;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Fenvelor.Tests
@@ -20,6 +22,10 @@ namespace Fenvelor.Tests
 
         private static ItemDrop.ItemData Give(string item, int stack = 1) =>
             Player.m_localPlayer.GetInventory().AddItem(item, stack, 1, 0, 0L, "");
+
+        // Counted by the item's own name, as the inventory counts.
+        private static int Held(string prefab) =>
+            Player.m_localPlayer.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
         private static ForagePost Shrine(Vector3 at)
         {
@@ -73,17 +79,37 @@ namespace Fenvelor.Tests
 
             ForagePost post = Shrine(Spot);
             ZDO zdo = post.View.GetZDO();
+            int stones = Held(ForageRegistration.OfferingName);
             ZDO record = Summon(post);
             Assert.NotNull(ForageRecord.Worker(record, ForageRecord.Read(record)));
-            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(ForageRegistration.OfferingName));
+            Assert.Equal(stones, Held(ForageRegistration.OfferingName));
 
-            ForageNetwork.Instance.Request(new ForageNetwork.Command { Action = ForageNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 60, Revision = ForagePost.SettingsRevision(zdo) });
+            // The player opens the shrine, types a radius and saves it.
+            Assert.True(post.Interact(Player.m_localPlayer, false, false));
+            ForagePanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<ForagePanel>();
+            panel.GetComponentInChildren<InputField>().text = "60";
+            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").onClick.Invoke();
             Wait();
             Assert.Equal(60f, ForagePost.Radius(zdo));
+            Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(ForagePanel.Saved));
+            ForagePanel.Close();
 
             Chest(post, Spot + new Vector3(3, 0, 3));
             Assert.Single(ForageOutputs.Of(zdo).Chests);
             Assert.True(SwitchWork(zdo, true));
+
+            // A radius sent from a stale copy of the shrine is refused, and so is one from out of reach.
+            string Refused(long revision)
+            {
+                ForageNetwork.Instance.Request(new ForageNetwork.Command { Action = ForageNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 70, Revision = revision });
+                Wait(2);
+                return Player.m_localPlayer.m_messages.Last().Value;
+            }
+            Assert.StartsWith("Someone else just changed", Refused(ForagePost.SettingsRevision(zdo) - 1));
+            Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
+            Wait(1);
+            Assert.StartsWith("Stand closer", Refused(ForagePost.SettingsRevision(zdo)));
+            Assert.Equal(60f, ForagePost.Radius(zdo));
         }
 
         [Fact]
@@ -135,10 +161,11 @@ namespace Fenvelor.Tests
             memory.Sites.Add(site);
             zdo.Set(ForageRenewal.Key, memory.Serialize());
 
+            int runes = Held("Fenvelor_RenewalRune");
             Assert.True(post.UseItem(Player.m_localPlayer, Give("Fenvelor_RenewalRune")));
             Wait();
             Assert.Equal(1, ForageRenewal.Of(zdo).Paid);
-            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("Fenvelor_RenewalRune"));
+            Assert.Equal(runes, Held("Fenvelor_RenewalRune"));
 
             ForageNetwork.Instance.Renewal(zdo);
             Wait(2);
@@ -192,35 +219,6 @@ namespace Fenvelor.Tests
             Wait(2);
             Assert.Equal(0, inventory.CountItems("Mushroom"));
             Assert.False(FarmCargo.Empty(ForageRecord.Read(record).Cargo));
-        }
-
-        [Fact]
-        public void RelayAnswersEachRequestThroughCompleted()
-        {
-            ZDO zdo = Shrine(Spot + new Vector3(0, 0, -600 - 300)).View.GetZDO();
-            var answers = new System.Collections.Generic.Dictionary<System.Guid, string>();
-            void Heard(System.Guid id, string text) => answers[id] = text;
-            ForageNetwork.Instance.Completed += Heard;
-            try
-            {
-                System.Guid Radius(int amount, long revision)
-                {
-                    var c = new ForageNetwork.Command { Request = System.Guid.NewGuid(), Action = ForageNetwork.Action.Radius, Subject = zdo.m_uid, Amount = amount, Revision = revision };
-                    ForageNetwork.Instance.Request(c);
-                    Wait(2);
-                    return c.Request;
-                }
-                long revision = ForagePost.SettingsRevision(zdo);
-                Assert.Equal("Changes saved.", answers[Radius(40, revision)]);
-                // A stale revision is refused and changes nothing.
-                Assert.StartsWith("Someone else just changed", answers[Radius(70, revision)]);
-                // So is a player out of reach of the shrine.
-                Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
-                Wait(1);
-                Assert.StartsWith("Stand closer", answers[Radius(70, revision + 1)]);
-                Assert.Equal(40f, ForagePost.Radius(zdo));
-            }
-            finally { ForageNetwork.Instance.Completed -= Heard; }
         }
     }
 }

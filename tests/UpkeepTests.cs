@@ -1,7 +1,9 @@
 using System.Linq;
 using Fenvelor.Farming;
 using Fenvelor.Upkeep;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Fenvelor.Tests
@@ -69,16 +71,37 @@ namespace Fenvelor.Tests
 
             UpkeepPost post = Shrine(Spot);
             ZDO zdo = post.View.GetZDO();
+            string stone = ObjectDB.instance.GetItemPrefab(UpkeepRegistration.OfferingName).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int stones = Player.m_localPlayer.GetInventory().CountItems(stone);
             ZDO record = Summon(post);
             Assert.NotNull(UpkeepRecord.Worker(record, UpkeepRecord.Read(record)));
-            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(UpkeepRegistration.OfferingName));
+            Assert.Equal(stones, Player.m_localPlayer.GetInventory().CountItems(stone));
 
-            UpkeepNetwork.Instance.Request(new UpkeepNetwork.Command { Action = UpkeepNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 30, Revision = UpkeepPost.SettingsRevision(zdo) });
+            // The player opens the shrine, types a radius and saves it.
+            Assert.True(post.Interact(Player.m_localPlayer, false, false));
+            UpkeepPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<UpkeepPanel>();
+            panel.GetComponentInChildren<InputField>().text = "30";
+            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").onClick.Invoke();
             Wait();
             Assert.Equal(30f, UpkeepPost.Radius(zdo));
+            Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(UpkeepPanel.Saved));
+            UpkeepPanel.Close();
 
             Chest(post, Spot + new Vector3(3, 0, 3));
             Assert.Single(UpkeepOutputs.Of(zdo).Chests);
+
+            // A radius sent from a stale copy of the shrine is refused, and so is one from out of reach.
+            string Refused(long revision)
+            {
+                UpkeepNetwork.Instance.Request(new UpkeepNetwork.Command { Action = UpkeepNetwork.Action.Radius, Subject = zdo.m_uid, Amount = 40, Revision = revision });
+                Wait(2);
+                return Player.m_localPlayer.m_messages.Last().Value;
+            }
+            Assert.StartsWith("Someone else just changed", Refused(UpkeepPost.SettingsRevision(zdo) - 1));
+            Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
+            Wait(1);
+            Assert.StartsWith("Stand closer", Refused(UpkeepPost.SettingsRevision(zdo)));
+            Assert.Equal(30f, UpkeepPost.Radius(zdo));
         }
 
         [Fact]
@@ -147,35 +170,6 @@ namespace Fenvelor.Tests
             Wait(2);
             Assert.Equal(0, inventory.CountItems("Wood"));
             Assert.False(FarmCargo.Empty(UpkeepRecord.Read(record).Cargo));
-        }
-
-        [Fact]
-        public void RelayAnswersEachRequestThroughCompleted()
-        {
-            ZDO zdo = Shrine(Spot + new Vector3(0, 0, -300 - 300)).View.GetZDO();
-            var answers = new System.Collections.Generic.Dictionary<System.Guid, string>();
-            void Heard(System.Guid id, string text) => answers[id] = text;
-            UpkeepNetwork.Instance.Completed += Heard;
-            try
-            {
-                System.Guid Radius(int amount, long revision)
-                {
-                    var c = new UpkeepNetwork.Command { Request = System.Guid.NewGuid(), Action = UpkeepNetwork.Action.Radius, Subject = zdo.m_uid, Amount = amount, Revision = revision };
-                    UpkeepNetwork.Instance.Request(c);
-                    Wait(2);
-                    return c.Request;
-                }
-                long revision = UpkeepPost.SettingsRevision(zdo);
-                Assert.Equal("Changes saved.", answers[Radius(20, revision)]);
-                // A stale revision is refused and changes nothing.
-                Assert.StartsWith("Someone else just changed", answers[Radius(40, revision)]);
-                // So is a player out of reach of the shrine.
-                Player.m_localPlayer.transform.position = zdo.GetPosition() + new Vector3(20, 0, 0);
-                Wait(1);
-                Assert.StartsWith("Stand closer", answers[Radius(40, revision + 1)]);
-                Assert.Equal(20f, UpkeepPost.Radius(zdo));
-            }
-            finally { UpkeepNetwork.Instance.Completed -= Heard; }
         }
     }
 }

@@ -284,14 +284,15 @@ namespace Fenvelor.Fishing
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
             // The panel outlives its own request (the new range only lands when the server has
-            // checked it), so the save still goes through if the panel is closed here.
+            // checked it), so the save still goes through if the panel is closed here. Said before
+            // sending: on a host the reply comes back inside Request and replaces it.
+            SetStatus("Saving... You can close this window; the save still goes through.");
             if (!FishingNetwork.Instance.Request(command))
             {
                 // A send that never left clears pending at once, so Save can be pressed again.
                 pending = Guid.Empty;
                 SetStatus("No connection. Press Save changes once you're connected again.");
             }
-            else SetStatus("Saving... You can close this window; the save still goes through.");
             DraftChanged();
         }
 
@@ -478,7 +479,7 @@ namespace Fenvelor.Fishing
                 string name = "Chest " + (i + 1) + ": ";
                 // Assign stays available on empty rows too; on a linked row it becomes Replace.
                 assign[i].interactable = live && FishingNetwork.Instance;
-                assign[i].GetComponentInChildren<Text>().text = row ? "Replace" : "Assign";
+                assign[i].GetComponentInChildren<Text>(true).text = row ? "Replace" : "Assign";
                 unassign[i].interactable = row && FishingNetwork.Instance;
                 // Filter is reset on every refresh and enabled below only when the chest resolves.
                 filter[i].interactable = false;

@@ -323,14 +323,12 @@ internal sealed class ForagePanel : MonoBehaviour
 		pending = lastSent = command.Request;
 		sentAt = Time.unscaledTime;
 		sentRevision = command.Revision;
+		// Said before sending: on a host the reply comes back inside Request and replaces it.
+		SetStatus("Saving... You can close this window; the save still goes through.");
 		// On a failed send only pending is cleared; lastSent keeps the request id.
 		if (!ForageNetwork.Instance.Request(command))
 		{
 			pending = Guid.Empty; SetStatus("No connection. Press Save changes once you're connected again.");
-		}
-		else
-		{
-			SetStatus("Saving... You can close this window; the save still goes through.");
 		}
 		DraftChanged();
 	}
@@ -469,7 +467,7 @@ internal sealed class ForagePanel : MonoBehaviour
 			// Assign stays available on all six rows whenever outputs exist. Occupied rows offer
 			// Replace.
 			assign[i].interactable = any && ForageNetwork.Instance;
-			assign[i].GetComponentInChildren<Text>()!.text = open ? "Replace" : "Assign";
+			assign[i].GetComponentInChildren<Text>(true)!.text = open ? "Replace" : "Assign";
 			unassign[i].interactable = open && ForageNetwork.Instance;
 			// Reset first; enabled only once the chest itself resolves.
 			filter[i].interactable = false;

@@ -214,13 +214,14 @@ namespace Fenvelor.Upkeep
             // On success the baseline becomes sentRevision + 1, which assumes the save bumps the
             // revision exactly once.
             sentRevision = command.Revision;
+            // Said before sending: on a host the reply comes back inside Request and replaces it.
+            SetStatus("Saving... You can close this window; the save still goes through.");
             if (!UpkeepNetwork.Instance.Request(command))
             {
                 // Clearing pending lets the player press Save again.
                 pending = Guid.Empty;
                 SetStatus("No connection. Press Save changes once you're connected again.");
             }
-            else SetStatus("Saving... You can close this window; the save still goes through.");
             DraftChanged();
         }
 
@@ -368,7 +369,7 @@ namespace Fenvelor.Upkeep
                 // Assign is enabled on every row, including empty ones, once outputs exist.
                 // Unassign needs a linked chest.
                 assign[i].interactable = available && UpkeepNetwork.Instance;
-                assign[i].GetComponentInChildren<Text>().text = used ? "Replace" : "Assign";
+                assign[i].GetComponentInChildren<Text>(true).text = used ? "Replace" : "Assign";
                 unassign[i].interactable = used && UpkeepNetwork.Instance;
                 // Reset on every pass; it is enabled again below only for a chest that resolves.
                 filter[i].interactable = false;
