@@ -1,7 +1,9 @@
 using System.Linq;
 using Fenvelor.General;
 using Fenvelor.Progression;
+using Jotunn.Managers;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Fenvelor.Tests
@@ -9,12 +11,10 @@ namespace Fenvelor.Tests
     [Collection("plugin")]
     public sealed class GeneralTests
     {
-        // The station's panel command, as GeneralStationPanel sends it.
-        private static void Send(ZDO record, GeneralNetwork.Action action, bool enabled = false, string recipe = "")
+        // A click on the station window's button that reads so.
+        private static void Click(Component panel, string label)
         {
-            GeneralState s = GeneralRecord.Read(record);
-            GeneralNetwork.Instance.Request(new GeneralNetwork.Command { Action = action, Subject = record.m_uid, Worker = s.Worker, SettingsRevision = s.SettingsRevision,
-                Slot = 0, Station = s.Tasks[0].Station.Id, AtStation = true, Enabled = enabled, Recipe = recipe });
+            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == label).OnPointerClick(null);
             HaulingTests.RunSeconds(1);
         }
 
@@ -51,9 +51,13 @@ namespace Fenvelor.Tests
             HaulingTests.RunSeconds(5);
             Pick(record, GeneralNetwork.Action.LinkSource, GeneralPort.Chest, source.gameObject);
             Pick(record, GeneralNetwork.Action.LinkDestination, GeneralPort.Chest, output.gameObject);
-            string recipe = GeneralRecipes.For(bench).Single(r => r.Output && r.Output.name == "Fenvelor_CommandWand").Id;
-            Send(record, GeneralNetwork.Action.Configure, recipe: recipe);
-            Send(record, GeneralNetwork.Action.Switch, enabled: true);
+            // The player opens the home station's window, finds the task, sets it and switches work on.
+            Assert.True(GeneralPanel.OpenStation(bench));
+            GeneralStationPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<GeneralStationPanel>();
+            panel.GetComponentInChildren<InputField>().text = GeneralRecipes.For(bench).Single(r => r.Output && r.Output.name == "Fenvelor_CommandWand").Label;
+            Click(panel, "Set task");
+            Click(panel, "Work: Off");
+            GeneralStationPanel.Close();
             HaulingTests.RunSeconds(120);
 
             Assert.Equal("Fenvelor_CommandWand", output.GetInventory().GetAllItems().Single().m_dropPrefab.name);

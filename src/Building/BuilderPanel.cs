@@ -330,7 +330,7 @@ namespace Fenvelor.Building
             plansText.text = BuilderScan.Line(area);
             costText.text = CostLine(z, area);
 
-            rebuild.GetComponentInChildren<Text>().text = BuilderPost.Rebuilds(z) ? "On" : "Off";
+            rebuild.GetComponentInChildren<Text>(true).text = BuilderPost.Rebuilds(z) ? "On" : "Off";
             // The network instance converts to false when absent, which disables the toggle.
             rebuild.interactable = BuilderNetwork.Instance;
             RefreshStorage(z, BuilderOutputs.Of(z));

@@ -718,7 +718,7 @@ namespace Fenvelor.General
             if (output != null) RefreshSide(output, task.Destination, ready, OutputHint);
             else RefreshDestinations(ready);
             RefreshFuel(stationRecord);
-            unassignStation.GetComponentInChildren<Text>().text =
+            unassignStation.GetComponentInChildren<Text>(true).text =
                 task.Removing ? "Removal pending" : "Unassign station";
             unassignStation.interactable = ready && !task.Removing;
             trayButton.interactable = station &&
