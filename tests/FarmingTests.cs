@@ -58,12 +58,12 @@ namespace Fenvelor.Tests
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), at, Quaternion.identity).GetComponent<Container>();
 
         [Fact]
-        public void SpiritHarvestsSpareBoarsIntoItsLinkedChest()
+        public void SpiritHarvestsSpareBoarsAndHensIntoItsLinkedChest()
         {
             Vector3 at = Spot + new Vector3(0, 0, 200);
             FarmPost post = Post(at);
             FarmSettings current = post.ReadSettings();
-            Assert.True(post.TryWriteSettings(new FarmSettings(current.Revision + 1, 20f, 3, 12, FarmSettings.PopulationLimit, Guid.Empty, 2, 2, 5, 2, 5, 2, 12, 0, 12, 4, 5, 2)));
+            Assert.True(post.TryWriteSettings(new FarmSettings(current.Revision + 1, 20f, 3, 12, FarmSettings.PopulationLimit, Guid.Empty, 2, 2, 5, 2, 5, 2, 3, 2, 12, 4, 5, 2)));
             FarmSpirit spirit = Summon(post);
             Container chest = Chest(at + new Vector3(3, 0, 0));
             StandInWorld.RunFrames(2);
@@ -71,14 +71,17 @@ namespace Fenvelor.Tests
             StandInWorld.RunFrames(2);
             for (int i = 0; i < 5; i++)
                 UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), at + new Vector3(-4, 0, i * 2 - 4), Quaternion.identity).GetComponent<Character>().SetTamed(true);
+            for (int i = 0; i < 4; i++)
+                UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hen"), at + new Vector3(0, 0, i * 2 - 4), Quaternion.identity).GetComponent<Character>().SetTamed(true);
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("ChickenEgg"), at + new Vector3(4, 0, 4), Quaternion.identity);
 
-            for (int i = 0; i < 200 && chest.GetInventory().CountItems("ChickenEgg") == 0; i++) StandInLoop.RunFrame(0.1f);
+            for (int i = 0; i < 400 && (chest.GetInventory().CountItems("ChickenEgg") == 0 || chest.GetInventory().CountItems("RawMeat") < 5); i++) StandInLoop.RunFrame(0.1f);
 
-            int boar = "Boar".GetStableHashCode(), egg = "ChickenEgg".GetStableHashCode();
+            int boar = "Boar".GetStableHashCode(), hen = "Hen".GetStableHashCode(), egg = "ChickenEgg".GetStableHashCode();
             Assert.Equal(2, ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetPrefab() == boar && (z.GetPosition() - at).magnitude < 30));
+            Assert.Equal(2, ZDOMan.instance.m_objectsByID.Values.Count(z => z.GetPrefab() == hen && (z.GetPosition() - at).magnitude < 30));
             Assert.DoesNotContain(ZDOMan.instance.m_objectsByID.Values, z => z.GetPrefab() == egg && (z.GetPosition() - at).magnitude < 30);
-            Assert.Equal((3, 1), (chest.GetInventory().CountItems("RawMeat"), chest.GetInventory().CountItems("ChickenEgg")));
+            Assert.Equal((5, 1), (chest.GetInventory().CountItems("RawMeat"), chest.GetInventory().CountItems("ChickenEgg")));
         }
 
         [Fact]

@@ -10,8 +10,8 @@ namespace Fenvelor.Farming
         /// Upper bound on witnesses; a larger area is refused instead of truncated.
         /// </summary>
         internal const int MaxWitnesses = 512;
-        internal static bool IsAdult(ZDO zdo) { return zdo != null && zdo.IsValid() && (zdo.GetPrefab() == PrefabHashes.Boar || zdo.GetPrefab() == PrefabHashes.Wolf || zdo.GetPrefab() == PrefabHashes.Lox || zdo.GetPrefab() == PrefabHashes.Deer); }
-        internal static bool IsBaby(ZDO zdo) { return zdo != null && zdo.IsValid() && (zdo.GetPrefab() == PrefabHashes.Piglet || zdo.GetPrefab() == PrefabHashes.Cub || zdo.GetPrefab() == PrefabHashes.Calf || zdo.GetPrefab() == PrefabHashes.Fawn); }
+        internal static bool IsAdult(ZDO zdo) { return zdo != null && zdo.IsValid() && (zdo.GetPrefab() == PrefabHashes.Boar || zdo.GetPrefab() == PrefabHashes.Wolf || zdo.GetPrefab() == PrefabHashes.Lox || zdo.GetPrefab() == PrefabHashes.Deer || zdo.GetPrefab() == PrefabHashes.Hen || zdo.GetPrefab() == PrefabHashes.Asksvin || zdo.GetPrefab() == PrefabHashes.Moose); }
+        internal static bool IsBaby(ZDO zdo) { return zdo != null && zdo.IsValid() && (zdo.GetPrefab() == PrefabHashes.Piglet || zdo.GetPrefab() == PrefabHashes.Cub || zdo.GetPrefab() == PrefabHashes.Calf || zdo.GetPrefab() == PrefabHashes.Fawn || zdo.GetPrefab() == PrefabHashes.Chick || zdo.GetPrefab() == PrefabHashes.Hatchling || zdo.GetPrefab() == PrefabHashes.MooseCalf); }
         internal static bool IsRelevant(ZDO zdo) { return IsAdult(zdo) || IsBaby(zdo) || zdo != null && zdo.IsValid() && zdo.GetPrefab() == PrefabHashes.FarmPost; }
 
         internal sealed class Area
