@@ -75,7 +75,7 @@ namespace Fenvelor.Tests
             Assert.EndsWith("(random).", One("rbfill random 30"));
             Assert.Equal("rbfill: expected no argument, 'confirm' or 'random', not 'maybe'.", One("rbfill maybe"));
 
-            Assert.StartsWith("rbreset: would remove 1 Fenvelor object(s) within 40 m.", One("rbreset"));
+            Assert.StartsWith("rbreset: would remove 1 Fenvelor object(s) within 30 m.", One("rbreset 30"));
             Assert.Equal("rbreset: 'far' is not a radius.", One("rbreset confirm far"));
             Assert.Equal("rbreset: removed 1 Fenvelor object(s) within 30 m.", One("rbreset confirm 30"));
             StandInWorld.RunFrames(1);
@@ -104,7 +104,7 @@ namespace Fenvelor.Tests
             GameObject drop = Make("Wood", new Vector3(2, 0, 3));
             GameObject sapling = Make("sapling_carrot", new Vector3(-3, 0, 2));
             StandInWorld.RunFrames(2);
-            Assert.Equal("rbsweep: radius must be between 5 and 200.", One("rbsweep confirm 1"));
+            Assert.Equal("rbsweep: radius must be between 5 and 200.", One("rbsweep 1"));
             Assert.Equal("rbsweep: destroyed 1 dropped stacks within 20 m.", One("rbsweep confirm 20"));
             StandInWorld.RunFrames(1);
             Assert.False(drop);

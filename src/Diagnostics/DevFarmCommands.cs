@@ -29,16 +29,22 @@ namespace Fenvelor.Diagnostics
         private const double HoursPastSunrise = 2.0;
 
         /// <summary>
-        /// Shared parser for "mode [radius]". The mode is trimmed and lower-cased, and is empty
-        /// when no arguments are given. The radius defaults to 40 m and must be finite and between
-        /// 5 and 200 m. Returns false after reporting the problem.
+        /// Shared parser for "mode [radius]" or a lone "[radius]". The mode is trimmed and
+        /// lower-cased, and is empty when no arguments are given or the first is a number. The
+        /// radius defaults to 40 m and must be finite and between 5 and 200 m. Returns false after
+        /// reporting the problem.
         /// </summary>
         private static bool ParseArgs(string[] args, string name, Terminal terminal, out string mode, out float radius)
         {
             mode = args != null && args.Length > 0 ? args[0].Trim().ToLowerInvariant() : "";
             radius = DefaultRadius;
 
-            if (args != null && args.Length > 1
+            if (float.TryParse(mode, NumberStyles.Float, CultureInfo.InvariantCulture, out float first))
+            {
+                mode = "";
+                radius = first;
+            }
+            else if (args != null && args.Length > 1
                 && !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out radius))
             {
                 Report(terminal, name + ": '" + args[1] + "' is not a radius.");

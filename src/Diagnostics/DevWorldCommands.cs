@@ -15,9 +15,9 @@ internal static class DevWorldCommands
     internal const float DefaultRadius = 40f;
 
     /// <summary>
-    /// Reads the shared '[confirm] [radius]' arguments, reporting and returning false on the first
-    /// bad one. No arguments means preview mode at the default radius. The radius is checked before
-    /// the mode, so a bad radius is the error shown.
+    /// Reads the shared '[confirm] [radius]' arguments or a lone '[radius]', reporting and
+    /// returning false on the first bad one. No arguments means preview mode at the default
+    /// radius. The radius is checked before the mode, so a bad radius is the error shown.
     /// </summary>
     static bool ParseArgs(string[] args, string name, Terminal terminal, out string mode, out float radius)
     {
@@ -26,7 +26,13 @@ internal static class DevWorldCommands
         mode = args is { Length: > 0 } ? args[0].Trim().ToLowerInvariant() : "";
         radius = DefaultRadius;
         // The invariant culture makes "12.5" parse the same way whatever the machine's locale.
-        if (args is { Length: > 1 } && !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out radius))
+        // A first word that is a number is the radius of a preview.
+        if (float.TryParse(mode, NumberStyles.Float, CultureInfo.InvariantCulture, out var first))
+        {
+            mode = "";
+            radius = first;
+        }
+        else if (args is { Length: > 1 } && !float.TryParse(args[1], NumberStyles.Float, CultureInfo.InvariantCulture, out radius))
         {
             Report(terminal, $"{name}: '{args[1]}' is not a radius.");
             return false;
