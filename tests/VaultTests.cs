@@ -18,8 +18,12 @@ namespace Fenvelor.Tests
             Inventory grid = vault.Chest.GetInventory(), own = player.GetInventory();
             HaulingTests.RunSeconds(2);
 
-            Assert.True(grid.MoveItemToThis(own, HaulingTests.Give("Wood", 10)));
+            Assert.True(grid.MoveItemToThis(own, HaulingTests.Give("Wood", 4)));
             Assert.Equal("Wood", vault.Item);
+            HaulingTests.Give("Wood", 2);
+            // The player's stack (2 + 4) goes onto the one the vault holds.
+            Assert.True(grid.MoveItemToThis(own, HaulingTests.Give("Wood", 4)));
+            Assert.Equal((10, 0), (grid.CountItems("Wood"), own.CountItems("Wood")));
             Assert.False(grid.MoveItemToThis(own, HaulingTests.Give("Stone", 10)));
             Assert.Equal("This Deephold holds only Wood", player.m_messages.Last().Value);
             vault.RequestClear();

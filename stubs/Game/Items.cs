@@ -158,15 +158,18 @@ public partial class Inventory
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1) => FreeRoomFor(item) >= (stack < 0 ? item.m_stack : stack);
     public bool CanAddItem(GameObject prefab, int stack = -1) { ItemDrop drop = prefab ? prefab.GetComponent<ItemDrop>() : null; return drop && CanAddItem(drop.m_itemData, stack); }
 
-    public bool AddItem(ItemDrop.ItemData item)
+    public bool AddItem(ItemDrop.ItemData item) => Add(item) != null;
+    // Tops up held stacks first, then takes the rest into empty slots; answers the stack that took the last of it, or null.
+    private ItemDrop.ItemData Add(ItemDrop.ItemData item)
     {
-        if (!CanAddItem(item)) return false;
+        if (!CanAddItem(item)) return null;
+        ItemDrop.ItemData last = item;
         foreach (ItemDrop.ItemData held in m_inventory.ToList())
         {
             if (item.m_stack <= 0) break;
             if (!Stacks(held, item)) continue;
             int moved = Math.Min(item.m_stack, held.m_shared.m_maxStackSize - held.m_stack);
-            held.m_stack += moved; item.m_stack -= moved;
+            held.m_stack += moved; item.m_stack -= moved; last = held;
         }
         while (item.m_stack > 0)
         {
@@ -175,10 +178,11 @@ public partial class Inventory
             if (part != item) item.m_stack -= part.m_stack; else item.m_stack = part.m_stack;
             part.m_gridPos = FindEmptySlot(true);
             m_inventory.Add(part);
+            last = part;
             if (part == item) break;
         }
         Changed();
-        return true;
+        return last;
     }
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
     {
@@ -205,7 +209,7 @@ public partial class Inventory
         ItemDrop.ItemData item = drop.m_itemData.Clone();
         item.m_dropPrefab = prefab; item.m_stack = stack; item.m_quality = quality; item.m_variant = variant;
         item.m_crafterID = crafterID; item.m_crafterName = crafterName; item.m_pickedUp = pickedUp; item.m_cheated = cheated;
-        return AddItem(item) ? item : null;
+        return Add(item);
     }
     public bool RemoveItem(ItemDrop.ItemData item)
     {
