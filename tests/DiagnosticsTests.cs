@@ -142,6 +142,12 @@ namespace Fenvelor.Tests
             var keys = new[] { ZoneSystem.GetZone(crypt), ZoneSystem.GetZone(burial) };
             locations[keys[0]] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "SunkenCrypt4" }, m_position = crypt };
             locations[keys[1]] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Crypt2" }, m_position = burial };
+            // The crypt as the world generated it: its generator high above, holding one room whose pile was mined away.
+            var rooms = new ZPackage();
+            rooms.Write(1); rooms.Write("sunkencrypt_room".GetStableHashCode());
+            rooms.Write(crypt + Vector3.up * 5000f); rooms.Write(0f); rooms.Write(0f); rooms.Write(0f); rooms.Write(1f);
+            ZDO generator = ZDOMan.instance.CreateNewZDO(crypt + Vector3.up * 5000f, "DG_SunkenCrypt".GetStableHashCode());
+            generator.Set(ZDOVars.s_roomData, rooms.GetArray());
             try
             {
                 Assert.Equal("rbcrypt: nearest sunken crypt (of 1) is 300 m away at 6300, 0. Teleporting just outside it.", One("rbcrypt"));
@@ -150,10 +156,16 @@ namespace Fenvelor.Tests
                 Assert.StartsWith("rbburial: nearest burial chamber (of 1) is 400 m away", One("rbburial"));
                 Assert.Equal(Spot + new Vector3(0, 31.5f, 384), Player.m_localPlayer.transform.position);
 
-                Assert.StartsWith("rbrenew: crypt 98,0 (300 m away): ", One("rbrenew"));
-                Assert.StartsWith("rbrenew: crypt 98,0 (300 m away): ", One("rbrenew force"));
+                Assert.StartsWith("rbrenew: crypt 98,0 (300 m away): first layout 1 piles; now 0 whole and 0 broken. 0 whole piles on their spot, 0 spots with a broken pile, 1 empty spots", One("rbrenew"));
+                Assert.Equal("rbrenew: crypt 98,0 (300 m away): 1 piles made, 0 half-mined piles replaced.", One("rbrenew force"));
+                Assert.EndsWith("rbrenew: the layout matches the crypt exactly.", One("rbrenew"));
             }
-            finally { foreach (Vector2s key in keys) locations.Remove(key); }
+            finally
+            {
+                foreach (Vector2s key in keys) locations.Remove(key);
+                foreach (ZDO zdo in Fenvelor.Mining.MiningRenewal.Standing(keys[0])) ZDOMan.instance.DestroyZDO(zdo);
+                ZDOMan.instance.DestroyZDO(generator);
+            }
             Assert.Equal("rbrenew: no sunken crypt in this world.", One("rbrenew force"));
         }
 
