@@ -109,6 +109,8 @@ namespace Fenvelor.Tests
             Assert.NotNull(ObjectDB.instance.GetItemPrefab("Fenvelor_TreeOffering"));
 
             GameObject post = Shrine("Fenvelor_PlantingPost", Vector3.zero);
+            string stone = ObjectDB.instance.GetItemPrefab("Fenvelor_PlantOffering").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            int stones = Player.m_localPlayer.GetInventory().CountItems(stone);
             ZDO spirit = Summon(post, "Fenvelor_PlantOffering");
 
             ZDO zdo = post.GetComponent<ZNetView>().GetZDO();
@@ -117,7 +119,7 @@ namespace Fenvelor.Tests
             Assert.NotNull(spirit);
             Assert.Equal("Fenvelor_PlantSpirit".GetStableHashCode(), spirit.GetPrefab());
             Assert.Equal(slot.Request.ToString("N"), spirit.GetString("fenvelor.spirit.token", ""));
-            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems("Fenvelor_PlantOffering"));
+            Assert.Equal(stones, Player.m_localPlayer.GetInventory().CountItems(stone));
         }
 
         [Fact]

@@ -254,8 +254,9 @@ namespace Fenvelor.Building
             pending = lastSent = command.Request;
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
+            // Said before sending: on a host the reply comes back inside Request and replaces it.
+            SetStatus("Saving... You can close this window; the save still goes through.");
             if (!BuilderNetwork.Instance.Request(command)) { pending = Guid.Empty; SetStatus("No connection. Press Save changes once you're connected again."); }
-            else SetStatus("Saving... You can close this window; the save still goes through.");
             DraftChanged();
         }
 
