@@ -446,7 +446,14 @@ namespace Fenvelor.Tests
             Assert.Equal(1, Count("CryptKey"));
             Drop("CryptKey");
 
-            Request(post, MiningNetwork.Action.Radius, 50, 1);
+            // The shrine's window, opened by Use with no pickaxe in hand: type a radius, untick the first ore, Save changes.
+            Assert.True(Player.m_localPlayer.m_hovering.GetComponent<Interactable>().Interact(Player.m_localPlayer, false, false));
+            GameObject panel = GUIManager.CustomGUIFront.GetComponentInChildren<MiningPanel>().gameObject;
+            panel.GetComponentInChildren<UnityEngine.UI.InputField>().text = "50";
+            panel.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "Ore " + MiningOreFilter.Ores[0].Item).OnPointerClick(null);
+            HaulingTests.Click(panel, "Save changes");
+            StandInWorld.RunFrames(5);
+            MiningPanel.Close();
             Assert.Equal(50f, MiningPost.Radius(post));
             Assert.Contains(MiningOreFilter.Ores[0].Item, MiningOreFilter.Skipped(post));
 

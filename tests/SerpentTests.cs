@@ -88,6 +88,19 @@ namespace Fenvelor.Tests
             Player.m_localPlayer.transform.position = at + new Vector3(1, 1, 0);
         }
 
+        // The wand's command click on what the player looks at (the stand-in raises no button press).
+        private static void Command(GameObject target)
+        {
+            Player.m_localPlayer.m_hovering = target;
+            typeof(WandBuildMode).GetMethod("Command", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Player.m_localPlayer });
+            Player.m_localPlayer.m_hovering = null;
+            StandInLoop.RunFrame(0.1f);
+        }
+
+        // The depot a chest was built by, and the depot's open window.
+        private static GameObject Depot(Container chest) => Object.FindObjectsOfType<SerpentDepot>().OrderBy(d => (d.transform.position - chest.transform.position).sqrMagnitude).First().gameObject;
+        private static GameObject Panel() => Object.FindObjectsOfType<SerpentDepotPanel>().Single().gameObject;
+
         private static GameObject Build(string prefab, Vector3 at) => Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
 
         [Fact]
@@ -156,13 +169,23 @@ namespace Fenvelor.Tests
             Player player = Player.m_localPlayer;
             SerpentState state;
 
+            // Each depot's window, opened by the wand: "+ Add", then the wand on the chest; at depot A "Leave: right away".
+            foreach (Container chest in new[] { pickUp, dropOff })
+            {
+                player.transform.position = chest.transform.position + Vector3.up;
+                StandInWorld.RunFrames(1);
+                Command(Depot(chest));
+                HaulingTests.Click(Panel(), "+ Add");
+                Command(chest.gameObject);
+                for (int f = 0; f < 5; f++) StandInLoop.RunFrame(0.1f);
+            }
             player.transform.position = pickUp.transform.position + Vector3.up;
-            StandInWorld.RunFrames(1);
-            Ask(zdo, new SerpentNetwork.Command { Action = SerpentNetwork.Action.Link, Target = pickUp.m_nview.GetZDO().m_uid, Depot = 0, Source = true });
-            Ask(zdo, new SerpentNetwork.Command { Action = SerpentNetwork.Action.Wait, Depot = 0, Source = false });
-            player.transform.position = dropOff.transform.position + Vector3.up;
-            StandInWorld.RunFrames(1);
-            Ask(zdo, new SerpentNetwork.Command { Action = SerpentNetwork.Action.Link, Target = dropOff.m_nview.GetZDO().m_uid, Depot = 1, Source = false });
+            Command(Depot(pickUp));
+            HaulingTests.Click(Panel(), "Leave: when a pick-up chest is full");
+            for (int f = 0; f < 5; f++) StandInLoop.RunFrame(0.1f);
+            SerpentDepotPanel.Close();
+            SerpentSelection.Cancel();
+            Assert.False(SerpentRecord.Read(zdo).Route.A.Wait);
             Move(serpent, serpent.transform.position); // back beside the serpent
             StandInWorld.RunFrames(1);
             Ask(zdo, new SerpentNetwork.Command { Action = SerpentNetwork.Action.Rename, Data = System.Text.Encoding.UTF8.GetBytes("Tidewalker") });

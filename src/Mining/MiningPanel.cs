@@ -611,7 +611,7 @@ namespace Fenvelor.Mining
                 // Assign is available only once the outputs could be read.
                 assign[slot].interactable = read && MiningNetwork.Instance;
                 // On a filled row the button replaces the chest.
-                assign[slot].GetComponentInChildren<Text>().text = linked ? "Replace" : "Assign";
+                assign[slot].GetComponentInChildren<Text>(true).text = linked ? "Replace" : "Assign";
                 unassign[slot].interactable = linked && MiningNetwork.Instance;
                 // Cleared on every refresh and enabled again only for a chest that is found below.
                 filter[slot].interactable = false;

@@ -240,8 +240,8 @@ namespace Fenvelor.Serpents
 			listLabel.text = source ? "Pick-up chests" : "Drop-off chests";
 			leave.gameObject.SetActive(source);
 			next.gameObject.SetActive(users.Count > 1);
-			next.GetComponentInChildren<Text>().text = (selected + 1) + " of " + users.Count + "  ›";
-			leave.GetComponentInChildren<Text>().text = stop.Wait ? "Leave: when a pick-up chest is full" : "Leave: right away";
+			next.GetComponentInChildren<Text>(true).text = (selected + 1) + " of " + users.Count + "  ›";
+			leave.GetComponentInChildren<Text>(true).text = stop.Wait ? "Leave: when a pick-up chest is full" : "Leave: right away";
 			leave.interactable = pending == Guid.Empty;
 			// layout holds the SettingsRevision the chest rows were built for, so -1 forces a
 			// rebuild. Rows are rebuilt only when the revision, the serpent or the body changes,
