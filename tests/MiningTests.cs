@@ -90,22 +90,36 @@ namespace Fenvelor.Tests
         public void TheLoopGathersOreIntoCargoAndDeliversItToTheLinkedChest()
         {
             var (post, record, chest) = Staffed(Spot + new Vector3(0, 0, 80));
-            MiningState s = MiningRecord.Read(record);
-            GameObject ore = Object.Instantiate(ObjectDB.instance.GetItemPrefab("CopperOre"), post.GetPosition() + new Vector3(-3, 0, 0), Quaternion.identity);
-            s.Loose.Add(ore.GetComponent<ZNetView>().GetZDO().m_uid);
-            s.Current = MiningGather.LooseJob(s, post.GetPosition(), MiningPost.Radius(post));
-            s.Phase = MiningState.Step.Gather;
-            MiningRecord.Save(record, s);
-            Work(record);
-            s = MiningRecord.Read(record);
-            Assert.Equal("CopperOre", FarmCargo.Unpack(s.Cargo).Single().m_dropPrefab.name);
+            GameObject deposit = Object.Instantiate(ZNetScene.instance.GetPrefab("rock4_copper"), post.GetPosition() + new Vector3(-6, 0, 0), Quaternion.identity);
+            // The world has reached the Black Forest, so its copper is open to mine.
+            Player.m_localPlayer.AddKnownBiome(new BiomeSector { Biome = Heightmap.Biome.BlackForest });
+            Player.m_localPlayer.AddKnownItem(ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>().m_itemData);
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            try
+            {
+                // The Orebringer finds the deposit, flies there (set where its flight ends), strikes a part and gathers what it drops.
+                MiningState s = MiningRecord.Read(record);
+                for (int i = 0; i < 60 && !FarmCargo.Unpack(s.Cargo).Any(item => item.m_dropPrefab.name == "CopperOre"); i++)
+                {
+                    if (s.Phase == MiningState.Step.Travel) MiningRecord.Worker(record, s).SetPosition(MiningWork.Hover(s.Current, s.Slot));
+                    StandInLoop.RunFrame(0.5f);
+                    s = MiningRecord.Read(record);
+                }
+                Assert.True(FarmCargo.Unpack(s.Cargo).Any(item => item.m_dropPrefab.name == "CopperOre"), s.Phase + ": " + s.Status);
 
-            MiningWork.BeginDeliver(record, s, post);
-            Assert.Equal(MiningState.Step.Deliver, MiningRecord.Read(record).Phase);
-            MiningRecord.Worker(record, s).SetPosition(chest.transform.position);
-            for (int i = 0; i < 6 && chest.GetInventory().CountItems("CopperOre") == 0; i++) Work(record);
-            Assert.True(1 == chest.GetInventory().CountItems("CopperOre"), MiningRecord.Read(record).Status);
-            Assert.True(FarmCargo.Empty(MiningRecord.Read(record).Cargo));
+                MiningWork.BeginDeliver(record, s, post);
+                Assert.Equal(MiningState.Step.Deliver, MiningRecord.Read(record).Phase);
+                MiningRecord.Worker(record, s).SetPosition(chest.transform.position);
+                for (int i = 0; i < 6 && chest.GetInventory().CountItems("CopperOre") == 0; i++) Work(record);
+                Assert.True(1 == chest.GetInventory().CountItems("CopperOre"), MiningRecord.Read(record).Status);
+                Assert.True(FarmCargo.Empty(MiningRecord.Read(record).Cargo));
+            }
+            finally
+            {
+                ZNetScene.instance.Destroy(deposit);
+                ProgressionNetwork.Instance.ResetWorld();
+                ZoneSystem.instance.m_globalKeys.Remove("defeated_eikthyr");
+            }
         }
 
         [Fact]

@@ -350,7 +350,27 @@ public partial class MineRock5 : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
         foreach (Collider collider in GetComponentsInChildren<Collider>()) m_hitAreas.Add(new HitArea { m_collider = collider, m_health = m_health });
     }
-    public void Damage(HitData hit) { }
+    // The struck part loses the damage its modifiers let through (Immune and Ignore block a type); every part's health is kept
+    // in the ZDO as a base64 package (the count, then each health), and a part that reaches 0 drops the table where it was.
+    public void Damage(HitData hit)
+    {
+        int index = m_hitAreas.FindIndex(a => a.m_collider == hit.m_hitCollider);
+        if (index < 0 || !m_nview || !m_nview.IsValid() || !m_nview.IsOwner() || hit.m_toolTier < m_minToolTier) return;
+        ZPackage saved = new ZPackage(m_nview.GetZDO().GetString(ZDOVars.s_health, ""));
+        if (saved.Size() > 0) { int count = saved.ReadInt(); for (int at = 0; at < count && at < m_hitAreas.Count; at++) m_hitAreas[at].m_health = saved.ReadSingle(); }
+        HitArea area = m_hitAreas[index];
+        if (area.m_health <= 0f) return;
+        HitData.DamageTypes d = hit.m_damage;
+        HitData.DamageModifiers m = m_damageModifiers;
+        float Let(float damage, HitData.DamageModifier modifier) => modifier == HitData.DamageModifier.Immune || modifier == HitData.DamageModifier.Ignore ? 0f : damage;
+        area.m_health -= Let(d.m_blunt, m.m_blunt) + Let(d.m_slash, m.m_slash) + Let(d.m_pierce, m.m_pierce) + Let(d.m_chop, m.m_chop) + Let(d.m_pickaxe, m.m_pickaxe)
+            + Let(d.m_fire, m.m_fire) + Let(d.m_frost, m.m_frost) + Let(d.m_lightning, m.m_lightning) + Let(d.m_poison, m.m_poison) + Let(d.m_spirit, m.m_spirit);
+        ZPackage health = new ZPackage();
+        health.Write(m_hitAreas.Count);
+        foreach (HitArea each in m_hitAreas) health.Write(each.m_health);
+        m_nview.GetZDO().Set(ZDOVars.s_health, Convert.ToBase64String(health.GetArray()));
+        if (area.m_health <= 0f) foreach (GameObject drop in m_dropItems.GetDropList()) Instantiate(drop, area.m_collider.bounds.center, Quaternion.identity);
+    }
 }
 
 public partial class Fireplace : MonoBehaviour, Hoverable, Interactable

@@ -125,10 +125,19 @@ public static partial class StandInWorld
         foreach (string name in KeyItems) Item(prefabs, name, ItemDrop.ItemData.ItemType.Misc, 1);
         foreach (var (name, kind, drops) in Deposits)
         {
-            var table = new DropTable { m_drops = drops.Select(d => new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab(d) }).ToList() };
+            // Each part that breaks drops one of every item.
+            var table = new DropTable { m_drops = drops.Select(d => new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab(d) }).ToList(), m_dropMin = drops.Length, m_dropMax = drops.Length, m_oneOfEach = true };
             var I = HitData.DamageModifier.Immune;
             var pickaxeOnly = new HitData.DamageModifiers { m_blunt = I, m_slash = I, m_pierce = I, m_chop = I, m_fire = I, m_frost = I, m_lightning = I, m_poison = I, m_spirit = I };
             Component rock = Prefab(prefabs, name, kind).GetComponent(kind);
+            // Three parts side by side, each a collider that a hit names.
+            for (int at = 0; at < 3; at++)
+            {
+                var part = new GameObject(name + "_part" + at);
+                part.transform.SetParent(rock.transform, false);
+                part.transform.localPosition = new Vector3(at - 1f, 0.5f, 0f);
+                part.AddComponent<BoxCollider>();
+            }
             if (rock is MineRock5 rock5) { rock5.m_dropItems = table; rock5.m_damageModifiers = pickaxeOnly; }
             if (rock is MineRock mineRock) { mineRock.m_dropItems = table; mineRock.m_damageModifiers = pickaxeOnly; }
         }
