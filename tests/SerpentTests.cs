@@ -122,13 +122,19 @@ namespace Fenvelor.Tests
                 Assert.Equal(player.GetZDOID(), zdo.GetZDOID("rb_serpent_driver"));
                 Assert.True(body.Riding(player));
 
-                body.SendControl(false, new Vector3(0, 0, 1));
+                // Facing +z, the rider steers it to +x.
+                body.SendControl(false, new Vector3(1, 0, 0));
                 Assert.True(body.UpdateMovement(0.02f));
-                Assert.True(serpent.m_moveDir.z > 0.5f);
+                Assert.True(serpent.m_lookDir.x > 0.5f);
+
+                // Use again dismounts: the seat is freed and the player stands free.
+                Assert.True(body.Interact(player, false, false));
+                StandInWorld.RunFrames(2);
+                Assert.Equal(ZDOID.None, zdo.GetZDOID("rb_serpent_driver"));
+                Assert.False(player.IsAttached() || body.Riding(player));
             }
             finally
             {
-                body.Leave(player);
                 player.StopDoodadControl();
                 player.AttachStop();
             }

@@ -11,7 +11,24 @@ public partial interface Hoverable { string GetHoverText(); string GetHoverName(
 public partial interface Interactable { bool Interact(Humanoid user, bool hold, bool alt); bool UseItem(Humanoid user, ItemDrop.ItemData item); }
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = 7 }
 public partial interface IDestructible { DestructibleType GetDestructibleType(); void Damage(HitData hit); }
-public partial interface IDoodadController { }
+// What the player controls while attached (a seat, a helm): it takes the player's input and releases the player when asked.
+public partial interface IDoodadController
+{
+    bool IsValid();
+    void OnUseStop(Player player);
+    void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block);
+    Component GetControlledComponent();
+    Vector3 GetPosition();
+}
+// The blank ship controls nothing of its own.
+public partial class Ship
+{
+    bool IDoodadController.IsValid() => this;
+    void IDoodadController.OnUseStop(Player player) { }
+    void IDoodadController.ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) { }
+    Component IDoodadController.GetControlledComponent() => this;
+    Vector3 IDoodadController.GetPosition() => transform.position;
+}
 
 public partial class HitData
 {
@@ -304,7 +321,8 @@ public partial class Player : Humanoid
     public void AttachStop() { if (!m_attached) return; if (m_attachPoint) transform.position = m_attachPoint.TransformPoint(m_detachOffset); m_attached = false; m_attachPoint = null; m_attachPointCamera = null; m_attachColliders = null; }
     public IDoodadController GetDoodadController() => m_doodadController;
     public void StartDoodadControl(IDoodadController shipControl) { m_doodadController = shipControl; }
-    public void StopDoodadControl() { m_doodadController = null; }
+    // The controller, while still valid, releases the player (its OnUseStop); then the player controls nothing.
+    public void StopDoodadControl() { if (m_doodadController != null && m_doodadController.IsValid()) m_doodadController.OnUseStop(this); m_doodadController = null; }
     public void FaceLookDirection() { }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false) { m_moveDir = movedir; m_autoRun = autoRun; }
