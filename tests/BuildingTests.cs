@@ -151,7 +151,7 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
-        public void ChestsNeedNoWorkbenchAndTheCameraKeyIsConfigured()
+        public void ChestsNeedNoWorkbenchAndTheCameraKeySwitchesTheBuildingCamera()
         {
             PieceTable hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
             Piece chest = ZNetScene.instance.GetPrefab("piece_chest").GetComponent<Piece>();
@@ -166,9 +166,23 @@ namespace Fenvelor.Tests
             }
             finally { bench.m_craftingStation = null; }
 
-            Assert.Equal(KeyCode.B, BuildCamera.Key.MainKey);
-            Assert.Contains(BuildCamera.KeyName, System.IO.File.ReadAllText(FenvelorPlugin.PluginGUID + ".cfg"));
             Assert.Equal(new Vector3(20, 5, 0), BuildCamera.Confine(new Vector3(25, 5, 0), new Vector3(0, 5, 0), 20f, null));
+
+            // With the rod out, B switches the camera on, and again off.
+            Player player = Player.m_localPlayer;
+            ItemDrop.ItemData rod = GuardingTests.Give(BuilderRegistration.RodName, 1);
+            player.EquipItem(rod);
+            try
+            {
+                foreach (bool on in new[] { true, false })
+                {
+                    StandInWorld.Press(KeyCode.B);
+                    StandInWorld.RunFrames(2);
+                    StandInWorld.Release(KeyCode.B);
+                    Assert.Equal(on, BuildCamera.Active);
+                }
+            }
+            finally { player.UnequipItem(rod); }
         }
 
         // Picks a piece of the rod's menu, as the build menu does, and aims its ghost at a spot.

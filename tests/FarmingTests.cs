@@ -163,8 +163,7 @@ namespace Fenvelor.Tests
             Player player = Player.m_localPlayer;
             ItemDrop.ItemData wand = player.GetInventory().AddItem(FarmCommandWand.PrefabName, 1, 1, 0, 0L, "");
             player.EquipItem(wand);
-            player.m_hovering = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Fenvelor_GuardPost"), Spot + new Vector3(0, 0, 1000), Quaternion.identity);
-            typeof(WandBuildMode).GetMethod("Command", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { player });
+            GuardingTests.Click(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Fenvelor_GuardPost"), Spot + new Vector3(0, 0, 1000), Quaternion.identity));
             Assert.True(Fenvelor.Guarding.GuardSelection.Active);
             Fenvelor.Guarding.GuardSelection.Cancel();
             player.m_hovering = null;

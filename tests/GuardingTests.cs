@@ -373,35 +373,47 @@ namespace Fenvelor.Tests
             Assert.Null(FarmWorkerInventory.ReadLease(record));
         }
 
+        // The wand's command click (the Attack button) on a target, standing next to it.
+        internal static void Click(GameObject target)
+        {
+            Player player = Player.m_localPlayer;
+            MoveTo(target.transform.position + new Vector3(1, 0, 0));
+            player.m_hovering = target;
+            StandInWorld.Press("Attack");
+            // The game's Player.Update makes this call each frame; the stand-in's player has none.
+            player.UpdatePlacement(true, Time.deltaTime);
+            StandInWorld.Release("Attack");
+            StandInWorld.RunFrames(60);
+        }
+
         [Fact]
-        public void WandOnAShrineThenOnAFollowerSendsItToGuardThere()
+        public void WandOnAFollowerThenOnAShrineSendsItToGuardThereAndItsOwnShrineCallsItHome()
         {
             ZDO record = Working(4500, out GameObject post, out _);
             AskRecord(GuardNetwork.Action.Follow, record, post);
-            // A Stonelayer shrine with a Runekeeper assigned to it, as the General part leaves it.
             GameObject shrine = Object.Instantiate(ZNetScene.instance.GetPrefab(Building.BuilderRegistration.PostName), post.transform.position + new Vector3(20, 0, 0), Quaternion.identity);
             StandInWorld.RunFrames(5);
             ZDO target = shrine.GetComponent<ZNetView>().GetZDO();
-            var general = System.Guid.NewGuid();
-            ZDO runekeeper = ZDOMan.instance.CreateNewZDO(target.GetPosition(), "Fenvelor_GeneralRecord".GetStableHashCode());
-            runekeeper.SetPrefab("Fenvelor_GeneralRecord".GetStableHashCode());
-            runekeeper.Set(General.GeneralRecord.IdentityKey, general.ToString("N"));
-            target.Set(General.GeneralRecord.ClaimKey, general.ToString("N"));
-            target.Set(General.GeneralRecord.ClaimAnchorKey, target.GetPosition());
-
             ItemDrop.ItemData wand = Give(FarmCommandWand.PrefabName, 1);
-            UseOn(shrine, wand);
+            Player.m_localPlayer.EquipItem(wand);
             GameObject spirit = ZNetScene.instance.FindInstance(GuardRecord.Worker(record, GuardRecord.Read(record))).gameObject;
-            Player.m_localPlayer.m_hovering = spirit;
-            Player.m_localPlayer.UseItem(null, wand, false);
-            StandInWorld.RunFrames(60);
-            Assert.Equal(target.m_uid, GuardRecord.Read(record).AssignedPost);
-            Assert.Contains("1 Hearthguard on guard here", shrine.GetComponent<Building.BuilderPost>().GetHoverText());
-            AskRecord(GuardNetwork.Action.CallHome, record, post);
-            Assert.False(GuardRecord.Read(record).Assigned);
-
-            Building.BuilderSelection.Cancel();
-            Player.m_localPlayer.UnequipItem(wand);
+            try
+            {
+                Click(spirit);
+                Assert.Contains("Click another worker's shrine", MessageHud.instance.m_messages.Last().Value);
+                Click(shrine);
+                Assert.Equal(target.m_uid, GuardRecord.Read(record).AssignedPost);
+                Assert.Contains("1 Hearthguard on guard here", shrine.GetComponent<Building.BuilderPost>().GetHoverText());
+                Click(spirit);
+                Click(post);
+                Assert.False(GuardRecord.Read(record).Assigned);
+            }
+            finally
+            {
+                GuardSelection.Cancel();
+                Player.m_localPlayer.m_hovering = null;
+                Player.m_localPlayer.UnequipItem(wand);
+            }
         }
 
         [Fact]

@@ -159,6 +159,7 @@ internal static class WandBuildMode
         if (GeneralSelection.Target(target)) return;
         if (HaulerSelection.Target(target)) return;
         if (MiningSelection.Target(target)) return;
+        if (Guarding.GuardSelection.Target(target)) return;
         MiningSpirit miningSpirit = target ? target.GetComponentInParent<MiningSpirit>() : null;
         if (miningSpirit) { miningSpirit.UseItem(player, wand); return; }
         MiningPost miningPost = target ? target.GetComponentInParent<MiningPost>() : null;

@@ -503,11 +503,15 @@ public partial class ZNetScene : MonoBehaviour
     public static bool InActiveArea(Vector3 point, Vector3 refPoint) => InActiveArea(ZoneSystem.GetZone(point), refPoint);
 }
 
+// Buttons the host holds (StandInWorld.Press/Release), read as Input reads keys; a reset ends the Down form for that press.
 public static partial class ZInput
 {
-    public static bool GetButton(string name) => false;
-    public static bool GetButtonDown(string name) => false;
-    public static void ResetButtonStatus(string name) { }
+    private static readonly Dictionary<string, int> s_held = new Dictionary<string, int>();
+    public static bool GetButton(string name) => s_held.ContainsKey(name);
+    public static bool GetButtonDown(string name) => s_held.TryGetValue(name, out int frame) && Time.frameCount <= frame + 1;
+    public static void ResetButtonStatus(string name) { if (s_held.ContainsKey(name)) s_held[name] = Time.frameCount - 2; }
+    internal static void Press(string name) { s_held[name] = Time.frameCount; }
+    internal static void Release(string name) { s_held.Remove(name); }
     public static bool IsGamepadActive() => false;
     public static Vector2 GetJoyLeftStick() => Vector2.zero;
 }

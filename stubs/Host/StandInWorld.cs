@@ -315,6 +315,12 @@ public static partial class StandInWorld
 
     public static void RunCommand(string line) => Console.instance.TryRunCommand(line);
 
+    // The player holds a key or a game button (the game's name for it, e.g. "Attack") until it is released.
+    public static void Press(KeyCode key) => Input.Press(key);
+    public static void Release(KeyCode key) => Input.Release(key);
+    public static void Press(string button) => ZInput.Press(button);
+    public static void Release(string button) => ZInput.Release(button);
+
     public static void Stop()
     {
         foreach (BaseUnityPlugin plugin in Plugins) if (plugin) UnityEngine.Object.Destroy(plugin.gameObject);

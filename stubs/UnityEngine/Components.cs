@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine rendering, physics, input and asset types: plain state; queries answer as an empty world does (no hits, no keys). Only the members src/ calls.
+// Stand-in for UnityEngine rendering, physics, input and asset types: plain state; queries answer as an empty world does (no hits; only the keys the host holds). Only the members src/ calls.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -21,10 +21,15 @@ namespace UnityEngine
         Numlock = 300, CapsLock, ScrollLock, RightShift, LeftShift, RightControl, LeftControl, RightAlt, LeftAlt,
         Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
+    // Keys the host holds (StandInWorld.Press/Release). A press between frames lands in the next frame: the Down form is true from the
+    // press until that frame has run.
     public static partial class Input
     {
-        public static bool GetKeyDown(KeyCode key) => false;
-        public static bool GetKey(KeyCode key) => false;
+        private static readonly Dictionary<KeyCode, int> s_held = new Dictionary<KeyCode, int>();
+        public static bool GetKeyDown(KeyCode key) => s_held.TryGetValue(key, out int frame) && Time.frameCount <= frame + 1;
+        public static bool GetKey(KeyCode key) => s_held.ContainsKey(key);
+        internal static void Press(KeyCode key) { s_held[key] = Time.frameCount; }
+        internal static void Release(KeyCode key) { s_held.Remove(key); }
     }
     public static partial class Screen
     {
