@@ -230,6 +230,19 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
+        public void HearthguardFightsAGreydwarfInsideItsRadius()
+        {
+            ZDO record = Working(1700, out GameObject post, out _);
+            GameObject greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), post.transform.position + new Vector3(14, 0, 0), Quaternion.identity);
+            GuardSpirit spirit = ZNetScene.instance.FindInstance(GuardRecord.Worker(record, GuardRecord.Read(record))).GetComponent<GuardSpirit>();
+            spirit.transform.position = greydwarf.transform.position + new Vector3(1, 0, 0);
+            StandInWorld.RunFrames(200);
+            Assert.Equal("Fighting a Greydwarf", GuardRecord.Worker(record, GuardRecord.Read(record)).GetString(GuardSpirit.DoingKey, ""));
+            Assert.Equal(spirit.GetComponent<Character>(), greydwarf.GetComponent<Character>().m_lastHit?.GetAttacker());
+            ZNetScene.instance.Destroy(greydwarf);
+        }
+
+        [Fact]
         public void SpawnerWithATrophyBringsAGroupAndTakesTwoPerShrine()
         {
             ZDO record = Working(2000, out GameObject post, out _);

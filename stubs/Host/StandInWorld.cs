@@ -202,6 +202,9 @@ public static partial class StandInWorld
         foreach (string name in GuckSacks)
             Prefab(prefabs, name, typeof(Destructible), typeof(DropOnDestroyed)).GetComponent<DropOnDestroyed>().m_dropWhenDestroyed.m_drops.Add(new DropTable.DropData { m_item = ObjectDB.instance.GetItemPrefab("Guck") });
         foreach (string name in Monsters) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop));
+        // The monsters' own sides, which the game's enemy checks read.
+        foreach (var (name, faction) in new[] { ("Wraith", Character.Faction.Undead), ("Draugr", Character.Faction.Undead), ("Greydwarf", Character.Faction.ForestMonsters), ("Skeleton", Character.Faction.Undead), ("Serpent", Character.Faction.SeaMonsters) })
+            ZNetScene.instance.GetPrefab(name).GetComponent<Character>().m_faction = faction;
         foreach (string name in Tameables) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Procreation), typeof(CharacterDrop));
         foreach (string name in Young) Creature(prefabs, name, typeof(Humanoid), typeof(MonsterAI), typeof(Tameable), typeof(Growup));
         for (int i = 0; i < Tameables.Length; i++)
