@@ -123,6 +123,19 @@ namespace Fenvelor.Tests
             Assert.Equal(swords + 1, inventory.CountItems("SwordBronze"));
         }
 
+        // Opens the shrine's window and presses one of its red crosses (keyCross, weaponCross or ammoCross).
+        static void Cross(GameObject post, string which)
+        {
+            MoveTo(post.transform.position + new Vector3(1, 0, 0));
+            Assert.True(post.GetComponent<GuardPost>().Interact(Player.m_localPlayer, false, false));
+            StandInWorld.RunFrames(5);
+            GuardPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<GuardPanel>(true);
+            var cross = (UnityEngine.UI.Button)typeof(GuardPanel).GetField(which, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(panel);
+            Assert.True(cross.isActiveAndEnabled && cross.interactable);
+            cross.onClick.Invoke();
+            StandInWorld.RunFrames(20);
+        }
+
         [Fact]
         public void ArrowsFitOnlyAfterABowAndComeBack()
         {
@@ -138,12 +151,18 @@ namespace Fenvelor.Tests
             Assert.Equal("ArrowWood", GuardPost.ReadAmmo(zdo).m_dropPrefab.name);
             Assert.True(inventory.CountItems("ArrowWood") < arrows);
             Assert.Null(GuardPost.AmmoGap(zdo));
-            Ask(GuardNetwork.Action.ReturnAmmo, zdo);
+            UseOn(post, Give("CryptKey", 1));
+            Cross(post, "keyCross");
+            Assert.Null(Mining.DungeonKey.Read(zdo));
+            // The reply, said mid-screen, closes the plug-in's windows; the arrows come back through the window opened again.
+            Assert.False(GuardPanel.Visible);
+            Cross(post, "ammoCross");
             Assert.Null(GuardPost.ReadAmmo(zdo));
             Assert.Equal(arrows, inventory.CountItems("ArrowWood"));
             Ask(GuardNetwork.Action.ReturnWeapon, zdo);
             inventory.RemoveItem("ArrowWood", inventory.CountItems("ArrowWood"));
             inventory.RemoveItem("Bow", inventory.CountItems("Bow"));
+            inventory.RemoveItem("CryptKey", 1);
         }
 
         [Fact]
@@ -265,8 +284,8 @@ namespace Fenvelor.Tests
             finally { boarDrops.m_drops = drops; }
             Assert.Equal("Boar", GuardSpawner.Creature(zdo));
             StandInWorld.RunFrames(150);
+            // Counted in the frame it comes: from then on the Hearthguards fight it.
             StandInLoop.RunFrame(GuardSpawner.FirstSeconds + 1);
-            StandInWorld.RunFrames(150);
             string identity = zdo.GetString(GuardSpawner.IdentityKey, "");
             int group = Character.GetAllCharacters().Count(c => c && c.GetComponent<ZNetView>().IsValid()
                 && c.GetComponent<ZNetView>().GetZDO().GetString("fenvelor.guard.spawned.v1", "") == identity);
