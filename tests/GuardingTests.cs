@@ -123,6 +123,19 @@ namespace Fenvelor.Tests
             Assert.Equal(swords + 1, inventory.CountItems("SwordBronze"));
         }
 
+        // Opens the shrine's window and presses one of its red crosses (keyCross, weaponCross or ammoCross).
+        static void Cross(GameObject post, string which)
+        {
+            MoveTo(post.transform.position + new Vector3(1, 0, 0));
+            Assert.True(post.GetComponent<GuardPost>().Interact(Player.m_localPlayer, false, false));
+            StandInWorld.RunFrames(5);
+            GuardPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<GuardPanel>(true);
+            var cross = (UnityEngine.UI.Button)typeof(GuardPanel).GetField(which, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(panel);
+            Assert.True(cross.isActiveAndEnabled && cross.interactable);
+            cross.onClick.Invoke();
+            StandInWorld.RunFrames(20);
+        }
+
         [Fact]
         public void ArrowsFitOnlyAfterABowAndComeBack()
         {
@@ -138,12 +151,18 @@ namespace Fenvelor.Tests
             Assert.Equal("ArrowWood", GuardPost.ReadAmmo(zdo).m_dropPrefab.name);
             Assert.True(inventory.CountItems("ArrowWood") < arrows);
             Assert.Null(GuardPost.AmmoGap(zdo));
-            Ask(GuardNetwork.Action.ReturnAmmo, zdo);
+            UseOn(post, Give("CryptKey", 1));
+            Cross(post, "keyCross");
+            Assert.Null(Mining.DungeonKey.Read(zdo));
+            // The reply, said mid-screen, closes the plug-in's windows; the arrows come back through the window opened again.
+            Assert.False(GuardPanel.Visible);
+            Cross(post, "ammoCross");
             Assert.Null(GuardPost.ReadAmmo(zdo));
             Assert.Equal(arrows, inventory.CountItems("ArrowWood"));
             Ask(GuardNetwork.Action.ReturnWeapon, zdo);
             inventory.RemoveItem("ArrowWood", inventory.CountItems("ArrowWood"));
             inventory.RemoveItem("Bow", inventory.CountItems("Bow"));
+            inventory.RemoveItem("CryptKey", 1);
         }
 
         [Fact]
@@ -230,6 +249,19 @@ namespace Fenvelor.Tests
         }
 
         [Fact]
+        public void HearthguardFightsAGreydwarfInsideItsRadius()
+        {
+            ZDO record = Working(1700, out GameObject post, out _);
+            GameObject greydwarf = Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), post.transform.position + new Vector3(14, 0, 0), Quaternion.identity);
+            GuardSpirit spirit = ZNetScene.instance.FindInstance(GuardRecord.Worker(record, GuardRecord.Read(record))).GetComponent<GuardSpirit>();
+            spirit.transform.position = greydwarf.transform.position + new Vector3(1, 0, 0);
+            StandInWorld.RunFrames(200);
+            Assert.Equal("Fighting a Greydwarf", GuardRecord.Worker(record, GuardRecord.Read(record)).GetString(GuardSpirit.DoingKey, ""));
+            Assert.Equal(spirit.GetComponent<Character>(), greydwarf.GetComponent<Character>().m_lastHit?.GetAttacker());
+            ZNetScene.instance.Destroy(greydwarf);
+        }
+
+        [Fact]
         public void SpawnerWithATrophyBringsAGroupAndTakesTwoPerShrine()
         {
             ZDO record = Working(2000, out GameObject post, out _);
@@ -252,8 +284,8 @@ namespace Fenvelor.Tests
             finally { boarDrops.m_drops = drops; }
             Assert.Equal("Boar", GuardSpawner.Creature(zdo));
             StandInWorld.RunFrames(150);
+            // Counted in the frame it comes: from then on the Hearthguards fight it.
             StandInLoop.RunFrame(GuardSpawner.FirstSeconds + 1);
-            StandInWorld.RunFrames(150);
             string identity = zdo.GetString(GuardSpawner.IdentityKey, "");
             int group = Character.GetAllCharacters().Count(c => c && c.GetComponent<ZNetView>().IsValid()
                 && c.GetComponent<ZNetView>().GetZDO().GetString("fenvelor.guard.spawned.v1", "") == identity);
@@ -373,35 +405,47 @@ namespace Fenvelor.Tests
             Assert.Null(FarmWorkerInventory.ReadLease(record));
         }
 
+        // The wand's command click (the Attack button) on a target, standing next to it.
+        internal static void Click(GameObject target)
+        {
+            Player player = Player.m_localPlayer;
+            MoveTo(target.transform.position + new Vector3(1, 0, 0));
+            player.m_hovering = target;
+            StandInWorld.Press("Attack");
+            // The game's Player.Update makes this call each frame; the stand-in's player has none.
+            player.UpdatePlacement(true, Time.deltaTime);
+            StandInWorld.Release("Attack");
+            StandInWorld.RunFrames(60);
+        }
+
         [Fact]
-        public void WandOnAShrineThenOnAFollowerSendsItToGuardThere()
+        public void WandOnAFollowerThenOnAShrineSendsItToGuardThereAndItsOwnShrineCallsItHome()
         {
             ZDO record = Working(4500, out GameObject post, out _);
             AskRecord(GuardNetwork.Action.Follow, record, post);
-            // A Stonelayer shrine with a Runekeeper assigned to it, as the General part leaves it.
             GameObject shrine = Object.Instantiate(ZNetScene.instance.GetPrefab(Building.BuilderRegistration.PostName), post.transform.position + new Vector3(20, 0, 0), Quaternion.identity);
             StandInWorld.RunFrames(5);
             ZDO target = shrine.GetComponent<ZNetView>().GetZDO();
-            var general = System.Guid.NewGuid();
-            ZDO runekeeper = ZDOMan.instance.CreateNewZDO(target.GetPosition(), "Fenvelor_GeneralRecord".GetStableHashCode());
-            runekeeper.SetPrefab("Fenvelor_GeneralRecord".GetStableHashCode());
-            runekeeper.Set(General.GeneralRecord.IdentityKey, general.ToString("N"));
-            target.Set(General.GeneralRecord.ClaimKey, general.ToString("N"));
-            target.Set(General.GeneralRecord.ClaimAnchorKey, target.GetPosition());
-
             ItemDrop.ItemData wand = Give(FarmCommandWand.PrefabName, 1);
-            UseOn(shrine, wand);
+            Player.m_localPlayer.EquipItem(wand);
             GameObject spirit = ZNetScene.instance.FindInstance(GuardRecord.Worker(record, GuardRecord.Read(record))).gameObject;
-            Player.m_localPlayer.m_hovering = spirit;
-            Player.m_localPlayer.UseItem(null, wand, false);
-            StandInWorld.RunFrames(60);
-            Assert.Equal(target.m_uid, GuardRecord.Read(record).AssignedPost);
-            Assert.Contains("1 Hearthguard on guard here", shrine.GetComponent<Building.BuilderPost>().GetHoverText());
-            AskRecord(GuardNetwork.Action.CallHome, record, post);
-            Assert.False(GuardRecord.Read(record).Assigned);
-
-            Building.BuilderSelection.Cancel();
-            Player.m_localPlayer.UnequipItem(wand);
+            try
+            {
+                Click(spirit);
+                Assert.Contains("Click another worker's shrine", MessageHud.instance.m_messages.Last().Value);
+                Click(shrine);
+                Assert.Equal(target.m_uid, GuardRecord.Read(record).AssignedPost);
+                Assert.Contains("1 Hearthguard on guard here", shrine.GetComponent<Building.BuilderPost>().GetHoverText());
+                Click(spirit);
+                Click(post);
+                Assert.False(GuardRecord.Read(record).Assigned);
+            }
+            finally
+            {
+                GuardSelection.Cancel();
+                Player.m_localPlayer.m_hovering = null;
+                Player.m_localPlayer.UnequipItem(wand);
+            }
         }
 
         [Fact]
