@@ -412,8 +412,7 @@ namespace Fenvelor.Tests
             MoveTo(target.transform.position + new Vector3(1, 0, 0));
             player.m_hovering = target;
             StandInWorld.Press("Attack");
-            // The game's Player.Update makes this call each frame; the stand-in's player has none.
-            player.UpdatePlacement(true, Time.deltaTime);
+            StandInLoop.RunFrame(0.02f);
             StandInWorld.Release("Attack");
             StandInWorld.RunFrames(60);
         }

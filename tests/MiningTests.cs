@@ -467,6 +467,7 @@ namespace Fenvelor.Tests
             panel.GetComponentsInChildren<UnityEngine.UI.Button>().First(b => b.name == "Ore " + MiningOreFilter.Ores[0].Item).OnPointerClick(null);
             HaulingTests.Click(panel, "Save changes");
             StandInWorld.RunFrames(5);
+            Assert.Contains(panel.GetComponentsInChildren<UnityEngine.UI.Text>(), t => t.text == MiningPanel.Saved);
             MiningPanel.Close();
             Assert.Equal(50f, MiningPost.Radius(post));
             Assert.Contains(MiningOreFilter.Ores[0].Item, MiningOreFilter.Skipped(post));

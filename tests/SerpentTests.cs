@@ -88,11 +88,13 @@ namespace Fenvelor.Tests
             Player.m_localPlayer.transform.position = at + new Vector3(1, 1, 0);
         }
 
-        // The wand's command click on what the player looks at (the stand-in raises no button press).
+        // The wand's command click (the Attack button) on what the player looks at.
         private static void Command(GameObject target)
         {
             Player.m_localPlayer.m_hovering = target;
-            typeof(WandBuildMode).GetMethod("Command", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Player.m_localPlayer });
+            StandInWorld.Press("Attack");
+            StandInLoop.RunFrame(0.02f);
+            StandInWorld.Release("Attack");
             Player.m_localPlayer.m_hovering = null;
             StandInLoop.RunFrame(0.1f);
         }

@@ -278,13 +278,14 @@ internal sealed class GuardPanel : MonoBehaviour
         // Start time for the 12 s wait in Update.
         sentAt = Time.unscaledTime;
         sentRevision = command.Revision;
+        // Said before sending: on a host the reply comes back inside Request and replaces it.
+        SetStatus("Saving... You can close this window; the save still goes through.");
         if (!GuardNetwork.Instance.Request(command))
         {
             // Clearing pending re-enables Save so the player can retry.
             pending = Guid.Empty;
             SetStatus("No connection. Press Save changes once you're connected again.");
         }
-        else SetStatus("Saving... You can close this window; the save still goes through.");
         DraftChanged();
     }
 

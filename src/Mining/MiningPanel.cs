@@ -417,6 +417,8 @@ namespace Fenvelor.Mining
             pending = lastSent = command.Request;
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
+            // Said before sending: on a host the reply comes back inside Request and replaces it.
+            SetStatus("Saving... You can close this window; the save still goes through.");
             // A request that was never sent clears pending at once.
             if (!MiningNetwork.Instance.Request(command))
             {
@@ -425,7 +427,6 @@ namespace Fenvelor.Mining
                 pending = Guid.Empty;
                 SetStatus("No connection. Press Save changes once you're connected again.");
             }
-            else SetStatus("Saving... You can close this window; the save still goes through.");
             DraftChanged();
         }
 

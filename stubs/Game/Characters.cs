@@ -390,6 +390,8 @@ public partial class Player : Humanoid
     public void UpdatePlacementGhost(bool flashGuardStone) { m_placementStatus = m_placementGhost ? PlacementStatus.Valid : PlacementStatus.Invalid; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePlacement(bool takeInput, float dt) { }
+    // The local player's frame reads the build tool's input, as the game's player does.
+    public void Update() { if (m_localPlayer == this) UpdatePlacement(true, Time.deltaTime); }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TryPlacePiece(Piece piece)
     {
