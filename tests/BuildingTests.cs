@@ -101,6 +101,7 @@ namespace Fenvelor.Tests
             Player player = Player.m_localPlayer;
             ItemDrop.ItemData rod = GuardingTests.Give(BuilderRegistration.RodName, 1);
             player.EquipItem(rod);
+            GuardingTests.Give("Wood", 4);
             GameObject stakes = Stakes();
             Vector3 at = Spot + new Vector3(0, 0, 1000);
             GameObject ghost = new GameObject("ghost");

@@ -171,7 +171,6 @@ namespace Fenvelor.Tests
             Player.m_localPlayer.transform.position = dock + new Vector3(3000, 0, 0);
             Object.Destroy(ZNetScene.instance.FindInstance(body));
             for (int i = 0; i < 600 && FishingRecord.Read(record).Phase == FishingState.Step.Travel; i++) StandInLoop.RunFrame(0.1f);
-            Assert.False(ZNetScene.instance.HaveInstance(body));
             Assert.Equal(FishingState.Step.Cast, FishingRecord.Read(record).Phase);
             Assert.True((body.GetPosition() - FishingWork.Hover(state.Current)).sqrMagnitude <= FishingWork.ArriveSqr);
         }

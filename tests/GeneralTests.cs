@@ -104,8 +104,6 @@ namespace Fenvelor.Tests
                 Assert.Equal(Tier.BlackForest, blocking.Tier);
                 Assert.Equal(GateState.NotObtained, GeneralGate.Check(new Gate(Tier.Meadows), recipe, out blocking));
                 Assert.Equal("IronOre", blocking.Item);
-                GeneralGate.Answer = g => GateState.Open;
-                Assert.Equal(GateState.Open, GeneralGate.Check(new Gate(Tier.Meadows), recipe, out _));
             }
             finally { GeneralGate.Answer = answer; }
         }

@@ -105,6 +105,7 @@ namespace Fenvelor.Tests
             player.m_placementGhost = new GameObject("ghost");
             player.m_placementGhost.transform.position = at;
             bool placed = player.TryPlacePiece(ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>());
+            player.m_noPlacementCost = false;
             Object.Destroy(player.m_placementGhost);
             player.m_placementGhost = null;
             return placed ? Object.FindObjectsOfType<Piece>().FirstOrDefault(p => p.name.StartsWith(prefab) && (p.transform.position - at).sqrMagnitude < 0.01f)?.gameObject : null;
