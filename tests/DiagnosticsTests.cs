@@ -47,17 +47,23 @@ namespace Fenvelor.Tests
         {
             FieldInfo field = typeof(DevConsole).GetField("setting", BindingFlags.NonPublic | BindingFlags.Static);
             object on = field.GetValue(null);
-            int registered = CommandManager.Instance.CustomCommands.Count;
+            var commands = CommandManager.Instance.CustomCommands;
+            var registered = commands.ToList();
             string path = Path.Combine(Path.GetTempPath(), "diag-off-" + Guid.NewGuid().ToString("N") + ".cfg");
             try
             {
+                // A game started afresh with this config: no rb command is registered yet.
+                commands.Clear();
                 DevConsole.Start(new ConfigFile(path, true));
                 Assert.False(DevConsole.Enabled);
-                Assert.Equal(registered, CommandManager.Instance.CustomCommands.Count);
+                Assert.Equal("Unknown command rbstat", One("rbstat"));
                 Assert.Contains("EnableDevCommands = false", File.ReadAllText(path));
+
+                File.WriteAllText(path, "[Development]\nEnableDevCommands = true\n");
+                DevConsole.Start(new ConfigFile(path, true));
+                Assert.StartsWith("rbstat: ", One("rbstat"));
             }
-            finally { field.SetValue(null, on); File.Delete(path); }
-            Assert.True(DevConsole.Enabled);
+            finally { field.SetValue(null, on); commands.Clear(); commands.AddRange(registered); File.Delete(path); }
         }
 
         [Fact]
@@ -72,7 +78,10 @@ namespace Fenvelor.Tests
 
             Assert.Equal("rbfill: added 4 stack(s) across 1 chest(s).", One("rbfill confirm 30"));
             Assert.Equal(10, chest.GetComponent<Container>().GetInventory().CountItems("Wood"));
-            Assert.EndsWith("(random).", One("rbfill random 30"));
+            Inventory stock = chest.GetComponent<Container>().GetInventory();
+            int before = stock.GetAllItems().Sum(i => i.m_stack);
+            Assert.EndsWith(" across 1 chest(s) (random).", One("rbfill random 30"));
+            Assert.True(stock.GetAllItems().Sum(i => i.m_stack) > before);
             Assert.Equal("rbfill: expected no argument, 'confirm' or 'random', not 'maybe'.", One("rbfill maybe"));
 
             Assert.StartsWith("rbreset: would remove 1 Fenvelor object(s) within 30 m.", One("rbreset 30"));
