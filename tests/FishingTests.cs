@@ -103,7 +103,7 @@ namespace Fenvelor.Tests
             Assert.True(post.Interact(Player.m_localPlayer, false, false));
             FishingPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<FishingPanel>();
             panel.GetComponentInChildren<InputField>().text = "80";
-            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").OnPointerClick(null);
+            HaulingTests.Click(panel.gameObject, "Save changes");
             Wait();
             Assert.Equal(80f, zdo.GetFloat(FishingPost.RadiusKey, 0f));
             Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(FishingPanel.Saved));

@@ -88,7 +88,7 @@ namespace Fenvelor.Tests
             Assert.True(post.Interact(Player.m_localPlayer, false, false));
             ForagePanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<ForagePanel>();
             panel.GetComponentInChildren<InputField>().text = "60";
-            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").OnPointerClick(null);
+            HaulingTests.Click(panel.gameObject, "Save changes");
             Wait();
             Assert.Equal(60f, ForagePost.Radius(zdo));
             Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(ForagePanel.Saved));

@@ -14,7 +14,7 @@ namespace Fenvelor.Tests
         // A click on the station window's button that reads so.
         private static void Click(Component panel, string label)
         {
-            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == label).OnPointerClick(null);
+            HaulingTests.Click(panel.gameObject, label);
             HaulingTests.RunSeconds(1);
         }
 

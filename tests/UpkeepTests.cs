@@ -81,7 +81,7 @@ namespace Fenvelor.Tests
             Assert.True(post.Interact(Player.m_localPlayer, false, false));
             UpkeepPanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<UpkeepPanel>();
             panel.GetComponentInChildren<InputField>().text = "30";
-            panel.GetComponentsInChildren<Button>().Single(b => b.GetComponentInChildren<Text>()?.text == "Save changes").OnPointerClick(null);
+            HaulingTests.Click(panel.gameObject, "Save changes");
             Wait();
             Assert.Equal(30f, UpkeepPost.Radius(zdo));
             Assert.Contains(panel.GetComponentsInChildren<Text>(), t => t.text.StartsWith(UpkeepPanel.Saved));
