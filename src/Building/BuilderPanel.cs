@@ -49,7 +49,7 @@ namespace Fenvelor.Building
         private Button[] tabs;
         private string validation = "";
         private float next, statusUntil, sentAt;
-        private int baselineRadius;
+        private int baselineRadius, sentRadius;
         private long baselineRevision, sentRevision;
         private Guid pending, lastSent;
         private readonly Text[] storageLabels = new Text[6];
@@ -254,6 +254,7 @@ namespace Fenvelor.Building
             pending = lastSent = command.Request;
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
+            sentRadius = radius;
             // Said before sending: on a host the reply comes back inside Request and replaces it.
             SetStatus("Saving... You can close this window; the save still goes through.");
             if (!BuilderNetwork.Instance.Request(command)) { pending = Guid.Empty; SetStatus("No connection. Press Save changes once you're connected again."); }
@@ -268,7 +269,7 @@ namespace Fenvelor.Building
             // reply stays shown until something replaces it.
             if (message.StartsWith(Saved, StringComparison.Ordinal))
             {
-                baselineRadius = DraftRadius();
+                baselineRadius = sentRadius;
                 // A confirmed save is taken to have raised the post's revision by exactly one, as
                 // Bump does. RefreshPost then does not take this player's own save for another
                 // player's and reload over it.
