@@ -20,7 +20,6 @@ namespace Fenvelor.Farming
             get { return itemVersion == 0 ? itemVersion = BitConverter.ToInt32(InventoryBytes(new Inventory("Fenvelor item version", null, 1, 1)), 0) : itemVersion; }
         }
         internal static bool KnownVersion(int version) { return version == OldItemVersion || version == ItemVersion; }
-        private static Version.Item ReadVersion { get { return (Version.Item)ItemVersion; } }
         /// <summary>
         /// An empty cargo is either zero bytes or exactly 12 bytes: schema 1, a known version and
         /// an item count of 0. Null is never empty.
@@ -48,7 +47,9 @@ namespace Fenvelor.Farming
             if (bytes == null || bytes.Length == 0) return new List<ItemDrop.ItemData>();
             if (bytes.Length > MaxBytes) throw new InvalidDataException("Oversized cargo");
             var root = new ZPackage(bytes);
-            if (root.ReadInt() != 1 || !KnownVersion(root.ReadInt())) throw new InvalidDataException("Unknown cargo schema");
+            if (root.ReadInt() != 1) throw new InvalidDataException("Unknown cargo schema");
+            int version = root.ReadInt();
+            if (!KnownVersion(version)) throw new InvalidDataException("Unknown cargo schema");
             int count = root.ReadInt();
             // Each entry needs at least a few bytes, so a count above a fraction of the buffer
             // cannot be real and is refused before looping. For 800 bytes, at most 100 entries.
@@ -57,7 +58,7 @@ namespace Fenvelor.Farming
             for (int i = 0; i < count; i++)
             {
                 var entry = new ZPackage(ReadBytes(root));
-                (int prefab, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(entry, ReadVersion);
+                (int prefab, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(entry, (Version.Item)version);
                 GameObject go = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
                 ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
                 // Every entry blob must be fully read; leftover bytes or an unknown prefab mean
@@ -122,7 +123,8 @@ namespace Fenvelor.Farming
             // Six bytes is the smallest possible header: a 4-byte version and a 2-byte count.
             if (bytes == null || bytes.Length < 6 || bytes.Length > MaxBytes || width <= 0 || height <= 0) throw new InvalidDataException("Invalid prepared inventory");
             var p = new ZPackage(bytes);
-            if (!KnownVersion(p.ReadInt())) throw new InvalidDataException("Unknown prepared inventory version");
+            int version = p.ReadInt();
+            if (!KnownVersion(version)) throw new InvalidDataException("Unknown prepared inventory version");
             int count = p.ReadUShort();
             // The count can exceed neither the number of grid cells nor a fraction of the buffer
             // size.
@@ -131,7 +133,7 @@ namespace Fenvelor.Farming
             var positions = new HashSet<Vector2i>();
             for (int i = 0; i < count; i++)
             {
-                (int prefab, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(p, ReadVersion);
+                (int prefab, ItemDrop.ItemData item) = ItemDrop.ItemData.Load(p, (Version.Item)version);
                 GameObject go = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(prefab) : null;
                 ItemDrop drop = go ? go.GetComponent<ItemDrop>() : null;
                 // Each item must be a known prefab within its stack limit, inside the grid, and on
