@@ -15,7 +15,6 @@ internal static class FarmCargo
     /// </summary>
     internal static int ItemVersion => itemVersion==0 ? itemVersion=BitConverter.ToInt32(InventoryBytes(new Inventory("Fenvelor item version",null,1,1)),0):itemVersion;
     internal static bool KnownVersion(int version)=>version==OldItemVersion||version==ItemVersion;
-    private static Version.Item ReadVersion=>(Version.Item)ItemVersion;
     /// <summary>
     /// Null is never empty. Cargo with no items is exactly 12 bytes: schema 1, a known version and
     /// a count of 0.
@@ -30,13 +29,13 @@ internal static class FarmCargo
     internal static List<ItemDrop.ItemData> Unpack(byte[] bytes)
     { if(bytes is null||bytes.Length==0) return new();
       if(bytes.Length>MaxBytes) throw new InvalidDataException("Oversized cargo");
-      var p=new ZPackage(bytes); if(p.ReadInt()!=1||!KnownVersion(p.ReadInt())) throw new InvalidDataException("Unknown cargo schema");
+      var p=new ZPackage(bytes); int version; if(p.ReadInt()!=1||!KnownVersion(version=p.ReadInt())) throw new InvalidDataException("Unknown cargo schema");
       // The count is capped by size so a corrupt header can't force a huge loop. For example, 80
       // bytes allow at most 10 items.
       int count=p.ReadInt(); if(count<0||count>bytes.Length/8) throw new InvalidDataException("Invalid cargo count");
       List<ItemDrop.ItemData> list=new();
       for(int n=0;n<count;n++)
-      { var blob=ReadBytes(p); var q=new ZPackage(blob); var loaded=ItemDrop.ItemData.Load(q,ReadVersion); var prefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(loaded.Item1):null; var drop=prefab?prefab.GetComponent<ItemDrop>():null;
+      { var blob=ReadBytes(p); var q=new ZPackage(blob); var loaded=ItemDrop.ItemData.Load(q,(Version.Item)version); var prefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(loaded.Item1):null; var drop=prefab?prefab.GetComponent<ItemDrop>():null;
         if(loaded.Item1==0||loaded.Item2 is null||!drop||loaded.Item2.m_stack<=0||q.GetPos()!=q.Size()) throw new InvalidDataException("Cargo prefab/data unavailable; original bytes retained");
         // The first int of each item's blob is passed to KeepDurability as the saved value.
         loaded.Item2.m_dropPrefab=prefab; loaded.Item2.m_shared=drop.m_itemData.m_shared; KeepDurability(loaded.Item2,BitConverter.ToInt32(blob,0)); list.Add(loaded.Item2); }
@@ -69,12 +68,12 @@ internal static class FarmCargo
     { var p=new ZPackage(); inventory.Save(p); return p.GetArray(); }
     internal static Inventory RestoreInventory(byte[] bytes,int width,int height)
     { if(bytes is null||bytes.Length<6||bytes.Length>MaxBytes||width<=0||height<=0) throw new InvalidDataException("Invalid prepared inventory");
-      var p=new ZPackage(bytes); if(!KnownVersion(p.ReadInt())) throw new InvalidDataException("Unknown prepared inventory version");
+      var p=new ZPackage(bytes); int version=p.ReadInt(); if(!KnownVersion(version)) throw new InvalidDataException("Unknown prepared inventory version");
       // The (long) cast keeps width*height from overflowing. Both caps bound the loop.
       int count=p.ReadUShort(); if(count>(long)width*height||count>bytes.Length/8) throw new InvalidDataException("Invalid prepared inventory count");
       var inventory=new Inventory("Fenvelor container transaction",null,width,height); var seen=new HashSet<Vector2i>();
       for(int n=0;n<count;n++)
-      { int pos=p.GetPos(); var loaded=ItemDrop.ItemData.Load(p,ReadVersion); var prefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(loaded.Item1):null; var drop=prefab?prefab.GetComponent<ItemDrop>():null; var item=loaded.Item2;
+      { int pos=p.GetPos(); var loaded=ItemDrop.ItemData.Load(p,(Version.Item)version); var prefab=ObjectDB.instance?ObjectDB.instance.GetItemPrefab(loaded.Item1):null; var drop=prefab?prefab.GetComponent<ItemDrop>():null; var item=loaded.Item2;
         // Items off the grid, over the prefab's stack limit, or sharing a slot with another item
         // are rejected.
         if(loaded.Item1==0||item is null||!drop||drop.m_itemData.m_shared is null||item.m_stack<=0||item.m_stack>drop.m_itemData.m_shared.m_maxStackSize||item.m_gridPos.x<0||item.m_gridPos.x>=width||item.m_gridPos.y<0||item.m_gridPos.y>=height||!seen.Add(item.m_gridPos)) throw new InvalidDataException("Prepared inventory item unavailable or invalid");
@@ -84,10 +83,10 @@ internal static class FarmCargo
       return inventory; }
     internal static Dictionary<int,int> Totals(byte[] bytes)
     { if(bytes is null||bytes.Length<6||bytes.Length>MaxBytes) throw new InvalidDataException("Invalid prepared inventory");
-      var p=new ZPackage(bytes); if(!KnownVersion(p.ReadInt())) throw new InvalidDataException("Unknown prepared inventory version");
+      var p=new ZPackage(bytes); int version=p.ReadInt(); if(!KnownVersion(version)) throw new InvalidDataException("Unknown prepared inventory version");
       int count=p.ReadUShort(); if(count>bytes.Length/8) throw new InvalidDataException("Invalid prepared inventory count");
       var totals=new Dictionary<int,int>();
-      for(int n=0;n<count;n++){ var (hash,item)=ItemDrop.ItemData.Load(p,ReadVersion); if(hash==0||item is null||item.m_stack<=0) throw new InvalidDataException("Prepared inventory item invalid"); totals.TryGetValue(hash,out int old); totals[hash]=old+item.m_stack; }
+      for(int n=0;n<count;n++){ var (hash,item)=ItemDrop.ItemData.Load(p,(Version.Item)version); if(hash==0||item is null||item.m_stack<=0) throw new InvalidDataException("Prepared inventory item invalid"); totals.TryGetValue(hash,out int old); totals[hash]=old+item.m_stack; }
       if(p.GetPos()!=p.Size()) throw new InvalidDataException("Trailing prepared inventory data");
       return totals; }
     internal static Inventory CopyInventory(Inventory inventory)
