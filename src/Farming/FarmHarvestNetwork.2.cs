@@ -322,7 +322,8 @@ namespace Fenvelor.Farming
         private void Handoff(Command command)
         { if (ValidRecord(command, out var record, out _) && command.Executor != 0 && (command.Target == ZDOID.None || ZDOMan.instance.GetZDO(command.Target)?.GetOwner() == command.Executor)) { ZDOMan.instance.ForceSendZDO(command.Executor, record.m_uid); record.SetOwner(command.Executor); } Reply(Kind.HandoffResult, command); }
         private void Execute(Command command)
-        { if (ValidRecord(command, out var record, out var state) && command.Executor == ZNet.GetUID() && (command.Target == ZDOID.None || ZDOMan.instance.GetZDO(command.Target)?.GetOwner() == command.Executor))
+        { if (command.Action is Action.InventoryTake or Action.InventoryPut) command.Reason = "Inventory changed - select the stack again";
+            if (ValidRecord(command, out var record, out var state) && command.Executor == ZNet.GetUID() && (command.Target == ZDOID.None || ZDOMan.instance.GetZDO(command.Target)?.GetOwner() == command.Executor))
             {
                 try
                 {
