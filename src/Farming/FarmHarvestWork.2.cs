@@ -753,7 +753,7 @@ namespace Fenvelor.Farming
             // Animal work clears Held. Planting or tree work adds Held to the cargo.
             if (state.Planting.Length == 0 && !state.TreeWorker) PrepareAnimalRecovery(state);
             else CollectHeldForRecovery(state);
-            state.Phase = FarmCargo.Unpack(state.Cargo).Count == 0 ? FarmHarvestState.Step.Dead : FarmHarvestState.Step.Dropping;
+            state.Phase = FarmCargo.Unpack(state.Cargo).Count == 0 ? FarmHarvestState.Step.Dead : FarmHarvestState.Step.Recovering;
             state.ClearTransaction(); state.Reason = ""; FarmRecoveryRecord.Save(record, state);
         }
 
@@ -805,7 +805,7 @@ namespace Fenvelor.Farming
         private static void CompleteDrop(ZDO record, FarmHarvestState state)
         {
             state.Cargo = state.Remaining; state.ClearTransaction(); state.Reason = "";
-            state.Phase = FarmCargo.Unpack(state.Cargo).Count == 0 ? FarmHarvestState.Step.Dead : FarmHarvestState.Step.Dropping;
+            state.Phase = FarmCargo.Unpack(state.Cargo).Count == 0 ? FarmHarvestState.Step.Dead : FarmHarvestState.Step.Recovering;
             FarmRecoveryRecord.Save(record, state);
         }
 
