@@ -327,7 +327,8 @@ internal sealed class FarmStorageNetwork : MonoBehaviour {
             || !ReadRoles(post.GetComponent<ZNetView>().GetZDO(), source, tree, out var current, out _)) return;
         if (local == null || local.Post != post.Id || !local.Remove || local.Identity != identity
                 || local.Source != source || local.Tree != tree
-                || local.Worker != ZDOID.None || local.WorkerToken != Guid.Empty)
+                || local.Worker != ZDOID.None || local.WorkerToken != Guid.Empty
+                || local.Order != -1 || local.Replace != Guid.Empty)
             local = new Message {
                 Request = Guid.NewGuid(), Post = post.Id, Farm = farm,
                 Expected = current.Revision, Remove = true, Source = source, Tree = tree, Identity = identity
