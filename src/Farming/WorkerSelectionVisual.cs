@@ -254,10 +254,10 @@ namespace Fenvelor.Farming
             var post2 = ghost ? FarmAttachment.Nearest(ghost.transform.position) : map ? map.BoundPost() :
                 farmPost && !farmPost.IsPlanting ? farmPost : null;
             // With nothing selected, the farm post nearest the player is shown.
-            if (!post2 && !general && !hauler && !spirit && !miner && !fisher && !builder)
+            if (!post2 && !general && !hauler && !spirit && !miner && !fisher && !builder && !forage && !guard && !upkeep)
                 post2 = FarmAttachment.Nearest(player.transform.position);
             if (post2) { PresentAttachments(post2, ghost); return; }
-            var target = general ? general.transform : miner ? miner.transform : fisher ? fisher.transform : builder ? builder.transform : forage ? forage.transform : guard ? guard.transform : hauler ? hauler.transform : spirit ? spirit.transform : null;
+            var target = general ? general.transform : miner ? miner.transform : fisher ? fisher.transform : upkeep ? upkeep.transform : builder ? builder.transform : forage ? forage.transform : guard ? guard.transform : hauler ? hauler.transform : spirit ? spirit.transform : null;
             // A target without a Character counts as not alive, because the null-conditional falls
             // back to true for IsDead, so nothing is drawn for it.
             if (!VisibleWithWand(target, !target || !(target.GetComponent<Character>()?.IsDead() ?? true), equipped)) { Hide(); return; }
