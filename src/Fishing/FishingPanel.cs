@@ -61,7 +61,7 @@ namespace Fenvelor.Fishing
         /// replaces it. sentAt starts the reply timeout.
         /// </summary>
         private float next, statusUntil, sentAt;
-        private int baselineRadius;
+        private int baselineRadius, sentRadius;
         /// <summary>
         /// baselineRevision is the shrine revision the shown values match. sentRevision is the
         /// revision the last save was sent against.
@@ -283,6 +283,7 @@ namespace Fenvelor.Fishing
             pending = lastSent = command.Request;
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
+            sentRadius = radius;
             // The panel outlives its own request (the new range only lands when the server has
             // checked it), so the save still goes through if the panel is closed here. Said before
             // sending: on a host the reply comes back inside Request and replaces it.
@@ -306,7 +307,7 @@ namespace Fenvelor.Fishing
             // counts as edited and can be saved again.
             if (message.StartsWith(Saved, StringComparison.Ordinal))
             {
-                baselineRadius = DraftRadius();
+                baselineRadius = sentRadius;
                 // One confirmed save is taken as one revision step, so a save sent at 4 sets the
                 // baseline to 5. After that, only a later change from elsewhere reloads the
                 // values.
