@@ -164,9 +164,10 @@ namespace Fenvelor.Fishing
         {
             Inventory aChest; List<ItemDrop.ItemData> aCargo;
             var expected = FarmCargo.RestoreInventory(s.Before, chest.GetWidth(), chest.GetHeight());
-            // Cargo is still the pre-transfer cargo here, so replaying with Found as the limit
-            // must reproduce the stored bytes exactly.
-            return Plan(expected, FarmCargo.Unpack(s.Cargo), s.Current.Bait, s.Current.Found, out aChest, out aCargo) > 0 && FarmCargo.Equal(FarmCargo.InventoryBytes(aChest), s.After)
+            // Cargo is still the pre-transfer cargo here, so replaying with Found plus the held
+            // bait as the limit must reproduce the stored bytes exactly.
+            var cargo = FarmCargo.Unpack(s.Cargo);
+            return Plan(expected, cargo, s.Current.Bait, s.Current.Found + Held(cargo), out aChest, out aCargo) > 0 && FarmCargo.Equal(FarmCargo.InventoryBytes(aChest), s.After)
                 && FarmCargo.Equal(FarmCargo.Pack(aCargo), s.CargoAfter);
         }
 
