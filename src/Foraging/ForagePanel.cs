@@ -59,7 +59,7 @@ internal sealed class ForagePanel : MonoBehaviour
 		"looking for work", "recovering items", "idle", "empty"
 	};
 	private Guid pending, lastSent;
-	private int baselineRadius;
+	private int baselineRadius, sentRadius;
 	private long baselineRevision, sentRevision;
 	internal const string Saved = "Changes saved.";
 	private const string NoItems = "Nothing in range yet. Items show up here once there is something to pick.";
@@ -323,6 +323,7 @@ internal sealed class ForagePanel : MonoBehaviour
 		pending = lastSent = command.Request;
 		sentAt = Time.unscaledTime;
 		sentRevision = command.Revision;
+		sentRadius = radius;
 		// Said before sending: on a host the reply comes back inside Request and replaces it.
 		SetStatus("Saving... You can close this window; the save still goes through.");
 		// On a failed send only pending is cleared; lastSent keeps the request id.
@@ -342,7 +343,7 @@ internal sealed class ForagePanel : MonoBehaviour
 		// Success is recognised by the reply starting with Saved.
 		if (message.StartsWith(Saved, StringComparison.Ordinal))
 		{
-			baselineRadius = DraftRadius();
+			baselineRadius = sentRadius;
 			baselineSkipped = new HashSet<string>(draftSkipped, StringComparer.Ordinal);
 			// Sets the baseline one past the revision sent, so that revision is not later seen as
 			// newer. For example, sent with 4, the baseline becomes 5: a stored 5 is not reloaded,
