@@ -78,7 +78,7 @@ namespace Fenvelor.General {
         var value = item.Value;
         if (value.Until <= Now) { summons.Remove(item.Key); Feedback(value, "The summoning didn't confirm. Check the station before trying again."); continue; }
         var stone = GeneralRecord.Assigned(ZDOMan.instance.GetZDO(value.Subject));
-        if (stone == null || Busy(value.Subject)) continue;
+        if (stone == null || Busy(value.Subject) || Busy(stone.m_uid)) continue;
         summons.Remove(item.Key);
         value.Action = Action.Summon;
         value.Record = stone.m_uid;
