@@ -169,7 +169,8 @@ internal sealed class GeneralSelection : UnityEngine.MonoBehaviour
         {
             // A removal counts as confirmed when the slot is empty or marked Removing. An addition
             // counts as confirmed when the slot's station resolves to the clicked object.
-            var s = GeneralRecord.Read(GeneralRecord.For(worker)); var task = s == null ? null : s.Tasks[pendingSlot];
+            var anchor = GeneralRecord.For(worker); var current = GeneralRecord.Read(anchor); if (current != null && current.Leader != Guid.Empty) anchor = GeneralTeam.LeaderRecord(current);
+            var s = GeneralRecord.Read(anchor); var task = s == null ? null : s.Tasks[pendingSlot];
             if (task != null && (pendingRemoval
                     ? task.Station == null || task.Removing          // gone for good, or being returned now
                     : task.Station?.ResolveZdo()?.m_uid == pendingTarget))
