@@ -381,9 +381,9 @@ namespace Fenvelor.General
     {
       if (z == null || z.GetOwner() != ZNet.GetUID() || !Guid.TryParse(z.GetString(MarkerKey, ""), out var operation) || !Guid.TryParse(z.GetString(MarkerRecord, ""), out var identity)) return;
       var state = GeneralRecord.Read(GeneralRecord.Find(identity, z.GetVec3(MarkerAnchor, Vector3.zero)));
-      // The record has moved past the marker's revision and still holds this journal, so the
+      // The record has reached the marker's revision and still holds this journal, so the
       // operation is live and the marker stays.
-      if (state != null && state.Revision > z.GetLong(MarkerRevision, 0) && state.Journal?.Operation == operation) return;
+      if (state != null && state.Revision >= z.GetLong(MarkerRevision, 0) && state.Journal?.Operation == operation) return;
       // The resource is released only if this operation holds it. The marker is cleared whenever
       // the resource record can be read, and left alone when it cannot.
       if (!WorkerResources.TryRead(z.GetByteArray("fenvelor.worker.resource.v1", null), out var owner)) return; if (owner != null && owner.Operation == operation) WorkerResources.Release(z, owner.Worker, operation); z.Set(MarkerKey, "");
