@@ -362,7 +362,15 @@ internal sealed class GuardNetwork : MonoBehaviour
     private void Dispatch(Pending p, Kind kind, long peer)
     {
         p.Peer = peer; p.Handoff = kind == Kind.Handoff;
-        if (peer == ZNet.GetUID()) { if (kind == Kind.Handoff) Handoff(p.Command); else Execute(p.Command); return; }
+        if (peer == ZNet.GetUID())
+        {
+            if (kind == Kind.Handoff) Handoff(p.Command);
+            // A record handed over by another peer may not be owned here yet, so Tick runs it once
+            // ownership arrives, as it does on clients.
+            else if (ZDOMan.instance.GetZDO(p.Command.Record)?.GetOwner() != peer && waiting.Count < 128) waiting[p.Command.Request] = p.Command;
+            else Execute(p.Command);
+            return;
+        }
         // If the peer cannot be reached, the command is dropped at once instead of waiting out
         // Until.
         if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request);
