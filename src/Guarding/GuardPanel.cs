@@ -48,7 +48,7 @@ internal sealed class GuardPanel : MonoBehaviour
     Button[] tabs;
     RectTransform fighterList;
     float next, statusUntil, sentAt;
-    int baselineRadius;
+    int baselineRadius, sentRadius;
     long baselineRevision, sentRevision;
     Guid pending, lastSent;
 
@@ -278,6 +278,7 @@ internal sealed class GuardPanel : MonoBehaviour
         // Start time for the 12 s wait in Update.
         sentAt = Time.unscaledTime;
         sentRevision = command.Revision;
+        sentRadius = radius;
         // Said before sending: on a host the reply comes back inside Request and replaces it.
         SetStatus("Saving... You can close this window; the save still goes through.");
         if (!GuardNetwork.Instance.Request(command))
@@ -299,7 +300,7 @@ internal sealed class GuardPanel : MonoBehaviour
         // and stays on screen until replaced.
         if (message.StartsWith(Saved, StringComparison.Ordinal))
         {
-            baselineRadius = DraftRadius();
+            baselineRadius = sentRadius;
             // Assumes one save moves the revision on by exactly one: sent 7 gives a baseline of 8.
             // RefreshPost then reloads only on seeing 9 or higher.
             baselineRevision = sentRevision + 1L;
