@@ -97,7 +97,11 @@ namespace Fenvelor.Guide
       // left behind.
       foreach (ParticleSystem particles in prefab.GetComponentsInChildren<ParticleSystem>(true))
       {
-        UnityEngine.Object.DestroyImmediate(particles.gameObject);
+        // A nested system is already gone once its parent's object was destroyed.
+        if (particles != null)
+        {
+          UnityEngine.Object.DestroyImmediate(particles.gameObject);
+        }
       }
 
       Light lamp = null;
