@@ -345,6 +345,7 @@ internal static class MiningExcavation
         if (Shows(columns.Select(c => new Vector3(c.center.x, c.max.y, c.center.z)).ToList(), box, ground.Height))
         {
             plan.Released.Add(index);
+            plan.Layers = 0;
         }
         return false;
     }
