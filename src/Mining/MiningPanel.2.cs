@@ -92,7 +92,7 @@ namespace Fenvelor.Mining
         private readonly GameObject[] oreTicks = new GameObject[MiningOreFilter.Ores.Length];
         private Button[] tabs;
         private float next, statusUntil, sentAt;
-        private int baselineRadius, baselineMask, draftMask;
+        private int baselineRadius, baselineMask, draftMask, sentRadius;
         private long baselineRevision, sentRevision;
         private Guid pending, lastSent;
 
@@ -376,6 +376,7 @@ namespace Fenvelor.Mining
             pending = lastSent = send.Request;
             sentAt = Time.unscaledTime;
             sentRevision = send.Revision;
+            sentRadius = radius;
             // When the request cannot be sent, pending is cleared at once so the player can retry.
             if (!MiningNetwork.Instance.Request(send))
             {
@@ -394,9 +395,9 @@ namespace Fenvelor.Mining
             // Success is recognised by the result message starting with Saved.
             if (message.StartsWith(Saved, StringComparison.Ordinal))
             {
-                // The draft becomes the new baseline, so Save turns off until something changes
-                // again.
-                baselineRadius = DraftRadius();
+                // What was sent becomes the new baseline, so Save turns off until something
+                // changes again.
+                baselineRadius = sentRadius;
                 baselineMask = draftMask;
                 baselineRevision = sentRevision + 1L;
                 SetStatus(message, 3f);
