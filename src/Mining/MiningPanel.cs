@@ -82,6 +82,7 @@ namespace Fenvelor.Mining
         private string validation = "";
         private long baselineRevision;
         private long sentRevision;
+        private int sentRadius;
         private Guid pending;
         private Guid lastSent;
         /// <summary>
@@ -417,6 +418,7 @@ namespace Fenvelor.Mining
             pending = lastSent = command.Request;
             sentAt = Time.unscaledTime;
             sentRevision = command.Revision;
+            sentRadius = radius;
             // Said before sending: on a host the reply comes back inside Request and replaces it.
             SetStatus("Saving... You can close this window; the save still goes through.");
             // A request that was never sent clears pending at once.
@@ -437,7 +439,7 @@ namespace Fenvelor.Mining
             // Matched by prefix, since a success message can carry more text after it.
             if (message.StartsWith(Saved, StringComparison.Ordinal))
             {
-                baselineRadius = DraftRadius(); baselineMask = draftMask;
+                baselineRadius = sentRadius; baselineMask = draftMask;
                 // The save is taken as moving the settings revision by exactly one, so RefreshPost
                 // does not reload over it: sent at revision 7, the baseline becomes 8, and only a
                 // later save elsewhere (9) triggers a reload.
