@@ -145,7 +145,7 @@ namespace Fenvelor.Planting
             var plan = team.Cycle.Carrots;
             int occupied = team.Members.Count(m => m.Plant.Kind == PlantState.Job.Plant && m.Plant.Family == Family);
             // No planting when idle, draining, or when members already cover what remains.
-            if (plan.Route == 0 || plan.DrainFood || plan.Remaining <= occupied || !PlantMix.Open(Family)) return null;
+            if (plan.Route == 0 || (plan.DrainFood && plan.OutputRemaining > 0) || plan.Remaining <= occupied || !PlantMix.Open(Family)) return null;
             return PlantCatalog.Entries.FirstOrDefault(e => Is(e) && e.IsSeedProducer == (plan.Route == 2) && PlantReserves.Count(pool, e.InputName) >= e.InputCount);
         }
 
