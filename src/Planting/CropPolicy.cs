@@ -22,7 +22,7 @@ namespace Fenvelor.Planting
             // The seed producer is planted first while the seeds its standing plants will yield
             // fall short of what the field needs; for example 2 plants yielding 3 each give 6,
             // against a capacity of 4 times an input count of 2, which is 8.
-            if (seed != null && seed.InputName == food.InputName && Has(seed) &&
+            if (seed != null && seed.InputName == food.OutputName && Has(seed) &&
                 occupied.Count(s => s.Family == family && s.Entry == seed.Id) * seed.BaseOutputAmount <
                     Math.Max(1, capacity) * food.InputCount) return seed;
             if (Has(food)) return food;
