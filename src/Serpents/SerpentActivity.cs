@@ -275,7 +275,7 @@ namespace Fenvelor.Serpents
                     materialised = true;
                     // Server zone creation is deferred: after PokeLocalZone, m_zones still does not contain this zone
                     // and the serpent would be chased one sector per service tick. It is materialised exactly once.
-                    if (ZoneSystem.instance.m_zones.ContainsKey(zone)) residents.Add(zone);
+                    residents.Add(zone);
                 }
             }
             // The start point moves by one each frame, so zones late in the key order still get
