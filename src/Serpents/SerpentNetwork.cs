@@ -1166,6 +1166,13 @@ namespace Fenvelor.Serpents
                         ? "Chest unlinked."
                         : "That chest list changed.";
                     break;
+                case Action.Threshold:
+                    SerpentRoute.Depot thresholdDepot = c.Depot == 0 ?
+                        route.A : route.B;
+                    thresholdDepot.FullThreshold = c.Amount;
+                    changed = true;
+                    c.Feedback = "Fill threshold updated.";
+                    break;
                 case Action.Wait:
                     SerpentRoute.Depot waitDepot = c.Depot == 0 ?
                         route.A : route.B;
