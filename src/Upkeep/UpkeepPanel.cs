@@ -86,7 +86,7 @@ namespace Fenvelor.Upkeep
         private Button[] tabs;
         private UpkeepPost post;
         private float next, statusUntil, sentAt;
-        private int baselineRadius;
+        private int baselineRadius, sentRadius;
         private long baselineRevision, sentRevision;
         private Guid pending, lastSent;
 
@@ -214,6 +214,7 @@ namespace Fenvelor.Upkeep
             // On success the baseline becomes sentRevision + 1, which assumes the save bumps the
             // revision exactly once.
             sentRevision = command.Revision;
+            sentRadius = radius;
             // Said before sending: on a host the reply comes back inside Request and replaces it.
             SetStatus("Saving... You can close this window; the save still goes through.");
             if (!UpkeepNetwork.Instance.Request(command))
@@ -234,7 +235,7 @@ namespace Fenvelor.Upkeep
             // Success is recognised only by this exact prefix, compared ordinally.
             if (message.StartsWith(Saved, StringComparison.Ordinal))
             {
-                baselineRadius = DraftRadius();
+                baselineRadius = sentRadius;
                 baselineRevision = sentRevision + 1;
                 SetStatus(message, 3);
             }
