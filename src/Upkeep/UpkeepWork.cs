@@ -347,7 +347,9 @@ namespace Fenvelor.Upkeep
             {
                 if (!UpkeepScan.StillNeeded(t)) return false;
                 if (t.Fire && Held(cargo, t.Fuel) == 0) return true;
-                return UpkeepFlight.Spot(t.Thing, from, out hover);
+                if (UpkeepFlight.Spot(t.Thing, from, out hover)) return true;
+                UpkeepScan.Unreachable(t.Target);
+                return false;
             }, out bool more);
             // The state is not saved, so the worker stays in Search.
             if (more) return; // nothing decided; search again on schedule
