@@ -84,10 +84,18 @@ namespace Fenvelor.Tests
             Assert.NotNull(ForageRecord.Worker(record, ForageRecord.Read(record)));
             Assert.Equal(stones, Held(ForageRegistration.OfferingName));
 
-            // The player opens the shrine, types a radius and saves it.
+            // The player opens the shrine, types a radius and saves it. On a client the reply comes
+            // a moment later, and the player has typed 60 by then: 60 is not saved yet, so Save
+            // changes still sends it.
+            System.Action<System.Guid, string> typed = (_, _) => GUIManager.CustomGUIFront.GetComponentInChildren<ForagePanel>().GetComponentInChildren<InputField>().text = "60";
+            ForageNetwork.Instance.Completed += typed;
             Assert.True(post.Interact(Player.m_localPlayer, false, false));
             ForagePanel panel = GUIManager.CustomGUIFront.GetComponentInChildren<ForagePanel>();
-            panel.GetComponentInChildren<InputField>().text = "60";
+            panel.GetComponentInChildren<InputField>().text = "70";
+            HaulingTests.Click(panel.gameObject, "Save changes");
+            ForageNetwork.Instance.Completed -= typed;
+            Wait();
+            Assert.Equal(70f, ForagePost.Radius(zdo));
             HaulingTests.Click(panel.gameObject, "Save changes");
             Wait();
             Assert.Equal(60f, ForagePost.Radius(zdo));
