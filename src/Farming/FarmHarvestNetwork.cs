@@ -462,6 +462,7 @@ namespace Fenvelor.Farming
 
         private void Execute(Command command)
         {
+            if (command.Action is Action.InventoryTake or Action.InventoryPut) command.Reason = "Inventory changed - select the stack again";
             if (ValidRecord(command, out var record, out var state) && command.Executor == ZNet.GetUID())
             {
                 if (command.Target == ZDOID.None || ZDOMan.instance.GetZDO(command.Target)?.GetOwner() == command.Executor)
