@@ -545,7 +545,8 @@ internal sealed class MiningNetwork : MonoBehaviour
         if (peer == ZNet.GetUID())
         {
             if (kind == Kind.Handoff) Handoff(p.Command);
-            else Execute(p.Command);
+            else if (ZDOMan.instance.GetZDO(p.Command.Record)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(p.Command);
+            else waiting[p.Command.Request] = p.Command;
         }
         else if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request);
     }
