@@ -436,7 +436,7 @@ namespace Fenvelor.Hauling
         private void Dispatch(Pending p,Kind kind,long peer)
         {
             p.Peer=peer;p.Handoff=kind==Kind.Handoff;
-            if(peer==ZNet.GetUID()){if(kind==Kind.Handoff)Handoff(p.Command);else Execute(p.Command);return;}
+            if(peer==ZNet.GetUID()){if(kind==Kind.Handoff)Handoff(p.Command);else if(ZDOMan.instance.GetZDO(p.Command.Record)?.GetOwner()==ZNet.GetUID()||waiting.Count>=128)Execute(p.Command);else waiting[p.Command.Request]=p.Command;return;}
             // An unreachable peer frees the slot at once instead of holding it for 8 s.
             if(!Send(network.GetPeer(peer)?.m_rpc,kind,p.Command))pending.Remove(p.Command.Request);
         }
