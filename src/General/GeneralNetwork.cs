@@ -244,7 +244,7 @@ namespace Fenvelor.General {
     /// A failed send removes the pending entry at once, so the record does not stay busy until the
     /// deadline.
     /// </summary>
-    void Dispatch(Pending p, Kind kind, long peer) { p.Peer = peer; p.Handoff = kind == Kind.Handoff; if (peer == ZNet.GetUID()) { if (kind == Kind.Handoff) Handoff(p.Command); else Execute(p.Command); } else if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request); }
+    void Dispatch(Pending p, Kind kind, long peer) { p.Peer = peer; p.Handoff = kind == Kind.Handoff; if (peer == ZNet.GetUID()) { if (kind == Kind.Handoff) Handoff(p.Command); else if (ZDOMan.instance.GetZDO(p.Command.Record)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(p.Command); else waiting[p.Command.Request] = p.Command; } else if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request); }
     /// <summary>
     /// Work runs only on the record's owner, before the deadline and against the exact revision the
     /// server checked. Initialize skips the revision check because no state exists yet.
