@@ -421,11 +421,12 @@ namespace Fenvelor.Farming
         private void Dispatch(Pending work, Kind kind, long peer)
         {
             work.Peer = peer; work.Handoff = kind == Kind.Handoff;
-            // Work addressed to this machine runs directly without a round trip.
+            // Work addressed to this machine runs without a round trip, once the record is owned here.
             if (peer == ZNet.GetUID())
             {
                 if (kind == Kind.Handoff) Handoff(work.Command);
-                else Execute(work.Command);
+                else if (ZDOMan.instance.GetZDO(work.Command.Record)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(work.Command);
+                else waiting[work.Command.Request] = work.Command;
                 return;
             }
             var rpc = network.GetPeer(peer)?.m_rpc;
