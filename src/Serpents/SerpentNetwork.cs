@@ -1604,7 +1604,8 @@ namespace Fenvelor.Serpents
             if (peer == ZNet.GetUID())
             {
                 if (kind == Kind.Handoff) Handoff(p.Command);
-                else Execute(p.Command);
+                else if (ZDOMan.instance.GetZDO(p.Command.Subject)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(p.Command);
+                else waiting[p.Command.Request] = p.Command;
                 return;
             }
             // If the target peer is gone, the pending entry is dropped at once instead of blocking
