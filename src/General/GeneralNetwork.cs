@@ -78,7 +78,7 @@ namespace Fenvelor.General {
         var value = item.Value;
         if (value.Until <= Now) { summons.Remove(item.Key); Feedback(value, "The summoning didn't confirm. Check the station before trying again."); continue; }
         var stone = GeneralRecord.Assigned(ZDOMan.instance.GetZDO(value.Subject));
-        if (stone == null || Busy(value.Subject)) continue;
+        if (stone == null || Busy(value.Subject) || Busy(stone.m_uid)) continue;
         summons.Remove(item.Key);
         value.Action = Action.Summon;
         value.Record = stone.m_uid;
@@ -244,7 +244,7 @@ namespace Fenvelor.General {
     /// A failed send removes the pending entry at once, so the record does not stay busy until the
     /// deadline.
     /// </summary>
-    void Dispatch(Pending p, Kind kind, long peer) { p.Peer = peer; p.Handoff = kind == Kind.Handoff; if (peer == ZNet.GetUID()) { if (kind == Kind.Handoff) Handoff(p.Command); else Execute(p.Command); } else if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request); }
+    void Dispatch(Pending p, Kind kind, long peer) { p.Peer = peer; p.Handoff = kind == Kind.Handoff; if (peer == ZNet.GetUID()) { if (kind == Kind.Handoff) Handoff(p.Command); else if (ZDOMan.instance.GetZDO(p.Command.Record)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(p.Command); else waiting[p.Command.Request] = p.Command; } else if (!Send(network.GetPeer(peer)?.m_rpc, kind, p.Command)) pending.Remove(p.Command.Request); }
     /// <summary>
     /// Work runs only on the record's owner, before the deadline and against the exact revision the
     /// server checked. Initialize skips the revision check because no state exists yet.
@@ -259,7 +259,7 @@ namespace Fenvelor.General {
     void Execute(Command c) { if (c.Executor == ZNet.GetUID() && Valid(c, out var record) && (c.Target == ZDOID.None || ZDOMan.instance.GetZDO(c.Target)?.GetOwner() == c.Executor)) { try { GeneralWork.Execute(record, GeneralRecord.Read(record), c); } catch (Exception e) { if (GeneralRecord.Read(record) is GeneralState interrupted && record.GetOwner() == ZNet.GetUID()) GeneralWork.Status(record, interrupted, "Operation interrupted - recovery evidence retained"); c.Feedback = "Something went wrong, but your items are kept. Details are in the game log."; Jotunn.Logger.LogError("Fenvelor general " + c.Action + ": " + e); }
         // The 16-byte Data field carries the current task station ID, or an empty ID when the
         // worker is not on an active task. The server keeps it in `assignments`.
-        var after = GeneralRecord.Read(record); if (after != null) c.Data = (after.Alive && after.Step != GeneralStep.Idle && after.Step != GeneralStep.Recover && after.Step != GeneralStep.Dead ? after.Task?.Station?.Id ?? Guid.Empty : Guid.Empty).ToByteArray(); } Reply(Kind.Result, c); }
+        var after = GeneralRecord.Read(record); if (after != null) c.Data = (after.Alive && after.Step != GeneralStep.Idle && after.Step != GeneralStep.Recover && after.Step != GeneralStep.Dead ? after.Task?.Station?.Id ?? Guid.Empty : Guid.Empty).ToByteArray(); } else if (c.Action == Action.Take || c.Action == Action.Put) c.Feedback = "That didn't go through. Pick the stack again."; Reply(Kind.Result, c); }
     void Reply(Kind kind, Command c) { if (network.IsServer()) AcceptResult(null, kind, c); else Send(network.GetServerPeer()?.m_rpc, kind, c); }
     /// <summary>
     /// A result is accepted only from the peer it was dispatched to, and only when it echoes the

@@ -1166,6 +1166,13 @@ namespace Fenvelor.Serpents
                         ? "Chest unlinked."
                         : "That chest list changed.";
                     break;
+                case Action.Threshold:
+                    SerpentRoute.Depot thresholdDepot = c.Depot == 0 ?
+                        route.A : route.B;
+                    thresholdDepot.FullThreshold = c.Amount;
+                    changed = true;
+                    c.Feedback = "Fill threshold updated.";
+                    break;
                 case Action.Wait:
                     SerpentRoute.Depot waitDepot = c.Depot == 0 ?
                         route.A : route.B;
@@ -1597,7 +1604,8 @@ namespace Fenvelor.Serpents
             if (peer == ZNet.GetUID())
             {
                 if (kind == Kind.Handoff) Handoff(p.Command);
-                else Execute(p.Command);
+                else if (ZDOMan.instance.GetZDO(p.Command.Subject)?.GetOwner() == ZNet.GetUID() || waiting.Count >= 128) Execute(p.Command);
+                else waiting[p.Command.Request] = p.Command;
                 return;
             }
             // If the target peer is gone, the pending entry is dropped at once instead of blocking
