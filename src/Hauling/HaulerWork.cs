@@ -7,11 +7,6 @@ using Fenvelor.Farming;
 using Fenvelor.General;
 using Fenvelor.Mining;
 using UnityEngine;
-using bool_ = System.Boolean;
-using byte_ = System.Byte;
-using float_ = System.Single;
-using int_ = System.Int32;
-using string_ = System.String;
 
 namespace Fenvelor.Hauling
 {
@@ -21,7 +16,7 @@ namespace Fenvelor.Hauling
         internal const string DropKey = "fenvelor.hauler.drop.v1";
         internal const long DropOffRetryTicks = 10000000L;
 
-        internal static bool_ CanSummon(HaulerState s)
+        internal static bool CanSummon(HaulerState s)
         {
             // Summoning needs an open or dead slot with no carried or held items and no pending
             // transfer.
@@ -30,7 +25,7 @@ namespace Fenvelor.Hauling
 
         // Rejects a missing or unloaded chest, one outside the hauling area, one without access,
         // one in use, and one with a transfer still pending.
-        internal static string_ Validate(HaulerState s, FarmStorageState.Link link, out Container chest)
+        internal static string Validate(HaulerState s, FarmStorageState.Link link, out Container chest)
         {
             chest = null;
             if (link == null) return "Not assigned";
@@ -298,14 +293,14 @@ namespace Fenvelor.Hauling
             SettleTransfer(record, s, c);
         }
 
-        internal static bool_ PlanTransfer(HaulerState s, Inventory chest, HaulerFilter filter, out Inventory planned, out List<ItemDrop.ItemData> cargo)
+        internal static bool PlanTransfer(HaulerState s, Inventory chest, HaulerFilter filter, out Inventory planned, out List<ItemDrop.ItemData> cargo)
         {
             return PlanTransferSelected(s, chest, filter, out planned, out cargo, null);
         }
 
-        internal static bool_ BeginPass(HaulerState s)
+        internal static bool BeginPass(HaulerState s)
         {
-            bool_ empty = FarmCargo.Empty(s.Cargo);
+            bool empty = FarmCargo.Empty(s.Cargo);
             // The pass does not start when no route is complete, unless there is cargo that can
             // still go back to its origin.
             if (s.Routes.All(r => !r.Complete) && (empty || s.Origin == null))
@@ -332,7 +327,7 @@ namespace Fenvelor.Hauling
             return true;
         }
 
-        private static bool_ PlanTransferSelected(HaulerState s, Inventory chest, HaulerFilter filter,
+        private static bool PlanTransferSelected(HaulerState s, Inventory chest, HaulerFilter filter,
             out Inventory planned, out List<ItemDrop.ItemData> cargo, DropOffRoom room)
         {
             planned = FarmCargo.CopyInventory(chest);
@@ -353,13 +348,13 @@ namespace Fenvelor.Hauling
             // The cargo already carried reserves its drop-off room first, so newly collected items
             // only take space that remains.
             room?.ReserveAll(cargo);
-            bool_ changed = DropOffRoom.Load(planned, bag, room);
+            bool changed = DropOffRoom.Load(planned, bag, room);
             // The cargo becomes whatever the bag holds after loading.
             cargo = bag.GetAllItems();
             return changed;
         }
 
-        private static bool_ UnsetDestination(HaulerState s)
+        private static bool UnsetDestination(HaulerState s)
         {
             return s.Current?.To is { } d && Vault.VaultHint.Deephold(d.Prefab)
                 && Vault.VaultHint.Unset(HaulerActivity.Resolve(d));
@@ -451,7 +446,7 @@ namespace Fenvelor.Hauling
         }
 
         // A loaded station without a record, or with a frozen one, offers no space.
-        private static int_ StationFuelSpace(GameObject station, ItemDrop.ItemData item)
+        private static int StationFuelSpace(GameObject station, ItemDrop.ItemData item)
         {
             ZDO record = station.GetComponent<ZNetView>()?.GetZDO();
             return record == null || GeneralTransaction.Frozen(record) ? 0 : FuelSpace(station,
@@ -459,11 +454,11 @@ namespace Fenvelor.Hauling
         }
 
         // Whole fuel units the station can still take of this item.
-        internal static int_ FuelSpace(GameObject station, float_ fuel, ItemDrop.ItemData item)
+        internal static int FuelSpace(GameObject station, float fuel, ItemDrop.ItemData item)
         {
             if (!station || item == null || !item.m_dropPrefab || item.m_stack <= 0) return 0;
             string prefab = item.m_dropPrefab.name;
-            int_ max = 0; bool_ accepts = false;
+            int max = 0; bool accepts = false;
             if (station.GetComponent<Smelter>() is { } smelter)
             {
                 max = smelter.m_maxFuel;
@@ -493,7 +488,7 @@ namespace Fenvelor.Hauling
         }
 
         // A temporary one-row inventory holding the carried items; rejects more items than slots.
-        internal static Inventory Bag(List<ItemDrop.ItemData> items, int_ slots)
+        internal static Inventory Bag(List<ItemDrop.ItemData> items, int slots)
         {
             if (items.Count > slots) throw new InvalidDataException("Carried inventory exceeds capacity");
             Inventory inventory = new Inventory("Hauler spirit", null, slots, 1);
@@ -505,9 +500,9 @@ namespace Fenvelor.Hauling
         /// <summary>
         /// Five slots is the fixed capacity checked here.
         /// </summary>
-        internal static bool_ HasCapacity(byte_[] bytes) { return HasRoom(bytes, 5); }
+        internal static bool HasCapacity(byte[] bytes) { return HasRoom(bytes, 5); }
 
-        internal static bool_ HasRoom(byte_[] bytes, int_ slots)
+        internal static bool HasRoom(byte[] bytes, int slots)
         {
             var items = FarmCargo.Unpack(bytes);
             // A full bag still has room if any carried stack is below its maximum stack size. For
@@ -538,7 +533,7 @@ namespace Fenvelor.Hauling
             // The commit compares the chest against the saved before-image and writes the
             // after-image only if the closure still holds. The receipt key is per slot, so each
             // slot keeps its own receipt.
-            bool_ committed = WorkerContainerTransaction.Commit(chest, s.Worker, s.Operation, c.Until,
+            bool committed = WorkerContainerTransaction.Commit(chest, s.Worker, s.Operation, c.Until,
                 s.Before, s.After, ReceiptKey + "." + s.SlotIdentity.ToString("N"), receipt.GetArray(),
                 () => { var body = HaulerRecord.Worker(record, s); HaulerFilter f = s.Returning ? new HaulerFilter() : HaulerFilter.Read(chest.GetComponent<ZNetView>().GetZDO().GetByteArray("fenvelor.chest.hauler.filter.v1")); return !c.Gone && body != null && body.GetFloat(ZDOVars.s_health, 60f) > 0f && HaulerRange.Contains(s, chest.transform.position) && HaulerRange.Contains(s, body.GetPosition())
                         && (body.GetPosition() - chest.transform.position).sqrMagnitude <= 6.25f && chest.CheckAccess(s.PendingChest.Player)
@@ -574,7 +569,7 @@ namespace Fenvelor.Hauling
 
         // A deposit is still allowed only if replanning from the saved baseline with the same filter
         // revision gives exactly the saved chest and cargo outcome.
-        internal static bool_ DepositStillAllowed(HaulerState s, Inventory chest, HaulerFilter filter)
+        internal static bool DepositStillAllowed(HaulerState s, Inventory chest, HaulerFilter filter)
         {
             // A changed filter revision means the player edited the filter after planning, so the
             // saved plan no longer applies.
@@ -588,13 +583,13 @@ namespace Fenvelor.Hauling
         }
 
         // Reasons for which a drop-off is only briefly unavailable.
-        internal static bool_ BriefDropOffReason(string_ reason)
+        internal static bool BriefDropOffReason(string reason)
         {
             return reason == "Chest in use" || reason == "Transfer pending" || reason == "Chest busy"
                 || reason == "Chest owner unavailable";
         }
 
-        internal static bool_ WaitsAtDropOff(HaulerState s, string_ reason)
+        internal static bool WaitsAtDropOff(HaulerState s, string reason)
         {
             // Only real delivery with cargo in hand waits; returning cargo and pending replans
             // move on.
@@ -603,7 +598,7 @@ namespace Fenvelor.Hauling
         }
 
         // Waits one second at a briefly unavailable drop-off instead of giving up on it.
-        private static bool_ WaitAtDropOff(ZDO record, HaulerState s, string_ reason)
+        private static bool WaitAtDropOff(ZDO record, HaulerState s, string reason)
         {
             // Waiting is skipped while the post is disabled, so the worker leaves and replans
             // instead of holding its cargo.
@@ -614,7 +609,7 @@ namespace Fenvelor.Hauling
             return true;
         }
 
-        internal static bool_ WaitingAtDropOff(HaulerState s, long now)
+        internal static bool WaitingAtDropOff(HaulerState s, long now)
         {
             // The wait only applies while delivering and before arrival; returning cargo never
             // waits.
@@ -624,7 +619,7 @@ namespace Fenvelor.Hauling
         }
 
         // After a committed hand-over with more to do, the worker probes again; otherwise it advances.
-        internal static void AfterHandOver(ZDO record, HaulerState s, bool_ committed, bool_ more)
+        internal static void AfterHandOver(ZDO record, HaulerState s, bool committed, bool more)
         {
             // The worker probes the same outlet again only when a committed hand-over left more to
             // do, cargo remains, and no settings change or disabled post calls for a replan.
@@ -636,7 +631,7 @@ namespace Fenvelor.Hauling
             else Advance(record, s, committed);
         }
 
-        internal static void Advance(ZDO record, HaulerState s, bool_ moved, string_ reason = "")
+        internal static void Advance(ZDO record, HaulerState s, bool moved, string reason = "")
         {
             // A disabled post forces a replan, so the worker drops its work.
             if (PostWork.Disabled(HaulerRecord.Post(s))) s.ReplanAfterAction = true;
@@ -644,7 +639,7 @@ namespace Fenvelor.Hauling
             HaulerRecord.Save(record, s);
         }
 
-        internal static void AdvanceState(HaulerState s, bool_ moved, string_ reason = "")
+        internal static void AdvanceState(HaulerState s, bool moved, string reason = "")
         {
             // Settings changed during the action: all work is dropped and planning starts over.
             if (s.ReplanAfterAction)
@@ -656,7 +651,7 @@ namespace Fenvelor.Hauling
             // 3, nothing wanted 2, empty pick-up 1.
             if (ReasonPriority(reason) > ReasonPriority(s.BlockedReason)) s.BlockedReason = reason;
             s.Progress |= moved; s.Phase = HaulerState.Step.Probe;
-            bool_ empty = FarmCargo.Empty(s.Cargo);
+            bool empty = FarmCargo.Empty(s.Cargo);
             if (s.Returning)
             {
                 // Once the returned cargo is gone, the worker stops returning and forgets its
@@ -683,7 +678,7 @@ namespace Fenvelor.Hauling
 
         // Round-robin: after this pass begins at NextRoute % Count, stop instead of visiting the
         // same route twice in one pass.
-        internal static bool_ NextRoute(HaulerState s)
+        internal static bool NextRoute(HaulerState s)
         {
             if (s.Routes.Count == 0) return false;
             // For example, with 3 routes and NextRoute 1, the pass visits 1, then 2, then 0, and
@@ -698,7 +693,7 @@ namespace Fenvelor.Hauling
         {
             s.Phase = HaulerState.Step.Idle;
             s.Cursor = 0;
-            bool_ empty = FarmCargo.Empty(s.Cargo);
+            bool empty = FarmCargo.Empty(s.Cargo);
             if (empty)
             {
                 s.Origin = null; s.Bound = null; s.Returning = false;
@@ -715,7 +710,7 @@ namespace Fenvelor.Hauling
             s.RetryAt = ZNet.instance ? HaulerNetwork.Now + (s.Progress ? 0L : 20000000L) : 0L;
         }
 
-        internal static int_ ReasonPriority(string_ reason)
+        internal static int ReasonPriority(string reason)
         {
             if (string.IsNullOrEmpty(reason)) return 0;
             if (reason == "Pick-up is empty") return 1;
@@ -728,7 +723,7 @@ namespace Fenvelor.Hauling
             return 4;
         }
 
-        internal static void Status(ZDO record, HaulerState s, string_ status)
+        internal static void Status(ZDO record, HaulerState s, string status)
         {
             if (s.Status == status) return;
             // Statuses are cut to 256 characters.
@@ -737,7 +732,7 @@ namespace Fenvelor.Hauling
         }
 
         // Fresh player and access checks gate every settings change.
-        private static bool_ Access(HaulerState s, HaulerNetwork.Command c, out Player player)
+        private static bool Access(HaulerState s, HaulerNetwork.Command c, out Player player)
         {
             player = FarmRecoveryRecord.Instance<Player>(ZDOMan.instance.GetZDO(c.Character));
             return player != null && !player.IsDead() && player.GetOwner() == c.Peer && player.GetPlayerID() == c.Player
@@ -837,7 +832,7 @@ namespace Fenvelor.Hauling
         }
 
         // A call older than the call window, or to a disconnected relay, is dropped and work resumes.
-        internal static bool_ StartMuster(HaulerState s, Vector3 position, long now, bool_ connected)
+        internal static bool StartMuster(HaulerState s, Vector3 position, long now, bool connected)
         {
             // A call is also dropped when the relay is no longer in the connected area.
             if (!connected || now > s.Called + HaulerMuster.CallTicks)
@@ -860,7 +855,7 @@ namespace Fenvelor.Hauling
         internal enum MusterOutcome { Hold, Arrived, Extended, Done }
 
         internal static MusterOutcome AdvanceMuster(HaulerState s, Vector3 position, long now,
-            bool_ panelOpen, bool_ connected)
+            bool panelOpen, bool connected)
         {
             if (!connected) { s.ClearCall(); s.ResetWork(); s.Status = "Relay disconnected - resuming"; return MusterOutcome.Done; }
             if (s.MusterUntil == 0L)
@@ -929,7 +924,7 @@ namespace Fenvelor.Hauling
             GameObject prefab = ZNetScene.instance.GetPrefab("Fenvelor_HaulerSpirit");
             if (!prefab) return;
             GameObject instance = null;
-            bool_ paid = false; byte_[] previous = s.Serialize();
+            bool paid = false; byte[] previous = s.Serialize();
             try
             {
                 instance = UnityEngine.Object.Instantiate(prefab, s.Anchor + new Vector3((s.Slot - 1) * 0.7f, 1.5f, 0.8f), Quaternion.identity);
