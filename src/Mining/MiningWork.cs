@@ -6,7 +6,6 @@ using Fenvelor.Hauling;
 using Fenvelor.Vault;
 using UnityEngine;
 using static Fenvelor.Mining.MiningRecord;
-using TavernCargo = Fenvelor.Farming.FarmCargo;
 namespace Fenvelor.Mining
 {
     internal static class MiningWork
@@ -272,7 +271,7 @@ namespace Fenvelor.Mining
             }
             // With work disabled, an idle worker carrying cargo still respects RetryAt, so a
             // failed delivery attempt is not hammered every tick.
-            if (!s.CurrentAction && PostWork.Disabled(post) && !TavernCargo.Empty(s.Cargo))
+            if (!s.CurrentAction && PostWork.Disabled(post) && !FarmCargo.Empty(s.Cargo))
             {
                 if (s.Phase == MiningState.Step.Idle && Now < s.RetryAt) return;
                 if (s.Current is not null) Release(
@@ -313,7 +312,7 @@ namespace Fenvelor.Mining
 
         internal static bool Rests(MiningState s, bool workOff)
         {
-            return workOff && s.Living && !s.CurrentAction && TavernCargo.Empty(s.Cargo);
+            return workOff && s.Living && !s.CurrentAction && FarmCargo.Empty(s.Cargo);
         }
 
         internal static bool FlightToLetGo(MiningState s)
@@ -356,7 +355,7 @@ namespace Fenvelor.Mining
             bool releaseForTouch = PostWork.Disabled(post);
             // Cargo is delivered first when setup is missing, work is disabled, or fewer than
             // MinFreeSlots slots are free.
-            if (!TavernCargo.Empty(s.Cargo))
+            if (!FarmCargo.Empty(s.Cargo))
             {
                 if (setup is not null || releaseForTouch
                     || MiningGather.FreeSlots(s.Cargo) < MinFreeSlots) { BeginDeliver(record, s, post); return; }
@@ -378,7 +377,7 @@ namespace Fenvelor.Mining
 
         static void Search(ZDO record, MiningState s, ZDO post, ZDO workerZdo)
         {
-            if (!TavernCargo.Empty(s.Cargo) && MiningGather.FreeSlots(s.Cargo) < MinFreeSlots)
+            if (!FarmCargo.Empty(s.Cargo) && MiningGather.FreeSlots(s.Cargo) < MinFreeSlots)
             { BeginDeliver(record, s, post); return; }
             ItemDrop.ItemData tool = MiningPost.ReadTool(post);
             if (tool is null)
@@ -408,7 +407,7 @@ namespace Fenvelor.Mining
                 bool briefHold = Holds(reason, transient)
                     && MiningDungeon.Distance(s.Anchor, workerZdo.GetPosition())
                         <= radius + HoldMargin;
-                if (!briefHold && !TavernCargo.Empty(s.Cargo))
+                if (!briefHold && !FarmCargo.Empty(s.Cargo))
                 { BeginDeliver(record, s, post); return; }
                 Wait(record, s, reason, RetryTicks, briefHold);
                 return;
@@ -1163,7 +1162,7 @@ namespace Fenvelor.Mining
             // invalid chest, or an unset stamp, falls back to the generic reason.
             string refused = filters.Count == outputs.Chests.Count && stamped == 0
                 ? MiningWork.Refused(
-                    TavernCargo.Unpack(s.Cargo), filters)
+                    FarmCargo.Unpack(s.Cargo), filters)
                 : null;
             if (refused is not null)
             {
@@ -1231,9 +1230,9 @@ namespace Fenvelor.Mining
             Guid operation = Guid.NewGuid();
             // Capture both expected states before mutating the ZDO; another worker must
             // not see an entry while this save is being constructed.
-            byte[] before = TavernCargo.InventoryBytes(chest.GetInventory());
-            byte[] afterBytes = TavernCargo.InventoryBytes(after);
-            byte[] cargoBytes = TavernCargo.Pack(cargoAfter);
+            byte[] before = FarmCargo.InventoryBytes(chest.GetInventory());
+            byte[] afterBytes = FarmCargo.InventoryBytes(after);
+            byte[] cargoBytes = FarmCargo.Pack(cargoAfter);
             // The lease is taken only after all three byte images exist. If it is refused, nothing
             // has been saved, and the worker retries on a later tick.
             if (!WorkerResources.TryAcquire(chestZdo, s.Worker, operation,
@@ -1389,17 +1388,17 @@ namespace Fenvelor.Mining
                 FinishDrop(record, s);
                 return;
             }
-            List<ItemDrop.ItemData> cargo = TavernCargo.Unpack(s.Cargo)
-                .Concat(TavernCargo.Unpack(s.Held)).ToList();
+            List<ItemDrop.ItemData> cargo = FarmCargo.Unpack(s.Cargo)
+                .Concat(FarmCargo.Unpack(s.Held)).ToList();
             if (cargo.Count == 0)
             { s.Phase = MiningState.Step.Dead; s.Status = "Vacant — offer to replace"; Save(record, s); return; }
             // Held items are folded into Cargo, and CargoAfter is written as the same list minus
             // its first entry before anything is spawned. If the spawn fails, the Dropping phase
             // and the operation id let a later pass check the link instead of losing or
             // duplicating items.
-            s.Cargo = TavernCargo.Pack(cargo);
+            s.Cargo = FarmCargo.Pack(cargo);
             s.Held = Array.Empty<byte>();
-            s.CargoAfter = TavernCargo.Pack(cargo.Skip(1).ToList());
+            s.CargoAfter = FarmCargo.Pack(cargo.Skip(1).ToList());
             s.Operation = Guid.NewGuid();
             s.Phase = MiningState.Step.Dropping;
             s.Status = "Recovering items";
@@ -1426,7 +1425,7 @@ namespace Fenvelor.Mining
             s.Cargo = s.CargoAfter;
             s.ClearTransaction();
             // Every remaining item must be separately delivered and confirmed.
-            s.Phase = TavernCargo.Empty(s.Cargo) ? MiningState.Step.Dead : MiningState.Step.Recover;
+            s.Phase = FarmCargo.Empty(s.Cargo) ? MiningState.Step.Dead : MiningState.Step.Recover;
             s.Status = s.Phase == MiningState.Step.Dead ? "Vacant — offer to replace" : "Recovering items";
             Save(record, s);
         }
