@@ -4,8 +4,6 @@ using HarmonyLib;
 using Jotunn.Managers;
 using Fenvelor.Farming;
 using Fenvelor.Hauling;
-using InfoButton = UnityEngine.UI.Button;
-using InfoText = UnityEngine.UI.Text;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -26,9 +24,9 @@ internal sealed class ForageCargoPanel : MonoBehaviour {
   private Guid session, pending;
   private bool leased, craftingVisible, infoVisible;
   private float next, nextLease;
-  private InfoText title, status;
+  private Text title, status;
   private const float Top = 295f;
-  private InfoButton recover;
+  private Button recover;
 
   internal static void StartPatches() {
     patches = new Harmony("com.calnotro.fenvelor.forage.cargo");

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Fenvelor.Farming;
 using UnityEngine;
-using Vault = Fenvelor.Vault.VaultFill;
 using Hint = Fenvelor.Vault.VaultHint;
 
 namespace Fenvelor.General
@@ -250,10 +249,10 @@ namespace Fenvelor.General
                             // Only incinerator items tagged with this station's id are counted.
                             // The tag is removed from the copy so it stacks like cargo would.
                             GeneralState preview = s.Copy(); int moved = 0;
-                            foreach (ItemDrop.ItemData view in incin.m_container.GetInventory().GetAllItems())
-                                if (view.m_customData.TryGetValue("fenvelor.general.output.origin.v1",
+                            foreach (ItemDrop.ItemData item in incin.m_container.GetInventory().GetAllItems())
+                                if (item.m_customData.TryGetValue("fenvelor.general.output.origin.v1",
                                         out string origin) && origin == task.Station.Id.ToString("N"))
-                                { ItemDrop.ItemData dry = view.Clone(); dry.m_customData.Remove("fenvelor.general.output.origin.v1");
+                                { ItemDrop.ItemData dry = item.Clone(); dry.m_customData.Remove("fenvelor.general.output.origin.v1");
                                   GeneralInventory.Add(preview, i, true, new[] { dry }, out var cut); moved += cut.Sum(v => v.m_stack); }
                             if (moved == 0) { task.Status = "Work cargo full"; continue; }
                         }
@@ -471,11 +470,11 @@ namespace Fenvelor.General
                 // committed as one transaction.
                 chest.Load(); Inventory source = FarmCargo.CopyInventory(chest.GetInventory());
                 GeneralState next = s.Copy();
-                foreach (ItemDrop.ItemData view in source.GetAllItems().ToArray())
+                foreach (ItemDrop.ItemData item in source.GetAllItems().ToArray())
                 {
-                    GeneralInventory.Add(next, s.TaskIndex, false, new[] { view }, out var moved);
-                    view.m_stack -= moved.Sum(i => i.m_stack);
-                    if (view.m_stack == 0) source.GetAllItems().Remove(view);
+                    GeneralInventory.Add(next, s.TaskIndex, false, new[] { item }, out var moved);
+                    item.m_stack -= moved.Sum(i => i.m_stack);
+                    if (item.m_stack == 0) source.GetAllItems().Remove(item);
                 }
                 // Nothing moved means the cargo had no room at all.
                 if (FarmCargo.Empty(next.Task.Inputs)) { Block(record, s, "No items fit in work cargo"); return; }
@@ -678,11 +677,11 @@ namespace Fenvelor.General
                     FarmCargo.InventoryBytes(chest.GetInventory()), FarmCargo.InventoryBytes(accepted)); return;
             }
             // Station deliveries put in one stack per tick.
-            foreach (ItemDrop.ItemData view in items.ToArray())
-                if (GeneralStations.PlanInput(target.Resolve(), GeneralPort.Station, view, out GeneralInput planned, out reason))
+            foreach (ItemDrop.ItemData item in items.ToArray())
+                if (GeneralStations.PlanInput(target.Resolve(), GeneralPort.Station, item, out GeneralInput planned, out reason))
                 {
-                    view.m_stack -= planned.Amount;
-                    if (view.m_stack == 0) items.Remove(view);
+                    item.m_stack -= planned.Amount;
+                    if (item.m_stack == 0) items.Remove(item);
                     next.Task.Outputs = FarmCargo.Pack(items);
                     if (items.Count > 0) ContinueAt(next, GeneralStep.Deliver, target, "Finishing delivery");
                     CommitInput(record, s, target, next, planned, c);
@@ -848,16 +847,16 @@ namespace Fenvelor.General
                 incin.m_container.IsInUse() || incin.isInUse) return false;
             Inventory before = incin.m_container.GetInventory(), after = FarmCargo.CopyInventory(before);
             GeneralState carry = s.Copy(); int moved = 0;
-            foreach (ItemDrop.ItemData view in after.GetAllItems().ToArray())
-                if (view.m_customData.TryGetValue("fenvelor.general.output.origin.v1", out string origin) &&
+            foreach (ItemDrop.ItemData item in after.GetAllItems().ToArray())
+                if (item.m_customData.TryGetValue("fenvelor.general.output.origin.v1", out string origin) &&
                     origin == s.Task.Station.Id.ToString("N"))
                 {
-                    ItemDrop.ItemData dry = view.Clone();
+                    ItemDrop.ItemData dry = item.Clone();
                     dry.m_customData.Remove("fenvelor.general.output.origin.v1");
                     GeneralInventory.Add(carry, s.TaskIndex, true, new[] { dry }, out var taken);
                     int pulled = taken.Sum(i => i.m_stack);
-                    view.m_stack -= pulled; moved += pulled;
-                    if (view.m_stack == 0) after.GetAllItems().Remove(view);
+                    item.m_stack -= pulled; moved += pulled;
+                    if (item.m_stack == 0) after.GetAllItems().Remove(item);
                 }
             if (moved == 0) { Block(record, s, "Work cargo full"); return true; }
             ContinueAt(carry, GeneralStep.Deliver,
