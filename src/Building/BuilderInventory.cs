@@ -98,14 +98,14 @@ internal static class BuilderInventory
         {
             // The stack at the sent grid position must still be unequipped and carry the same
             // signature.
-            var player = inventory.GetItemAt(c.X, c.Y);
-            if (player == null || player.m_equipped ||
-                !FarmCargo.Equal(FarmWorkerInventory.Signature(player), c.Data)) return null;
-            var put1 = player.Clone();
+            var stack = inventory.GetItemAt(c.X, c.Y);
+            if (stack == null || stack.m_equipped ||
+                !FarmCargo.Equal(FarmWorkerInventory.Signature(stack), c.Data)) return null;
+            var offered = stack.Clone();
             // The amount is clipped to the stack. The bag may accept less, and only `moved` is
             // removed from the source.
-            put1.m_stack = Math.Min(put1.m_stack, c.Amount);
-            FarmCargo.Transfer(sourceBag, new List<ItemDrop.ItemData> { put1 }, out received);
+            offered.m_stack = Math.Min(offered.m_stack, c.Amount);
+            FarmCargo.Transfer(sourceBag, new List<ItemDrop.ItemData> { offered }, out received);
             var moved = received.Sum(i => i.m_stack);
             if (moved == 0) return null;
             var changed = after.GetItemAt(c.X, c.Y);
@@ -116,9 +116,9 @@ internal static class BuilderInventory
         {
             var index = c.Index - (putHeld ? 0 : held);
             if (index < 0 || index >= source.Count) return null;
-            var take1 = source[index].Clone();
-            take1.m_stack = Math.Min(take1.m_stack, c.Amount);
-            FarmCargo.Transfer(after, new List<ItemDrop.ItemData> { take1 }, out received);
+            var offered = source[index].Clone();
+            offered.m_stack = Math.Min(offered.m_stack, c.Amount);
+            FarmCargo.Transfer(after, new List<ItemDrop.ItemData> { offered }, out received);
             var moved = received.Sum(i => i.m_stack);
             if (moved == 0) return null;
             var changed = sourceBag.GetAllItems()[index];
