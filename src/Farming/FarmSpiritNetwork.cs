@@ -351,7 +351,7 @@ namespace Fenvelor.Farming {
 
             GameObject prefab = ZNetScene.instance.GetPrefab(WorkerContext.SpiritPrefab(post));
             string identity = zdo.GetString("fenvelor.identity.v1", "");
-            if (!prefab || !Guid.TryParseExact(identity, "N", out Guid post64) || post64 == Guid.Empty) return;
+            if (!prefab || !Guid.TryParseExact(identity, "N", out Guid postGuid) || postGuid == Guid.Empty) return;
             // local is cleared before spawning, so a later Tick cannot re-enter CompleteLocal
             // while the spirit is being created.
             Guid operation = local.Request;
@@ -432,7 +432,7 @@ namespace Fenvelor.Farming {
             // cannot retire another peer's spirit.
             if (senderId == 0L || spiritZdo == null || spiritZdo.GetOwner() != senderId || !WorkerContext.IsSpirit(spiritZdo)) return;
             string farmId = spiritZdo.GetString("fenvelor.spirit.farm", "");
-            if (!Guid.TryParseExact(farmId, "N", out Guid farm64) || farm64 == Guid.Empty
+            if (!Guid.TryParseExact(farmId, "N", out Guid farmGuid) || farmGuid == Guid.Empty
                 || !Guid.TryParseExact(spiritZdo.GetString("fenvelor.spirit.token", ""), "N", out message.Request)) return;
             // The NaN default anchor makes a spirit without a saved anchor fail the census instead
             // of matching near the origin.

@@ -45,7 +45,7 @@ internal sealed class ForageOutputs
       ZPackage pkg = new(bytes);
       if (pkg.ReadInt() != 1) return null;
       int count = pkg.ReadInt();
-      if (count is < 0 or > 6) return null;
+      if (count is < 0 or > MaxChests) return null;
       ForageOutputs outputs = new();
       for (int i = 0; i < count; ++i)
       {

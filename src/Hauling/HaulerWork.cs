@@ -228,35 +228,35 @@ namespace Fenvelor.Hauling
                 Advance(record, s, false, "Flight path blocked — cargo retained");
                 return;
             }
-            string invalid = Validate(s, s.Link, out Container c2);
+            string invalid = Validate(s, s.Link, out Container chest);
             // Only the owner of the chest may change its inventory.
-            if (invalid != null || !c2 || !c2.IsOwner())
+            if (invalid != null || !chest || !chest.IsOwner())
             {
                 invalid = invalid ?? "Chest owner unavailable";
                 if (!WaitAtDropOff(record, s, invalid)) Advance(record, s, false, invalid);
                 return;
             }
             // Loads the chest inventory before it is read or planned.
-            c2.Load();
+            chest.Load();
             // A pick-up is visited only when its start rule says it is ready, unless an action is
             // already under way.
-            if (!s.Delivering && !s.CurrentAction && !HaulerStart.Ready(HaulerRecord.Post(s), c2.GetComponent<ZNetView>().GetZDO(), c2.GetInventory()))
+            if (!s.Delivering && !s.CurrentAction && !HaulerStart.Ready(HaulerRecord.Post(s), chest.GetComponent<ZNetView>().GetZDO(), chest.GetInventory()))
             { Advance(record, s, false, "Waiting for the pick-up chest to fill up"); return; }
             // Returning cargo uses an empty filter instead of the chest's own filter.
             HaulerFilter filter = s.Returning ? new HaulerFilter() : HaulerFilter.Read(
-                c2.GetComponent<ZNetView>().GetZDO().GetByteArray("fenvelor.chest.hauler.filter.v1"));
+                chest.GetComponent<ZNetView>().GetZDO().GetByteArray("fenvelor.chest.hauler.filter.v1"));
             if (s.Delivering && filter == null) { Advance(record, s, false, "Chest filter unavailable"); return; }
             // Collecting plans against the drop-off room of the current route, so it never picks
             // up more than the drop-off can take.
             DropOffRoom room = s.Delivering ? null : Room(Outlets(s));
-            if (!PlanTransferSelected(s, c2.GetInventory(), filter, out Inventory planned, out List<ItemDrop.ItemData> cargo, room))
+            if (!PlanTransferSelected(s, chest.GetInventory(), filter, out Inventory planned, out List<ItemDrop.ItemData> cargo, room))
             {
                 Advance(record, s, false,
                     s.Delivering ? (FarmCargo.Empty(s.Cargo) ? ""
-                        : !s.Returning && Vault.VaultHint.Unset(c2) ? "The Deephold has no item yet. Put one in to choose it."
+                        : !s.Returning && Vault.VaultHint.Unset(chest) ? "The Deephold has no item yet. Put one in to choose it."
                         : FarmCargo.Unpack(s.Cargo).Any(filter.Accepts) ? "Storage full"
                         : "Drop-off accepts none of the cargo")
-                    : c2.GetInventory().NrOfItems() > 0 ? Vault.VaultHint.Explain("Drop-off wants nothing from this pick-up", UnsetDestination(s) ? 1 : 0, 1) : "Pick-up is empty");
+                    : chest.GetInventory().NrOfItems() > 0 ? Vault.VaultHint.Explain("Drop-off wants nothing from this pick-up", UnsetDestination(s) ? 1 : 0, 1) : "Pick-up is empty");
                 return;
             }
             // The probe only plans the transfer and starts the flight; the chest is touched on
@@ -270,14 +270,14 @@ namespace Fenvelor.Hauling
                 return;
             }
             // Beyond 2.5 units, it keeps flying without saving.
-            if ((h.GetPosition() - c2.transform.position).sqrMagnitude > 6.25f) return;
+            if ((h.GetPosition() - chest.transform.position).sqrMagnitude > 6.25f) return;
             Guid operation = Guid.NewGuid();
-            byte[] before2 = FarmCargo.InventoryBytes(c2.GetInventory());
+            byte[] chestBefore = FarmCargo.InventoryBytes(chest.GetInventory());
             byte[] after = FarmCargo.InventoryBytes(planned);
             byte[] cargoAfter = FarmCargo.Pack(cargo);
             // The chest is locked for this worker's operation before the transaction is saved, and
             // the lock ends at the command's deadline.
-            if (!WorkerResources.TryAcquire(c2.GetComponent<ZNetView>().GetZDO(), s.Worker, operation, c.Until, true))
+            if (!WorkerResources.TryAcquire(chest.GetComponent<ZNetView>().GetZDO(), s.Worker, operation, c.Until, true))
             {
                 if (!WaitAtDropOff(record, s, "Chest busy")) Advance(record, s, false, "Chest busy");
                 return;
@@ -285,7 +285,7 @@ namespace Fenvelor.Hauling
             // The full intent is saved before settling, so a crash during the commit resumes in
             // the Transfer phase.
             s.Operation = operation; s.PendingChest = s.Link;
-            s.Before = before2; s.After = after; s.CargoAfter = cargoAfter;
+            s.Before = chestBefore; s.After = after; s.CargoAfter = cargoAfter;
             s.FilterRevision = filter != null ? filter.Revision : 0L;
             s.Phase = HaulerState.Step.Transfer;
             s.Status = "Transfer pending";

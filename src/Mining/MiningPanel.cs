@@ -138,8 +138,7 @@ namespace Fenvelor.Mining
         private static Text LeftLabel(Transform parent, string text, float left, float y, float width,
             float height = 30f, int size = 16)
         {
-            var label = HaulerUI.Label(parent, text, left + width * 0.5f, y, width, height, size);
-            return label;
+            return HaulerUI.Label(parent, text, left + width * 0.5f, y, width, height, size);
         }
 
         // Where a field follows a label: just past the label's text, or past a fallback width while the

@@ -47,7 +47,7 @@ namespace Fenvelor.Mining
             if (bytes == null || bytes.Length == 0) return values;
             // Caps the buffer at the header plus 32 bytes for each of the 64 entries allowed, so
             // an oversized blob is dropped before it is parsed.
-            if (bytes.Length < 8 || bytes.Length > 8 + 64 * 32) return values;
+            if (bytes.Length < 8 || bytes.Length > 8 + MaxEntries * 32) return values;
             try
             {
                 ZPackage p = new ZPackage(bytes);

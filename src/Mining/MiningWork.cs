@@ -18,12 +18,12 @@ namespace Fenvelor.Mining
             (long)(ExtractSeconds * TimeSpan.TicksPerSecond);
 
         internal static readonly long ReservationTicks =
-            (long)(120 * TimeSpan.TicksPerSecond);
+            120 * TimeSpan.TicksPerSecond;
 
         // How long after a plausible strike we keep waiting for an echo before
         // handing the section to someone else.
         internal static readonly long ConfirmTicks =
-            (long)(3 * TimeSpan.TicksPerSecond);
+            3 * TimeSpan.TicksPerSecond;
         internal static readonly long GatherTicks =
             (long)(GatherSeconds * TimeSpan.TicksPerSecond);
         internal static readonly long CastTicks =

@@ -37,7 +37,7 @@ namespace Fenvelor.Planting
 
         /// <summary>Sites still ahead in the other members' in-flight batches.</summary>
         internal static IEnumerable<PlantState.Site> Claimed(CropTeam.Team team, CropTeam.Member self)
-            => team.Members.Where(m => (object)m != (object)self && InBatch(team, m))
+            => team.Members.Where(m => m != self && InBatch(team, m))
                 .SelectMany(m => CropTeam.AllocationFor(team, m).Tasks.Skip(m.Plant.CropTask));
 
         /// <summary>What belongs in the pool: non-tree inputs only, as clones.</summary>
@@ -49,7 +49,7 @@ namespace Fenvelor.Planting
                 .Select(i => i.Clone()).ToList();
 
             // Reserve a partner's unconsumed input before offering it as free.
-            foreach (CropTeam.Member other in team.Members.Where(m => (object)m != (object)team.Self && InBatch(team, m)))
+            foreach (CropTeam.Member other in team.Members.Where(m => m != team.Self && InBatch(team, m)))
             {
                 List<ItemDrop.ItemData> r = CropTeam.Reserve(other.State, other.Plant);
                 foreach (KeyValuePair<string, int> n in RemainingNeed(CropTeam.AllocationFor(team, other), other.Plant.CropTask))
@@ -94,7 +94,7 @@ namespace Fenvelor.Planting
                     // Supply left after this member's held amount and every partner's
                     // pending-and-reserved share of the same output; it is floored at 0.
                     int held2 = Math.Max(0, PlantReserves.Count(sup, outName) - held
-                        - team.Members.Where(m => (object)m != (object)self)
+                        - team.Members.Where(m => m != self)
                             .Sum(m => Math.Min(CropTeam.Count(m.Plant.PendingHarvest, outName),
                                 PlantReserves.Count(CropTeam.Reserve(m.State, m.Plant), outName))));
                     int ground = CropPolicy.KeepHarvest(e, held, held2,

@@ -73,12 +73,12 @@ namespace Fenvelor.Planting
             var candidates = present.Where(r => r != null && r.IsValid() &&
                 Farming.WorkerContext.IsTreePost(r) && r.GetString("fenvelor.identity.v1") == token.ToString("N")).Distinct().ToArray();
             if (candidates.Length > 1) return;
-            var tpost = candidates.FirstOrDefault();
+            var treePost = candidates.FirstOrDefault();
             // Every object written by Commit must be owned locally first. Otherwise a repair is
             // requested and the pass retries later.
             if (!Own(post, scratch) || (tree != null && !Own(post, tree)) ||
-                (tpost != null && !Own(post, tpost))) return;
-            if (tpost == null)
+                (treePost != null && !Own(post, treePost))) return;
+            if (treePost == null)
             {
                 // A tree post was already spawned once, so do not spawn another while it is not
                 // yet visible in the census.
@@ -93,11 +93,11 @@ namespace Fenvelor.Planting
                 var go = UnityEngine.Object.Instantiate(prefab, pos, post.GetRotation());
                 var nv = go.GetComponent<ZNetView>();
                 if (!nv || !nv.IsValid() || !nv.IsOwner()) return;
-                tpost = nv.GetZDO();
-                tpost.Set("fenvelor.identity.v1", token.ToString("N"));
-                tpost.Set(Key, false);
+                treePost = nv.GetZDO();
+                treePost.Set("fenvelor.identity.v1", token.ToString("N"));
+                treePost.Set(Key, false);
             }
-            Commit(post, tpost, scratch, tree, progress, slot, settings);
+            Commit(post, treePost, scratch, tree, progress, slot, settings);
         }
 
         /// <summary>

@@ -253,7 +253,7 @@ namespace Fenvelor.Upkeep
                     // At the rain floor there's nothing to do.
                     if (!Repairs(health, rainWorn)) { area.Rained++; continue; }
                     // Something hostile near the piece holds the work off.
-                    if (enemies.Any(e => (e - at).sqrMagnitude <= 20f * 20f)) { area.Threatened++; continue; }
+                    if (enemies.Any(e => (e - at).sqrMagnitude <= EnemyReach * EnemyReach)) { area.Threatened++; continue; }
                     area.Repairs.Add(new Need
                     {
                         Target = view.GetZDO().m_uid, Thing = wear.gameObject, At = at, Health = health,
@@ -304,7 +304,7 @@ namespace Fenvelor.Upkeep
             foreach (var ch in Character.GetAllCharacters())
             {
                 if (ch && Hostile(ch.GetFaction(), ch.IsPlayer(), ch.IsTamed(), ch.IsDead()) &&
-                    (ch.transform.position - point).sqrMagnitude <= 20f * 20f) return true;
+                    (ch.transform.position - point).sqrMagnitude <= EnemyReach * EnemyReach) return true;
             }
             return false;
         }
