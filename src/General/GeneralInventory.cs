@@ -118,8 +118,8 @@ namespace Fenvelor.General
             Player player = Player.m_localPlayer; FarmHarvestState state;
             if (!player || player.GetOwner() != ZNet.GetUID() || player.GetPlayerID() != s.ExchangePlayer || !FarmHarvestState.TryRead(s.Exchange, out state)) return;
             if (!FarmWorkerInventory.SettleExchange(state, player.GetInventory(), player.m_customData, apply)) { GeneralWork.Status(record, s, "Player transfer unresolved - inventories retained"); return; }
-            // An empty Cargo means the prepared next state is used, as with inventory exchanges
-            // from Prepare. Otherwise the current state is kept.
+            // An applied exchange takes its Remaining (the moved items) as Cargo, so a non-empty
+            // Cargo means the prepared next state is used. A rolled-back one keeps the current state.
             GeneralState final = !FarmCargo.Empty(state.Cargo) ? GeneralState.Read(s.ExchangeNext) : s;
             // Revision, Enabled and SettingsRevision are carried over from the live state, so
             // changes made while the exchange was pending are not lost.
