@@ -81,8 +81,8 @@ namespace Fenvelor.Fishing
             afterChest = FarmCargo.CopyInventory(chest);
             afterCargo = cargo.Select(i => i.Clone()).ToList();
             // Over ten cargo items takes nothing and leaves both outputs as unchanged copies.
-            if (cargo.Count > 10) return 0;
-            var bag = HaulerWork.Bag(cargo, 10);
+            if (cargo.Count > FishingState.CargoSlots) return 0;
+            var bag = HaulerWork.Bag(cargo, FishingState.CargoSlots);
             var took = 0;
             // Bait already held counts against the limit: limit 12 with 3 held asks for 9.
             var needed = Math.Min(limit, TakeAmount) - Held(cargo);

@@ -17,7 +17,7 @@ namespace Fenvelor.Upkeep
         {
             // Plan works on copies. More than 10 items throws instead of truncating, so the cargo
             // is kept.
-            afterChest = FarmCargo.CopyInventory(chest); List<ItemDrop.ItemData> cargo = FarmCargo.Unpack(s.Cargo); if(cargo.Count>10) throw new InvalidDataException("Hallmender cargo exceeds saved capacity; retained");
+            afterChest = FarmCargo.CopyInventory(chest); List<ItemDrop.ItemData> cargo = FarmCargo.Unpack(s.Cargo); if(cargo.Count>UpkeepState.CargoSlots) throw new InvalidDataException("Hallmender cargo exceeds saved capacity; retained");
             // True only when at least one item was deposited.
             afterCargo=WorkerChestFilter.Deposit(chestZdo,afterChest,cargo.Select(i=>i.Clone()).ToList(),out List<ItemDrop.ItemData> deposited);return deposited.Count>0;
         }

@@ -71,13 +71,13 @@ internal static class UpkeepInventory
         bool put = c.Action == UpkeepNetwork.Action.Put;
         // For Take, indices 0-4 are held slots and 5 and up are cargo. For example, Index 7 reads
         // cargo[2].
-        bool secondary = !put && c.Index < 5;
+        bool secondary = !put && c.Index < UpkeepState.KeptSlots;
         List<ItemDrop.ItemData> cargo = FarmCargo.Unpack(s.Cargo);
         List<ItemDrop.ItemData> held = FarmCargo.Unpack(s.Held);
         // Put is refused when cargo already has more than 10 stacks.
-        if (put && cargo.Count > 10) return null;
+        if (put && cargo.Count > UpkeepState.CargoSlots) return null;
         List<ItemDrop.ItemData> source = secondary ? held : cargo;
-        Inventory worker = HaulerWork.Bag(source, secondary ? 5 : Math.Max(10, cargo.Count));
+        Inventory worker = HaulerWork.Bag(source, secondary ? UpkeepState.KeptSlots : Math.Max(UpkeepState.CargoSlots, cargo.Count));
         // Only copies are changed here. The real inventory changes only when Settle applies the
         // exchange.
         Inventory player = FarmCargo.CopyInventory(inventory);
