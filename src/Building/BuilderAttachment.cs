@@ -162,8 +162,8 @@ internal sealed class BuilderAttachment : MonoBehaviour, Hoverable
                 // Keep the saved winner while it is still bound, else take the ordinally lowest
                 // identity, so the choice stays stable across refreshes and clients.
                 ZDO chosen = owned.FirstOrDefault(z => z.GetString(IdentityKey, "") == saved) ?? owned[0];
-        string identity2 = chosen.GetString(IdentityKey, "");
-                if (identity2 != saved) post.Set(ChosenKey(kind), identity2);
+        string chosenIdentity = chosen.GetString(IdentityKey, "");
+                if (chosenIdentity != saved) post.Set(ChosenKey(kind), chosenIdentity);
                 if (!prior) post.Set(EffectKey(kind), true);
                 foreach (ZDO rejected in owned.Where(z => z != chosen))
                 {

@@ -256,7 +256,7 @@ internal static class GuardCombat
             return;
         }
         // Splash victims are gathered in a full scan before any are damaged.
-        var hit2 = new List<Character>();
+        var splashed = new List<Character>();
         foreach (var l in Character.GetAllCharacters())
         {
             // The primary target is excluded so it is not hit twice, and only hostiles take
@@ -270,16 +270,16 @@ internal static class GuardCombat
             var radius = arms.Splash + l.GetRadius();
             if ((l.GetCenterPoint() - point).sqrMagnitude <= radius * radius)
             {
-                hit2.Add(l);
+                splashed.Add(l);
             }
         }
-        foreach (var hit3 in hit2)
+        foreach (var victim in splashed)
         {
-            if (hit3 && !hit3.IsDead())
+            if (victim && !victim.IsDead())
             {
                 // Each splash hit is aimed at that creature's own centre and carries full damage,
                 // with no falloff.
-                hit3.Damage(Hit(self, hit3.GetCenterPoint(), arms));
+                victim.Damage(Hit(self, victim.GetCenterPoint(), arms));
             }
         }
     }

@@ -902,12 +902,12 @@ namespace Fenvelor.Guarding
 
             if (swinging)
             {
-                float now0 = Time.time - swingStart;
+                float elapsed = Time.time - swingStart;
                 float contact = GuardWeaponSwing.ContactOf(heavy);
                 // Trails emit from 60 % of the contact time until the follow-through ends. For a
                 // contact at 0.3 s that window starts at 0.18 s.
-                bool clash = now0 >= contact * 0.6f && now0 < contact + GuardWeaponSwing.FollowOf(heavy);
-                if (now0 < 0f || now0 >= GuardWeaponSwing.Duration(heavy))
+                bool clash = elapsed >= contact * 0.6f && elapsed < contact + GuardWeaponSwing.FollowOf(heavy);
+                if (elapsed < 0f || elapsed >= GuardWeaponSwing.Duration(heavy))
                 {
                     swinging = false;
                     Trail(false);
@@ -916,14 +916,14 @@ namespace Fenvelor.Guarding
                 {
                     // The off-hand uses its own length, and its pose is mirrored onto the left
                     // side.
-                    GuardWeaponSwing.Pose offhand = GuardWeaponSwing.At(motion, now0, heavy, otherLength, distance);
+                    GuardWeaponSwing.Pose offhand = GuardWeaponSwing.At(motion, elapsed, heavy, otherLength, distance);
                     otherPosition = Vector3.Lerp(otherPosition, GuardWeaponSwing.Mirror(GuardWeaponSwing.Pivot + frame * offhand.Position), offhand.Weight);
                     otherTurn = Quaternion.Slerp(otherTurn, GuardWeaponSwing.Mirror(frame * offhand.Rotation) * otherRotation, offhand.Turned);
                     Trail(clash);
                 }
                 else
                 {
-                    GuardWeaponSwing.Pose pose = GuardWeaponSwing.At(motion, now0, heavy, length, distance);
+                    GuardWeaponSwing.Pose pose = GuardWeaponSwing.At(motion, elapsed, heavy, length, distance);
                     position = Vector3.Lerp(position, GuardWeaponSwing.Pivot + frame * pose.Position, pose.Weight);
                     turn = Quaternion.Slerp(turn, frame * pose.Rotation * restRotation, pose.Turned);
                     Trail(clash);

@@ -28,7 +28,7 @@ namespace Fenvelor.Mining
 
         internal static bool Reachable(UnityEngine.Bounds node, float lava)
         {
-            return MiningExcavation.Hidden(node, lava) == false;
+            return !MiningExcavation.Hidden(node, lava);
         }
 
         /// <summary>
@@ -43,7 +43,7 @@ namespace Fenvelor.Mining
             while (k < sections.Count)
             {
                 MiningTargets.Section s = sections[k];
-                if (s == null || s.Alive == false) { k++; continue; }
+                if (s == null || !s.Alive) { k++; continue; }
                 candidate = s.Bounds;
                 if (Reachable(candidate, surface.Invoke(candidate.center))) return false;
                 k++;
@@ -79,7 +79,7 @@ namespace Fenvelor.Mining
 
         internal static bool Finished(ZDO zdo)
         {
-            if (Is(zdo) == false) return false;
+            if (!Is(zdo)) return false;
             // A vein is finished once it is diving or its seal flag is set.
             return Diving(zdo) || zdo.GetBool(MiningExcavation.SealKey(zdo), false);
         }

@@ -128,21 +128,21 @@ internal static class PlantCatalog
         var grown = plant.m_grownPrefabs;
         // A plant counts as a tree only if every grown variant has TreeBase; mixed variants are
         // held to the harvest checks below.
-        var tree2 = grown.All(p => p.GetComponent<TreeBase>());
+        var isTree = grown.All(p => p.GetComponent<TreeBase>());
         var harvest = grown.Select(p => p.GetComponent<Pickable>()).ToArray();
-        if (!tree2 && harvest.Any(p => !p || !p.m_itemPrefab || !(p.m_amount > 0)))
+        if (!isTree && harvest.Any(p => !p || !p.m_itemPrefab || !(p.m_amount > 0)))
             throw new InvalidOperationException("Unverified planting harvest: " + id);
         var resource = piece.m_resources[0];
         var entry = new Entry
         {
             Id = id, Family = family, InputName = resource.m_resItem.name,
             InputCount = resource.m_amount, SeedlingPrefab = seedling,
-            GrownPrefabs = grown.ToArray(), IsTree = tree2,
+            GrownPrefabs = grown.ToArray(), IsTree = isTree,
             IsSeedProducer = seedProducer,
-            IsPersistent = !tree2 && harvest.All(p =>
+            IsPersistent = !isTree && harvest.All(p =>
                 p.m_respawnTimeMinutes > 0f || p.m_hideWhenPicked),
-            OutputName = tree2 ? "" : harvest[0].m_itemPrefab.name,
-            BaseOutputAmount = tree2 ? 0 : harvest.Min(p => p.m_amount),
+            OutputName = isTree ? "" : harvest[0].m_itemPrefab.name,
+            BaseOutputAmount = isTree ? 0 : harvest.Min(p => p.m_amount),
             Radius = plant.m_growRadius
         };
         // Nonzero only when the harvest returns the item planted, e.g. seed carrots yielding the
@@ -154,7 +154,7 @@ internal static class PlantCatalog
         {
             entry.Footprint = Mathf.Max(entry.Footprint,
                 ColliderFootprint(grownPrefab, plant.m_maxScale));
-            if (tree2)
+            if (isTree)
                 entry.CanopyRadius = Mathf.Max(entry.CanopyRadius,
                     ColliderFootprintCore(grownPrefab, plant.m_maxScale, true));
         }

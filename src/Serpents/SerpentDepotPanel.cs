@@ -220,8 +220,8 @@ namespace Fenvelor.Serpents
 			}
 			string named = SerpentDepot.Named(depot.View.GetZDO());
 			heading.text = named.Length > 0 ? named : "Serpent depot";
-			var user2 = Selected;
-			var zdo = user2 == null ? null : ZDOMan.instance?.GetZDO(user2.Serpent);
+			var user = Selected;
+			var zdo = user == null ? null : ZDOMan.instance?.GetZDO(user.Serpent);
 			state = SerpentRecord.Read(zdo);
 			var stop = Stop();
 			table.SetActive(stop != null);
@@ -234,9 +234,9 @@ namespace Fenvelor.Serpents
 				return;
 			}
 			// This is the far end of the route, the one this depot sends to or receives from.
-			var current = user2.Depot == 0 ? state.Route.B : state.Route.A;
-			bool source = user2.Depot == state.Route.PickUp;
-			serpentValue.text = ": " + SerpentFleet.Label(SerpentRecord.CustomName(zdo), state.Identity) + (source ? " · picks up here for " : " · drops off here from ") + SerpentDepot.Label(current, user2.Depot == 0 ? "B" : "A");
+			var current = user.Depot == 0 ? state.Route.B : state.Route.A;
+			bool source = user.Depot == state.Route.PickUp;
+			serpentValue.text = ": " + SerpentFleet.Label(SerpentRecord.CustomName(zdo), state.Identity) + (source ? " · picks up here for " : " · drops off here from ") + SerpentDepot.Label(current, user.Depot == 0 ? "B" : "A");
 			listLabel.text = source ? "Pick-up chests" : "Drop-off chests";
 			leave.gameObject.SetActive(source);
 			next.gameObject.SetActive(users.Count > 1);
@@ -246,13 +246,13 @@ namespace Fenvelor.Serpents
 			// layout holds the SettingsRevision the chest rows were built for, so -1 forces a
 			// rebuild. Rows are rebuilt only when the revision, the serpent or the body changes,
 			// so each row's captured index still matches the list.
-			if (layout != state.SettingsRevision || layoutSerpent != user2.Serpent || !body) Rebuild(user2, stop);
+			if (layout != state.SettingsRevision || layoutSerpent != user.Serpent || !body) Rebuild(user, stop);
 		}
 
-		void Rebuild(User user2, SerpentRoute.Depot stop)
+		void Rebuild(User user, SerpentRoute.Depot stop)
 		{
 			layout = state.SettingsRevision;
-			layoutSerpent = user2.Serpent;
+			layoutSerpent = user.Serpent;
 			if (body) UnityEngine.Object.DestroyImmediate(body);
 			body = new GameObject("Chests", typeof(RectTransform));
 			body.transform.SetParent(table.transform, false);
@@ -264,7 +264,7 @@ namespace Fenvelor.Serpents
 			// Row buttons are disabled while a request is pending. Send sets layout to -1, so they
 			// are rebuilt in that state.
 			bool editable = pending == Guid.Empty;
-			bool source = user2.Depot == state.Route.PickUp;
+			bool source = user.Depot == state.Route.PickUp;
 			var list = source ? stop.Sources : stop.Destinations;
 			// At most 5 chests are shown. "+ Add" appears only below 5, on the row after the last.
 			// For example, with 2 chests it sits at top - 22 - 80.
@@ -277,7 +277,7 @@ namespace Fenvelor.Serpents
 			HaulerUI.Label(box, (at + 1) + ".", column + InfoSize, y, 28.0f, 32.0f, 15);
 			HaulerUI.Button(box, HaulerUI.ChestName(list[at]), column + 135.0f, y, 206.0f, delegate
 			{
-				Choose(user2, source, row);
+				Choose(user, source, row);
 			}, 32.0f).interactable = editable;
 			var remove = HaulerUI.Button(box, "✕", column + 268.0f, y, 36.0f, delegate
 			{
@@ -290,16 +290,16 @@ namespace Fenvelor.Serpents
 			{
 				HaulerUI.Button(box, "+ Add", column + 100.0f, top - 22.0f - list.Count * RowPitch, 200.0f, delegate
 				{
-					Choose(user2, source, -1);
+					Choose(user, source, -1);
 				}, 32.0f).interactable = editable;
 			}
 		}
 
-		void Choose(User user2, bool source, int replace)
+		void Choose(User user, bool source, int replace)
 		{
 			// Copies the values first because Close destroys this panel immediately.
-			var subject = user2.Serpent;
-			int depotIndex = user2.Depot;
+			var subject = user.Serpent;
+			int depotIndex = user.Depot;
 			Close();
 			var body2 = FarmRecoveryRecord.Instance<SerpentBody>(ZDOMan.instance?.GetZDO(subject));
 			SerpentSelection.Begin(subject, body2, depotIndex, source, replace);

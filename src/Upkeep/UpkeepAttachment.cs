@@ -228,9 +228,9 @@ namespace Fenvelor.Upkeep
                     ZDO chosen = branches.FirstOrDefault(z =>
                         z.GetString(IdentityKey) == saved);
                     chosen = chosen ?? branches[0];
-                    string identity2 = chosen.GetString(IdentityKey);
+                    string chosenIdentity = chosen.GetString(IdentityKey);
                     // Each flag is written only when its value differs.
-                    if (identity2 != saved) post.Set(ChosenKey(kind), identity2);
+                    if (chosenIdentity != saved) post.Set(ChosenKey(kind), chosenIdentity);
                     if (!active) post.Set(EffectKey(kind), true);
                     foreach (ZDO extra in branches.Where(z => z != chosen))
                     {

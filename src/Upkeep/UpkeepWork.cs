@@ -891,9 +891,9 @@ namespace Fenvelor.Upkeep
                 s.LastPosition + Vector3.up * 0.2f, Quaternion.identity);
             if (!stack || !stack.GetComponent<ZNetView>().IsOwner())
                 throw new InvalidOperationException("Recovery drop outcome unavailable");
-            ZDO brought2 = stack.GetComponent<ZNetView>().GetZDO();
-            brought2.Set(DropKey, s.Operation.ToString("N"));
-            record.SetConnection(ZDOExtraData.ConnectionType.Spawned, brought2.m_uid);
+            ZDO dropped = stack.GetComponent<ZNetView>().GetZDO();
+            dropped.Set(DropKey, s.Operation.ToString("N"));
+            record.SetConnection(ZDOExtraData.ConnectionType.Spawned, dropped.m_uid);
             FinishDrop(record, s);
         }
 
