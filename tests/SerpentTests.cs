@@ -271,6 +271,34 @@ namespace Fenvelor.Tests
             Assert.False(SerpentRecord.Read(zdo).HasCargo);
         }
 
+        // A serpent's lease on a zone generated earlier but unloaded has the server poke it in; once the lease ends
+        // and no player is near, the zone unloads within a few frames instead of idling out its native ttl.
+        [Fact]
+        public void ALeasedZoneTheServerPokedUnloadsOnceItsLeaseEnds()
+        {
+            ZDO subject = WeakSerpent(new Vector3(0, 0, -300)).GetComponent<ZNetView>().GetZDO();
+            Player player = Player.m_localPlayer;
+            Vector3 far = Spot + new Vector3(0, 0, 600);
+            Vector2s zone = ZoneSystem.GetZone(far);
+            player.transform.position = far;                              // a visit generates the zone
+            StandInLoop.RunFrame(0.1f);
+            player.transform.position = Spot + new Vector3(1, 1, -300);   // back; it unloads behind the player
+            for (int f = 0; f < 60 && ZoneSystem.instance.IsZoneLoaded(zone); f++) StandInLoop.RunFrame(0.1f);
+            Assert.True(ZoneSystem.instance.IsZoneGenerated(zone) && !ZoneSystem.instance.IsZoneLoaded(zone));
+
+            System.Guid key = System.Guid.NewGuid();
+            for (int f = 0; f < 20 && !ZoneSystem.instance.IsZoneLoaded(zone); f++)
+            {
+                SerpentActivity.Instance.Acquire(key, subject.m_uid, far, new ZDO[0], false);
+                StandInLoop.RunFrame(0.1f);
+            }
+            Assert.True(ZoneSystem.instance.IsZoneLoaded(zone));
+
+            SerpentActivity.Instance.Settle(key);
+            for (int f = 0; f < 5 && ZoneSystem.instance.IsZoneLoaded(zone); f++) StandInLoop.RunFrame(0.1f);
+            Assert.False(ZoneSystem.instance.IsZoneLoaded(zone));
+        }
+
         [Fact]
         public void LureBoostsSerpentSpawnsForARuneCarrier()
         {
