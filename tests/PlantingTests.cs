@@ -281,8 +281,11 @@ namespace Fenvelor.Tests
             finally { PlantMix.FamilyOpen = gate; }
             Assert.True(starter.GetInventory().CountItems("CarrotSeeds") < 10);
             Assert.True(harvest.GetInventory().CountItems("Carrot") > 0);
-            // A berry seedling went into the cultivated patch only.
-            Assert.All(Berries(at), z => Assert.True(Utils.DistanceXZ(z.GetPosition(), patch) <= 3f));
+            // A berry seedling went into the cultivated patch only: the tile answers for the vertex nearest a
+            // spot (4 m apart here), so each seedling's nearest vertex must be one painted above.
+            Vector3 corner = map.VertexMaskToWorld(0, 0);
+            Assert.All(Berries(at), z => Assert.True(Vector3.Distance(map.VertexMaskToWorld(
+                Mathf.RoundToInt((z.GetPosition().x - corner.x) / map.m_scale), Mathf.RoundToInt((z.GetPosition().z - corner.z) / map.m_scale)), patch) <= 3f));
             Assert.NotEmpty(Berries(at));
         }
 
