@@ -438,10 +438,23 @@ namespace Fenvelor.Tests
                 Click(spirit);
                 Click(post);
                 Assert.False(GuardRecord.Read(record).Assigned);
+                // While hauler picking is on, using the wand on a worker's shrine and then on the follower sends it there too.
+                AskRecord(GuardNetwork.Action.Follow, record, post);
+                var (_, haulerRecord) = HaulingTests.Summon(post.transform.position + new Vector3(-20, 0, 0));
+                Hauling.HaulerState hauler = Hauling.HaulerRecord.Read(haulerRecord);
+                Hauling.HaulerSelection.Begin(FarmRecoveryRecord.Instance<Hauling.HaulerSpirit>(Hauling.HaulerRecord.Worker(haulerRecord, hauler)), hauler, -1);
+                GameObject mine = Object.Instantiate(ZNetScene.instance.GetPrefab(Mining.MiningRegistration.PostName), post.transform.position + new Vector3(0, 0, 20), Quaternion.identity);
+                StandInWorld.RunFrames(5);
+                UseOn(mine, wand);
+                Player.m_localPlayer.m_hovering = spirit;
+                Player.m_localPlayer.UseItem(null, wand, false);
+                StandInWorld.RunFrames(20);
+                Assert.Equal(mine.GetComponent<ZNetView>().GetZDO().m_uid, GuardRecord.Read(record).AssignedPost);
             }
             finally
             {
                 GuardSelection.Cancel();
+                Hauling.HaulerSelection.Cancel();
                 Player.m_localPlayer.m_hovering = null;
                 Player.m_localPlayer.UnequipItem(wand);
             }

@@ -107,7 +107,7 @@ internal sealed class GuardSelection : MonoBehaviour
             // A shrine click is only remembered and still returns false, so the click goes on to
             // its normal handling.
             var shrine = hover ? hover.GetComponentInParent<ZNetView>() : null;
-            if (shrine && shrine.IsValid() && !shrine.GetComponent<Container>() && !Hauling.HaulerSelection.Active
+            if (shrine && shrine.IsValid() && !shrine.GetComponent<Container>()
                 && GuardAssign.Classify(shrine.GetZDO(), out _, out _, out _))
             {
                 shrineFirst = shrine.GetZDO().m_uid;
